@@ -22,6 +22,11 @@ using UnityEngine;
 using UnityEngine.UI;
 using Object = UnityEngine.Object;
 using System.Runtime.CompilerServices;
+using System.Reflection;
+using System.Collections.Concurrent;
+using System.Globalization;
+using UnityEngine.EventSystems;
+[assembly: AssemblyVersion("1.0.4")]
 
 namespace VikingsAscension
 {
@@ -820,4 +825,598 @@ namespace VikingsAscension
             });
         }
     }
+}
+
+/*
+ * Adds admin console commands that change a player's level or reset or recalculate their
+ * character, running them on the server and the target's client over Valheim RPCs. A command typed
+ * in the console is parsed by Send, then checked by ServerCommand, either directly on a listen
+ * host or after the client sends it to the server. ServerCommand resolves the player name. For a
+ * remote target it stores a pending request in AdminRequests and sends an apply RPC. The target
+ * applies the change and returns its new level, which ServerResult matches to the request before a
+ * reply goes back to the admin. Tick must be called regularly on the server so unanswered requests
+ * or requests to departed peers expire and are reported as failed.
+ */
+namespace VikingsAscension{
+/// <summary>
+/// Registers the command RPCs on every new connection, so each peer's handlers exist before any
+/// command can arrive.
+/// </summary>
+[HarmonyPatch(typeof(ZNet),"OnNewConnection")]
+static class AscensionAdminConnection{[HarmonyPostfix]static void Postfix(ZNetPeer peer)=>AscensionAdmin.Register(peer);}
+[HarmonyPatch(typeof(Terminal),"InitTerminal")]
+static class AscensionAdminTerminal
+{
+/// <summary>
+/// The description key drops the leading "va_", so "va_level_add" looks up
+/// "$va_cmd_desc_level_add".
+/// </summary>
+[HarmonyPostfix]
+static void Postfix(){foreach(string command in AscensionAdmin.Commands)new Terminal.ConsoleCommand(command,AscensionKit.L("$va_cmd_desc_"+command.Substring(3)),AscensionAdmin.Send);}
+}
+static class AscensionAdmin
+{
+const string RpcCommand="VAsc_Admin_Command";
+const string RpcApply="VAsc_Admin_Apply_2";
+const string RpcResult="VAsc_Admin_Result_2";
+const string RpcMessage="VAsc_Admin_Message";
+static readonly AdminRequests Requests=new AdminRequests();
+internal static readonly string[] Commands=["va_level_add","va_level_remove","va_level_set","va_character_reset","va_character_recalculate"];
+/// <summary>
+/// Admin id meaning the host's own console, so replies are printed locally instead of sent to a
+/// peer.
+/// </summary>
+const long Local=0;
+static string L(string key,params string[] words)=>AscensionKit.L(key,words);
+internal static void Register(ZNetPeer peer)
+{
+if(ZNet.instance.IsServer()){
+// Admin rights are checked on each call from the socket's host name, not once at connection time.
+peer.m_rpc.Register<ZPackage>(RpcCommand,(rpc,package)=>ServerCommand(peer.m_uid,IsAdmin(rpc),package));
+peer.m_rpc.Register<ZPackage>(RpcResult,(rpc,package)=>ServerResult(peer,package));
+}
+else
+{
+peer.m_rpc.Register<ZPackage>(RpcApply,(rpc,package)=>ClientApply(rpc,package));
+// Messages are only shown when they come over the server's own RPC.
+peer.m_rpc.Register<ZPackage>(RpcMessage,(rpc,package)=>{if(ZNet.instance.GetServerRPC()==rpc)ClientMessage(package);});
+}
+}
+static bool IsAdmin(ZRpc rpc)=>ZNet.instance&&ZNet.instance.ListContainsId(ZNet.instance.m_adminList,rpc.GetSocket().GetHostName());
+internal static void Send(Terminal.ConsoleEventArgs args)
+{
+ZNet world=ZNet.instance;
+if(!world){Print(L("$va_cmd_noworld"));return;}
+if(!TryParseCommand(args.Args,out string mode,out string targetName,out int amount))
+{Print(L(IsCharacterMode(Mode(args[0]))?"$va_cmd_character_usage":"$va_cmd_usage",args[0]));return;}
+ZPackage package=new ZPackage();package.Write(mode);package.Write(targetName);package.Write(amount);
+// The package is rewound after writing so ServerCommand reads it from the start, as a received
+// package would be read.
+if(world.IsServer()){package.SetPos(0);ServerCommand(Local,true,package);}
+else world.GetServerRPC()?.Invoke(RpcCommand,[package]);
+}
+static string Mode(string command)=>command switch
+{
+"va_level_add"=>"add",
+"va_level_remove"=>"remove",
+"va_level_set"=>"set",
+"va_character_reset"=>"reset",
+"va_character_recalculate"=>"recalculate",
+_=>""
+};
+static bool IsCharacterMode(string mode)=>mode=="reset"||mode=="recalculate";
+/// <summary>
+/// For example "va_level_add Big Erik 5" gives mode "add", name "Big Erik" and amount 5. Character
+/// modes take every word after the command as the name and leave amount at 0, which
+/// IsValidOperation requires for them.
+/// </summary>
+static bool TryParseCommand(string[] arguments,out string mode,out string name,out int amount)
+{
+mode=arguments.Length==0?"":Mode(arguments[0]);name="";amount=0;
+if(mode.Length==0||arguments.Length<2)return false;
+if(IsCharacterMode(mode)){name=string.Join(" ",arguments.Skip(1));return !string.IsNullOrWhiteSpace(name);}
+if(arguments.Length<3||!int.TryParse(arguments[arguments.Length-1],out amount))return false;
+name=string.Join(" ",arguments.Skip(1).Take(arguments.Length-2));return !string.IsNullOrWhiteSpace(name);
+}
+static bool IsValidOperation(string mode,int amount,int maximumLevel)=>mode switch
+{
+"add" or "remove"=>amount>=1&&amount<=1000,
+"set"=>amount>=1&&amount<=maximumLevel,
+"reset" or "recalculate"=>amount==0,
+_=>false
+};
+static void ServerCommand(long admin,bool isAdmin,ZPackage package)
+{
+if(!isAdmin){Reply(admin,"$va_cmd_notadmin");return;}
+// Oversized packages or packages with trailing bytes are dropped without any reply.
+if(package.Size()>1024)return;
+string mode=package.ReadString(),name=package.ReadString().Trim();int amount=package.ReadInt();
+if(package.GetPos()!=package.Size())return;
+// Used only to show the allowed upper bound in the error message: the level cap for "set", 1000
+// for add and remove.
+int maximumLevel=mode=="set"?AscensionPlugin.Experience.MaxLevel:1000;
+if(!IsValidOperation(mode,amount,AscensionPlugin.Experience.MaxLevel)||name.Length==0||name.Length>64)
+{
+if(IsCharacterMode(mode))ReplyFailed(admin,name,mode);
+else Reply(admin,"$va_cmd_invalid",maximumLevel.ToString());
+return;
+}
+List<KeyValuePair<string,ZNetPeer>> targets=Targets();
+// An exact case-insensitive name wins first. Otherwise names are matched by prefix, so "er"
+// matching both "Erik" and "Eric" is reported as ambiguous rather than guessed.
+List<KeyValuePair<string,ZNetPeer>> matches=targets.Where(target=>string.Equals(target.Key,name,StringComparison.OrdinalIgnoreCase)).ToList();
+if(matches.Count==0)matches=targets.Where(target=>target.Key.StartsWith(name,StringComparison.OrdinalIgnoreCase)).ToList();
+if(matches.Count==0){Reply(admin,"$va_cmd_notfound",name);return;}
+if(matches.Count>1){Reply(admin,"$va_cmd_ambiguous",string.Join(", ",matches.Select(match=>match.Key)));return;}
+KeyValuePair<string,ZNetPeer> target=matches[0];
+// A null peer marks the host's own player, which is changed in place with no request round trip.
+if(target.Value==null){int level=Apply(mode,amount);ReplyResult(admin,target.Key,mode,level);return;}
+string id=Requests.Add(admin,target.Value,target.Key,mode,DateTime.UtcNow);
+// An empty id means the pending table is full at 256 entries.
+if(id.Length==0){ReplyFailed(admin,target.Key,mode);return;}
+ZPackage apply=new ZPackage();apply.Write(id);apply.Write(mode);apply.Write(amount);
+target.Value.m_rpc.Invoke(RpcApply,[apply]);Reply(admin,"$va_cmd_sent",target.Key);
+}
+static List<KeyValuePair<string,ZNetPeer>> Targets()
+{
+List<KeyValuePair<string,ZNetPeer>> values=new List<KeyValuePair<string,ZNetPeer>>();
+foreach(ZNetPeer peer in ZNet.instance.GetConnectedPeers())if(!string.IsNullOrEmpty(peer.m_playerName))values.Add(new KeyValuePair<string,ZNetPeer>(peer.m_playerName,peer));
+Player local=Player.m_localPlayer;
+// On a listen host the local player is not among connected peers, so it is added with a null peer.
+if(!ZNet.instance.IsDedicated()&&local)values.Add(new KeyValuePair<string,ZNetPeer>(local.GetPlayerName(),null));
+return values;
+}
+static void ServerResult(ZNetPeer peer,ZPackage package)
+{
+// The result is accepted only while this peer is still the registered peer for its uid. The
+// reported level must also fall within 0 to the level cap.
+if(ZNet.instance.GetPeer(peer.m_uid)!=peer||package.Size()>128)return;
+string id=package.ReadString();int level=package.ReadInt();
+if(package.GetPos()!=package.Size()||level<0||level>AscensionPlugin.Experience.MaxLevel||!Requests.Complete(id,peer,DateTime.UtcNow,out AdminRequest request))return;
+ReplyResult(request.Admin,request.Name,request.Mode,level);
+}
+internal static void Tick()
+{
+if(!ZNet.instance||!ZNet.instance.IsServer()){Requests.Clear();return;}
+// A request is reported as failed once it passes its deadline or its peer is no longer ready or no
+// longer the current peer for its uid.
+foreach(AdminRequest request in Requests.Expire(DateTime.UtcNow,value=>value is ZNetPeer peer&&peer.IsReady()&&ZNet.instance.GetPeer(peer.m_uid)==peer))ReplyFailed(request.Admin,request.Name,request.Mode);
+}
+internal static void Clear()=>Requests.Clear();
+static void ClientApply(ZRpc rpc,ZPackage package)
+{
+if(ZNet.instance.GetServerRPC()!=rpc||package.Size()>128)return;
+string id=package.ReadString(),mode=package.ReadString();int amount=package.ReadInt();
+// A valid id is exactly 32 characters, the length of the GUID "N" format produced by
+// AdminRequests.Add.
+if(package.GetPos()!=package.Size()||id.Length!=32||!IsValidOperation(mode,amount,AscensionPlugin.Experience.MaxLevel))return;
+int level=Apply(mode,amount);ZPackage reply=new ZPackage();reply.Write(id);reply.Write(level);rpc.Invoke(RpcResult,[reply]);
+}
+/// <summary>
+/// Returns the resulting level, or 0 when a reset or recalculate cannot run. For example, a current
+/// level of 10 with "remove 3" calls SetLevel(7).
+/// </summary>
+static int Apply(string mode,int amount)
+{
+if(mode=="reset"){if(!AscensionProgression.ResetCharacter())return 0;Print(L("$va_cmd_character_reset_applied"));return AscensionProgression.Level;}
+if(mode=="recalculate"){if(!AscensionProgression.Ready)return 0;AscensionProgression.Reload();AscensionUI.Rebuild();Print(L("$va_cmd_character_recalculate_applied"));return AscensionProgression.Level;}
+int current=AscensionProgression.Level;
+int result=AscensionProgression.SetLevel(mode=="add"?current+amount:mode=="remove"?current-amount:amount);
+if(result>0&&MessageHud.instance)MessageHud.instance.ShowMessage(MessageHud.MessageType.Center,L("$va_cmd_changed",result.ToString()),0,null,false,true);
+return result;
+}
+static void ReplyResult(long admin,string name,string mode,int level)
+{
+// A level of zero or below is treated as failure, covering Apply returning 0 and any non-positive
+// SetLevel result.
+if(level<=0){ReplyFailed(admin,name,mode);return;}
+if(mode=="reset")Reply(admin,"$va_cmd_character_reset_done",name);
+else if(mode=="recalculate")Reply(admin,"$va_cmd_character_recalculate_done",name,level.ToString());
+else Reply(admin,"$va_cmd_done",name,level.ToString());
+}
+static void ReplyFailed(long admin,string name,string mode)=>Reply(admin,IsCharacterMode(mode)?"$va_cmd_character_failed":"$va_cmd_failed",name);
+static void Reply(long admin,string key,params string[] words)
+{
+if(admin==Local){Print(L(key,words));return;}
+ZNetPeer peer=ZNet.instance.GetPeer(admin);if(peer==null)return;
+// Sent as key, word count and words, the layout ClientMessage reads back. A reply to a peer that
+// has disconnected is dropped.
+ZPackage package=new ZPackage();package.Write(key);package.Write(words.Length);foreach(string word in words)package.Write(word);
+peer.m_rpc.Invoke(RpcMessage,[package]);
+}
+static void ClientMessage(ZPackage package)
+{
+// Only this mod's command keys with at most four words are printed, so a message cannot trigger
+// arbitrary localisation keys.
+string key=package.ReadString();int count=package.ReadInt();if(!key.StartsWith("$va_cmd_")||count<0||count>4)return;
+string[] words=new string[count];for(int index=0;index<count;index++)words[index]=package.ReadString();
+Print(L(key,words));
+}
+static void Print(string text){if(Console.instance)Console.instance.Print(text);}
+}
+sealed class AdminRequests
+{
+readonly Dictionary<string,AdminRequest> _pending=new Dictionary<string,AdminRequest>();
+/// <summary>
+/// Each request expires 30 seconds after it is added. At most 256 can be pending, and an empty id
+/// is returned when full.
+/// </summary>
+internal string Add(long admin,object peer,string name,string mode,DateTime now){if(_pending.Count>=256)return "";string id=Guid.NewGuid().ToString("N");_pending.Add(id,new AdminRequest{Admin=admin,Peer=peer,Name=name,Mode=mode,Expires=now.AddSeconds(30)});return id;}
+/// <summary>
+/// A mismatched peer or an expired entry is rejected but left in place, and Expire removes it
+/// later.
+/// </summary>
+internal bool Complete(string id,object peer,DateTime now,out AdminRequest request){if(!_pending.TryGetValue(id,out request)||request.Peer!=peer){request=null;return false;}if(request.Expires<=now){request=null;return false;}_pending.Remove(id);return true;}
+/// <summary>
+/// Stale entries are collected into a list before removal so the dictionary is not changed while it
+/// is being enumerated.
+/// </summary>
+internal List<AdminRequest> Expire(DateTime now,Func<object,bool> online){List<KeyValuePair<string,AdminRequest>> stale=_pending.Where(pair=>pair.Value.Expires<=now||!online(pair.Value.Peer)).ToList();foreach(KeyValuePair<string,AdminRequest> pair in stale)_pending.Remove(pair.Key);return stale.Select(pair=>pair.Value).ToList();}
+internal void Clear()=>_pending.Clear();
+}
+sealed class AdminRequest
+{
+/// <summary>
+/// Admin peer uid, or 0 for the host console.
+/// </summary>
+internal long Admin;
+/// <summary>
+/// Compared by reference against the peer that answers, so a result from any other peer is
+/// rejected.
+/// </summary>
+internal object Peer;
+internal string Name="",Mode="";
+internal DateTime Expires;
+}
+}
+
+/*
+ * Adds rune effects to the local player's equipment through Harmony patches on game methods, plus
+ * evolution stone tiers and glow effects on dropped items. A per-frame hook on the player drives
+ * the wear logic, which every quarter second refunds part of the durability lost, adds
+ * self-repair, and records each item's durability for the next pass. A prefix on durability drain
+ * can restore an item that would break, limited by a cooldown stored on the item. Other patches
+ * scale max durability and weight, keep some items on death, and attach a ground glow when a drop
+ * starts.
+ */
+namespace VikingsAscension
+{
+/// <summary>
+/// Runs after every player update but acts only for the local player, so wear and challenge logic
+/// tick once per frame on this client.
+/// </summary>
+[HarmonyPatch(typeof(Player), nameof(Player.Update))]
+internal static class AscensionRuneWearTick
+{
+    [HarmonyPostfix]
+    private static void Postfix(Player __instance)
+    {
+        if (__instance != Player.m_localPlayer) return;
+        AscensionRuneWear.Tick();
+        AscensionRuneChallenge.Tick(__instance);
+    }
+}
+
+internal static class AscensionRuneWear
+{
+    /// <summary>
+    /// Durability each rune-bearing item had at the end of the previous pass, used to measure what
+    /// was lost since then.
+    /// </summary>
+    private static readonly Dictionary<ItemDrop.ItemData, float> Last = new();
+    private const float Interval = .25f;
+    private static float _elapsed;
+
+    internal static void Tick()
+    {
+        var player = Player.m_localPlayer;
+        // Clearing on death or when the add-on is disabled stops old durability values from
+        // counting as losses later.
+        if (!player || player.IsDead() || !AscensionPlugin.Enabled.Value) {
+            Last.Clear();
+            return;
+        }
+        // Runs every frame, before the quarter-second gate below.
+        AscensionRunePowers.ResetAirJump(player);
+        _elapsed += Time.deltaTime;
+        if (_elapsed < Interval) return;
+        // Uses the real elapsed time, not the interval constant, so repair follows time even when
+        // a frame overshoots the gate.
+        var interval = _elapsed;
+        _elapsed = 0;
+        var items = player.GetInventory().GetEquippedItems();
+        // Past 32 entries the whole history is dropped, so items get no resilience refund for one
+        // pass.
+        if (Last.Count > 32) Last.Clear();
+        foreach (var item in items) {
+            var runes = AscensionRunes.Read(item);
+            if (!item.m_shared.m_useDurability || runes.Count == 0) {
+                Last.Remove(item);
+                continue;
+            }
+
+            var max = item.GetMaxDurability();
+            // Refunds a percentage of the loss since the last pass, e.g. 100 before, 90 now, value
+            // 30 gives +3, so 93.
+            if (Last.TryGetValue(item, out var before) && item.m_durability < before &&
+                AscensionRunes.Enabled("resilience") && runes.TryGetValue("resilience", out var resilience))
+                item.m_durability += (before - item.m_durability) * AscensionRunes.Value("resilience", resilience) / 100;
+            // Repairs a percentage of max durability per minute, scaled by elapsed seconds: max
+            // 200, value 6, 0.25 s gives 200*6/100*0.25/60 = 0.05.
+            if (AscensionRunes.Enabled("selfrepair") && runes.TryGetValue("selfrepair", out var repair))
+                item.m_durability += max * AscensionRunes.Value("selfrepair", repair) / 100 * interval / 60;
+            item.m_durability = Mathf.Clamp(item.m_durability, 0, max);
+            // Records the value after the refund and repair, so the next pass counts only new
+            // loss.
+            Last[item] = item.m_durability;
+        }
+    }
+
+    /// <summary>
+    /// Returns true only when the item has a last stand rune, this drain would take it to zero or
+    /// below, the restore amount is positive, and the cooldown has passed. It then sets durability
+    /// to a share of max, stores the network time in ticks on the item, and shows a message.
+    /// </summary>
+    internal static bool PreventBreak(Player player, ItemDrop.ItemData item, float drain)
+    {
+        var level = AscensionRunes.Level(item, "laststand");
+        if (level == 0 || !ZNet.instance || item.m_durability - drain > 0) return false;
+        var restored = item.GetMaxDurability() * AscensionRunes.Value("laststand", level) / 100;
+        if (restored <= 0) return false;
+        var now = ZNet.instance.GetTime().Ticks;
+        // A missing or unreadable timestamp counts as no earlier use, so the rune can fire.
+        if (item.m_customData.TryGetValue("VAsc_RuneLastStand", out var text) &&
+            long.TryParse(text, out var last) &&
+            TimeSpan.FromTicks(now - last).TotalMinutes < AscensionRunes.LastStandCooldownMinutes(level)) return false;
+        item.m_durability = restored;
+        item.m_customData["VAsc_RuneLastStand"] = now.ToString(CultureInfo.InvariantCulture);
+        // Updates the wear record so the next pass does not count the jump back up.
+        Last[item] = restored;
+        player.Message(MessageHud.MessageType.TopLeft, AscensionKit.L("$va_rune_laststand_used", AscensionKit.L(item.m_shared.m_name)));
+        return true;
+    }
+}
+
+[HarmonyPatch(typeof(Humanoid), nameof(Humanoid.DrainEquipedItemDurability))]
+internal static class AscensionRuneBreakProtection
+{
+    /// <summary>
+    /// Returning false skips the game's drain for this call, which is how a rescued item avoids
+    /// breaking.
+    /// </summary>
+    [HarmonyPrefix]
+    private static bool Prefix(Humanoid __instance, ItemDrop.ItemData item, float dt)
+    {
+        if (__instance != Player.m_localPlayer || item == null) return true;
+        // Computes the amount this call would drain, so PreventBreak can test whether it reaches
+        // zero.
+        var drain = item.m_shared.m_durabilityDrain * dt * Game.m_durabilityRate;
+        return !AscensionRuneWear.PreventBreak((Player)__instance, item, drain);
+    }
+}
+
+[HarmonyPatch(typeof(ItemDrop.ItemData), nameof(ItemDrop.ItemData.GetMaxDurability),
+    new[] { typeof(int) })]
+internal static class AscensionRuneDurability
+{
+    [HarmonyPostfix]
+    private static void Postfix(ItemDrop.ItemData __instance, ref float __result)
+    {
+        var level = AscensionRunes.Level(__instance, "durability");
+        // A durability rune value of 25 multiplies max durability by 1.25.
+        if (level > 0) __result *= 1 + AscensionRunes.Value("durability", level) / 100;
+    }
+}
+
+[HarmonyPatch(typeof(ItemDrop.ItemData), nameof(ItemDrop.ItemData.GetWeight))]
+internal static class AscensionRuneWeight
+{
+    internal static float Factor(ItemDrop.ItemData item)
+    {
+        var level = AscensionRunes.Level(item, "lightness");
+        // Value 40 gives a factor of 0.6; Clamp01 keeps values over 100 at zero weight, not
+        // negative.
+        return level <= 0 ? 1 : Mathf.Clamp01(1 - AscensionRunes.Value("lightness", level) / 100);
+    }
+
+    [HarmonyPostfix]
+    private static void Postfix(ItemDrop.ItemData __instance, ref float __result) =>
+        __result *= Factor(__instance);
+}
+
+[HarmonyPatch(typeof(ItemDrop.ItemData), nameof(ItemDrop.ItemData.GetNonStackedWeight))]
+internal static class AscensionRuneSingleWeight
+{
+    [HarmonyPostfix]
+    private static void Postfix(ItemDrop.ItemData __instance, ref float __result) =>
+        __result *= AscensionRuneWeight.Factor(__instance);
+}
+
+[HarmonyPatch(typeof(Inventory), nameof(Inventory.MoveInventoryToGrave))]
+internal static class AscensionRuneSoulbound
+{
+    /// <summary>
+    /// Before the grave gets the inventory, each soulbound item rolls once; Random.value*100 below
+    /// the rune value keeps it, so value 25 gives a 25% chance. Kept items are taken out so they
+    /// stay out of the grave.
+    /// </summary>
+    [HarmonyPrefix]
+    private static void Prefix(Inventory original, out List<ItemDrop.ItemData> __state)
+    {
+        __state = null;
+        if (!Player.m_localPlayer || original != Player.m_localPlayer.GetInventory()) return;
+        // Iterates a copy because items are removed from the list inside the loop.
+        foreach (var item in original.m_inventory.ToList()) {
+            var level = AscensionRunes.Level(item, "soulbound");
+            if (level <= 0 || UnityEngine.Random.value * 100 >= AscensionRunes.Value("soulbound", level)) continue;
+            (__state ??= []).Add(item);
+            original.m_inventory.Remove(item);
+        }
+    }
+
+    [HarmonyPostfix]
+    private static void Postfix(Inventory original, List<ItemDrop.ItemData> __state)
+    {
+        if (__state == null) return;
+        // Puts the kept items back after the transfer, then raises the inventory change so the UI
+        // and listeners refresh.
+        original.m_inventory.AddRange(__state);
+        original.Changed(partial: false, force: false);
+        if (Player.m_localPlayer)
+            Player.m_localPlayer.Message(MessageHud.MessageType.TopLeft,
+                AscensionKit.L("$va_rune_soulbound_kept", __state.Count.ToString()));
+    }
+}
+
+/// <summary>
+/// Evolution stone tiers 1 to 8: prefab, id and effect names, parsing a tier from text, enable
+/// flags, and refine costs read from config and cached per ObjectDB instance.
+/// </summary>
+internal static class AscensionEvolutionStones
+{
+    internal const int Count = 8;
+    private const string Prefix = "va_evolution_stone_";
+    private const string IdPrefix = "stone_";
+    private static ObjectDB _costDatabase;
+    /// <summary>
+    /// One cost slot per tier that can be refined, 1 to 7; tier 8 has no entry and RefineCost
+    /// returns null for it.
+    /// </summary>
+    private static readonly Piece.Requirement[][] Costs = new Piece.Requirement[Count - 1][];
+    /// <summary>
+    /// Only used as the upper limit in StonesLost.
+    /// </summary>
+    internal const int Refined = 3;
+    internal static readonly string[] DefaultBiomes =
+        ["Meadows", "BlackForest", "Swamp", "Mountain", "Plains", "Mistlands", "AshLands", "DeepNorth"];
+
+    internal static string Prefab(int tier) => Prefix + tier.ToString(CultureInfo.InvariantCulture);
+    internal static string Id(int tier) => IdPrefix + tier.ToString(CultureInfo.InvariantCulture);
+    internal static string Effect(int tier) => "va_evolution_fx_" + tier.ToString(CultureInfo.InvariantCulture);
+    internal static string Name(int tier) => "Evolution Stone +" + tier.ToString(CultureInfo.InvariantCulture);
+    internal static int TierOfId(string id) => Parse(id, IdPrefix);
+
+    internal static int Tier(ItemDrop.ItemData item)
+    {
+        if (item?.m_shared == null) return 0;
+        // Prefers the drop prefab name and falls back to the item's name without its leading $,
+        // e.g. va_evolution_stone_3 gives tier 3.
+        var text = item.m_dropPrefab
+            ? item.m_dropPrefab.name
+            : item.m_shared.m_name.TrimStart('$');
+        return Parse(text, Prefix);
+    }
+
+    internal static void ResetCosts()
+    {
+        // Clearing the cached database makes the next RefineCost call parse every cost entry
+        // again.
+        _costDatabase = null;
+        AscensionRunes.Invalidate();
+    }
+
+    internal static float RefineChance(int tier) =>
+        AscensionPlugin.StoneRefineChance.TryGetValue(tier, out var value) ? value.Value : 0;
+
+    internal static int StonesLost() =>
+        Math.Min(AscensionPlugin.StonesLostOnFailure.Value, Refined);
+
+    internal static Piece.Requirement[] RefineCost(int tier)
+    {
+        if (tier < 1 || tier >= Count || !ObjectDB.instance) return null;
+        // Costs are parsed again whenever the ObjectDB instance changes, because the parsed
+        // requirements depend on that database.
+        if (_costDatabase != ObjectDB.instance) {
+            _costDatabase = ObjectDB.instance;
+            for (var i = 0; i < Costs.Length; i++) {
+                var entry = AscensionPlugin.StoneRefineCost[i + 1];
+                var text = entry.Value.Trim();
+                // An empty entry or "disabled" stores null, which callers receive as no refine
+                // cost for that tier.
+                Costs[i] = text.Length == 0 || text.Equals("disabled", StringComparison.OrdinalIgnoreCase) ? null :
+                    AscensionCosts.Parse(_costDatabase, text, "EvolutionStone" + (i + 1) + "Cost");
+            }
+        }
+
+        // Tier 1 maps to slot 0, built from config entry 1.
+        return Costs[tier - 1];
+    }
+
+    internal static bool Enabled(int tier) =>
+        AscensionPlugin.Enabled.Value && tier is >= 1 and <= Count &&
+        AscensionPlugin.StoneEnabled.TryGetValue(tier, out var value) && value.Value;
+
+    private static int Parse(string text, string prefix)
+    {
+        // NumberStyles.None rejects signs and spaces, so "stone_+3" or "stone_ 3" give 0, the same
+        // as a missing prefix.
+        if (!text.StartsWith(prefix) || !int.TryParse(text.Substring(prefix.Length), NumberStyles.None,
+                CultureInfo.InvariantCulture, out var value)) return 0;
+        // Values outside 1 to 8 also give 0, e.g. "stone_9".
+        return value is < 1 or > Count ? 0 : value;
+    }
+}
+
+/// <summary>
+/// Moves the glow to its dropped item's position every frame with no rotation, and destroys itself
+/// once the item is gone.
+/// </summary>
+internal sealed class AscensionRuneGlow : MonoBehaviour
+{
+    internal Transform Target;
+
+    private void LateUpdate()
+    {
+        if (!Target) {
+            Destroy(gameObject);
+            return;
+        }
+        var transform = base.transform;
+        transform.SetPositionAndRotation(Target.position, Quaternion.identity);
+    }
+}
+
+internal static class AscensionRuneGround
+{
+    private const string GlowName = "VAsc_GroundGlow";
+
+    internal static void Attach(ItemDrop drop)
+    {
+        // Skips batch mode and drops whose network view is no longer valid.
+        if (Application.isBatchMode || !drop || drop.m_itemData == null) return;
+        if (drop.m_nview && !drop.m_nview.IsValid()) return;
+        var effect = Effect(drop.m_itemData);
+        if (effect == null) return;
+        var prefab = AscensionAssets.Prefab(effect);
+        if (!prefab) return;
+        // The instance is not parented to the drop, so the AscensionRuneGlow component makes it
+        // follow the drop.
+        var instance = UnityEngine.Object.Instantiate(prefab, drop.transform.position, Quaternion.identity);
+        instance.name = GlowName;
+        instance.AddComponent<AscensionRuneGlow>().Target = drop.transform;
+    }
+
+    /// <summary>
+    /// Picks one effect by priority: a rune item's own effect, then a stone tier effect, then a
+    /// rarity effect, else null for no glow.
+    /// </summary>
+    private static string Effect(ItemDrop.ItemData item)
+    {
+        var name = item.m_shared.m_name;
+        // Strips the leading $ from the item name before looking up the rune key.
+        if (name.StartsWith("$va_rune_") && AscensionRunes.ByPrefab.TryGetValue(name.Substring(1), out var key))
+            return "va_rune_fx_" + key;
+        var tier = AscensionEvolutionStones.Tier(item);
+        if (tier > 0) return AscensionEvolutionStones.Effect(tier);
+        var rarity = AscensionRunes.Grade(item);
+        return rarity <= 0 ? null : "va_rarity_fx_" + rarity;
+    }
+}
+
+[HarmonyPatch(typeof(ItemDrop), nameof(ItemDrop.Start))]
+internal static class AscensionRuneGroundStart
+{
+    [HarmonyPostfix]
+    private static void Postfix(ItemDrop __instance) => AscensionRuneGround.Attach(__instance);
+}
 }
