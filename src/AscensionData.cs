@@ -117,7 +117,7 @@ namespace VikingsAscension
         /// </summary>
         internal static Dictionary<string, string> Models(IEnumerable<string> names) => names.ToDictionary(name => name + ".yml", name => Model(name + ".yml"), StringComparer.OrdinalIgnoreCase);
 
-        internal static Dictionary<string, string> ReadAll(string directory, IEnumerable<string> defaults)
+        internal static Dictionary<string, string> ReadAll(string directory, IEnumerable<string> defaults = null)
         {
             // Existence is checked before creation, so defaults are written only into a folder
             // that did not exist, and an existing folder, even an empty one, is left unseeded.

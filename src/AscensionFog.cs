@@ -29,7 +29,7 @@ namespace VikingsAscension
 
         internal static AscensionFog Create(Transform parent, Vector2 center, float radius, Color tint, float seed)
         {
-            GameObject go = AscensionKit.Rect(parent, "Fog", new Vector2(radius * 2f, radius * 2f), center);
+            GameObject go = AscensionKit.Rect(parent, "Fog", new Vector2(radius * 2f, radius * 2f), center).gameObject;
             AscensionFog fog = go.AddComponent<AscensionFog>();
             fog._center = center;
             fog._radius = radius;

@@ -115,7 +115,7 @@ internal static class AscensionKit
 
     // A child pinned to one point, relative to the parent's centre.
     internal static RectTransform Rect(
-        Transform parent, string name, Vector2 size, Vector2 position)
+        Transform parent, string name, Vector2 size, Vector2 position = default)
     {
         RectTransform rect = Rect(parent, name);
         // With both anchors at the centre, sizeDelta is the full size and anchoredPosition is the
@@ -128,7 +128,7 @@ internal static class AscensionKit
     }
 
     // Anchors stretched to fill a parent, inset in design pixels.
-    internal static RectTransform Stretch(RectTransform rect, float inset)
+    internal static RectTransform Stretch(RectTransform rect, float inset = 0f)
     {
         rect.anchorMin = Vector2.zero;
         rect.anchorMax = Vector2.one;
@@ -141,7 +141,7 @@ internal static class AscensionKit
 
     internal static Image Image(
         Transform parent, string name, Sprite sprite, Color color,
-        Vector2 size, Vector2 position)
+        Vector2 size = default, Vector2 position = default)
     {
         Image image = Rect(parent, name, size, position).gameObject.AddComponent<Image>();
         image.sprite = sprite;
@@ -157,7 +157,7 @@ internal static class AscensionKit
         return image;
     }
 
-    internal static Image Fill(Transform parent, string name, Sprite sprite, Color color, float inset)
+    internal static Image Fill(Transform parent, string name, Sprite sprite, Color color, float inset = 0f)
     {
         // Size and position are zero here because Stretch replaces the anchors and offsets right
         // after.
@@ -170,7 +170,7 @@ internal static class AscensionKit
     // is assigned before the text is first shown.
     internal static TMP_Text Text(
         Transform parent, string name, string content, float size,
-        Color color, TextAlignmentOptions align)
+        Color color, TextAlignmentOptions align = TextAlignmentOptions.Left)
     {
         GameObject host = Rect(parent, name).gameObject;
         host.SetActive(false);
@@ -242,7 +242,7 @@ internal static class AscensionKit
         return layout;
     }
 
-    internal static VerticalLayoutGroup Column(GameObject target, int padding, float spacing)
+    internal static VerticalLayoutGroup Column(GameObject target, int padding = 0, float spacing = 0f)
     {
         VerticalLayoutGroup group = target.AddComponent<VerticalLayoutGroup>();
         // Padding is equal on all four sides.
@@ -279,7 +279,7 @@ internal static class AscensionKit
     }
 
     // A line over its engraved shadow, a stud to each side and a centre gem.
-    internal static void Rule(Transform parent, float width, Color color, Vector2 position)
+    internal static void Rule(Transform parent, float width, Color color, Vector2 position = default)
     {
         // The pieces are created bottom to top: the engraving 1 pixel below the line, then the
         // line, the studs, the gem shadow and the gem.

@@ -743,6 +743,7 @@ public class StatusEffect : ScriptableObject
     public float m_ttl;
     public float m_time;
     public float m_cooldown;
+    public string m_tooltip = "";
     public Character m_character;
     private int m_nameHash;
 

@@ -4,9 +4,6 @@
 // The UI is not drawn: widgets (buttons, texts, images) are the fields the host assigns, and the
 // windows only keep their state (visible, selected recipe, drag item, messages, chat lines).
 // Input goes through ZInput, which reads the engine stand-in's UnityEngine.Input.
-// GAMEUI_FULL: the full stand-in below waits for the engine/item/network stand-ins it builds on;
-// until they exist the empty skeleton in the #else part keeps the Stubs project compiling.
-#if GAMEUI_FULL
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -1086,23 +1083,3 @@ public class MusicMan : MonoBehaviour
         if (m_musicSource) m_musicSource.volume = m_musicVolume;
     }
 }
-#else
-using UnityEngine;
-public class InventoryGui : MonoBehaviour { }
-public class InventoryGrid : MonoBehaviour { }
-public class Hud : MonoBehaviour { }
-public class EnemyHud : MonoBehaviour { }
-public class Minimap : MonoBehaviour { }
-public class Terminal : MonoBehaviour { }
-public class Chat : Terminal { }
-public class UITooltip : MonoBehaviour { }
-public class Menu : MonoBehaviour { }
-public class MessageHud : MonoBehaviour { }
-public class HotkeyBar : MonoBehaviour { }
-public class TextInput : MonoBehaviour { }
-public static class ZInput { }
-public class Localization { }
-public class GameCamera : MonoBehaviour { }
-public class AudioMan : MonoBehaviour { }
-public class MusicMan : MonoBehaviour { }
-#endif

@@ -3,9 +3,6 @@
 // Resources (trees, logs, rocks, destructibles, pickables, fish) take damage and break in their
 // RPC methods, which is where the mod's patches sit; there is no physics, terrain or weather:
 // the world is flat, ground is where a point is, and ships only keep their forces.
-// GAMEUI_FULL: the full stand-in below waits for the engine/item/network stand-ins it builds on;
-// until they exist the empty skeleton in the #else part keeps the Stubs project compiling.
-#if GAMEUI_FULL
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -380,19 +377,3 @@ public static class Utils
     // Nothing is drawn on a screen here, so there is no edge to keep the rectangle inside.
     public static void ClampUIToScreen(RectTransform transform) { }
 }
-#else
-using UnityEngine;
-public class Heightmap : MonoBehaviour { }
-public class Destructible : MonoBehaviour { }
-public struct Vector2i { }
-public class TreeLog : MonoBehaviour { }
-public class TreeBase : MonoBehaviour { }
-public class MineRock : MonoBehaviour { }
-public class MineRock5 : MonoBehaviour { }
-public class Fish : MonoBehaviour { }
-public class FishingFloat : MonoBehaviour { }
-public class Ship : MonoBehaviour { }
-public class Pickable : MonoBehaviour { }
-public class Game : MonoBehaviour { }
-public static class Utils { }
-#endif

@@ -13,6 +13,7 @@ namespace UnityEngine.Events
         public void RemoveListener(UnityAction call) => _listeners.Remove(call);
         public void RemoveAllListeners() => _listeners.Clear();
         public void Invoke() { foreach (var l in _listeners.ToArray()) l(); }
+        internal void CopyListenersFrom(UnityEvent other) { if (other != null) _listeners.AddRange(other._listeners); } // placeholder: listener copy for cloned UI components (for ui)
     }
 
     public class UnityEvent<T0>
@@ -22,5 +23,6 @@ namespace UnityEngine.Events
         public void RemoveListener(UnityAction<T0> call) => _listeners.Remove(call);
         public void RemoveAllListeners() => _listeners.Clear();
         public void Invoke(T0 arg0) { foreach (var l in _listeners.ToArray()) l(arg0); }
+        internal void CopyListenersFrom(UnityEvent<T0> other) { if (other != null) _listeners.AddRange(other._listeners); } // placeholder: listener copy for cloned UI components (for ui)
     }
 }

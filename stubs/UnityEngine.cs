@@ -1,38 +1,762 @@
 // Stand-in for the game engine's core (UnityEngine): objects, components, math, time and assets.
 // Only the members the mod calls; no rendering, physics or audio happen here.
+//
+// Host-side driver (used only by example/ and tests, never by the mod):
+//   EngineLoop.Step(float deltaTime = 0.02f) advances one frame: Time moves on, pending Start calls run,
+//   due Invoke/InvokeRepeating calls, delayed Destroy calls and coroutines run, then Update and LateUpdate
+//   are called (via reflection, private or public) on every live, enabled behaviour in an active object.
+//   EngineLoop.Run(seconds, deltaTime) steps repeatedly. Input is simulated: Input.SimulateKey(key) makes the key
+//   down (GetKeyDown/GetKey true) until the end of the next Step (hold: true keeps it held until ReleaseKey);
+//   Input.SimulatedMousePosition / Input.SimulatedScrollDelta set the pointer and wheel (the wheel resets after
+//   the next Step). Mouse buttons are KeyCode.Mouse0.. (GetMouseButton(0) == GetKey(KeyCode.Mouse0)).
+//   Screen is 1920x1080; a root RectTransform that holds a Canvas spans the screen, so world positions of UI
+//   are screen pixels (RectTransformUtility works on them directly).
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using UnityEngine.SceneManagement;
+
 namespace UnityEngine
 {
-    public class Object { }
-    public class Component : Object { }
-    public class Behaviour : Component { }
-    public class MonoBehaviour : Behaviour { }
-    public class ScriptableObject : Object { }
-    public sealed class GameObject : Object { }
-    public class Transform : Component { }
-    public class RectTransform : Transform { }
-    public struct Vector2 { }
-    public struct Vector3 { }
-    public struct Vector4 { }
-    public struct Color { }
-    public struct Rect { }
-    public class Sprite : Object { }
-    public class Texture : Object { }
-    public class Texture2D : Texture { }
-    public class Material : Object { }
-    public class AssetBundle : Object { }
-    public class AudioSource : Behaviour { }
-    public class AudioClip : Object { }
-    public class Canvas : Behaviour { }
-    public class CanvasGroup : Behaviour { }
-    public class Rigidbody : Component { }
-    public class Renderer : Component { }
+    public class Object
+    {
+        internal bool m_destroyed;
+        string m_name = "";
+        static int s_nextId;
+        readonly int m_instanceId = ++s_nextId;
+
+        public string name
+        {
+            get => this is Component c ? (c.m_gameObject != null ? c.m_gameObject.m_objName : "") : m_name;
+            set { if (this is Component c) { if (c.m_gameObject != null) c.m_gameObject.m_objName = value; } else m_name = value; }
+        }
+        internal string m_objName { get => m_name; set => m_name = value ?? ""; }
+        public HideFlags hideFlags { get; set; }
+        public int GetInstanceID() => m_instanceId;
+
+        static bool IsNull(Object o) => ReferenceEquals(o, null) || o.m_destroyed;
+        public static bool operator ==(Object a, Object b) { bool an = IsNull(a), bn = IsNull(b); return an || bn ? an && bn : ReferenceEquals(a, b); }
+        public static bool operator !=(Object a, Object b) => !(a == b);
+        public static implicit operator bool(Object o) => !IsNull(o);
+        public override bool Equals(object other) => other is Object o ? this == o : other == null && m_destroyed;
+        public override int GetHashCode() => m_instanceId;
+        public override string ToString() => name + " (" + GetType().FullName + ")";
+
+        // ---- Instantiate: GameObjects are cloned with their components (fields copied, references into the
+        // cloned hierarchy remapped) and children; other objects are copied member-wise.
+        public static T Instantiate<T>(T original) where T : Object => (T)CloneObject(original, null, false, null);
+        public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)CloneObject(original, parent, false, null);
+        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => (T)CloneObject(original, parent, worldPositionStays, null);
+        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)CloneObject(original, null, false, (position, rotation));
+        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => (T)CloneObject(original, parent, true, (position, rotation));
+        public static Object Instantiate(Object original) => CloneObject(original, null, false, null);
+        public static Object Instantiate(Object original, Transform parent, bool instantiateInWorldSpace) => CloneObject(original, parent, instantiateInWorldSpace, null);
+        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation) => CloneObject(original, null, false, (position, rotation));
+
+        static Object CloneObject(Object original, Transform parent, bool worldPositionStays, (Vector3 pos, Quaternion rot)? placement)
+        {
+            if (!original) throw new ArgumentException("The Object you want to instantiate is null.");
+            GameObject source = original as GameObject ?? (original as Component)?.gameObject;
+            if (source == null)
+            {
+                var copy = (Object)original.MemberwiseClone();
+                copy.m_destroyed = false;
+                copy.m_objName = original.m_objName + "(Clone)";
+                copy.GetType().GetField(nameof(m_instanceId), BindingFlags.Instance | BindingFlags.NonPublic).SetValue(copy, ++s_nextId);
+                return copy;
+            }
+            var map = new Dictionary<Object, Object>(ReferenceEqualityComparer.Instance);
+            GameObject clone = CloneTree(source, map);
+            clone.m_objName = source.m_objName + "(Clone)";
+            foreach (var pair in map) if (pair.Value is Component c && !(c is Transform)) RemapFields(c, map);
+            if (parent != null) clone.transform.SetParent(parent, worldPositionStays);
+            if (placement.HasValue) { clone.transform.position = placement.Value.pos; clone.transform.rotation = placement.Value.rot; }
+            EngineLoop.ActivateTree(clone, false);
+            return original is GameObject ? clone : map[original];
+        }
+
+        static GameObject CloneTree(GameObject source, Dictionary<Object, Object> map)
+        {
+            var go = new GameObject(source.m_objName, source.transform is RectTransform ? new[] { typeof(RectTransform) } : Type.EmptyTypes);
+            go.m_activeSelf = source.m_activeSelf; go.tag = source.tag; go.layer = source.layer;
+            map[source] = go;
+            source.transform.CopyTo(go.transform);
+            map[source.transform] = go.transform;
+            foreach (var comp in source.m_components)
+            {
+                if (comp is Transform || comp.m_destroyed) continue;
+                var copy = (Component)comp.MemberwiseClone();
+                copy.ResetEngineState();
+                copy.m_gameObject = go;
+                go.m_components.Add(copy);
+                map[comp] = copy;
+            }
+            foreach (Transform child in source.transform.m_children.ToArray())
+            {
+                GameObject childClone = CloneTree(child.gameObject, map);
+                childClone.transform.m_parent = go.transform;
+                go.transform.m_children.Add(childClone.transform);
+            }
+            return go;
+        }
+
+        static void RemapFields(Component c, Dictionary<Object, Object> map)
+        {
+            for (Type t = c.GetType(); t != null && t != typeof(Component) && t != typeof(object); t = t.BaseType)
+                foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                {
+                    if (f.IsInitOnly && f.DeclaringType.Namespace == "UnityEngine") continue;
+                    object v = f.GetValue(c);
+                    if (v is Object o) { if (map.TryGetValue(o, out var m)) f.SetValue(c, m); }
+                    else if (v is Array arr && typeof(Object).IsAssignableFrom(arr.GetType().GetElementType()))
+                    {
+                        var copy = (Array)arr.Clone();
+                        for (int i = 0; i < copy.Length; i++) if (copy.GetValue(i) is Object e && map.TryGetValue(e, out var m)) copy.SetValue(m, i);
+                        f.SetValue(c, copy);
+                    }
+                    else if (v is IList list && v.GetType().IsGenericType && v.GetType().GetGenericTypeDefinition() == typeof(List<>))
+                    {
+                        var copy = (IList)Activator.CreateInstance(v.GetType());
+                        foreach (object e in list) copy.Add(e is Object eo && map.TryGetValue(eo, out var m) ? m : e);
+                        f.SetValue(c, copy);
+                    }
+                }
+        }
+
+        // ---- Destroy: at once (or after t seconds of engine time).
+        public static void Destroy(Object obj) => Destroy(obj, 0f);
+        public static void Destroy(Object obj, float t)
+        {
+            if (!obj) return;
+            if (t > 0f) { EngineLoop.Schedule(Time.time + t, () => DestroyNow(obj)); return; }
+            DestroyNow(obj);
+        }
+        public static void DestroyImmediate(Object obj) => DestroyNow(obj);
+        public static void DestroyImmediate(Object obj, bool allowDestroyingAssets) => DestroyNow(obj);
+
+        internal static void DestroyNow(Object obj)
+        {
+            if (!obj) return;
+            switch (obj)
+            {
+                case GameObject go: go.DestroyTree(true); break;
+                case Transform tr: tr.gameObject.DestroyTree(true); break;
+                case Component c: c.m_gameObject?.RemoveComponent(c); break;
+                default: obj.m_destroyed = true; break;
+            }
+        }
+
+        public static void DontDestroyOnLoad(Object target) { }
+
+        public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
+        public static T FindObjectOfType<T>(bool includeInactive) where T : Object => FindObjectsOfType<T>(includeInactive).FirstOrDefault();
+        public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsOfType<T>(false);
+        public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object =>
+            EngineLoop.AllObjects().Where(g => includeInactive || g.activeInHierarchy)
+                .SelectMany(g => typeof(T) == typeof(GameObject) ? new Object[] { g } : g.m_components.ToArray())
+                .OfType<T>().ToArray();
+    }
+
+    public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
+    public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
+    public enum SendMessageOptions { RequireReceiver, DontRequireReceiver }
+
+    public sealed class GameObject : Object
+    {
+        internal readonly List<Component> m_components = new List<Component>();
+        Transform m_transform;
+        internal bool m_activeSelf = true;
+
+        public GameObject() : this("New Game Object") { }
+        public GameObject(string name) : this(name, Type.EmptyTypes) { }
+        public GameObject(string name, params Type[] components)
+        {
+            m_objName = name;
+            bool rect = components != null && components.Any(t => typeof(RectTransform).IsAssignableFrom(t));
+            m_transform = rect ? new RectTransform() : new Transform();
+            m_transform.m_gameObject = this;
+            m_components.Add(m_transform);
+            EngineLoop.Register(this);
+            if (components != null)
+                foreach (var t in components) if (!typeof(Transform).IsAssignableFrom(t)) AddComponent(t);
+        }
+
+        public Transform transform => m_transform;
+        public GameObject gameObject => this;
+        public string tag { get; set; } = "Untagged";
+        public int layer { get; set; }
+        public bool activeSelf => m_activeSelf;
+        public bool activeInHierarchy => !m_destroyed && m_activeSelf && (m_transform.m_parent == null || m_transform.m_parent.gameObject.activeInHierarchy);
+        public Scene scene => SceneManager.GetActiveScene();
+        public bool CompareTag(string t) => tag == t;
+
+        public void SetActive(bool value)
+        {
+            if (m_activeSelf == value || m_destroyed) return;
+            if (value)
+            {
+                m_activeSelf = true;
+                if (activeInHierarchy) EngineLoop.ActivateTree(this, false);
+            }
+            else
+            {
+                bool was = activeInHierarchy;
+                if (was) EngineLoop.DeactivateTree(this);
+                m_activeSelf = false;
+            }
+        }
+
+        public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
+        public Component AddComponent(Type componentType)
+        {
+            if (typeof(Transform).IsAssignableFrom(componentType))
+            {
+                if (componentType == typeof(RectTransform) && !(m_transform is RectTransform)) ReplaceTransform(new RectTransform());
+                return m_transform;
+            }
+            var c = (Component)Activator.CreateInstance(componentType, true);
+            c.m_gameObject = this;
+            m_components.Add(c);
+            if (c is MonoBehaviour mb && activeInHierarchy) EngineLoop.Awaken(mb);
+            return c;
+        }
+
+        void ReplaceTransform(Transform t)
+        {
+            Transform old = m_transform;
+            old.CopyTo(t);
+            t.m_gameObject = this;
+            t.m_parent = old.m_parent;
+            if (old.m_parent != null) old.m_parent.m_children[old.m_parent.m_children.IndexOf(old)] = t;
+            t.m_children.AddRange(old.m_children);
+            foreach (var ch in t.m_children) ch.m_parent = t;
+            m_components[m_components.IndexOf(old)] = t;
+            m_transform = t;
+            old.m_destroyed = true;
+        }
+
+        internal void RemoveComponent(Component c)
+        {
+            if (c is Behaviour b) EngineLoop.DisableAndDestroy(b, activeInHierarchy);
+            m_components.Remove(c);
+            c.m_destroyed = true;
+        }
+
+        internal void DestroyTree(bool detach)
+        {
+            if (m_destroyed) return;
+            bool active = activeInHierarchy;
+            foreach (var child in m_transform.m_children.ToArray()) child.gameObject.DestroyTree(false);
+            foreach (var c in m_components.ToArray())
+            {
+                if (c is Behaviour b) EngineLoop.DisableAndDestroy(b, active);
+                c.m_destroyed = true;
+            }
+            if (detach && m_transform.m_parent != null) m_transform.m_parent.m_children.Remove(m_transform);
+            m_destroyed = true;
+            EngineLoop.Unregister(this);
+        }
+
+        // ---- component queries (work with base classes and interfaces)
+        public T GetComponent<T>() => (T)(object)GetComponent(typeof(T));
+        public Component GetComponent(Type type)
+        {
+            foreach (var c in m_components) if (!c.m_destroyed && type.IsInstanceOfType(c)) return c;
+            return null;
+        }
+        public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
+        public bool TryGetComponent(Type type, out Component component) { component = GetComponent(type); return component != null; }
+        public T[] GetComponents<T>() => m_components.Where(c => !c.m_destroyed).OfType<T>().ToArray();
+        public void GetComponents<T>(List<T> results) { results.Clear(); results.AddRange(GetComponents<T>()); }
+        public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
+        public T GetComponentInChildren<T>(bool includeInactive) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
+        public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
+        public T[] GetComponentsInChildren<T>(bool includeInactive)
+        {
+            var list = new List<T>();
+            Collect(this, includeInactive, list);
+            return list.ToArray();
+        }
+        static void Collect<T>(GameObject go, bool includeInactive, List<T> list)
+        {
+            if (go.m_destroyed || (!includeInactive && !go.activeInHierarchy)) return;
+            list.AddRange(go.GetComponents<T>());
+            foreach (var ch in go.m_transform.m_children.ToArray()) Collect(ch.gameObject, includeInactive, list);
+        }
+        public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
+        public T GetComponentInParent<T>(bool includeInactive)
+        {
+            for (Transform t = m_transform; t != null; t = t.m_parent)
+                if (includeInactive || t.gameObject.activeInHierarchy)
+                {
+                    T c = t.gameObject.GetComponent<T>();
+                    if (c != null) return c;
+                }
+            return default;
+        }
+        public T[] GetComponentsInParent<T>(bool includeInactive = false)
+        {
+            var list = new List<T>();
+            for (Transform t = m_transform; t != null; t = t.m_parent)
+                if (includeInactive || t.gameObject.activeInHierarchy) list.AddRange(t.gameObject.GetComponents<T>());
+            return list.ToArray();
+        }
+
+        public static GameObject Find(string name) => EngineLoop.AllObjects().FirstOrDefault(g => g.activeInHierarchy && g.m_objName == name);
+    }
+
+    public class Component : Object
+    {
+        internal GameObject m_gameObject;
+        public GameObject gameObject => m_gameObject;
+        public Transform transform => m_gameObject?.transform;
+        public string tag { get => m_gameObject.tag; set => m_gameObject.tag = value; }
+        public bool CompareTag(string t) => m_gameObject.CompareTag(t);
+        internal virtual void ResetEngineState() { m_destroyed = false; }
+
+        public T GetComponent<T>() => m_gameObject.GetComponent<T>();
+        public Component GetComponent(Type type) => m_gameObject.GetComponent(type);
+        public bool TryGetComponent<T>(out T component) => m_gameObject.TryGetComponent(out component);
+        public bool TryGetComponent(Type type, out Component component) => m_gameObject.TryGetComponent(type, out component);
+        public T[] GetComponents<T>() => m_gameObject.GetComponents<T>();
+        public void GetComponents<T>(List<T> results) => m_gameObject.GetComponents(results);
+        public T GetComponentInChildren<T>() => m_gameObject.GetComponentInChildren<T>(false);
+        public T GetComponentInChildren<T>(bool includeInactive) => m_gameObject.GetComponentInChildren<T>(includeInactive);
+        public T[] GetComponentsInChildren<T>() => m_gameObject.GetComponentsInChildren<T>(false);
+        public T[] GetComponentsInChildren<T>(bool includeInactive) => m_gameObject.GetComponentsInChildren<T>(includeInactive);
+        public T GetComponentInParent<T>() => m_gameObject.GetComponentInParent<T>(false);
+        public T GetComponentInParent<T>(bool includeInactive) => m_gameObject.GetComponentInParent<T>(includeInactive);
+        public T[] GetComponentsInParent<T>(bool includeInactive = false) => m_gameObject.GetComponentsInParent<T>(includeInactive);
+    }
+
+    public class Behaviour : Component
+    {
+        internal bool m_enabled = true;
+        public bool enabled
+        {
+            get => m_enabled;
+            set
+            {
+                if (m_enabled == value) return;
+                m_enabled = value;
+                if (this is MonoBehaviour mb && m_gameObject != null && m_gameObject.activeInHierarchy && !m_destroyed)
+                {
+                    if (value) { if (!mb.m_awoken) EngineLoop.Awaken(mb); else EngineLoop.CallMessage(mb, "OnEnable"); }
+                    else EngineLoop.CallMessage(mb, "OnDisable");
+                }
+            }
+        }
+        public bool isActiveAndEnabled => m_enabled && !m_destroyed && m_gameObject != null && m_gameObject.activeInHierarchy;
+    }
+
+    public class MonoBehaviour : Behaviour
+    {
+        internal bool m_awoken, m_started;
+        internal override void ResetEngineState() { base.ResetEngineState(); m_awoken = false; m_started = false; }
+
+        public void Invoke(string methodName, float time) => EngineLoop.AddInvoke(this, methodName, time, -1f);
+        public void InvokeRepeating(string methodName, float time, float repeatRate) => EngineLoop.AddInvoke(this, methodName, time, repeatRate);
+        public void CancelInvoke() => EngineLoop.CancelInvokes(this, null);
+        public void CancelInvoke(string methodName) => EngineLoop.CancelInvokes(this, methodName);
+        public bool IsInvoking() => EngineLoop.IsInvoking(this, null);
+        public bool IsInvoking(string methodName) => EngineLoop.IsInvoking(this, methodName);
+
+        public Coroutine StartCoroutine(IEnumerator routine) => EngineLoop.StartCoroutine(this, routine);
+        public void StopCoroutine(Coroutine routine) { if (routine != null) routine.m_stopped = true; }
+        public void StopCoroutine(IEnumerator routine) => EngineLoop.StopCoroutines(this, routine);
+        public void StopAllCoroutines() => EngineLoop.StopCoroutines(this, null);
+
+        public static void print(object message) => Debug.Log(message);
+    }
+
+    public class ScriptableObject : Object
+    {
+        public static T CreateInstance<T>() where T : ScriptableObject => (T)CreateInstance(typeof(T));
+        public static ScriptableObject CreateInstance(Type type)
+        {
+            var so = (ScriptableObject)Activator.CreateInstance(type, true);
+            EngineLoop.CallMessage(so, "Awake");
+            EngineLoop.CallMessage(so, "OnEnable");
+            return so;
+        }
+    }
+
+    // ---- coroutines and yield instructions
+    public class YieldInstruction { }
+    public sealed class Coroutine : YieldInstruction
+    {
+        internal MonoBehaviour m_owner;
+        internal IEnumerator m_routine;
+        internal object m_wait;
+        internal bool m_stopped, m_done;
+    }
+    public sealed class WaitForSeconds : YieldInstruction
+    {
+        internal float m_seconds;
+        public WaitForSeconds(float seconds) { m_seconds = seconds; }
+    }
+    public class WaitForSecondsRealtime : CustomYieldInstruction
+    {
+        float m_until = -1f;
+        public float waitTime { get; set; }
+        public WaitForSecondsRealtime(float time) { waitTime = time; }
+        public override bool keepWaiting
+        {
+            get { if (m_until < 0f) m_until = Time.realtimeSinceStartup + waitTime; return Time.realtimeSinceStartup < m_until; }
+        }
+    }
+    public sealed class WaitForEndOfFrame : YieldInstruction { }
+    public sealed class WaitForFixedUpdate : YieldInstruction { }
+    public abstract class CustomYieldInstruction : IEnumerator
+    {
+        public abstract bool keepWaiting { get; }
+        public object Current => null;
+        public bool MoveNext() => keepWaiting;
+        public virtual void Reset() { }
+    }
+    public sealed class WaitUntil : CustomYieldInstruction
+    {
+        readonly Func<bool> m_predicate;
+        public WaitUntil(Func<bool> predicate) { m_predicate = predicate; }
+        public override bool keepWaiting => !m_predicate();
+    }
+    public sealed class WaitWhile : CustomYieldInstruction
+    {
+        readonly Func<bool> m_predicate;
+        public WaitWhile(Func<bool> predicate) { m_predicate = predicate; }
+        public override bool keepWaiting => m_predicate();
+    }
+
+    // ---- frame driver (host side)
+    public static class EngineLoop
+    {
+        static readonly List<GameObject> s_objects = new List<GameObject>();
+        sealed class InvokeEntry { public MonoBehaviour target; public string method; public float due, rate; public bool cancelled; }
+        static readonly List<InvokeEntry> s_invokes = new List<InvokeEntry>();
+        static readonly List<(float due, Action action)> s_scheduled = new List<(float, Action)>();
+        static readonly List<Coroutine> s_coroutines = new List<Coroutine>();
+        static readonly Dictionary<(Type, string), MethodInfo> s_methods = new Dictionary<(Type, string), MethodInfo>();
+        const BindingFlags Any = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
+
+        /// <summary>Advances one frame (see the file header).</summary>
+        public static void Step(float deltaTime = 0.02f)
+        {
+            Time.Advance(deltaTime);
+            foreach (var mb in LiveBehaviours()) if (!mb.m_started && mb.isActiveAndEnabled) RunStart(mb);
+
+            foreach (var e in s_invokes.ToArray())
+            {
+                int guard = 0;
+                while (!e.cancelled && e.due <= Time.time && guard++ < 1000)
+                {
+                    if (!e.target) { e.cancelled = true; break; }
+                    if (e.rate < 0f) e.cancelled = true; else e.due += e.rate > 0f ? e.rate : Math.Max(Time.deltaTime, 1e-4f);
+                    CallMessage(e.target, e.method);
+                }
+            }
+            s_invokes.RemoveAll(e => e.cancelled);
+
+            foreach (var s in s_scheduled.Where(s => s.due <= Time.time).ToArray()) { s_scheduled.Remove(s); s.action(); }
+
+            foreach (var co in s_coroutines.ToArray()) if (!co.m_done && co.m_wait is not WaitForEndOfFrame) Resume(co);
+
+            foreach (var mb in LiveBehaviours()) if (mb.isActiveAndEnabled) { if (!mb.m_started) RunStart(mb); CallMessage(mb, "Update", true); }
+            foreach (var mb in LiveBehaviours()) if (mb.isActiveAndEnabled && mb.m_started) CallMessage(mb, "LateUpdate", true);
+            foreach (var co in s_coroutines.ToArray()) if (!co.m_done && co.m_wait is WaitForEndOfFrame) Resume(co);
+            s_coroutines.RemoveAll(c => c.m_done);
+            Input.EndFrame();
+        }
+
+        /// <summary>Steps frames until <paramref name="seconds"/> of engine time have passed.</summary>
+        public static void Run(float seconds, float deltaTime = 0.02f)
+        {
+            for (float t = 0f; t < seconds - 1e-6f; t += deltaTime) Step(deltaTime);
+        }
+
+        internal static void Register(GameObject go) => s_objects.Add(go);
+        internal static void Unregister(GameObject go) => s_objects.Remove(go);
+        internal static GameObject[] AllObjects() => s_objects.Where(g => !g.m_destroyed).ToArray();
+
+        static List<MonoBehaviour> LiveBehaviours()
+        {
+            var list = new List<MonoBehaviour>();
+            foreach (var go in s_objects.ToArray())
+                if (!go.m_destroyed && go.activeInHierarchy)
+                    foreach (var c in go.m_components.ToArray()) if (c is MonoBehaviour mb && !mb.m_destroyed) list.Add(mb);
+            return list;
+        }
+
+        static void RunStart(MonoBehaviour mb)
+        {
+            mb.m_started = true;
+            var m = Find(mb.GetType(), "Start");
+            if (m == null) return;
+            object r = Call(mb, m);
+            if (r is IEnumerator routine) StartCoroutine(mb, routine);
+        }
+
+        internal static MethodInfo Find(Type type, string name)
+        {
+            if (s_methods.TryGetValue((type, name), out var m)) return m;
+            for (Type t = type; t != null && m == null; t = t.BaseType)
+                m = t.GetMethods(Any | BindingFlags.DeclaredOnly).FirstOrDefault(x => x.Name == name && x.GetParameters().Length == 0 && !x.IsGenericMethod);
+            return s_methods[(type, name)] = m;
+        }
+
+        static object Call(object target, MethodInfo m)
+        {
+            try { return m.Invoke(target, null); }
+            catch (TargetInvocationException ex) { Debug.LogException(ex.InnerException ?? ex); return null; }
+        }
+
+        // Calls a message method (Awake, OnEnable, Update, an Invoke target ...) if the type declares it.
+        // Exceptions are logged, like the engine does, so one failing behaviour does not stop the frame.
+        internal static void CallMessage(object target, string name, bool startCoroutine = false)
+        {
+            var m = Find(target.GetType(), name);
+            if (m == null) return;
+            object r = Call(target, m);
+            if (r is IEnumerator routine && target is MonoBehaviour mb) StartCoroutine(mb, routine);
+        }
+
+        internal static void Awaken(MonoBehaviour mb)
+        {
+            if (!mb.m_awoken) { mb.m_awoken = true; CallMessage(mb, "Awake"); }
+            if (mb.m_enabled && !mb.m_destroyed && mb.m_gameObject != null && mb.m_gameObject.activeInHierarchy) CallMessage(mb, "OnEnable");
+        }
+
+        // Runs Awake/OnEnable for behaviours of a tree that just became active in the hierarchy.
+        internal static void ActivateTree(GameObject go, bool _)
+        {
+            if (go.m_destroyed || !go.activeInHierarchy) return;
+            foreach (var c in go.m_components.ToArray())
+                if (c is MonoBehaviour mb && !mb.m_destroyed && go.activeInHierarchy)
+                {
+                    if (!mb.m_awoken) Awaken(mb);
+                    else if (mb.m_enabled) CallMessage(mb, "OnEnable");
+                }
+            foreach (var ch in go.transform.m_children.ToArray()) if (ch.gameObject.m_activeSelf) ActivateTree(ch.gameObject, false);
+        }
+
+        internal static void DeactivateTree(GameObject go)
+        {
+            if (!go.m_activeSelf) return;
+            foreach (var ch in go.transform.m_children.ToArray()) DeactivateTree(ch.gameObject);
+            foreach (var c in go.m_components.ToArray())
+                if (c is MonoBehaviour mb && !mb.m_destroyed)
+                {
+                    StopCoroutines(mb, null);
+                    if (mb.m_awoken && mb.m_enabled) CallMessage(mb, "OnDisable");
+                }
+        }
+
+        internal static void DisableAndDestroy(Behaviour b, bool active)
+        {
+            if (b.m_destroyed || !(b is MonoBehaviour mb)) return;
+            if (active && mb.m_awoken && mb.m_enabled) CallMessage(mb, "OnDisable");
+            StopCoroutines(mb, null);
+            CancelInvokes(mb, null);
+            if (mb.m_awoken) CallMessage(mb, "OnDestroy");
+        }
+
+        internal static void Schedule(float due, Action action) => s_scheduled.Add((due, action));
+
+        internal static void AddInvoke(MonoBehaviour target, string method, float time, float rate) =>
+            s_invokes.Add(new InvokeEntry { target = target, method = method, due = Time.time + Math.Max(0f, time), rate = rate });
+        internal static void CancelInvokes(MonoBehaviour target, string method)
+        {
+            foreach (var e in s_invokes) if (e.target == (object)target && (method == null || e.method == method)) e.cancelled = true;
+            s_invokes.RemoveAll(e => e.cancelled);
+        }
+        internal static bool IsInvoking(MonoBehaviour target, string method) =>
+            s_invokes.Any(e => !e.cancelled && e.target == (object)target && (method == null || e.method == method));
+
+        // Coroutines run at once up to their first yield, then resume each frame once their wait is over.
+        internal static Coroutine StartCoroutine(MonoBehaviour owner, IEnumerator routine)
+        {
+            var co = new Coroutine { m_owner = owner, m_routine = routine };
+            if (routine == null) { co.m_done = true; return co; }
+            s_coroutines.Add(co);
+            Resume(co);
+            return co;
+        }
+        internal static void StopCoroutines(MonoBehaviour owner, IEnumerator routine)
+        {
+            foreach (var co in s_coroutines) if (co.m_owner == (object)owner && (routine == null || co.m_routine == routine)) co.m_stopped = true;
+        }
+
+        sealed class TimedWait { public float due; public bool realtime; }
+
+        static void Resume(Coroutine co)
+        {
+            if (co.m_stopped || !co.m_owner || !co.m_owner.gameObject.activeInHierarchy) { co.m_done = true; return; }
+            switch (co.m_wait)
+            {
+                case TimedWait w: if ((w.realtime ? Time.realtimeSinceStartup : Time.time) < w.due) return; break;
+                case Coroutine inner: if (!inner.m_done) return; break;
+                case CustomYieldInstruction c: if (c.keepWaiting) return; break;
+            }
+            co.m_wait = null;
+            bool more;
+            try { more = co.m_routine.MoveNext(); }
+            catch (Exception ex) { Debug.LogException(ex); more = false; }
+            if (!more) { co.m_done = true; return; }
+            object y = co.m_routine.Current;
+            if (y is WaitForSeconds ws) co.m_wait = new TimedWait { due = Time.time + ws.m_seconds };
+            else if (y is IEnumerator e && !(y is CustomYieldInstruction)) co.m_wait = StartCoroutine(co.m_owner, e);
+            else co.m_wait = y;
+        }
+    }
+
+    public static class Time
+    {
+        public static float time { get; private set; }
+        public static float deltaTime { get; private set; }
+        public static float unscaledTime { get; private set; }
+        public static float unscaledDeltaTime { get; private set; }
+        public static float realtimeSinceStartup { get; private set; }
+        public static float timeSinceLevelLoad => time;
+        public static int frameCount { get; private set; }
+        public static float timeScale { get; set; } = 1f;
+        public static float fixedDeltaTime { get; set; } = 0.02f;
+        public static float fixedTime => time;
+        internal static void Advance(float dt)
+        {
+            frameCount++;
+            unscaledDeltaTime = dt; unscaledTime += dt; realtimeSinceStartup += dt;
+            deltaTime = dt * timeScale; time += deltaTime;
+        }
+    }
+
+    public enum KeyCode
+    {
+        None = 0, Backspace = 8, Tab = 9, Clear = 12, Return = 13, Pause = 19, Escape = 27, Space = 32,
+        Exclaim = 33, DoubleQuote = 34, Hash = 35, Dollar = 36, Percent = 37, Ampersand = 38, Quote = 39,
+        LeftParen = 40, RightParen = 41, Asterisk = 42, Plus = 43, Comma = 44, Minus = 45, Period = 46, Slash = 47,
+        Alpha0 = 48, Alpha1, Alpha2, Alpha3, Alpha4, Alpha5, Alpha6, Alpha7, Alpha8, Alpha9,
+        Colon = 58, Semicolon = 59, Less = 60, Equals = 61, Greater = 62, Question = 63, At = 64,
+        LeftBracket = 91, Backslash = 92, RightBracket = 93, Caret = 94, Underscore = 95, BackQuote = 96,
+        A = 97, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
+        LeftCurlyBracket = 123, Pipe = 124, RightCurlyBracket = 125, Tilde = 126, Delete = 127,
+        Keypad0 = 256, Keypad1, Keypad2, Keypad3, Keypad4, Keypad5, Keypad6, Keypad7, Keypad8, Keypad9,
+        KeypadPeriod = 266, KeypadDivide, KeypadMultiply, KeypadMinus, KeypadPlus, KeypadEnter, KeypadEquals,
+        UpArrow = 273, DownArrow, RightArrow, LeftArrow, Insert, Home, End, PageUp, PageDown,
+        F1 = 282, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12, F13, F14, F15,
+        Numlock = 300, CapsLock = 301, ScrollLock = 302, RightShift = 303, LeftShift = 304, RightControl = 305,
+        LeftControl = 306, RightAlt = 307, LeftAlt = 308, RightCommand = 309, LeftCommand = 310,
+        Mouse0 = 323, Mouse1, Mouse2, Mouse3, Mouse4, Mouse5, Mouse6,
+        JoystickButton0 = 330, JoystickButton1, JoystickButton2, JoystickButton3, JoystickButton4, JoystickButton5,
+        JoystickButton6, JoystickButton7, JoystickButton8, JoystickButton9,
+    }
+
+    // Input state is simulated by the host (see the file header); nothing reads a real device.
+    public static class Input
+    {
+        static readonly HashSet<KeyCode> s_held = new HashSet<KeyCode>(), s_down = new HashSet<KeyCode>(),
+            s_up = new HashSet<KeyCode>(), s_pressOnce = new HashSet<KeyCode>(), s_releaseNext = new HashSet<KeyCode>();
+
+        public static bool GetKey(KeyCode key) => s_held.Contains(key);
+        public static bool GetKeyDown(KeyCode key) => s_down.Contains(key);
+        public static bool GetKeyUp(KeyCode key) => s_up.Contains(key);
+        public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
+        public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
+        public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
+        public static bool anyKey => s_held.Count > 0;
+        public static bool anyKeyDown => s_down.Count > 0;
+        public static Vector3 mousePosition => SimulatedMousePosition;
+        public static Vector2 mouseScrollDelta => SimulatedScrollDelta;
+
+        // ---- host side
+        public static Vector3 SimulatedMousePosition { get; set; }
+        public static Vector2 SimulatedScrollDelta { get; set; }
+        /// <summary>Presses the key now: it is down and held until the end of the next Step (or until ReleaseKey when hold is true).</summary>
+        public static void SimulateKey(KeyCode key, bool hold = false)
+        {
+            if (!s_held.Contains(key)) s_down.Add(key);
+            s_held.Add(key);
+            if (hold) s_pressOnce.Remove(key); else s_pressOnce.Add(key);
+        }
+        /// <summary>Releases a held key: GetKeyUp is true until the end of the next Step.</summary>
+        public static void ReleaseKey(KeyCode key) { if (s_held.Remove(key)) s_up.Add(key); s_pressOnce.Remove(key); }
+        internal static void EndFrame()
+        {
+            s_down.Clear(); s_up.Clear();
+            foreach (var k in s_pressOnce) { s_held.Remove(k); s_releaseNext.Add(k); }
+            s_pressOnce.Clear();
+            foreach (var k in s_releaseNext) s_up.Add(k);
+            s_releaseNext.Clear();
+            SimulatedScrollDelta = Vector2.zero;
+        }
+    }
+
+    public static class Screen
+    {
+        public static int width { get; private set; } = 1920;
+        public static int height { get; private set; } = 1080;
+        public static void SetResolution(int w, int h, bool fullscreen) { width = w; height = h; }
+    }
+
+    public enum CursorLockMode { None, Locked, Confined }
+
+    public enum RuntimePlatform { WindowsPlayer = 2, LinuxPlayer = 13, OSXPlayer = 1, WindowsServer = 46, LinuxServer = 45 }
+
+    public static class Application
+    {
+        // The stand-in plays a client with a window, so the mod's visual paths run.
+        public static bool isBatchMode => false;
+        public static RuntimePlatform platform => RuntimePlatform.LinuxPlayer;
+        public static string persistentDataPath => System.IO.Path.Combine(System.IO.Path.GetTempPath(), "engine-persistent");
+        public static string version => "1.0";
+        public static bool isPlaying => true;
+        public static event Action quitting;
+        public static void Quit() => quitting?.Invoke();
+    }
+
+    public enum LogType { Error, Assert, Warning, Log, Exception }
+
+    public static class Debug
+    {
+        public static void Log(object message) => Console.WriteLine(message);
+        public static void LogWarning(object message) => Console.WriteLine("Warning: " + message);
+        public static void LogError(object message) => Console.Error.WriteLine("Error: " + message);
+        public static void LogException(Exception exception) => Console.Error.WriteLine("Exception: " + exception);
+    }
+
+    public static class SystemInfo
+    {
+        // No graphics device exists here.
+        public static Rendering.GraphicsDeviceType graphicsDeviceType => Rendering.GraphicsDeviceType.Null;
+    }
+
+    public static class Resources
+    {
+        public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.FindObjectsOfType<T>(true);
+    }
 }
-namespace UnityEngine.Rendering { }
-namespace UnityEngine.Audio
+
+namespace UnityEngine.Rendering
 {
-    public class AudioMixer : UnityEngine.Object { }
-    public class AudioMixerGroup : UnityEngine.Object { }
+    public enum GraphicsDeviceType { Direct3D11 = 2, Null = 4, OpenGLES3 = 11, Metal = 16, OpenGLCore = 17, Direct3D12 = 18, Vulkan = 21 }
 }
-namespace UnityEngine.SceneManagement { }
+
+namespace UnityEngine.SceneManagement
+{
+    public struct Scene
+    {
+        public string name => "main";
+        public bool IsValid() => true;
+        public bool isLoaded => true;
+    }
+    public enum LoadSceneMode { Single, Additive }
+    public static class SceneManager
+    {
+        public static Scene GetActiveScene() => new Scene();
+        public static event Action<Scene, LoadSceneMode> sceneLoaded;
+        public static event Action<Scene> sceneUnloaded;
+        internal static void RaiseLoaded() { sceneLoaded?.Invoke(new Scene(), LoadSceneMode.Single); sceneUnloaded?.Invoke(new Scene()); }
+    }
+}
+
 namespace UnityEngine.AI { }
-namespace UnityEngine.Animations { }
