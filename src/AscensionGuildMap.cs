@@ -151,3 +151,66 @@ internal static class AscensionGuildNameplates
         return text;
     }
 }
+
+/// <summary>
+/// Decides which map pins get the guild icon: player pins of guildmates and ping pins that came
+/// as private guild pings. Guild pings are remembered per sender with their position until a
+/// public chat message or ping of that sender arrives (ClearPing).
+/// </summary>
+internal static class AscensionGuildMap
+{
+    /// <summary>
+    /// Sender user id to the position of its last guild ping.
+    /// </summary>
+    private static readonly Dictionary<long, Vector3> Pings = new Dictionary<long, Vector3>();
+
+    /// <summary>
+    /// Sets the sprite on the pin and on its map image, touching neither when it is already set.
+    /// </summary>
+    internal static void Swap(Minimap.PinData pin, Sprite sprite)
+    {
+        if (pin == null || !sprite) return;
+        if (pin.m_icon != sprite) pin.m_icon = sprite;
+        if (pin.m_iconElement && pin.m_iconElement.sprite != sprite) pin.m_iconElement.sprite = sprite;
+    }
+
+    /// <summary>
+    /// True when the player's character is listed online in the local player's guild; member is
+    /// then that guildmate's view, otherwise null.
+    /// </summary>
+    internal static bool IsMember(ZNet.PlayerInfo info, out GuildMemberView member)
+    {
+        member = null;
+        GuildView own = AscensionPlugin.GuildsActive ? AscensionGuilds.Own : null;
+        if (own == null || info.m_characterID == ZDOID.None ||
+            AscensionGuilds.ForCharacter(info.m_characterID)?.Id != own.Id) return false;
+        member = own.Members.Find(m => m.CharacterUser == info.m_characterID.UserID &&
+                                       m.CharacterId == info.m_characterID.ID);
+        return true;
+    }
+
+    /// <summary>
+    /// The local guild's shield, or the stock sprite of that pin type when the shield is missing.
+    /// </summary>
+    internal static Sprite Icon(Minimap minimap, Minimap.PinType type)
+    {
+        string icon = AscensionGuilds.Own?.Icon;
+        Sprite sprite = string.IsNullOrEmpty(icon) ? null : AscensionAssets.Optional(icon);
+        return sprite ? sprite : minimap.GetSprite(type);
+    }
+
+    /// <summary>
+    /// A ping text is a guild ping while its sender's last guild ping is still remembered at the
+    /// same position.
+    /// </summary>
+    internal static bool IsGuildPing(Chat.WorldTextInstance shout) =>
+        AscensionPlugin.GuildsActive && shout != null && shout.m_type == Talker.Type.Ping &&
+        Pings.TryGetValue(shout.m_talkerID, out Vector3 position) && position == shout.m_position;
+
+    internal static void ClearPing(long sender) => Pings.Remove(sender);
+
+    /// <summary>
+    /// Called by AscensionGuildHud.Ping before the ping text is added.
+    /// </summary>
+    internal static void Remember(long sender, Vector3 position) => Pings[sender] = position;
+}

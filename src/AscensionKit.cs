@@ -242,11 +242,11 @@ internal static class AscensionKit
         return layout;
     }
 
-    internal static VerticalLayoutGroup Column(GameObject target, int padding = 0, float spacing = 0f)
+    internal static VerticalLayoutGroup Column(GameObject target, int pad = 0, float spacing = 0f)
     {
         VerticalLayoutGroup group = target.AddComponent<VerticalLayoutGroup>();
         // Padding is equal on all four sides.
-        group.padding = new RectOffset(padding, padding, padding, padding);
+        group.padding = new RectOffset(pad, pad, pad, pad);
         group.spacing = spacing;
         group.childControlWidth = group.childControlHeight = true;
         group.childForceExpandWidth = true;

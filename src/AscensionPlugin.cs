@@ -337,7 +337,7 @@ public sealed class AscensionPlugin : BaseUnityPlugin
         AscensionArcherCompatibility.Shutdown();
         CancelInvoke();
         AscensionUI.Dispose();
-        _harmony.UnpatchSelf();
+        _harmony.UnpatchAll(_harmony.Id);
         AscensionAssets.Dispose();
     }
 

@@ -1077,7 +1077,7 @@ internal static class AscensionRequirementWindow
         // and padding, with 200 as the floor. The text's height then sets the card height.
         var width = Mathf.Max(200f, _body.rect.width - 246f);
         var height = Mathf.Max(IconSize, label.GetPreferredValues(text, width, float.PositiveInfinity).y);
-        AscensionKit.Layout(label, height, flexible: 1f);
+        AscensionKit.Layout(label, height, flexibleWidth: 1f);
         var state = AscensionKit.Text(
             card,
             "State",

@@ -225,7 +225,7 @@ internal static class AscensionRules
     /// 5 each, with blood as primary, give hunter.
     /// </summary>
     internal static string ResolvePrimaryClass(IEnumerable<PassiveNode> nodes,
-        System.Collections.Generic.ICollection<string> learned, string primary)
+        System.Collections.Generic.ICollection<string> learned, string primary = "")
     {
         var costs = nodes.Where(node => learned.Contains(node.Id)).GroupBy(node => ClassKey(node.Group))
             .OrderByDescending(group => group.Sum(node => node.Cost))

@@ -10,7 +10,6 @@ using HarmonyLib;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
-using Utils = global::Utils;
 
 namespace VikingsAscension;
 

@@ -6,7 +6,6 @@
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
-using Utils = global::Utils;
 
 namespace VikingsAscension;
 

@@ -796,7 +796,7 @@ internal static class AscensionTree
         _xpText = AscensionKit.Body(AscensionKit.Text(info, "Experience", "", 14, AscensionArt.Grey, TextAlignmentOptions.Left));
         AscensionKit.Layout(_xpText, 18f);
 
-        AscensionKit.Divider(card, CardWidth - 60f);
+        AscensionKit.Divider(card, CardWidth - 60f, AscensionArt.GoldDim);
 
         var points = AscensionKit.Rect(card, "Points");
         AscensionKit.Layout(points, 56f);

@@ -5,6 +5,8 @@
  * card was hidden. Tick, called from outside each frame, carries the fade and rise on. Hide
  * deactivates the card, and Clear drops the root so nothing works until Build runs again.
  */
+using System.Collections.Generic;
+using System.Linq;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;

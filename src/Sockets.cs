@@ -145,3 +145,11 @@ internal static class AscensionSocketMaterials
     return "disabled";
   }
 }
+
+/// <summary>
+/// What opening a socket spends, chosen by the SocketCostMode setting. A failed attempt breaks the
+/// item in every mode but CostsItems. Materials are paid in every mode but ItemMayBreak, always
+/// except in BreakOrCost, where they are paid only on success because breaking the item takes
+/// their place. None is the code's name for ItemMayBreak: no materials are spent.
+/// </summary>
+internal enum AscensionSocketCost { ItemMayBreak, CostsItems, BreakOrCost, BreakAndCost, None = ItemMayBreak }

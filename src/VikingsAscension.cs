@@ -636,8 +636,8 @@ namespace VikingsAscension
                     Color.clear, new Vector2(60f, 60f), Vector2.zero);
                 // Moved to the first sibling so the glow draws behind the medal.
                 shine.transform.SetAsFirstSibling();
-                AscensionPointer pointer = image.gameObject.AddComponent<AscensionPointer>();
-                pointer.Enter = () =>
+                AscensionPointer medalPointer = image.gameObject.AddComponent<AscensionPointer>();
+                medalPointer.Enter = () =>
                 {
                     image.color = Color.white;
                     shine.color = Alpha(AscensionArt.Gold, 0.22f);
@@ -645,13 +645,13 @@ namespace VikingsAscension
                     // exactly that scale, so hovering does not undo Fit.
                     image.rectTransform.localScale = Vector3.one * 1.06f * AscensionPlugin.UIScale.Value;
                 };
-                pointer.Exit = () =>
+                medalPointer.Exit = () =>
                 {
                     image.color = new Color(0.88f, 0.88f, 0.88f, 1f);
                     shine.color = Color.clear;
                     image.rectTransform.localScale = Vector3.one * AscensionPlugin.UIScale.Value;
                 };
-                pointer.Click = () => CloseAction();
+                medalPointer.Click = () => CloseAction();
                 // The medal was placed raw, so its scale joins the scaled cards.
                 Cards.Add(image.rectTransform);
                 return;

@@ -246,6 +246,7 @@ namespace BepInEx.Configuration
         protected object ClampValue(object value) => Description.AcceptableValues != null ? Description.AcceptableValues.Clamp(value) : value;
 
         protected void OnSettingChanged(object sender) => ConfigFile.OnSettingChanged(sender, this);
+        internal abstract void RaiseSettingChanged();
     }
 
     public sealed class ConfigEntry<T> : ConfigEntryBase
@@ -274,7 +275,7 @@ namespace BepInEx.Configuration
 
         public override object BoxedValue { get => Value; set => Value = (T)value; }
 
-        internal void RaiseSettingChanged() => SettingChanged?.Invoke(this, EventArgs.Empty);
+        internal override void RaiseSettingChanged() => SettingChanged?.Invoke(this, EventArgs.Empty);
     }
 
     public class ConfigFile
@@ -394,7 +395,7 @@ namespace BepInEx.Configuration
         internal void OnSettingChanged(object sender, ConfigEntryBase changedSetting)
         {
             if (changedSetting is null) throw new ArgumentNullException(nameof(changedSetting));
-            changedSetting.GetType().GetMethod("RaiseSettingChanged", BindingFlags.Instance | BindingFlags.NonPublic)?.Invoke(changedSetting, null);
+            changedSetting.RaiseSettingChanged();
             SettingChanged?.Invoke(sender, new SettingChangedEventArgs(changedSetting));
             if (SaveOnConfigSet) Save();
         }
@@ -471,7 +472,7 @@ namespace BepInEx.Logging
         public string SourceName { get; }
         public ManualLogSource(string sourceName) => SourceName = sourceName;
 
-        public void Log(LogLevel level, object data) => Console.WriteLine("[" + level.ToString().PadRight(7) + ":" + SourceName + "] " + data);
+        public void Log(LogLevel level, object data) => System.Console.WriteLine("[" + level.ToString().PadRight(7) + ":" + SourceName + "] " + data);
         public void LogError(object data) => Log(LogLevel.Error, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
         public void LogInfo(object data) => Log(LogLevel.Info, data);
@@ -481,7 +482,7 @@ namespace BepInEx.Logging
     public static class Logger
     {
         public static ManualLogSource CreateLogSource(string sourceName) => new ManualLogSource(sourceName);
-        internal static void LogWarning(object data) => Console.WriteLine("[Warning:BepInEx] " + data);
+        internal static void LogWarning(object data) => System.Console.WriteLine("[Warning:BepInEx] " + data);
     }
 }
 

@@ -666,6 +666,7 @@ public class Attack
     public float m_attackEitr;
     public float m_attackHealth;
     public bool m_requiresReload;
+    public bool m_consumeItem;
     public int m_projectileBursts = 1;
     public int m_projectileBurstsFired;
     public bool m_projectileAttackStarted;

@@ -4,6 +4,7 @@
 // The UI is not drawn: widgets (buttons, texts, images) are the fields the host assigns, and the
 // windows only keep their state (visible, selected recipe, drag item, messages, chat lines).
 // Input goes through ZInput, which reads the engine stand-in's UnityEngine.Input.
+// Stored settings (PlatformPrefs) are set by the host with PlatformPrefs.SetFloat.
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -445,25 +446,47 @@ public class EnemyHud : MonoBehaviour
 
     private static EnemyHud m_instance;
     public static EnemyHud instance => m_instance;
+    public float m_maxShowDistance = 10f;
     public Dictionary<Character, HudData> m_huds = new Dictionary<Character, HudData>();
 
     private void Awake() => m_instance = this;
     private void OnDestroy() { if (m_instance == this) m_instance = null; }
     private void LateUpdate() => UpdateHuds(Player.m_localPlayer, Time.deltaTime);
 
-    /// <summary>Drops the plates of characters that no longer exist.</summary>
+    /// <summary>Keeps one plate (a "Name" text and a "Health" bar under this object) for every living
+    /// character within m_maxShowDistance of the local player, and drops the others.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void UpdateHuds(Player player, float dt)
     {
+        if (player)
+            foreach (Character character in Character.s_characters)
+                if (character && character != player && !character.IsDead() && !m_huds.ContainsKey(character) && InRange(player, character))
+                    m_huds.Add(character, CreateHud(character));
         List<Character> gone = null;
         foreach (KeyValuePair<Character, HudData> pair in m_huds)
-            if (!pair.Key) (gone ??= new List<Character>()).Add(pair.Key);
+            if (!player || !pair.Key || pair.Key.IsDead() || !InRange(player, pair.Key)) (gone ??= new List<Character>()).Add(pair.Key);
         if (gone == null) return;
         foreach (Character character in gone)
         {
             if (m_huds[character].m_gui) Destroy(m_huds[character].m_gui);
             m_huds.Remove(character);
         }
+    }
+
+    private bool InRange(Player player, Character character) =>
+        Vector3.Distance(player.transform.position, character.transform.position) <= m_maxShowDistance;
+
+    private HudData CreateHud(Character character)
+    {
+        GameObject gui = new GameObject("EnemyHud", typeof(RectTransform));
+        gui.transform.SetParent(transform, false);
+        GameObject name = new GameObject("Name", typeof(RectTransform));
+        name.transform.SetParent(gui.transform, false);
+        TextMeshProUGUI text = name.AddComponent<TextMeshProUGUI>();
+        text.text = Localization.instance.Localize(character.m_name);
+        GameObject health = new GameObject("Health", typeof(RectTransform));
+        health.transform.SetParent(gui.transform, false);
+        return new HudData { m_character = character, m_gui = gui, m_name = text, m_healthSlow = health.AddComponent<GuiBar>() };
     }
 }
 
@@ -1050,6 +1073,14 @@ public class GameCamera : MonoBehaviour
             ZCursor.Show();
         }
     }
+}
+
+/// <summary>The game's stored settings (volumes and the like): values the host sets, read back by key.</summary>
+public static class PlatformPrefs
+{
+    private static readonly Dictionary<string, float> m_floats = new Dictionary<string, float>();
+    public static float GetFloat(string key, float defaultValue = 0f) => m_floats.TryGetValue(key, out float value) ? value : defaultValue;
+    public static void SetFloat(string key, float value) => m_floats[key] = value;
 }
 
 public class AudioMan : MonoBehaviour

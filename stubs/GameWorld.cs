@@ -377,3 +377,22 @@ public static class Utils
     // Nothing is drawn on a screen here, so there is no edge to keep the rectangle inside.
     public static void ClampUIToScreen(RectTransform transform) { }
 }
+
+/// <summary>The game's string hash, the same in every process (ZDO keys and RPC names are hashed with it).</summary>
+public static class StringExtensionMethods
+{
+    public static int GetStableHashCode(this string str)
+    {
+        unchecked
+        {
+            int a = 5381, b = a;
+            for (int i = 0; i < str.Length && str[i] != '\0'; i += 2)
+            {
+                a = ((a << 5) + a) ^ str[i];
+                if (i == str.Length - 1 || str[i + 1] == '\0') break;
+                b = ((b << 5) + b) ^ str[i + 1];
+            }
+            return a + b * 1566083941;
+        }
+    }
+}

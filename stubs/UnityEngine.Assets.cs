@@ -14,7 +14,6 @@ namespace UnityEngine
     public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
     public enum SpriteMeshType { FullRect, Tight }
     public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
-    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
 
     public class Texture : Object
     {
@@ -28,22 +27,23 @@ namespace UnityEngine
     {
         Color[] m_pixels;
         public TextureFormat format { get; }
-        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
         {
             base.width = width; base.height = height; format = textureFormat;
             m_pixels = new Color[Math.Max(0, width * height)];
         }
-        public Color GetPixel(int x, int y) => m_pixels[Math.Clamp(y, 0, height - 1) * width + Math.Clamp(x, 0, width - 1)];
-        public void SetPixel(int x, int y, Color color) { if (x >= 0 && y >= 0 && x < width && y < height) m_pixels[y * width + x] = color; }
-        public Color[] GetPixels() => (Color[])m_pixels.Clone();
-        public Color32[] GetPixels32() => m_pixels.Select(c => (Color32)c).ToArray();
         public void SetPixels(Color[] colors) { if (colors.Length != m_pixels.Length) throw new ArgumentException("Texture pixel array has the wrong size."); colors.CopyTo(m_pixels, 0); }
         public void SetPixels32(Color32[] colors) { if (colors.Length != m_pixels.Length) throw new ArgumentException("Texture pixel array has the wrong size."); for (int i = 0; i < colors.Length; i++) m_pixels[i] = colors[i]; }
         public void Apply() { }
-        public void Apply(bool updateMipmaps) { }
-        public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
-        public static Texture2D whiteTexture { get { var t = new Texture2D(4, 4); t.SetPixels(Enumerable.Repeat(Color.white, 16).ToArray()); return t; } }
+        static Texture2D s_white;
+        public static Texture2D whiteTexture
+        {
+            get
+            {
+                if (s_white == null) { s_white = new Texture2D(4, 4, TextureFormat.RGBA32, false) { name = "UnityWhite" }; s_white.SetPixels(Enumerable.Repeat(Color.white, 16).ToArray()); }
+                return s_white;
+            }
+        }
     }
 
     public sealed class Sprite : Object
@@ -51,10 +51,7 @@ namespace UnityEngine
         public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
         public Vector2 pivot { get; private set; }
-        public float pixelsPerUnit { get; private set; }
         public Vector4 border { get; private set; }
-        public Rect textureRect => rect;
-        public Bounds bounds => new Bounds(Vector3.zero, new Vector3(rect.width / pixelsPerUnit, rect.height / pixelsPerUnit, 0f));
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => Create(texture, rect, pivot, 100f, 0, SpriteMeshType.Tight, Vector4.zero);
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) => Create(texture, rect, pivot, pixelsPerUnit, 0, SpriteMeshType.Tight, Vector4.zero);
@@ -65,17 +62,8 @@ namespace UnityEngine
             if (texture == null) return null;
             if (rect.xMin < 0f || rect.yMin < 0f || rect.xMax > texture.width || rect.yMax > texture.height)
                 throw new ArgumentException("Could not create sprite: the rectangle lies outside the texture.");
-            return new Sprite { texture = texture, rect = rect, pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height), pixelsPerUnit = pixelsPerUnit, border = border };
+            return new Sprite { texture = texture, rect = rect, pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height), border = border };
         }
-    }
-
-    public struct Bounds
-    {
-        public Vector3 center, extents;
-        public Bounds(Vector3 center, Vector3 size) { this.center = center; extents = size * 0.5f; }
-        public Vector3 size { get => extents * 2f; set => extents = value * 0.5f; }
-        public Vector3 min => center - extents;
-        public Vector3 max => center + extents;
     }
 
     public class Shader : Object
@@ -88,43 +76,15 @@ namespace UnityEngine
             if (!s_shaders.TryGetValue(name, out var s)) s_shaders[name] = s = new Shader { name = name };
             return s;
         }
-        public static int PropertyToID(string name) => name.GetHashCode();
     }
+
 
     public class Material : Object
     {
-        readonly Dictionary<string, Color> m_colors = new Dictionary<string, Color>();
-        readonly Dictionary<string, float> m_floats = new Dictionary<string, float>();
-        readonly Dictionary<string, Texture> m_textures = new Dictionary<string, Texture>();
-        readonly HashSet<string> m_keywords = new HashSet<string>();
         public Shader shader { get; set; }
-        public int renderQueue { get; set; } = 2000;
         public Material(Shader shader) { this.shader = shader; name = shader ? shader.name : ""; }
-        public Material(Material source)
-        {
-            shader = source.shader; name = source.name; renderQueue = source.renderQueue;
-            foreach (var kv in source.m_colors) m_colors[kv.Key] = kv.Value;
-            foreach (var kv in source.m_floats) m_floats[kv.Key] = kv.Value;
-            foreach (var kv in source.m_textures) m_textures[kv.Key] = kv.Value;
-            m_keywords.UnionWith(source.m_keywords);
-        }
-        public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
-        public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
-        public bool HasProperty(string name) => m_colors.ContainsKey(name) || m_floats.ContainsKey(name) || m_textures.ContainsKey(name);
-        public void SetColor(string name, Color value) => m_colors[name] = value;
-        public Color GetColor(string name) => m_colors.TryGetValue(name, out var c) ? c : Color.white;
-        public void SetFloat(string name, float value) => m_floats[name] = value;
-        public float GetFloat(string name) => m_floats.TryGetValue(name, out var f) ? f : 0f;
-        public void SetInt(string name, int value) => m_floats[name] = value;
-        public int GetInt(string name) => (int)GetFloat(name);
-        public void SetTexture(string name, Texture value) => m_textures[name] = value;
-        public Texture GetTexture(string name) => m_textures.TryGetValue(name, out var t) ? t : null;
-        public void EnableKeyword(string keyword) => m_keywords.Add(keyword);
-        public void DisableKeyword(string keyword) => m_keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => m_keywords.Contains(keyword);
+        public Material(Material source) { shader = source.shader; name = source.name; }
     }
-
-    public class Mesh : Object { }
 
     // Holds named assets. LoadFromMemory only accepts data produced by BuildFromAssets (the host's way to
     // hand the mod a bundle); any other bytes are not a bundle and give null, as in the engine.
@@ -156,14 +116,11 @@ namespace UnityEngine
             string shortName = System.IO.Path.GetFileNameWithoutExtension(name);
             return m_assets.Values.OfType<T>().FirstOrDefault(x => string.Equals(x.name, shortName, StringComparison.OrdinalIgnoreCase));
         }
-        public Object LoadAsset(string name) => LoadAsset<Object>(name);
         public T[] LoadAllAssets<T>() where T : Object => m_assets.Values.OfType<T>().ToArray();
-        public Object[] LoadAllAssets() => m_assets.Values.ToArray();
-        public string[] GetAllAssetNames() => m_assets.Keys.ToArray();
         public void Unload(bool unloadAllLoadedObjects)
         {
             if (unloadAllLoadedObjects) foreach (var a in m_assets.Values) DestroyImmediate(a);
-            m_destroyed = true;
+            __destroyed = true;
         }
     }
 
@@ -177,23 +134,18 @@ namespace UnityEngine
     {
         public AudioClip clip { get; set; }
         public float volume { get; set; } = 1f;
-        public float pitch { get; set; } = 1f;
         public bool loop { get; set; }
         public bool playOnAwake { get; set; } = true;
         public float spatialBlend { get; set; }
         public bool bypassReverbZones { get; set; }
         public bool ignoreListenerPause { get; set; }
-        public bool mute { get; set; }
         public AudioMixerGroup outputAudioMixerGroup { get; set; }
         public bool isPlaying { get; private set; }
         public void Play() => isPlaying = clip != null;
         public void Stop() => isPlaying = false;
-        public void Pause() => isPlaying = false;
         public void PlayOneShot(AudioClip clip) { }
         public void PlayOneShot(AudioClip clip, float volumeScale) { }
     }
-
-    public class AudioListener : Behaviour { }
 
     // ---- rendering and scene components: values only
     public class Renderer : Component
@@ -206,72 +158,38 @@ namespace UnityEngine
             get => m_materials.Length > 0 ? m_materials[0] : null;
             set { if (m_materials.Length == 0) m_materials = new[] { value }; else m_materials[0] = value; }
         }
-        public Material[] materials { get => sharedMaterials; set => sharedMaterials = value; }
-        public Material material { get => sharedMaterial; set => sharedMaterial = value; }
     }
     public class MeshRenderer : Renderer { }
     public class SkinnedMeshRenderer : Renderer { }
-    public class MeshFilter : Component { public Mesh sharedMesh { get; set; } public Mesh mesh { get; set; } }
-    public class ParticleSystem : Component { }
-    public class Light : Behaviour { public Color color { get; set; } = Color.white; public float intensity { get; set; } = 1f; public float range { get; set; } = 10f; }
 
-    public class Camera : Behaviour
-    {
-        public float fieldOfView { get; set; } = 60f;
-        public static Camera main => Object.FindObjectsOfType<Camera>().FirstOrDefault(c => c.isActiveAndEnabled && c.CompareTag("MainCamera"));
-        public Vector3 WorldToScreenPoint(Vector3 position) => position;
-        public Vector3 ScreenToWorldPoint(Vector3 position) => position;
-    }
+    public class Camera : Behaviour { }
 
     public class Animator : Behaviour
     {
-        readonly Dictionary<string, float> m_floats = new Dictionary<string, float>();
-        readonly Dictionary<string, bool> m_bools = new Dictionary<string, bool>();
         public float speed { get; set; } = 1f;
-        public void SetFloat(string name, float value) => m_floats[name] = value;
-        public float GetFloat(string name) => m_floats.TryGetValue(name, out var v) ? v : 0f;
-        public void SetBool(string name, bool value) => m_bools[name] = value;
-        public bool GetBool(string name) => m_bools.TryGetValue(name, out var v) && v;
-        public void SetTrigger(string name) { }
     }
 
     public class Collider : Component
     {
         public bool enabled { get; set; } = true;
-        public bool isTrigger { get; set; }
-        public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
     }
-    public class BoxCollider : Collider { public Vector3 center { get; set; } public Vector3 size { get; set; } = Vector3.one; }
-    public class SphereCollider : Collider { public Vector3 center { get; set; } public float radius { get; set; } = 0.5f; }
-    public class CapsuleCollider : Collider { public Vector3 center { get; set; } public float radius { get; set; } = 0.5f; public float height { get; set; } = 2f; }
 
     public class Rigidbody : Component
     {
         public Vector3 linearVelocity { get; set; }
-        public Vector3 velocity { get => linearVelocity; set => linearVelocity = value; }
         public Vector3 angularVelocity { get; set; }
-        public float mass { get; set; } = 1f;
-        public bool isKinematic { get; set; }
-        public bool useGravity { get; set; } = true;
         // Position and rotation of the body are those of its transform.
         public Vector3 position { get => transform.position; set => transform.position = value; }
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
-        public void MovePosition(Vector3 position) => transform.position = position;
         public void MoveRotation(Quaternion rot) => transform.rotation = rot;
-        public void AddForce(Vector3 force) { if (!isKinematic && mass > 0f) linearVelocity += force / mass * Time.fixedDeltaTime; }
     }
 
     // ---- UI roots
     public sealed class Canvas : Behaviour
     {
-        public RenderMode renderMode { get; set; }
         public bool overrideSorting { get; set; }
         public int sortingOrder { get; set; }
         public int sortingLayerID { get; set; }
-        public string sortingLayerName { get; set; } = "Default";
-        public float scaleFactor { get; set; } = 1f;
-        public Camera worldCamera { get; set; }
-        public bool isRootCanvas => transform.parent == null || transform.parent.GetComponentInParent<Canvas>(true) == null;
         public Canvas rootCanvas
         {
             get
@@ -289,16 +207,8 @@ namespace UnityEngine
         public float alpha { get; set; } = 1f;
         public bool interactable { get; set; } = true;
         public bool blocksRaycasts { get; set; } = true;
-        public bool ignoreParentGroups { get; set; }
     }
 
-    public sealed class CanvasRenderer : Component
-    {
-        public bool cullTransparentMesh { get; set; }
-        public void SetColor(Color color) => m_color = color;
-        public Color GetColor() => m_color;
-        Color m_color = Color.white;
-    }
 }
 
 namespace UnityEngine.Audio

@@ -23,7 +23,6 @@ namespace UnityEngine
         public virtual Vector3 localPosition { get => m_localPosition; set => m_localPosition = value; }
         public Quaternion localRotation { get => m_localRotation; set => m_localRotation = value; }
         public Vector3 localScale { get => m_localScale; set => m_localScale = value; }
-        public Vector3 localEulerAngles { get => m_localRotation.eulerAngles; set => m_localRotation = Quaternion.Euler(value); }
 
         public Vector3 position
         {
@@ -35,11 +34,8 @@ namespace UnityEngine
             get => m_parent != null ? m_parent.rotation * m_localRotation : m_localRotation;
             set => m_localRotation = m_parent != null ? Quaternion.Inverse(m_parent.rotation) * value : value;
         }
-        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
         public Vector3 lossyScale => m_parent != null ? Vector3.Scale(m_parent.lossyScale, m_localScale) : m_localScale;
         public Vector3 forward => rotation * Vector3.forward;
-        public Vector3 right => rotation * Vector3.right;
-        public Vector3 up => rotation * Vector3.up;
         public void SetPositionAndRotation(Vector3 position, Quaternion rotation) { this.position = position; this.rotation = rotation; }
 
         public Vector3 TransformPoint(Vector3 p)
@@ -55,9 +51,6 @@ namespace UnityEngine
         }
         static float Div(float a, float b) => b == 0f ? 0f : a / b;
         public Vector3 TransformVector(Vector3 v) => TransformPoint(v) - TransformPoint(Vector3.zero);
-        public Vector3 InverseTransformVector(Vector3 v) => InverseTransformPoint(v) - InverseTransformPoint(Vector3.zero);
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
-        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
 
         // ---- hierarchy
         public Transform parent { get => m_parent; set => SetParent(value, true); }
@@ -96,7 +89,6 @@ namespace UnityEngine
             }
             return current;
         }
-        public bool IsChildOf(Transform p) { for (Transform t = this; t != null; t = t.m_parent) if (t == (object)p) return true; return false; }
         public int GetSiblingIndex() => m_parent != null ? m_parent.m_children.IndexOf(this) : 0;
         public void SetSiblingIndex(int index)
         {
@@ -106,14 +98,12 @@ namespace UnityEngine
         }
         public void SetAsFirstSibling() => SetSiblingIndex(0);
         public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
-        public void DetachChildren() { foreach (var c in m_children.ToArray()) c.SetParent(null, true); }
         public IEnumerator GetEnumerator() => m_children.ToArray().GetEnumerator();
     }
 
     public class RectTransform : Transform
     {
         public enum Axis { Horizontal, Vertical }
-        public enum Edge { Left, Right, Top, Bottom }
 
         Vector2 m_anchorMin = new Vector2(0.5f, 0.5f), m_anchorMax = new Vector2(0.5f, 0.5f), m_pivot = new Vector2(0.5f, 0.5f);
         Vector2 m_anchoredPosition, m_sizeDelta = new Vector2(100f, 100f);
@@ -132,11 +122,6 @@ namespace UnityEngine
         public Vector2 anchorMax { get => m_anchorMax; set => m_anchorMax = value; }
         public Vector2 pivot { get => m_pivot; set => m_pivot = value; }
         public Vector2 anchoredPosition { get => m_anchoredPosition; set => m_anchoredPosition = value; }
-        public Vector3 anchoredPosition3D
-        {
-            get => new Vector3(m_anchoredPosition.x, m_anchoredPosition.y, m_localPosition.z);
-            set { m_anchoredPosition = value; m_localPosition.z = value.z; }
-        }
         public Vector2 sizeDelta { get => m_sizeDelta; set => m_sizeDelta = value; }
         public Vector2 offsetMin
         {
@@ -159,22 +144,18 @@ namespace UnityEngine
             }
         }
 
-        // The parent rectangle in the parent's local space: the parent RectTransform's rect, the whole screen
-        // for a root that holds a Canvas, or an empty rectangle at the origin otherwise.
-        Rect ParentRect(out bool screen)
-        {
-            screen = false;
-            if (m_parent is RectTransform pr) return pr.rect;
-            return new Rect(0f, 0f, 0f, 0f);
-        }
-        bool IsScreenRoot => m_parent == null && m_gameObject != null && m_gameObject.GetComponent<Canvas>() != null;
+        // The parent rectangle in the parent's local space: the parent RectTransform's rect, or an empty
+        // rectangle at the origin otherwise.
+        Rect ParentRect() => m_parent is RectTransform pr ? pr.rect : new Rect(0f, 0f, 0f, 0f);
+        // A canvas that is not inside another rectangle spans the screen.
+        bool IsScreenRoot => !(m_parent is RectTransform) && __gameObject != null && __gameObject.GetComponent<Canvas>() != null;
 
         public Rect rect
         {
             get
             {
                 Vector2 size = IsScreenRoot ? new Vector2(Screen.width, Screen.height)
-                    : Vector2.Scale(ParentRect(out _).size, m_anchorMax - m_anchorMin) + m_sizeDelta;
+                    : Vector2.Scale(ParentRect().size, m_anchorMax - m_anchorMin) + m_sizeDelta;
                 return new Rect(-m_pivot.x * size.x, -m_pivot.y * size.y, size.x, size.y);
             }
         }
@@ -183,8 +164,12 @@ namespace UnityEngine
         {
             get
             {
-                if (IsScreenRoot) return new Vector3(Screen.width * m_pivot.x, Screen.height * m_pivot.y, m_localPosition.z);
-                Rect p = ParentRect(out _);
+                if (IsScreenRoot)
+                {
+                    var screen = new Vector3(Screen.width * m_pivot.x, Screen.height * m_pivot.y, 0f);
+                    return m_parent != null ? m_parent.InverseTransformPoint(screen) : screen;
+                }
+                Rect p = ParentRect();
                 Vector2 anchorMinPos = p.position + Vector2.Scale(p.size, m_anchorMin);
                 Vector2 anchorMaxPos = p.position + Vector2.Scale(p.size, m_anchorMax);
                 Vector2 reference = anchorMinPos + Vector2.Scale(anchorMaxPos - anchorMinPos, m_pivot);
@@ -199,7 +184,7 @@ namespace UnityEngine
             }
         }
 
-        public void GetLocalCorners(Vector3[] fourCornersArray)
+        void GetLocalCorners(Vector3[] fourCornersArray)
         {
             Rect r = rect;
             fourCornersArray[0] = new Vector3(r.xMin, r.yMin, 0f);
@@ -215,12 +200,11 @@ namespace UnityEngine
         public void SetSizeWithCurrentAnchors(Axis axis, float size)
         {
             int i = (int)axis;
-            Vector2 parentSize = ParentRect(out _).size;
+            Vector2 parentSize = ParentRect().size;
             Vector2 sd = m_sizeDelta;
             sd[i] = size - parentSize[i] * (m_anchorMax[i] - m_anchorMin[i]);
             m_sizeDelta = sd;
         }
-        public void ForceUpdateRectTransforms() { }
     }
 
     public static class RectTransformUtility

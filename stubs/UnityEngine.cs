@@ -5,43 +5,41 @@
 //   EngineLoop.Step(float deltaTime = 0.02f) advances one frame: Time moves on, pending Start calls run,
 //   due Invoke/InvokeRepeating calls, delayed Destroy calls and coroutines run, then Update and LateUpdate
 //   are called (via reflection, private or public) on every live, enabled behaviour in an active object.
-//   EngineLoop.Run(seconds, deltaTime) steps repeatedly. Input is simulated: Input.SimulateKey(key) makes the key
-//   down (GetKeyDown/GetKey true) until the end of the next Step (hold: true keeps it held until ReleaseKey);
-//   Input.SimulatedMousePosition / Input.SimulatedScrollDelta set the pointer and wheel (the wheel resets after
-//   the next Step). Mouse buttons are KeyCode.Mouse0.. (GetMouseButton(0) == GetKey(KeyCode.Mouse0)).
+//   EngineLoop.Run(seconds, deltaTime) steps repeatedly. Coroutines run at once up to their first yield and resume
+//   in later Steps (null: next frame; WaitForSeconds: on engine time; a nested IEnumerator: when it finishes).
+//   Input is simulated: Input.SimulateKey(key) makes GetKeyDown/GetKey true until the end of the next Step
+//   (hold: true keeps GetKey true until Input.ReleaseKey); Input.SimulatedMousePosition / SimulatedScrollDelta
+//   set the pointer and the wheel (the wheel resets after the next Step).
 //   Screen is 1920x1080; a root RectTransform that holds a Canvas spans the screen, so world positions of UI
-//   are screen pixels (RectTransformUtility works on them directly).
+//   are screen pixels (RectTransformUtility works on them directly, without a camera).
 using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using UnityEngine.SceneManagement;
 
 namespace UnityEngine
 {
     public class Object
     {
-        internal bool m_destroyed;
-        string m_name = "";
+        internal bool __destroyed;
+        string __name = "";
         static int s_nextId;
-        readonly int m_instanceId = ++s_nextId;
+        readonly int __instanceId = ++s_nextId;
 
         public string name
         {
-            get => this is Component c ? (c.m_gameObject != null ? c.m_gameObject.m_objName : "") : m_name;
-            set { if (this is Component c) { if (c.m_gameObject != null) c.m_gameObject.m_objName = value; } else m_name = value; }
+            get => this is Component c ? (c.__gameObject != null ? c.__gameObject.__objName : "") : __name;
+            set { if (this is Component c) { if (c.__gameObject != null) c.__gameObject.__objName = value; } else __name = value; }
         }
-        internal string m_objName { get => m_name; set => m_name = value ?? ""; }
-        public HideFlags hideFlags { get; set; }
-        public int GetInstanceID() => m_instanceId;
+        internal string __objName { get => __name; set => __name = value ?? ""; }
 
-        static bool IsNull(Object o) => ReferenceEquals(o, null) || o.m_destroyed;
+        static bool IsNull(Object o) => ReferenceEquals(o, null) || o.__destroyed;
         public static bool operator ==(Object a, Object b) { bool an = IsNull(a), bn = IsNull(b); return an || bn ? an && bn : ReferenceEquals(a, b); }
         public static bool operator !=(Object a, Object b) => !(a == b);
         public static implicit operator bool(Object o) => !IsNull(o);
-        public override bool Equals(object other) => other is Object o ? this == o : other == null && m_destroyed;
-        public override int GetHashCode() => m_instanceId;
+        public override bool Equals(object other) => other is Object o ? this == o : other == null && __destroyed;
+        public override int GetHashCode() => __instanceId;
         public override string ToString() => name + " (" + GetType().FullName + ")";
 
         // ---- Instantiate: GameObjects are cloned with their components (fields copied, references into the
@@ -62,14 +60,14 @@ namespace UnityEngine
             if (source == null)
             {
                 var copy = (Object)original.MemberwiseClone();
-                copy.m_destroyed = false;
-                copy.m_objName = original.m_objName + "(Clone)";
-                copy.GetType().GetField(nameof(m_instanceId), BindingFlags.Instance | BindingFlags.NonPublic).SetValue(copy, ++s_nextId);
+                copy.__destroyed = false;
+                copy.__objName = original.__objName + "(Clone)";
+                copy.GetType().GetField(nameof(__instanceId), BindingFlags.Instance | BindingFlags.NonPublic).SetValue(copy, ++s_nextId);
                 return copy;
             }
             var map = new Dictionary<Object, Object>(ReferenceEqualityComparer.Instance);
             GameObject clone = CloneTree(source, map);
-            clone.m_objName = source.m_objName + "(Clone)";
+            clone.__objName = source.__objName + "(Clone)";
             foreach (var pair in map) if (pair.Value is Component c && !(c is Transform)) RemapFields(c, map);
             if (parent != null) clone.transform.SetParent(parent, worldPositionStays);
             if (placement.HasValue) { clone.transform.position = placement.Value.pos; clone.transform.rotation = placement.Value.rot; }
@@ -79,17 +77,17 @@ namespace UnityEngine
 
         static GameObject CloneTree(GameObject source, Dictionary<Object, Object> map)
         {
-            var go = new GameObject(source.m_objName, source.transform is RectTransform ? new[] { typeof(RectTransform) } : Type.EmptyTypes);
+            var go = new GameObject(source.__objName, source.transform is RectTransform ? new[] { typeof(RectTransform) } : Type.EmptyTypes);
             go.m_activeSelf = source.m_activeSelf; go.tag = source.tag; go.layer = source.layer;
             map[source] = go;
             source.transform.CopyTo(go.transform);
             map[source.transform] = go.transform;
             foreach (var comp in source.m_components)
             {
-                if (comp is Transform || comp.m_destroyed) continue;
+                if (comp is Transform || comp.__destroyed) continue;
                 var copy = (Component)comp.MemberwiseClone();
                 copy.ResetEngineState();
-                copy.m_gameObject = go;
+                copy.__gameObject = go;
                 go.m_components.Add(copy);
                 map[comp] = copy;
             }
@@ -107,7 +105,6 @@ namespace UnityEngine
             for (Type t = c.GetType(); t != null && t != typeof(Component) && t != typeof(object); t = t.BaseType)
                 foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
-                    if (f.IsInitOnly && f.DeclaringType.Namespace == "UnityEngine") continue;
                     object v = f.GetValue(c);
                     if (v is Object o) { if (map.TryGetValue(o, out var m)) f.SetValue(c, m); }
                     else if (v is Array arr && typeof(Object).IsAssignableFrom(arr.GetType().GetElementType()))
@@ -143,8 +140,8 @@ namespace UnityEngine
             {
                 case GameObject go: go.DestroyTree(true); break;
                 case Transform tr: tr.gameObject.DestroyTree(true); break;
-                case Component c: c.m_gameObject?.RemoveComponent(c); break;
-                default: obj.m_destroyed = true; break;
+                case Component c: c.__gameObject?.RemoveComponent(c); break;
+                default: obj.__destroyed = true; break;
             }
         }
 
@@ -159,10 +156,6 @@ namespace UnityEngine
                 .OfType<T>().ToArray();
     }
 
-    public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
-    public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
-    public enum SendMessageOptions { RequireReceiver, DontRequireReceiver }
-
     public sealed class GameObject : Object
     {
         internal readonly List<Component> m_components = new List<Component>();
@@ -173,10 +166,10 @@ namespace UnityEngine
         public GameObject(string name) : this(name, Type.EmptyTypes) { }
         public GameObject(string name, params Type[] components)
         {
-            m_objName = name;
+            __objName = name;
             bool rect = components != null && components.Any(t => typeof(RectTransform).IsAssignableFrom(t));
             m_transform = rect ? new RectTransform() : new Transform();
-            m_transform.m_gameObject = this;
+            m_transform.__gameObject = this;
             m_components.Add(m_transform);
             EngineLoop.Register(this);
             if (components != null)
@@ -188,13 +181,12 @@ namespace UnityEngine
         public string tag { get; set; } = "Untagged";
         public int layer { get; set; }
         public bool activeSelf => m_activeSelf;
-        public bool activeInHierarchy => !m_destroyed && m_activeSelf && (m_transform.m_parent == null || m_transform.m_parent.gameObject.activeInHierarchy);
-        public Scene scene => SceneManager.GetActiveScene();
+        public bool activeInHierarchy => !__destroyed && m_activeSelf && (m_transform.m_parent == null || m_transform.m_parent.gameObject.activeInHierarchy);
         public bool CompareTag(string t) => tag == t;
 
         public void SetActive(bool value)
         {
-            if (m_activeSelf == value || m_destroyed) return;
+            if (m_activeSelf == value || __destroyed) return;
             if (value)
             {
                 m_activeSelf = true;
@@ -217,7 +209,7 @@ namespace UnityEngine
                 return m_transform;
             }
             var c = (Component)Activator.CreateInstance(componentType, true);
-            c.m_gameObject = this;
+            c.__gameObject = this;
             m_components.Add(c);
             if (c is MonoBehaviour mb && activeInHierarchy) EngineLoop.Awaken(mb);
             return c;
@@ -227,35 +219,35 @@ namespace UnityEngine
         {
             Transform old = m_transform;
             old.CopyTo(t);
-            t.m_gameObject = this;
+            t.__gameObject = this;
             t.m_parent = old.m_parent;
             if (old.m_parent != null) old.m_parent.m_children[old.m_parent.m_children.IndexOf(old)] = t;
             t.m_children.AddRange(old.m_children);
             foreach (var ch in t.m_children) ch.m_parent = t;
             m_components[m_components.IndexOf(old)] = t;
             m_transform = t;
-            old.m_destroyed = true;
+            old.__destroyed = true;
         }
 
         internal void RemoveComponent(Component c)
         {
             if (c is Behaviour b) EngineLoop.DisableAndDestroy(b, activeInHierarchy);
             m_components.Remove(c);
-            c.m_destroyed = true;
+            c.__destroyed = true;
         }
 
         internal void DestroyTree(bool detach)
         {
-            if (m_destroyed) return;
+            if (__destroyed) return;
             bool active = activeInHierarchy;
             foreach (var child in m_transform.m_children.ToArray()) child.gameObject.DestroyTree(false);
             foreach (var c in m_components.ToArray())
             {
                 if (c is Behaviour b) EngineLoop.DisableAndDestroy(b, active);
-                c.m_destroyed = true;
+                c.__destroyed = true;
             }
             if (detach && m_transform.m_parent != null) m_transform.m_parent.m_children.Remove(m_transform);
-            m_destroyed = true;
+            __destroyed = true;
             EngineLoop.Unregister(this);
         }
 
@@ -263,12 +255,12 @@ namespace UnityEngine
         public T GetComponent<T>() => (T)(object)GetComponent(typeof(T));
         public Component GetComponent(Type type)
         {
-            foreach (var c in m_components) if (!c.m_destroyed && type.IsInstanceOfType(c)) return c;
+            foreach (var c in m_components) if (!c.__destroyed && type.IsInstanceOfType(c)) return c;
             return null;
         }
         public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
         public bool TryGetComponent(Type type, out Component component) { component = GetComponent(type); return component != null; }
-        public T[] GetComponents<T>() => m_components.Where(c => !c.m_destroyed).OfType<T>().ToArray();
+        public T[] GetComponents<T>() => m_components.Where(c => !c.__destroyed).OfType<T>().ToArray();
         public void GetComponents<T>(List<T> results) { results.Clear(); results.AddRange(GetComponents<T>()); }
         public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
@@ -281,7 +273,7 @@ namespace UnityEngine
         }
         static void Collect<T>(GameObject go, bool includeInactive, List<T> list)
         {
-            if (go.m_destroyed || (!includeInactive && !go.activeInHierarchy)) return;
+            if (go.__destroyed || (!includeInactive && !go.activeInHierarchy)) return;
             list.AddRange(go.GetComponents<T>());
             foreach (var ch in go.m_transform.m_children.ToArray()) Collect(ch.gameObject, includeInactive, list);
         }
@@ -296,65 +288,57 @@ namespace UnityEngine
                 }
             return default;
         }
-        public T[] GetComponentsInParent<T>(bool includeInactive = false)
-        {
-            var list = new List<T>();
-            for (Transform t = m_transform; t != null; t = t.m_parent)
-                if (includeInactive || t.gameObject.activeInHierarchy) list.AddRange(t.gameObject.GetComponents<T>());
-            return list.ToArray();
-        }
 
-        public static GameObject Find(string name) => EngineLoop.AllObjects().FirstOrDefault(g => g.activeInHierarchy && g.m_objName == name);
+        public static GameObject Find(string name) => EngineLoop.AllObjects().FirstOrDefault(g => g.activeInHierarchy && g.__objName == name);
     }
 
     public class Component : Object
     {
-        internal GameObject m_gameObject;
-        public GameObject gameObject => m_gameObject;
-        public Transform transform => m_gameObject?.transform;
-        public string tag { get => m_gameObject.tag; set => m_gameObject.tag = value; }
-        public bool CompareTag(string t) => m_gameObject.CompareTag(t);
-        internal virtual void ResetEngineState() { m_destroyed = false; }
+        internal GameObject __gameObject;
+        public GameObject gameObject => __gameObject;
+        public Transform transform => __gameObject?.transform;
+        public string tag { get => __gameObject.tag; set => __gameObject.tag = value; }
+        public bool CompareTag(string t) => __gameObject.CompareTag(t);
+        internal virtual void ResetEngineState() { __destroyed = false; }
 
-        public T GetComponent<T>() => m_gameObject.GetComponent<T>();
-        public Component GetComponent(Type type) => m_gameObject.GetComponent(type);
-        public bool TryGetComponent<T>(out T component) => m_gameObject.TryGetComponent(out component);
-        public bool TryGetComponent(Type type, out Component component) => m_gameObject.TryGetComponent(type, out component);
-        public T[] GetComponents<T>() => m_gameObject.GetComponents<T>();
-        public void GetComponents<T>(List<T> results) => m_gameObject.GetComponents(results);
-        public T GetComponentInChildren<T>() => m_gameObject.GetComponentInChildren<T>(false);
-        public T GetComponentInChildren<T>(bool includeInactive) => m_gameObject.GetComponentInChildren<T>(includeInactive);
-        public T[] GetComponentsInChildren<T>() => m_gameObject.GetComponentsInChildren<T>(false);
-        public T[] GetComponentsInChildren<T>(bool includeInactive) => m_gameObject.GetComponentsInChildren<T>(includeInactive);
-        public T GetComponentInParent<T>() => m_gameObject.GetComponentInParent<T>(false);
-        public T GetComponentInParent<T>(bool includeInactive) => m_gameObject.GetComponentInParent<T>(includeInactive);
-        public T[] GetComponentsInParent<T>(bool includeInactive = false) => m_gameObject.GetComponentsInParent<T>(includeInactive);
+        public T GetComponent<T>() => __gameObject.GetComponent<T>();
+        public Component GetComponent(Type type) => __gameObject.GetComponent(type);
+        public bool TryGetComponent<T>(out T component) => __gameObject.TryGetComponent(out component);
+        public bool TryGetComponent(Type type, out Component component) => __gameObject.TryGetComponent(type, out component);
+        public T[] GetComponents<T>() => __gameObject.GetComponents<T>();
+        public void GetComponents<T>(List<T> results) => __gameObject.GetComponents(results);
+        public T GetComponentInChildren<T>() => __gameObject.GetComponentInChildren<T>(false);
+        public T GetComponentInChildren<T>(bool includeInactive) => __gameObject.GetComponentInChildren<T>(includeInactive);
+        public T[] GetComponentsInChildren<T>() => __gameObject.GetComponentsInChildren<T>(false);
+        public T[] GetComponentsInChildren<T>(bool includeInactive) => __gameObject.GetComponentsInChildren<T>(includeInactive);
+        public T GetComponentInParent<T>() => __gameObject.GetComponentInParent<T>(false);
+        public T GetComponentInParent<T>(bool includeInactive) => __gameObject.GetComponentInParent<T>(includeInactive);
     }
 
     public class Behaviour : Component
     {
-        internal bool m_enabled = true;
+        internal bool __enabled = true;
         public bool enabled
         {
-            get => m_enabled;
+            get => __enabled;
             set
             {
-                if (m_enabled == value) return;
-                m_enabled = value;
-                if (this is MonoBehaviour mb && m_gameObject != null && m_gameObject.activeInHierarchy && !m_destroyed)
+                if (__enabled == value) return;
+                __enabled = value;
+                if (this is MonoBehaviour mb && __gameObject != null && __gameObject.activeInHierarchy && !__destroyed)
                 {
-                    if (value) { if (!mb.m_awoken) EngineLoop.Awaken(mb); else EngineLoop.CallMessage(mb, "OnEnable"); }
+                    if (value) { if (!mb.__awoken) EngineLoop.Awaken(mb); else EngineLoop.CallMessage(mb, "OnEnable"); }
                     else EngineLoop.CallMessage(mb, "OnDisable");
                 }
             }
         }
-        public bool isActiveAndEnabled => m_enabled && !m_destroyed && m_gameObject != null && m_gameObject.activeInHierarchy;
+        public bool isActiveAndEnabled => __enabled && !__destroyed && __gameObject != null && __gameObject.activeInHierarchy;
     }
 
     public class MonoBehaviour : Behaviour
     {
-        internal bool m_awoken, m_started;
-        internal override void ResetEngineState() { base.ResetEngineState(); m_awoken = false; m_started = false; }
+        internal bool __awoken, __started;
+        internal override void ResetEngineState() { base.ResetEngineState(); __awoken = false; __started = false; }
 
         public void Invoke(string methodName, float time) => EngineLoop.AddInvoke(this, methodName, time, -1f);
         public void InvokeRepeating(string methodName, float time, float repeatRate) => EngineLoop.AddInvoke(this, methodName, time, repeatRate);
@@ -367,8 +351,6 @@ namespace UnityEngine
         public void StopCoroutine(Coroutine routine) { if (routine != null) routine.m_stopped = true; }
         public void StopCoroutine(IEnumerator routine) => EngineLoop.StopCoroutines(this, routine);
         public void StopAllCoroutines() => EngineLoop.StopCoroutines(this, null);
-
-        public static void print(object message) => Debug.Log(message);
     }
 
     public class ScriptableObject : Object
@@ -397,37 +379,6 @@ namespace UnityEngine
         internal float m_seconds;
         public WaitForSeconds(float seconds) { m_seconds = seconds; }
     }
-    public class WaitForSecondsRealtime : CustomYieldInstruction
-    {
-        float m_until = -1f;
-        public float waitTime { get; set; }
-        public WaitForSecondsRealtime(float time) { waitTime = time; }
-        public override bool keepWaiting
-        {
-            get { if (m_until < 0f) m_until = Time.realtimeSinceStartup + waitTime; return Time.realtimeSinceStartup < m_until; }
-        }
-    }
-    public sealed class WaitForEndOfFrame : YieldInstruction { }
-    public sealed class WaitForFixedUpdate : YieldInstruction { }
-    public abstract class CustomYieldInstruction : IEnumerator
-    {
-        public abstract bool keepWaiting { get; }
-        public object Current => null;
-        public bool MoveNext() => keepWaiting;
-        public virtual void Reset() { }
-    }
-    public sealed class WaitUntil : CustomYieldInstruction
-    {
-        readonly Func<bool> m_predicate;
-        public WaitUntil(Func<bool> predicate) { m_predicate = predicate; }
-        public override bool keepWaiting => !m_predicate();
-    }
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        readonly Func<bool> m_predicate;
-        public WaitWhile(Func<bool> predicate) { m_predicate = predicate; }
-        public override bool keepWaiting => m_predicate();
-    }
 
     // ---- frame driver (host side)
     public static class EngineLoop
@@ -444,7 +395,7 @@ namespace UnityEngine
         public static void Step(float deltaTime = 0.02f)
         {
             Time.Advance(deltaTime);
-            foreach (var mb in LiveBehaviours()) if (!mb.m_started && mb.isActiveAndEnabled) RunStart(mb);
+            foreach (var mb in LiveBehaviours()) if (!mb.__started && mb.isActiveAndEnabled) RunStart(mb);
 
             foreach (var e in s_invokes.ToArray())
             {
@@ -460,11 +411,10 @@ namespace UnityEngine
 
             foreach (var s in s_scheduled.Where(s => s.due <= Time.time).ToArray()) { s_scheduled.Remove(s); s.action(); }
 
-            foreach (var co in s_coroutines.ToArray()) if (!co.m_done && co.m_wait is not WaitForEndOfFrame) Resume(co);
+            foreach (var co in s_coroutines.ToArray()) if (!co.m_done) Resume(co);
 
-            foreach (var mb in LiveBehaviours()) if (mb.isActiveAndEnabled) { if (!mb.m_started) RunStart(mb); CallMessage(mb, "Update", true); }
-            foreach (var mb in LiveBehaviours()) if (mb.isActiveAndEnabled && mb.m_started) CallMessage(mb, "LateUpdate", true);
-            foreach (var co in s_coroutines.ToArray()) if (!co.m_done && co.m_wait is WaitForEndOfFrame) Resume(co);
+            foreach (var mb in LiveBehaviours()) if (mb.isActiveAndEnabled) { if (!mb.__started) RunStart(mb); CallMessage(mb, "Update", true); }
+            foreach (var mb in LiveBehaviours()) if (mb.isActiveAndEnabled && mb.__started) CallMessage(mb, "LateUpdate", true);
             s_coroutines.RemoveAll(c => c.m_done);
             Input.EndFrame();
         }
@@ -477,20 +427,20 @@ namespace UnityEngine
 
         internal static void Register(GameObject go) => s_objects.Add(go);
         internal static void Unregister(GameObject go) => s_objects.Remove(go);
-        internal static GameObject[] AllObjects() => s_objects.Where(g => !g.m_destroyed).ToArray();
+        internal static GameObject[] AllObjects() => s_objects.Where(g => !g.__destroyed).ToArray();
 
         static List<MonoBehaviour> LiveBehaviours()
         {
             var list = new List<MonoBehaviour>();
             foreach (var go in s_objects.ToArray())
-                if (!go.m_destroyed && go.activeInHierarchy)
-                    foreach (var c in go.m_components.ToArray()) if (c is MonoBehaviour mb && !mb.m_destroyed) list.Add(mb);
+                if (!go.__destroyed && go.activeInHierarchy)
+                    foreach (var c in go.m_components.ToArray()) if (c is MonoBehaviour mb && !mb.__destroyed) list.Add(mb);
             return list;
         }
 
         static void RunStart(MonoBehaviour mb)
         {
-            mb.m_started = true;
+            mb.__started = true;
             var m = Find(mb.GetType(), "Start");
             if (m == null) return;
             object r = Call(mb, m);
@@ -523,19 +473,19 @@ namespace UnityEngine
 
         internal static void Awaken(MonoBehaviour mb)
         {
-            if (!mb.m_awoken) { mb.m_awoken = true; CallMessage(mb, "Awake"); }
-            if (mb.m_enabled && !mb.m_destroyed && mb.m_gameObject != null && mb.m_gameObject.activeInHierarchy) CallMessage(mb, "OnEnable");
+            if (!mb.__awoken) { mb.__awoken = true; CallMessage(mb, "Awake"); }
+            if (mb.__enabled && !mb.__destroyed && mb.__gameObject != null && mb.__gameObject.activeInHierarchy) CallMessage(mb, "OnEnable");
         }
 
         // Runs Awake/OnEnable for behaviours of a tree that just became active in the hierarchy.
         internal static void ActivateTree(GameObject go, bool _)
         {
-            if (go.m_destroyed || !go.activeInHierarchy) return;
+            if (go.__destroyed || !go.activeInHierarchy) return;
             foreach (var c in go.m_components.ToArray())
-                if (c is MonoBehaviour mb && !mb.m_destroyed && go.activeInHierarchy)
+                if (c is MonoBehaviour mb && !mb.__destroyed && go.activeInHierarchy)
                 {
-                    if (!mb.m_awoken) Awaken(mb);
-                    else if (mb.m_enabled) CallMessage(mb, "OnEnable");
+                    if (!mb.__awoken) Awaken(mb);
+                    else if (mb.__enabled) CallMessage(mb, "OnEnable");
                 }
             foreach (var ch in go.transform.m_children.ToArray()) if (ch.gameObject.m_activeSelf) ActivateTree(ch.gameObject, false);
         }
@@ -545,20 +495,20 @@ namespace UnityEngine
             if (!go.m_activeSelf) return;
             foreach (var ch in go.transform.m_children.ToArray()) DeactivateTree(ch.gameObject);
             foreach (var c in go.m_components.ToArray())
-                if (c is MonoBehaviour mb && !mb.m_destroyed)
+                if (c is MonoBehaviour mb && !mb.__destroyed)
                 {
                     StopCoroutines(mb, null);
-                    if (mb.m_awoken && mb.m_enabled) CallMessage(mb, "OnDisable");
+                    if (mb.__awoken && mb.__enabled) CallMessage(mb, "OnDisable");
                 }
         }
 
         internal static void DisableAndDestroy(Behaviour b, bool active)
         {
-            if (b.m_destroyed || !(b is MonoBehaviour mb)) return;
-            if (active && mb.m_awoken && mb.m_enabled) CallMessage(mb, "OnDisable");
+            if (b.__destroyed || !(b is MonoBehaviour mb)) return;
+            if (active && mb.__awoken && mb.__enabled) CallMessage(mb, "OnDisable");
             StopCoroutines(mb, null);
             CancelInvokes(mb, null);
-            if (mb.m_awoken) CallMessage(mb, "OnDestroy");
+            if (mb.__awoken) CallMessage(mb, "OnDestroy");
         }
 
         internal static void Schedule(float due, Action action) => s_scheduled.Add((due, action));
@@ -587,16 +537,15 @@ namespace UnityEngine
             foreach (var co in s_coroutines) if (co.m_owner == (object)owner && (routine == null || co.m_routine == routine)) co.m_stopped = true;
         }
 
-        sealed class TimedWait { public float due; public bool realtime; }
+        sealed class TimedWait { public float due; }
 
         static void Resume(Coroutine co)
         {
             if (co.m_stopped || !co.m_owner || !co.m_owner.gameObject.activeInHierarchy) { co.m_done = true; return; }
             switch (co.m_wait)
             {
-                case TimedWait w: if ((w.realtime ? Time.realtimeSinceStartup : Time.time) < w.due) return; break;
+                case TimedWait w: if (Time.time < w.due) return; break;
                 case Coroutine inner: if (!inner.m_done) return; break;
-                case CustomYieldInstruction c: if (c.keepWaiting) return; break;
             }
             co.m_wait = null;
             bool more;
@@ -605,7 +554,7 @@ namespace UnityEngine
             if (!more) { co.m_done = true; return; }
             object y = co.m_routine.Current;
             if (y is WaitForSeconds ws) co.m_wait = new TimedWait { due = Time.time + ws.m_seconds };
-            else if (y is IEnumerator e && !(y is CustomYieldInstruction)) co.m_wait = StartCoroutine(co.m_owner, e);
+            else if (y is IEnumerator e) co.m_wait = StartCoroutine(co.m_owner, e);
             else co.m_wait = y;
         }
     }
@@ -617,11 +566,9 @@ namespace UnityEngine
         public static float unscaledTime { get; private set; }
         public static float unscaledDeltaTime { get; private set; }
         public static float realtimeSinceStartup { get; private set; }
-        public static float timeSinceLevelLoad => time;
         public static int frameCount { get; private set; }
         public static float timeScale { get; set; } = 1f;
         public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float fixedTime => time;
         internal static void Advance(float dt)
         {
             frameCount++;
@@ -654,74 +601,54 @@ namespace UnityEngine
     // Input state is simulated by the host (see the file header); nothing reads a real device.
     public static class Input
     {
-        static readonly HashSet<KeyCode> s_held = new HashSet<KeyCode>(), s_down = new HashSet<KeyCode>(),
-            s_up = new HashSet<KeyCode>(), s_pressOnce = new HashSet<KeyCode>(), s_releaseNext = new HashSet<KeyCode>();
+        static readonly HashSet<KeyCode> s_held = new HashSet<KeyCode>(), s_down = new HashSet<KeyCode>(), s_once = new HashSet<KeyCode>();
 
         public static bool GetKey(KeyCode key) => s_held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => s_down.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => s_up.Contains(key);
-        public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
-        public static bool anyKey => s_held.Count > 0;
-        public static bool anyKeyDown => s_down.Count > 0;
         public static Vector3 mousePosition => SimulatedMousePosition;
         public static Vector2 mouseScrollDelta => SimulatedScrollDelta;
 
         // ---- host side
         public static Vector3 SimulatedMousePosition { get; set; }
         public static Vector2 SimulatedScrollDelta { get; set; }
-        /// <summary>Presses the key now: it is down and held until the end of the next Step (or until ReleaseKey when hold is true).</summary>
+        /// <summary>Presses the key now: GetKeyDown and GetKey are true until the end of the next Step;
+        /// with hold, GetKey stays true until ReleaseKey.</summary>
         public static void SimulateKey(KeyCode key, bool hold = false)
         {
             if (!s_held.Contains(key)) s_down.Add(key);
             s_held.Add(key);
-            if (hold) s_pressOnce.Remove(key); else s_pressOnce.Add(key);
+            if (hold) s_once.Remove(key); else s_once.Add(key);
         }
-        /// <summary>Releases a held key: GetKeyUp is true until the end of the next Step.</summary>
-        public static void ReleaseKey(KeyCode key) { if (s_held.Remove(key)) s_up.Add(key); s_pressOnce.Remove(key); }
+        public static void ReleaseKey(KeyCode key) { s_held.Remove(key); s_once.Remove(key); }
         internal static void EndFrame()
         {
-            s_down.Clear(); s_up.Clear();
-            foreach (var k in s_pressOnce) { s_held.Remove(k); s_releaseNext.Add(k); }
-            s_pressOnce.Clear();
-            foreach (var k in s_releaseNext) s_up.Add(k);
-            s_releaseNext.Clear();
+            s_down.Clear();
+            foreach (var k in s_once) s_held.Remove(k);
+            s_once.Clear();
             SimulatedScrollDelta = Vector2.zero;
         }
     }
 
     public static class Screen
     {
-        public static int width { get; private set; } = 1920;
-        public static int height { get; private set; } = 1080;
-        public static void SetResolution(int w, int h, bool fullscreen) { width = w; height = h; }
+        public static int width => 1920;
+        public static int height => 1080;
     }
 
     public enum CursorLockMode { None, Locked, Confined }
-
-    public enum RuntimePlatform { WindowsPlayer = 2, LinuxPlayer = 13, OSXPlayer = 1, WindowsServer = 46, LinuxServer = 45 }
 
     public static class Application
     {
         // The stand-in plays a client with a window, so the mod's visual paths run.
         public static bool isBatchMode => false;
-        public static RuntimePlatform platform => RuntimePlatform.LinuxPlayer;
-        public static string persistentDataPath => System.IO.Path.Combine(System.IO.Path.GetTempPath(), "engine-persistent");
-        public static string version => "1.0";
-        public static bool isPlaying => true;
-        public static event Action quitting;
-        public static void Quit() => quitting?.Invoke();
     }
-
-    public enum LogType { Error, Assert, Warning, Log, Exception }
 
     public static class Debug
     {
-        public static void Log(object message) => Console.WriteLine(message);
-        public static void LogWarning(object message) => Console.WriteLine("Warning: " + message);
-        public static void LogError(object message) => Console.Error.WriteLine("Error: " + message);
-        public static void LogException(Exception exception) => Console.Error.WriteLine("Exception: " + exception);
+        public static void Log(object message) => global::System.Console.WriteLine(message);
+        public static void LogWarning(object message) => global::System.Console.WriteLine("Warning: " + message);
+        public static void LogError(object message) => global::System.Console.Error.WriteLine("Error: " + message);
+        public static void LogException(Exception exception) => global::System.Console.Error.WriteLine("Exception: " + exception);
     }
 
     public static class SystemInfo
@@ -741,22 +668,17 @@ namespace UnityEngine.Rendering
     public enum GraphicsDeviceType { Direct3D11 = 2, Null = 4, OpenGLES3 = 11, Metal = 16, OpenGLCore = 17, Direct3D12 = 18, Vulkan = 21 }
 }
 
-namespace UnityEngine.SceneManagement
-{
-    public struct Scene
-    {
-        public string name => "main";
-        public bool IsValid() => true;
-        public bool isLoaded => true;
-    }
-    public enum LoadSceneMode { Single, Additive }
-    public static class SceneManager
-    {
-        public static Scene GetActiveScene() => new Scene();
-        public static event Action<Scene, LoadSceneMode> sceneLoaded;
-        public static event Action<Scene> sceneUnloaded;
-        internal static void RaiseLoaded() { sceneLoaded?.Invoke(new Scene(), LoadSceneMode.Single); sceneUnloaded?.Invoke(new Scene()); }
-    }
-}
+namespace UnityEngine.SceneManagement { }
 
 namespace UnityEngine.AI { }
+
+// The mod imports these engine namespaces without calling into them; one type each keeps the imports valid.
+namespace UnityEngine.SceneManagement
+{
+    public static class SceneManager { }
+}
+
+namespace UnityEngine.AI
+{
+    public class NavMeshAgent : Behaviour { }
+}
