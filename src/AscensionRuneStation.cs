@@ -783,7 +783,7 @@ namespace VikingsAscension
             // An empty blocker enables the button with no tooltip. Otherwise the button is
             // disabled and the localized blocker becomes its tooltip.
             gui.m_craftButton.interactable = blocker.Length == 0;
-            gui.m_craftButton.GetComponentInChildren<TMP_Text>().text = AscensionKit.L(label);
+            gui.m_craftButton.GetComponentInChildren<TMP_Text>(true).text = AscensionKit.L(label);
             gui.m_craftButton.GetComponent<UITooltip>().m_text = blocker.Length == 0 ? "" : AscensionKit.L(blocker);
         }
 

@@ -409,6 +409,15 @@ public class CraftingStation : MonoBehaviour
     public float m_useDistance = 2f;
     public int GetLevel(bool checkExtensions = true) => m_level;
     public bool InUseDistance(Humanoid human) => Vector3.Distance(human.transform.position, transform.position) < m_useDistance;
+
+    // Using the station: the player works at it and the inventory opens on its crafting panel.
+    public bool Interact(Humanoid user, bool repeat, bool alt)
+    {
+        if (repeat || !(user is Player player) || !InUseDistance(player)) return false;
+        player.m_currentStation = this;
+        if (InventoryGui.instance) InventoryGui.instance.Show(null);
+        return true;
+    }
 }
 
 public class DropTable

@@ -4,7 +4,9 @@
 // (IsServer true, not dedicated) and creates ZRoutedRpc.instance and ZDOMan.instance. The host
 // side may add peers for simulated remote players: build a ZNetPeer(socket, false) with its own
 // ISocket, set m_uid (non-zero = ready), m_playerName, m_characterID, then call
-// ZNet.instance.OnNewConnection(peer); fill ZNet.instance.m_players for the player list.
+// ZNet.instance.OnNewConnection(peer); fill ZNet.instance.m_players for the player list. A peer's
+// character ZDO is made with ZDOMan.CreateNewZDO(new ZDOID(peer uid, n), ..) and its object built
+// with ZNetView.m_useInitZDO/m_initZDO set, as ZNetScene does for remote objects.
 // - ZRpc.Invoke delivers to the handlers registered on that same ZRpc (a loop-back), after the
 //   arguments were written into and read back from a ZPackage.
 // - ZRoutedRpc.InvokeRoutedRPC serializes the arguments; a call for Everybody, the local id or
@@ -638,6 +640,15 @@ public class ZDOMan
         return zdo;
     }
 
+    /// <summary>A ZDO under a given id, as one received from another machine (the host's simulated peers' characters).</summary>
+    public ZDO CreateNewZDO(ZDOID uid, Vector3 position, int prefabHashIn = 0)
+    {
+        var zdo = new ZDO(uid, position);
+        zdo.SetPrefab(prefabHashIn);
+        m_objectsByID[uid] = zdo;
+        return zdo;
+    }
+
     public ZDO GetZDO(ZDOID id) => id.IsNone() ? null : m_objectsByID.TryGetValue(id, out ZDO zdo) ? zdo : null;
 
     public void DestroyZDO(ZDO zdo) => m_objectsByID.Remove(zdo.m_uid);
@@ -659,9 +670,14 @@ public class ZNetView : MonoBehaviour
     private static uint s_standaloneIds = 1U;
     private readonly Dictionary<string, Action<long, object[]>> m_functions = new Dictionary<string, Action<long, object[]>>();
 
+    /// <summary>Set before creating an object for an existing ZDO (as ZNetScene does for a remote object); Awake takes it.</summary>
+    public static bool m_useInitZDO;
+    public static ZDO m_initZDO;
+
     private void Awake()
     {
         int prefab = Utils.GetPrefabName(gameObject.name).GetStableHashCode();
+        if (m_useInitZDO && m_initZDO != null) { m_zdo = m_initZDO; m_initZDO = null; m_useInitZDO = false; return; }
         m_zdo = ZDOMan.instance != null
             ? ZDOMan.instance.CreateNewZDO(transform.position, prefab)
             : new ZDO(new ZDOID(ZNet.GetUID(), 0x80000000U + s_standaloneIds++), transform.position);

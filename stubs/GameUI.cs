@@ -146,6 +146,10 @@ public class InventoryGui : MonoBehaviour
 
     public bool InUpradeTab() => m_tabUpgrade && !m_tabUpgrade.interactable;
 
+    // The panel's two tabs (wired to the tab buttons by the game's panel): the pressed tab becomes current.
+    public void OnTabCraftPressed() { m_tabCraft.interactable = false; m_tabUpgrade.interactable = true; UpdateCraftingPanel(); }
+    public void OnTabUpgradePressed() { m_tabCraft.interactable = true; m_tabUpgrade.interactable = false; UpdateCraftingPanel(); }
+
     /// <summary>Shows the selected recipe's name and description and runs the craft timer.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void UpdateRecipe(Player player, float dt)

@@ -123,6 +123,9 @@ public class Destructible : MonoBehaviour
     public float m_health = 1f;
     public bool m_destroyed;
 
+    // As the game's prefab wakes: hits arrive as the object's "RPC_Damage" network call.
+    private void Awake() { m_nview = GetComponent<ZNetView>(); if (m_nview && m_nview.GetZDO() != null) m_nview.Register<HitData>("RPC_Damage", RPC_Damage); }
+
     /// <summary>Takes the hit's total damage and breaks at zero health.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void RPC_Damage(long sender, HitData hit)
@@ -146,6 +149,9 @@ public class TreeBase : MonoBehaviour
     public ZNetView m_nview;
     public float m_health = 1f;
 
+    // As the game's prefab wakes: hits arrive as the object's "RPC_Damage" network call.
+    private void Awake() { m_nview = GetComponent<ZNetView>(); if (m_nview && m_nview.GetZDO() != null) m_nview.Register<HitData>("RPC_Damage", RPC_Damage); }
+
     /// <summary>Health lives in the tree's ZDO (falling back to m_health); the tree falls at zero.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void RPC_Damage(long sender, HitData hit)
@@ -164,6 +170,9 @@ public class TreeLog : MonoBehaviour
 {
     public ZNetView m_nview;
     public float m_health = 1f;
+
+    // As the game's prefab wakes: hits arrive as the object's "RPC_Damage" network call.
+    private void Awake() { m_nview = GetComponent<ZNetView>(); if (m_nview && m_nview.GetZDO() != null) m_nview.Register<HitData>("RPC_Damage", RPC_Damage); }
 
     /// <summary>Health lives in the log's ZDO (falling back to m_health); the log breaks at zero.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -193,6 +202,9 @@ public class MineRock : MonoBehaviour
     public GameObject m_areaRoot;
     public ZNetView m_nview;
     private Transform[] m_hitAreas;
+
+    // As the game's prefab wakes: hits arrive as the object's "Hit" network call (hit, area index).
+    private void Awake() { m_nview = GetComponent<ZNetView>(); if (m_nview && m_nview.GetZDO() != null) m_nview.Register<HitData, int>("Hit", RPC_Hit); }
 
     public float GetHealth() => m_health;
 
@@ -280,6 +292,9 @@ public class Pickable : MonoBehaviour
     public bool m_picked;
     public ZNetView m_nview;
 
+    // As the game's prefab wakes: a pick arrives as the object's "RPC_Pick" network call (bonus).
+    private void Awake() { m_nview = GetComponent<ZNetView>(); if (m_nview && m_nview.GetZDO() != null) m_nview.Register<int>("RPC_Pick", RPC_Pick); }
+
     /// <summary>Drops the item next to the plant and marks it picked.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void RPC_Pick(long sender, int bonus)
@@ -294,6 +309,9 @@ public class Fish : MonoBehaviour
 {
     public GameObject m_pickupItem;
     public ZNetView m_nview;
+
+    // As the game's prefab wakes: a pickup arrives as the object's "RPC_Pickup" network call.
+    private void Awake() { m_nview = GetComponent<ZNetView>(); if (m_nview && m_nview.GetZDO() != null) m_nview.Register("RPC_Pickup", RPC_Pickup); }
 
     /// <summary>Gives the local player the fish's item, then removes the fish.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]

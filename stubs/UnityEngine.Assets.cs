@@ -87,7 +87,8 @@ namespace UnityEngine
     }
 
     // Holds named assets. LoadFromMemory only accepts data produced by BuildFromAssets (the host's way to
-    // hand the mod a bundle); any other bytes are not a bundle and give null, as in the engine.
+    // hand the mod a bundle) or a bundle file "UnityFS-standin:<name>" whose assets the host supplies
+    // with Supply; any other bytes are not a bundle and give null, as in the engine.
     public class AssetBundle : Object
     {
         static readonly Dictionary<string, AssetBundle> s_built = new Dictionary<string, AssetBundle>();
@@ -97,7 +98,24 @@ namespace UnityEngine
         {
             if (binary == null) return null;
             string key = Convert.ToBase64String(binary);
-            return s_built.TryGetValue(key, out var b) && b ? b : null;
+            if (s_built.TryGetValue(key, out var b) && b) return b;
+            // A bundle file shipped with a mod holds only its header "UnityFS-standin:<name>"; its assets
+            // are the ones the host supplies under that name with Supply (before or after the load).
+            string text = System.Text.Encoding.UTF8.GetString(binary).Trim();
+            const string header = "UnityFS-standin:";
+            return text.StartsWith(header) && text.IndexOf(':', header.Length) < 0 ? Named(text.Substring(header.Length)) : null;
+        }
+        static readonly Dictionary<string, AssetBundle> s_named = new Dictionary<string, AssetBundle>();
+        static AssetBundle Named(string bundleName)
+        {
+            if (!s_named.TryGetValue(bundleName, out var b) || !b) s_named[bundleName] = b = new AssetBundle { name = bundleName };
+            return b;
+        }
+        /// <summary>Host side: adds assets to the named bundle whose file is "UnityFS-standin:<name>".</summary>
+        public static void Supply(string bundleName, params Object[] assets)
+        {
+            var b = Named(bundleName);
+            foreach (var a in assets) b.m_assets[a.name] = a;
         }
         /// <summary>Host side: registers assets and returns the bytes that LoadFromMemory turns back into this bundle.</summary>
         public static byte[] BuildFromAssets(string bundleName, params Object[] assets)

@@ -1,9 +1,6 @@
-// The host's part for the tests: the game's singletons and the plug-in, started once per test run.
+// The tests start the game and the plug-in once per run, through the example's host part.
 using System;
 using System.IO;
-using BepInEx;
-using UnityEngine;
-using VikingsAscension;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -14,21 +11,6 @@ internal static class Host
 {
     private static AscensionPlugin _plugin;
 
-    internal static AscensionPlugin Start()
-    {
-        if (_plugin) return _plugin;
-        Paths.ConfigPath = Path.Combine(Path.GetTempPath(), "va-tests-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(Paths.ConfigPath);
-        new GameObject("_NetworkRoot").AddComponent<ZNet>();
-        new GameObject("_ZNetScene").AddComponent<ZNetScene>();
-        new GameObject("_GameMain").AddComponent<Game>();
-        new GameObject("ObjectDB").AddComponent<ObjectDB>();
-        new GameObject("Hud").AddComponent<Hud>();
-        new GameObject("InventoryGui").AddComponent<InventoryGui>();
-        new GameObject("Chat").AddComponent<Chat>();
-        new GameObject("Minimap").AddComponent<Minimap>();
-        new GameObject("MessageHud").AddComponent<MessageHud>();
-        _plugin = new GameObject("BepInEx_Manager").AddComponent<AscensionPlugin>();
-        return _plugin;
-    }
+    internal static AscensionPlugin Start() =>
+        _plugin ? _plugin : _plugin = GameHost.Start(Path.Combine(Path.GetTempPath(), "va-tests-" + Guid.NewGuid().ToString("N")));
 }

@@ -1,0 +1,37 @@
+// The host's part shared by the example and the tests: the game's singletons, then the plug-in
+// created as the plug-in host creates it (a GameObject with the AscensionPlugin component, so
+// Awake runs with its config under the given folder), and the local player spawned.
+using BepInEx;
+using UnityEngine;
+using VikingsAscension;
+
+public static class GameHost
+{
+    public static AscensionPlugin Start(string configPath)
+    {
+        Paths.ConfigPath = configPath;
+        System.IO.Directory.CreateDirectory(configPath);
+        // The game's world: network, scene, item database and the HUD the mod draws on.
+        new GameObject("_NetworkRoot").AddComponent<ZNet>();
+        new GameObject("_ZNetScene").AddComponent<ZNetScene>();
+        new GameObject("_GameMain").AddComponent<Game>();
+        new GameObject("ObjectDB").AddComponent<ObjectDB>();
+        new GameObject("Hud").AddComponent<Hud>();
+        new GameObject("InventoryGui").AddComponent<InventoryGui>();
+        new GameObject("Chat").AddComponent<Chat>();
+        new GameObject("Minimap").AddComponent<Minimap>();
+        new GameObject("MessageHud").AddComponent<MessageHud>();
+        return new GameObject("BepInEx_Manager").AddComponent<AscensionPlugin>();
+    }
+
+    /// <summary>The local player joins: its object is built as the game's prefab is, then it spawns.</summary>
+    public static Player SpawnPlayer()
+    {
+        var playerObject = new GameObject("Player");
+        playerObject.AddComponent<ZNetView>();
+        var player = playerObject.AddComponent<Player>();
+        Player.m_localPlayer = player;
+        player.OnSpawned(false);
+        return player;
+    }
+}

@@ -1,0 +1,423 @@
+// The host's part for the guilds: this process is the listen host with the local player; a second
+// member joins as a simulated peer (its own socket, character ZDO and player object). Commands go
+// through AscensionGuilds.Send (local) or the peer's RPCs (remote), the engine is stepped so the
+// plug-in's TickServices runs, and what changed is printed.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using UnityEngine;
+using VikingsAscension;
+
+internal static class GuildJobs
+{
+    internal static void Run(Player player)
+    {
+        System.Console.WriteLine("-- Guilds --");
+        GuildHost.Enter("World");
+        var bjorn = GuildHost.AddPeer("Bjorn", 2002L, "76561190000000002");
+        EngineLoop.Run(2.1f);
+
+        // 1. Commands through AscensionGuilds.Send (Astrid, the host) and Bjorn's RPCs (a client).
+        GuildHost.Send("create", name: "  ");
+        System.Console.WriteLine($"create with an empty name -> {GuildHost.LastStatus}");
+        GuildHost.Send("create", name: "Wolves", icon: "shield_03", color: "3366CC", flag: true);
+        System.Console.WriteLine($"create Wolves -> {GuildHost.LastStatus}; own guild {AscensionGuilds.Own?.Name}, {GuildHost.Members()}");
+        GuildHost.Send("edit", name: "Wolves", icon: "shield_03", color: "3366CC", flag: true, text: "Hunters of the north");
+        System.Console.WriteLine($"edit description -> {GuildHost.LastStatus}: \"{AscensionGuilds.Own.Description}\"");
+        System.Console.WriteLine($"Bjorn creates Crows -> {bjorn.Send("create", name: "Crows", icon: "shield_07", color: "222222")}; guilds: {GuildHost.GuildNames()}");
+        System.Console.WriteLine($"Bjorn leaves Crows as sole leader (disband) -> {bjorn.Send("leave")}; guilds: {GuildHost.GuildNames()}");
+        GuildHost.Send("invite", target: bjorn.MemberId);
+        System.Console.WriteLine($"invite Bjorn -> {GuildHost.LastStatus}; Bjorn's events: {string.Join(", ", bjorn.Events)}");
+        System.Console.WriteLine($"Bjorn declines -> {bjorn.Send("declineinvite")}");
+        System.Console.WriteLine($"Bjorn applies to Wolves -> {bjorn.Send("apply", target: AscensionGuilds.Own.Id)}; applications: {AscensionGuilds.PendingApplications}");
+        GuildHost.Send("accept", target: AscensionGuilds.Own.Applications[0].Id);
+        System.Console.WriteLine($"accept Bjorn's application -> {GuildHost.LastStatus}; {GuildHost.Members()}");
+        GuildHost.Send("promote", target: bjorn.MemberId);
+        GuildHost.Send("promote", target: bjorn.MemberId);
+        System.Console.WriteLine($"promote Bjorn twice -> {GuildHost.LastStatus}; {GuildHost.Members()}");
+        GuildHost.Send("demote", target: bjorn.MemberId);
+        System.Console.WriteLine($"demote Bjorn -> {GuildHost.LastStatus}; {GuildHost.Members()}");
+        System.Console.WriteLine($"Bjorn (Veteran) kicks Astrid -> {bjorn.Send("kick", target: AscensionGuilds.Snapshot.Self)}");
+        GuildHost.Send("leave");
+        System.Console.WriteLine($"Astrid leaves while leading others -> {GuildHost.LastStatus}");
+        GuildHost.Send("kick", target: bjorn.MemberId);
+        System.Console.WriteLine($"kick Bjorn -> {GuildHost.LastStatus}; {GuildHost.Members()}");
+        System.Console.WriteLine($"Bjorn creates Ravens -> {bjorn.Send("create", name: "Ravens", icon: "shield_07", color: "AA2222", flag: true)}");
+        GuildHost.Send("invite", target: bjorn.MemberId);
+        System.Console.WriteLine($"invite Bjorn, who leads Ravens -> {GuildHost.LastStatus}");
+        // Bjorn leaves Ravens to rejoin Wolves through an invitation, then Ravens is created again by him later.
+        bjorn.Send("leave");
+        GuildHost.Send("invite", target: bjorn.MemberId);
+        System.Console.WriteLine($"Bjorn leaves Ravens, is invited -> {GuildHost.LastStatus}, accepts -> {bjorn.Send("acceptinvite", target: AscensionGuilds.Own.Id)}; {GuildHost.Members()}");
+        GuildHost.Send("create", name: "Ravens", icon: "shield_07", color: "AA2222");
+        System.Console.WriteLine($"Astrid, in a guild, creates another -> {GuildHost.LastStatus}");
+        var carl = GuildHost.AddPeer("Carl", 3003L, "76561190000000003");
+        EngineLoop.Run(2.1f);
+        System.Console.WriteLine($"Carl creates wolves (name taken) -> {carl.Send("create", name: "wolves")}");
+        System.Console.WriteLine($"Carl creates Ravens -> {carl.Send("create", name: "Ravens", icon: "shield_07", color: "AA2222", flag: true)}; guilds: {GuildHost.GuildNames()}");
+
+        // Saved per world and reloaded: another world has its own folder, coming back reloads the files.
+        string folder = Path.Combine(AscensionPlugin.GuildDirectory, GuildFiles.Clean(ZNet.instance.GetWorldName()));
+        foreach (string file in Directory.GetFiles(folder, "*.yml"))
+            System.Console.WriteLine($"{Path.GetFileName(file)}: {string.Join(" | ", File.ReadAllLines(file).Where(l => l.StartsWith("name:") || l.StartsWith("- id:") || l.TrimStart().StartsWith("rank:")))}");
+        ZNet.instance.m_worldName = "Other World";
+        ZNet.instance.m_worldUID = "Other World".GetStableHashCode();
+        EngineLoop.Run(2.1f);
+        System.Console.WriteLine($"world 'Other World': guilds [{GuildHost.GuildNames()}], own {AscensionGuilds.Own?.Name ?? "none"}");
+        ZNet.instance.m_worldName = "World";
+        ZNet.instance.m_worldUID = "World".GetStableHashCode();
+        EngineLoop.Run(2.1f);
+        System.Console.WriteLine($"back to 'World': guilds [{GuildHost.GuildNames()}] reloaded from {Directory.GetFiles(folder).Length} file(s), own {AscensionGuilds.Own?.Name}, {GuildHost.Members()}");
+
+        // 2. Snapshots: the public registry in the ServerSync value, the catalog built from it, and
+        // the private snapshot sent to Bjorn, resent until he acknowledges it.
+        var entries = GuildHost.SyncedEntries();
+        System.Console.WriteLine($"synced GuildEntries: {entries.Count} entries ({string.Join(", ", entries.Keys.Where(k => k.StartsWith("$")))} + {entries.Keys.Count(k => !k.StartsWith("$"))} guilds)");
+        foreach (GuildSummary g in AscensionGuilds.Catalog.Values)
+            System.Console.WriteLine($"catalog: {g.Name} leader {g.Leader}, {g.MemberCount} members, {g.OnlineCount} online, recruiting {g.Recruiting}");
+        bjorn.Acknowledge = false;
+        int before = bjorn.Snapshots.Count;
+        GuildHost.Send("share_position", flag: true);
+        System.Console.WriteLine($"share_position -> {GuildHost.LastStatus}; snapshot sent to Bjorn, not acknowledged ({bjorn.Snapshots.Count - before})");
+        bjorn.Acknowledge = true;
+        System.Threading.Thread.Sleep(4100);
+        EngineLoop.Run(2.1f);
+        int resent = bjorn.Snapshots.Count;
+        EngineLoop.Run(4.2f);
+        System.Console.WriteLine($"4 s later it is resent ({resent - before} sends) and acknowledged, then no more ({bjorn.Snapshots.Count - resent}); Bjorn's snapshot: guild {GuildHost.Field(bjorn.Snapshots.Last(), "guild")}");
+
+        // 3. The guild window's tabs, clicked as the player clicks them.
+        AscensionGuildWindow.Open();
+        EngineLoop.Run(1f);
+        foreach (string button in new[] { "$va_g_catalog", "$va_g_view", "$va_g_my_guild", "$va_g_edit", "$va_g_quests" })
+        {
+            GuildWindowHost.Click(button);
+            EngineLoop.Step();
+            System.Console.WriteLine($"window [{button}] -> {GuildWindowHost.Heading}: {GuildWindowHost.Text(3)}");
+        }
+
+        // 4. Quests: started from the quests tab, counted from boar kills, completed for points.
+        GuildWindowHost.Click("$va_g_quest_start");
+        EngineLoop.Step();
+        System.Console.WriteLine($"quest start -> {GuildHost.LastStatus}; {GuildHost.Quests()}");
+        for (int i = 0; i < 20; i++) GuildHost.Kill(player, "Boar");
+        EngineLoop.Run(2.1f);
+        System.Console.WriteLine($"20 boars killed -> {GuildHost.Quests()}; Wolves points {AscensionGuilds.Own.Points}; message: {MessageHud.instance.m_msgQeue.LastOrDefault()?.m_text.Replace("\n", " ")}");
+        GuildHost.Send("quest_start", target: "boar_hunt");
+        System.Console.WriteLine($"start boar_hunt again -> {GuildHost.LastStatus}");
+
+        // 5. Guild chat: "g <text>" typed in the console.
+        var console = Console.instance ? Console.instance : new GameObject("Console").AddComponent<Console>();
+        console.TryRunCommand("g Meet at the longhouse");
+        EngineLoop.Step();
+        System.Console.WriteLine($"console 'g Meet at the longhouse' -> chat: {Chat.instance.m_chatBuffer.LastOrDefault()}; routed to Bjorn: {bjorn.Net.m_routedRpcs.Count(r => r.m_methodHash == "VAsc_Guild_ChatMessage".GetStableHashCode())}");
+        console.TryRunCommand("g");
+        System.Console.WriteLine($"console 'g' -> {console.m_chatBuffer.LastOrDefault()}");
+
+        // 6. HUD and map: the leader turns the HUD on, Bjorn reports his health, Astrid pings with Shift held.
+        GuildHost.Send("show_hud", flag: true);
+        bjorn.Heartbeat(80f, 120f);
+        EngineLoop.Run(2.1f);
+        System.Console.WriteLine($"guild HUD: {GuildHost.HudRows()}");
+        Input.SimulateKey(KeyCode.LeftShift, true);
+        Chat.instance.SendPing(new Vector3(40f, 0f, 60f));
+        Input.ReleaseKey(KeyCode.LeftShift);
+        EngineLoop.Step();
+        System.Console.WriteLine($"guild ping -> world text '{Chat.instance.m_worldTexts.LastOrDefault()?.m_name}' (also routed to Bjorn: {bjorn.Net.m_routedRpcs.Count(r => r.m_methodHash == "VAsc_Guild_MapPing".GetStableHashCode())}); {GuildHost.Pins()}");
+        System.Console.WriteLine($"name tag above Bjorn: {GuildHost.NameTag(bjorn.Character)}");
+
+        // 7. Friendly fire: Bjorn hits Astrid.
+        float health = player.GetHealth();
+        GuildHost.Hit(bjorn.Character, player, 15f);
+        System.Console.WriteLine($"Bjorn hits guildmate Astrid for 15 -> health {health} -> {player.GetHealth()}");
+        GuildHost.AreaHit(bjorn.Character, player, 5f);
+        System.Console.WriteLine($"Bjorn's area attack (hits friends) for 5 -> health {player.GetHealth()}");
+        AscensionPlugin.GuildFriendlyFire.Value = true;
+        GuildHost.Hit(bjorn.Character, player, 15f);
+        AscensionPlugin.GuildFriendlyFire.Value = false;
+        System.Console.WriteLine($"with FriendlyFire on -> health {player.GetHealth()}");
+
+        // 8. The public API the marketplace add-on calls.
+        System.Console.WriteLine($"API: level {AscensionAPI.AscensionGetLevel()}, guild id {AscensionAPI.AscensionGetOwnGuildId()} (= {AscensionGuilds.NumericId(AscensionGuilds.Own?.Id)}), " +
+            $"add 250 xp -> {AscensionAPI.AscensionAddExperience(250)}, add 2 levels -> {AscensionAPI.AscensionAddLevel(2)}");
+
+        // Leadership passes to Bjorn, Astrid leaves and joins Ravens through Carl's invitation (invites tab).
+        GuildHost.Send("transfer", target: bjorn.MemberId);
+        GuildHost.Send("leave");
+        System.Console.WriteLine($"transfer to Bjorn, leave -> {GuildHost.LastStatus}; own guild {AscensionGuilds.Own?.Name ?? "none"}");
+        System.Console.WriteLine($"Carl invites Astrid -> {carl.Send("invite", target: AscensionGuilds.Snapshot.Self)}");
+        EngineLoop.Step();
+        GuildWindowHost.Click("$va_g_invitations (1)");
+        EngineLoop.Step();
+        System.Console.WriteLine($"window [invitations] -> {GuildWindowHost.Heading}: {GuildWindowHost.Text(2)}");
+        GuildWindowHost.Click("$va_g_accept");
+        EngineLoop.Step();
+        System.Console.WriteLine($"accept in the window -> {GuildHost.LastStatus}; own guild {AscensionGuilds.Own?.Name}, {GuildHost.Members()}");
+        AscensionGuildWindow.Close();
+        foreach (string file in Directory.GetFiles(folder, "*.yml"))
+            System.Console.WriteLine($"{Path.GetFileName(file)}: {string.Join(" | ", File.ReadAllLines(file).Where(l => l.StartsWith("name:") || l.TrimStart().StartsWith("name:") || l.TrimStart().StartsWith("rank:") || l.StartsWith("points:")))}");
+    }
+}
+
+/// <summary>The guild window as the player sees it: its heading, its body texts and its buttons.</summary>
+public static class GuildWindowHost
+{
+    private static T Field<T>(string name) => (T)typeof(AscensionGuildWindow).GetField(name,
+        System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.GetValue(null);
+
+    public static string Heading => Field<TMPro.TMP_Text>("_heading")?.text ?? "";
+
+    /// <summary>The first texts of the body, rich-text tags removed.</summary>
+    public static string Text(int count) => string.Join(" / ", Field<RectTransform>("_body").GetComponentsInChildren<TMPro.TMP_Text>()
+        .Where(t => t.gameObject.activeInHierarchy && t.text.Length > 0).Take(count)
+        .Select(t => System.Text.RegularExpressions.Regex.Replace(t.text, "<[^>]+>", "").Replace("\n", " ")));
+
+    /// <summary>Clicks the first shown button with that label.</summary>
+    public static bool Click(string label)
+    {
+        GameObject root = Field<GameObject>("_root");
+        AscensionButton button = root ? root.GetComponentsInChildren<AscensionButton>().FirstOrDefault(b => b.gameObject.activeInHierarchy && b.Label.text == label) : null;
+        if (!button) return false;
+        button.GetComponent<AscensionPointer>().OnPointerClick(new UnityEngine.EventSystems.PointerEventData(UnityEngine.EventSystems.EventSystem.current));
+        return true;
+    }
+}
+
+/// <summary>Host-side helpers for the guild jobs (also used by the tests).</summary>
+public static class GuildHost
+{
+    /// <summary>The status the guild window toasts after the last local command ("$va_g_result_" + status).</summary>
+    public static string LastStatus => ((string)typeof(AscensionGuildWindow).GetField("_statusText",
+        System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.GetValue(null)).Replace("$va_g_result_", "");
+
+    /// <summary>The local player's platform user, character id and name, as the game gives them.</summary>
+    public static void Identify(Player player, string name, long playerId, string steamId)
+    {
+        Splatform.PlatformManager.DistributionPlatform ??= new Platform(new User(new Splatform.PlatformUserID(new Splatform.Platform("Steam"), steamId)));
+        ZDO zdo = player.m_nview.GetZDO();
+        if (zdo.GetLong(ZDOVars.s_playerID, 0L) == 0L) zdo.Set(ZDOVars.s_playerID, playerId);
+        zdo.Set(ZDOVars.s_playerName, name);
+        var list = ZNet.instance.m_players;
+        list.RemoveAll(p => p.m_characterID == player.GetZDOID());
+        list.Add(new ZNet.PlayerInfo { m_name = name, m_characterID = player.GetZDOID(),
+            m_userInfo = new CrossNetworkUserInfo { m_id = Splatform.PlatformManager.DistributionPlatform.LocalUser.PlatformUserID, m_displayName = name } });
+    }
+
+    /// <summary>The local player (spawned once) in a world of its own, so the guild state starts empty.</summary>
+    public static Player Enter(string world)
+    {
+        ProgressionHost.BuildHud();
+        Player player = Player.m_localPlayer && !Player.m_localPlayer.IsDead() ? Player.m_localPlayer : GameHost.SpawnPlayer();
+        Identify(player, "Astrid", 1001L, "76561190000000001");
+        player.SetHealth(player.GetMaxHealth());
+        ZNet.instance.m_worldName = world;
+        ZNet.instance.m_worldUID = world.GetStableHashCode();
+        AscensionGuilds.Send(new GuildCommand { Action = "refresh" });
+        EngineLoop.Step();
+        return player;
+    }
+
+    public static Peer AddPeer(string name, long uid, string steamId) => new Peer(name, uid, steamId);
+
+    /// <summary>A local command as the guild window sends it.</summary>
+    public static void Send(string action, string target = "", string name = "", string icon = "shield_01", string color = "D6AF68", bool flag = false, string text = "")
+    {
+        AscensionGuildWindow.Toast("", false);
+        AscensionGuilds.Send(new GuildCommand { Action = action, Target = target, Name = name, Icon = icon, Color = color, Flag = flag, Description = text });
+    }
+
+    /// <summary>The public registry the server publishes through its ServerSync value.</summary>
+    public static Dictionary<string, string> SyncedEntries() =>
+        ((ServerSync.CustomSyncedValue<Dictionary<string, string>>)typeof(AscensionGuilds).GetField("_guildEntries",
+            System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.GetValue(null))!.Value;
+
+    /// <summary>A top-level field of a YAML text.</summary>
+    public static string Field(string yaml, string key) =>
+        yaml.Split('\n').FirstOrDefault(l => l.StartsWith(key + ":"))?.Substring(key.Length + 1).Trim() ?? "";
+
+    public static string Quests() => string.Join("; ", AscensionGuilds.Snapshot.Quests.Where(q => q.State != "available")
+        .Select(q => q.Name + " " + q.State + " " + string.Join(" ", q.Targets.Select(t => t.Prefab + " " + t.Count + "/" + t.Required))));
+
+    /// <summary>A creature of that prefab killed by the player's hit.</summary>
+    public static void Kill(Player player, string prefab)
+    {
+        var go = new GameObject(prefab);
+        go.transform.position = player.transform.position + new Vector3(2f, 0f, 0f);
+        go.AddComponent<ZNetView>();
+        var creature = go.AddComponent<Humanoid>();
+        creature.m_name = "$enemy_" + prefab.ToLowerInvariant();
+        Hit(player, creature, 1000f);
+        UnityEngine.Object.Destroy(go);
+    }
+
+    public static void Hit(Character attacker, Character target, float damage)
+    {
+        var hit = new HitData { m_attacker = attacker.GetZDOID(), m_point = target.transform.position };
+        hit.m_damage.m_slash = damage;
+        target.Damage(hit);
+    }
+
+    /// <summary>An area attack of the attacker (hitting friends too) reaching the target's collider, as the area's update does.</summary>
+    public static void AreaHit(Character attacker, Character target, float damage)
+    {
+        var area = new GameObject("aoe").AddComponent<Aoe>();
+        area.m_damage.m_fire = damage;
+        typeof(Aoe).GetField("m_owner", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.SetValue(area, attacker);
+        Collider collider = target.GetComponent<Collider>() ?? target.gameObject.AddComponent<Collider>();
+        typeof(Aoe).GetMethod("OnHit", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
+            .Invoke(area, new object[] { collider, target.transform.position });
+        UnityEngine.Object.Destroy(area.gameObject);
+    }
+
+    public static string HudRows()
+    {
+        Transform root = Hud.instance.m_rootObject ? Hud.instance.m_rootObject.transform.Find("VAsc_GuildHud") : null;
+        if (!root || !root.gameObject.activeSelf) return "(hidden)";
+        return string.Join(" | ", root.GetComponentsInChildren<TMPro.TMP_Text>().Select(t => t.text).Where(t => t.Length > 0));
+    }
+
+    /// <summary>The map's pins, marked where the mod gives them the guild icon.</summary>
+    public static string Pins() =>
+        $"player pins [{string.Join(", ", Minimap.instance.m_tempPlayerInfo.Select(p => p.m_name + (AscensionGuildMap.IsMember(p, out _) ? " (guild)" : "")))}], " +
+        $"ping pins [{string.Join(", ", Minimap.instance.m_tempShouts.Select(p => p.m_name + (AscensionGuildMap.IsGuildPing(p) ? " (guild)" : "")))}]";
+
+    public static string NameTag(Character character)
+    {
+        if (!EnemyHud.instance) new GameObject("EnemyHud").AddComponent<EnemyHud>();
+        EngineLoop.Step();
+        return EnemyHud.instance.m_huds.TryGetValue(character, out var hud) && hud.m_gui.transform.Find("VAsc_Guild") is { } label && label.gameObject.activeSelf
+            ? label.GetComponent<TMPro.TMP_Text>().text : "(none)";
+    }
+
+    public static string GuildNames() => string.Join(", ", AscensionGuilds.Catalog.Values.Select(g => g.Name));
+
+    public static string Members() => AscensionGuilds.Own == null ? "(no guild)" :
+        string.Join(", ", AscensionGuilds.Own.Members.Select(m => m.Name + " " + m.Rank));
+
+    private sealed class Platform : Splatform.IDistributionPlatform
+    {
+        public Platform(Splatform.IUser user) => LocalUser = user;
+        public Splatform.IUser LocalUser { get; }
+    }
+
+    private sealed class User : Splatform.IUser
+    {
+        public User(Splatform.PlatformUserID id) => PlatformUserID = id;
+        public Splatform.PlatformUserID PlatformUserID { get; }
+    }
+
+    /// <summary>A second machine's connection: its socket names its Steam id.</summary>
+    private sealed class Socket : ISocket
+    {
+        private readonly string _host;
+        public Socket(string host) => _host = host;
+        public bool IsConnected() => true;
+        public string GetHostName() => _host;
+    }
+
+    /// <summary>
+    /// A remote player: connected through ZNet.OnNewConnection, its character ZDO and object made as
+    /// ZNetScene makes remote ones. Its commands are encoded as the client's AscensionGuilds writes
+    /// them (protocol 4) and arrive on its RPC; the server's replies land in the fields below.
+    /// </summary>
+    public sealed class Peer : IDisposable
+    {
+        public readonly ZNetPeer Net;
+        public readonly Player Character;
+        public readonly List<string> Snapshots = new List<string>();
+        public readonly List<string> Events = new List<string>();
+        public bool Acknowledge = true;
+        private string _ack = "";
+        private long _request = 1;
+
+        internal Peer(string name, long uid, string steamId)
+        {
+            var id = new ZDOID(uid, 1);
+            ZDO zdo = ZDOMan.instance.CreateNewZDO(id, new Vector3(5f, 0f, 5f));
+            zdo.SetOwner(uid);
+            zdo.Set(ZDOVars.s_playerID, uid * 10);
+            zdo.Set(ZDOVars.s_playerName, name);
+            ZNetView.m_useInitZDO = true;
+            ZNetView.m_initZDO = zdo;
+            var go = new GameObject("Player");
+            go.transform.position = new Vector3(5f, 0f, 5f);
+            go.AddComponent<ZNetView>();
+            Character = go.AddComponent<Player>();
+            Net = new ZNetPeer(new Socket(steamId), false) { m_uid = uid, m_playerName = name, m_characterID = id, m_refPos = go.transform.position };
+            // The remote client's handlers: its view of snapshots, events and acknowledgements.
+            Net.m_rpc.Register<ZPackage>("VAsc_Guild_State", (rpc, package) =>
+            {
+                long revision = package.ReadLong();
+                Snapshots.Add(package.ReadString());
+                if (Acknowledge) rpc.Invoke("VAsc_Guild_StateAck", revision);
+            });
+            Net.m_rpc.Register<long, string>("VAsc_Guild_UpdateAck", (_, _, result) => _ack = result);
+            Net.m_rpc.Register<ZPackage>("VAsc_Guild_Event", (_, package) => Events.Add(package.ReadString() + ":" + package.ReadString()));
+            ZNet.instance.OnNewConnection(Net);
+            ZNet.instance.m_players.Add(new ZNet.PlayerInfo { m_name = name, m_characterID = id,
+                m_userInfo = new CrossNetworkUserInfo { m_id = new Splatform.PlatformUserID(new Splatform.Platform("Steam"), steamId), m_displayName = name } });
+        }
+
+        /// <summary>The member id the server keeps for this character (from the guild catalog or the host's player list).</summary>
+        public string MemberId => AscensionGuilds.Snapshot.Players.Concat(AscensionGuilds.Own?.Members ?? new List<GuildMemberView>())
+            .FirstOrDefault(m => m.Name == Net.m_playerName)?.Id ?? "";
+
+        public long CharacterId => Character.GetPlayerID();
+
+        /// <summary>Sends a command and returns the server's acknowledgement; a request id given again is a resend.</summary>
+        public string Send(string action, string target = "", string name = "", string icon = "shield_01", string color = "D6AF68", bool flag = false, long request = 0)
+        {
+            _ack = "";
+            var package = new ZPackage();
+            package.Write(4);
+            package.Write(request > 0 ? request : ++_request);
+            package.Write(CharacterId);
+            package.Write(0);
+            package.Write(target);
+            package.Write(flag);
+            package.Write(0);
+            package.Write(0f); package.Write(0f);
+            package.Write(0f); package.Write(0f); package.Write(0f);
+            if (action == "create")
+                package.Write(AscensionYaml.Writer.Serialize(new GuildRecord { Name = name, Icon = icon, Color = color, Recruiting = flag,
+                    Members = { new GuildMember { Account = "Steam_" + Net.m_socket.GetHostName(), Character = CharacterId, Name = Net.m_playerName, Rank = GuildRank.Leader } } }));
+            Net.m_rpc.Invoke("VAsc_Guild_" + action, package);
+            return _ack;
+        }
+
+        /// <summary>The peer disconnects and its character leaves the scene.</summary>
+        public void Dispose()
+        {
+            ZNet.instance.Disconnect(Net);
+            ZNet.instance.m_players.RemoveAll(p => p.m_characterID == Net.m_characterID);
+            UnityEngine.Object.Destroy(Character.gameObject);
+            EngineLoop.Step();
+        }
+
+        /// <summary>A routed call from this peer (heartbeat, health) as it arrives on its connection.</summary>
+        public void Routed(string method, ZPackage argument)
+        {
+            var data = new ZRoutedRpc.RoutedRPCData { m_msgID = Net.m_uid + _request++, m_senderPeerID = Net.m_uid,
+                m_targetPeerID = ZNet.GetUID(), m_methodHash = method.GetStableHashCode() };
+            data.m_parameters.Write(argument);
+            var package = new ZPackage();
+            data.Serialize(package);
+            Net.m_rpc.Invoke("RoutedRPC", package);
+        }
+
+        /// <summary>The heartbeat and health the client sends every tick.</summary>
+        public void Heartbeat(float health, float maxHealth, bool share = true)
+        {
+            foreach ((string method, float h, float m, bool f) in new[] { ("VAsc_Guild_UpdatePosition", 0f, 0f, share), ("VAsc_Guild_UpdateHealth", health, maxHealth, false) })
+            {
+                var package = new ZPackage();
+                package.Write(4); package.Write(0L); package.Write(CharacterId); package.Write(0); package.Write("");
+                package.Write(f); package.Write(5); package.Write(h); package.Write(m);
+                Vector3 p = Character.transform.position;
+                package.Write(f ? p.x : 0f); package.Write(f ? p.y : 0f); package.Write(f ? p.z : 0f);
+                Routed(method, package);
+            }
+        }
+    }
+}
