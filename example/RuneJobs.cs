@@ -36,8 +36,112 @@ internal static class RuneJobs
         for (int i = 0; i < 5 && AscensionSockets.Read(sword).Count < 3; i++)
             System.Console.WriteLine($"  open: '{RuneHost.Craft(gui, player, sword)}', sockets [{Raw(sword)}], coins {inventory.CountItems("$item_coins")}");
         System.Console.WriteLine($"  fourth open refused: '{RuneHost.Craft(gui, player, sword)}'.");
-        RuneHost.Craft(gui, player, helmet);
-        Sockets("Helmet after one open", helmet);
+        RuneHost.Give(player, "Coins", 400);
+        System.Console.WriteLine($"  helmet open: '{RuneHost.Craft(gui, player, helmet)}', helmet sockets [{Raw(helmet)}].");
+
+        // The socket window: the panel's manage button opens it on the selected item.
+        var durability = RuneHost.Give(player, "va_rune_durability", 2);
+        var lightness = RuneHost.Give(player, "va_rune_lightness");
+        var resilience = RuneHost.Give(player, "va_rune_resilience");
+        var blessing = RuneHost.Give(player, "va_rune_blessing");
+        gui.SetRecipe(gui.m_availableRecipes.FindIndex(r => r.ItemData == sword), true);
+        EngineLoop.Step();
+        RuneHost.Manage(gui);
+        EngineLoop.Step();
+        var window = RuneHost.SocketGrid();
+        System.Console.WriteLine($"Socket window open: {AscensionSocketPanel.IsOpen}, title '{RuneHost.WindowText("Name")}', {window.m_elements.Count} cells.");
+        Sockets("Sword before actions", sword);
+        Act(player, "insert durability into socket 1 (drag)", sword, () => RuneHost.DragDrop(gui, gui.m_playerGrid, durability, window, new Vector2i(0, 0)));
+        Act(player, "insert lightness (shift-click)", sword, () => RuneHost.Click(gui, gui.m_playerGrid, lightness, InventoryGrid.Modifier.Move));
+        Act(player, "swap resilience onto socket 1", sword, () => RuneHost.DragDrop(gui, gui.m_playerGrid, resilience, window, new Vector2i(0, 0)));
+        Act(player, "reorder socket 2 to socket 3", sword, () => RuneHost.DragDrop(gui, window, RuneHost.SocketRune(1), window, new Vector2i(2, 0)));
+        Act(player, "extract socket 3 to the inventory", sword, () => RuneHost.DragDrop(gui, window, RuneHost.SocketRune(2), gui.m_playerGrid, player.GetInventory().FindEmptySlot(false)));
+        Act(player, "blessing does not fit a sword", sword, () => RuneHost.DragDrop(gui, gui.m_playerGrid, blessing, window, new Vector2i(1, 0)));
+        System.Console.WriteLine($"  runes in inventory: {string.Join(", ", inventory.GetAllItems().Where(i => AscensionSockets.TryRune(i, out _)).Select(i => i.m_shared.m_name + " x" + i.m_stack))}");
+
+        // The tooltip of the socketed sword in the player's grid, hovered.
+        EngineLoop.Step();
+        var tip = RuneHost.Hover(gui, sword);
+        System.Console.WriteLine($"Tooltip: prefab {tip?.name}, column '{RuneHost.Line(tip, "Sockets/Title")}', rows: {string.Join(" | ", Enumerable.Range(1, 4).Select(i => tip?.transform.Find("Sockets/Socket_" + i)).Where(r => r && r.gameObject.activeSelf).Select(r => r.Find("Text").GetComponent<TMP_Text>().text))}, help '{RuneHost.Line(tip, "Sockets/Help")}'");
+        UITooltip.HideTooltip();
+        // The window dragged by its title strip: the spot is saved and used on the next open.
+        var before = RuneHost.WindowPosition();
+        RuneHost.DragWindow(new Vector2(960f, 540f), new Vector2(1260f, 340f));
+        System.Console.WriteLine($"Window dragged from {before} to {RuneHost.WindowPosition()}, saved {AscensionPlugin.SocketWindowPosition.Value}");
+
+        // The helmet: one socket, filled; the next rune is refused for lack of a free socket.
+        gui.SetRecipe(gui.m_availableRecipes.FindIndex(r => r.ItemData == helmet), true);
+        EngineLoop.Step();
+        RuneHost.Manage(gui);
+        EngineLoop.Step();
+        Act(player, "blessing into the helmet (shift-click)", helmet, () => RuneHost.Click(gui, gui.m_playerGrid, blessing, InventoryGrid.Modifier.Move));
+        var more = inventory.GetAllItems().First(i => i.m_shared.m_name == "$va_rune_durability");
+        Act(player, "durability into the full helmet (shift-click)", helmet, () => RuneHost.Click(gui, gui.m_playerGrid, more, InventoryGrid.Modifier.Move));
+        // A full inventory: the rune cannot come out.
+        while (inventory.HaveEmptySlot()) RuneHost.Give(player, "Stone", 50);
+        Act(player, "extract from the helmet with a full inventory (shift-click)", helmet, () => RuneHost.Click(gui, RuneHost.SocketGrid(), RuneHost.SocketRune(0), InventoryGrid.Modifier.Move));
+        inventory.m_inventory.RemoveAll(i => i.m_shared.m_name == "$item_stone");
+        inventory.Changed();
+
+        // Rune rank: the upgrade tab lists the runes; a +1 stone goes into the material cell, then craft.
+        var stones = RuneHost.Give(player, AscensionEvolutionStones.Prefab(1), 12);
+        RuneHost.Give(player, "Coins", 1000);
+        gui.m_tabUpgrade.OnPointerClick(new UnityEngine.EventSystems.PointerEventData(UnityEngine.EventSystems.EventSystem.current));
+        EngineLoop.Step();
+        System.Console.WriteLine($"Upgrade tab rows: {string.Join(", ", gui.m_availableRecipes.Select(r => r.ItemData.m_shared.m_name + " +" + r.ItemData.m_quality))}");
+        var rune = inventory.GetAllItems().First(i => i.m_shared.m_name == "$va_rune_lightness");
+        gui.SetRecipe(gui.m_availableRecipes.FindIndex(r => r.ItemData == rune), true);
+        EngineLoop.Step();
+        System.Console.WriteLine($"  before: lightness +{rune.m_quality}, button '{RuneHost.Caption(gui.m_craftButton)}' blocked by '{gui.m_craftButton.GetComponent<UITooltip>().m_text}'");
+        RuneHost.Pick(gui, gui.m_playerGrid, stones, "Rune/Material");
+        for (int i = 0; i < 6 && rune.m_quality == 1; i++)
+        {
+            if (i > 0) RuneHost.Pick(gui, gui.m_playerGrid, stones, "Rune/Material");
+            System.Console.WriteLine($"  upgrade: '{RuneHost.Craft(gui, player, rune)}', lightness +{rune.m_quality}, +1 stones left {stones.m_stack}");
+        }
+
+        // Refining: the third tab lists the stones; three +1 stones fill the slots, then craft.
+        RuneHost.Tab(gui, "VAsc_RefineTab");
+        EngineLoop.Step();
+        System.Console.WriteLine($"Refine tab '{RuneHost.Caption(RuneHost.Tab(gui, "VAsc_RefineTab", false))}' rows: {string.Join(", ", gui.m_availableRecipes.Select(r => r.ItemData.m_shared.m_name + " x" + r.ItemData.m_stack))}");
+        for (int i = 0; i < 3 && inventory.CountItems("$" + AscensionEvolutionStones.Prefab(2)) == 0 && stones.m_stack >= 3; i++)
+            System.Console.WriteLine($"  refine: '{RuneHost.Craft(gui, player, stones)}', +1 stones {inventory.CountItems("$" + AscensionEvolutionStones.Prefab(1))}, +2 stones {inventory.CountItems("$" + AscensionEvolutionStones.Prefab(2))}, coins {inventory.CountItems("$item_coins")}");
+        gui.m_tabCraft.OnPointerClick(new UnityEngine.EventSystems.PointerEventData(UnityEngine.EventSystems.EventSystem.current));
+        EngineLoop.Step();
+
+        // Sockets kept across a workbench upgrade: the sword is raised to quality 2 at the workbench.
+        var bench = RuneHost.Workbench(player);
+        bench.Interact(player, false, false);
+        player.m_knownRecipes.Add(sword.m_shared.m_name);
+        gui.m_tabUpgrade.OnPointerClick(new UnityEngine.EventSystems.PointerEventData(UnityEngine.EventSystems.EventSystem.current));
+        EngineLoop.Step();
+        Sockets($"Sword quality {sword.m_quality} before the workbench upgrade", sword);
+        var cellPos = sword.m_gridPos;
+        RuneHost.Craft(gui, player, sword);
+        var upgraded = inventory.GetItemAt(cellPos.x, cellPos.y);
+        Sockets($"Sword quality {upgraded.m_quality} after (new item: {upgraded != sword})", upgraded);
+        gui.Hide();
+        player.m_currentStation = null;
+
+        // Drops: a creature the player kills in the meadows gets the rune and stone drop entries.
+        WorldGenerator.Initialize();
+        AscensionPlugin.DropChance["comfort"].Value = 100f;
+        var boar = RuneHost.Creature("Boar", player.transform.position + new Vector3(2f, 0f, 0f));
+        var drops = boar.GetComponent<CharacterDrop>();
+        System.Console.WriteLine($"Drops before the kill: {drops.m_drops.Count}");
+        RuneHost.Kill(boar, player);
+        System.Console.WriteLine($"Drops after the kill: {drops.m_drops.Count} ({string.Join(", ", drops.m_drops.Where(d => d.m_chance >= 0.1f).Select(d => d.m_prefab.name + " " + d.m_chance * 100f + "%"))} ...); dropped: {string.Join(", ", UnityEngine.Object.FindObjectsOfType<ItemDrop>().Where(d => d.name.Contains("(Clone)") && d.name.StartsWith("va_")).Select(d => d.m_itemData.m_shared.m_name))}");
+        AscensionPlugin.DropChance["comfort"].Value = 0.5f;
+    }
+
+    static void Act(Player player, string what, ItemDrop.ItemData item, Action action)
+    {
+        string before = Raw(item);
+        int messages = player.m_messages.Count;
+        action();
+        EngineLoop.Step();
+        string message = player.m_messages.Count > messages ? player.m_messages.Last() : "";
+        System.Console.WriteLine($"  {what}: [{before}] -> [{Raw(item)}] '{message}'");
     }
 
     static void Sockets(string label, ItemDrop.ItemData item) => System.Console.WriteLine($"{label}: [{Raw(item)}]");
@@ -64,7 +168,7 @@ public static class RuneHost
         workbench.AddComponent<CraftingStation>().m_name = "$piece_workbench";
         Item(source, "Amber", ItemDrop.ItemData.ItemType.Material, 50);
         Item(source, "Coins", ItemDrop.ItemData.ItemType.Material, 999);
-        Item(source, "Stone", ItemDrop.ItemData.ItemType.Material, 50);
+        foreach (var material in new[] { "Stone", "Flint", "Resin" }) Item(source, material, ItemDrop.ItemData.ItemType.Material, 50);
         var iron = Item(source, "Iron", ItemDrop.ItemData.ItemType.Material, 30);
         var bronze = Item(source, "Bronze", ItemDrop.ItemData.ItemType.Material, 30);
         var hammer = Item(source, "Hammer", ItemDrop.ItemData.ItemType.Tool, 1);
@@ -96,7 +200,22 @@ public static class RuneHost
         var crafting = station.AddComponent<CraftingStation>();
         crafting.m_name = "$va_rune_station";
         crafting.m_icon = _icon;
-        AssetBundle.Supply(AscensionAssets.BundleName, station, Area());
+        AssetBundle.Supply(AscensionAssets.BundleName, station, Area(), SocketTooltip());
+    }
+
+    /// <summary>The socket tooltip: the game's Topic and Text, and a Sockets column of four rows and a help line.</summary>
+    static GameObject SocketTooltip()
+    {
+        var tooltip = new GameObject("va_socket_tooltip", typeof(RectTransform));
+        Text(tooltip.transform, "Topic"); Text(tooltip.transform, "Text");
+        var sockets = Node(tooltip.transform, "Sockets");
+        Text(sockets, "Title"); Text(sockets, "Help");
+        for (int i = 1; i <= 4; i++)
+        {
+            var row = Node(sockets, "Socket_" + i);
+            Cell(row, "Slot"); Text(row, "Text");
+        }
+        return tooltip;
     }
 
     /// <summary>The station area: the Sockets, Rune and Refine screens with the cells and texts the panel fills.</summary>
@@ -155,7 +274,33 @@ public static class RuneHost
             Widget<Image>(box, "res_icon"); Text(box, "res_name"); Text(box, "res_amount");
             return box.gameObject;
         }).ToArray();
-        gui.m_takeAllButton = Button(root, "TakeAll"); Text(gui.m_takeAllButton.transform, "Text");
+        gui.m_tabCraft.onClick.AddListener(gui.OnTabCraftPressed);
+        gui.m_tabUpgrade.onClick.AddListener(gui.OnTabUpgradePressed);
+        // The container panel (which the socket window copies) and the player's grid, with cells carrying tooltips.
+        gui.m_container = Node(root, "Container");
+        gui.m_containerName = Text(gui.m_container, "Name");
+        gui.m_containerWeight = Text(gui.m_container, "Weight");
+        gui.m_takeAllButton = Button(gui.m_container, "TakeAll"); Text(gui.m_takeAllButton.transform, "Text");
+        gui.m_stackAllButton = Button(gui.m_container, "StackAll"); Text(gui.m_stackAllButton.transform, "Text");
+        var tooltip = new GameObject("InventoryTooltip", typeof(RectTransform));
+        Text(tooltip.transform, "Topic"); Text(tooltip.transform, "Text");
+        var element = new GameObject("element", typeof(RectTransform));
+        ((RectTransform)element.transform).sizeDelta = new Vector2(64f, 64f);
+        var cell = element.AddComponent<InventoryElement>();
+        cell.m_icon = Widget<Image>(element.transform, "icon");
+        cell.m_equiped = Widget<Image>(element.transform, "equiped");
+        element.AddComponent<UITooltip>().m_tooltipPrefab = tooltip;
+        gui.m_containerGrid = Grid(gui.m_container, "ContainerGrid", element, gui);
+        gui.m_playerGrid = Grid(root, "PlayerGrid", element, gui);
+    }
+
+    static InventoryGrid Grid(Transform parent, string name, GameObject element, InventoryGui gui)
+    {
+        var grid = Widget<InventoryGrid>(parent, name);
+        grid.m_gridRoot = Node(grid.transform, "Root");
+        grid.m_elementPrefab = element;
+        grid.m_onSelected = gui.OnSelectedItem;
+        return grid;
     }
 
     public static RectTransform Node(Transform parent, string path)
@@ -213,6 +358,35 @@ public static class RuneHost
     public static System.Collections.Generic.IEnumerable<GameObject> HammerPieces() =>
         ObjectDB.instance.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces.m_pieces;
 
+    /// <summary>A workbench placed beside the player.</summary>
+    public static CraftingStation Workbench(Player player)
+    {
+        var prefab = HammerPieces().First(p => p.name == "piece_workbench");
+        var bench = UnityEngine.Object.Instantiate(prefab, player.transform.position, Quaternion.identity);
+        return bench.GetComponent<CraftingStation>();
+    }
+
+    /// <summary>A creature (with its drop list) built as the game's prefabs are.</summary>
+    public static Character Creature(string name, Vector3 at)
+    {
+        var body = new GameObject(name);
+        body.transform.position = at;
+        body.AddComponent<ZNetView>();
+        var creature = body.AddComponent<Humanoid>();
+        creature.m_name = "$enemy_" + name.ToLowerInvariant();
+        creature.m_health = 10f;
+        body.AddComponent<CharacterDrop>();
+        return creature;
+    }
+
+    /// <summary>The player's blow that kills the creature.</summary>
+    public static void Kill(Character target, Player player)
+    {
+        var hit = new HitData { m_attacker = player.GetZDOID(), m_point = target.transform.position };
+        hit.m_damage.m_slash = 1000f;
+        target.Damage(hit);
+    }
+
     /// <summary>A fresh copy of an item from the database, put into the player's inventory.</summary>
     public static ItemDrop.ItemData Give(Player player, string prefab, int stack = 1, int quality = 1)
     {
@@ -233,6 +407,67 @@ public static class RuneHost
         player.m_noPlacementCost = false;
         var prefab = player.m_selectedPiece.gameObject;
         return UnityEngine.Object.FindObjectsOfType<CraftingStation>().Last(s => s.m_name == "$va_rune_station" && s.gameObject != prefab);
+    }
+
+    /// <summary>Clicks the station area's manage button, which opens the socket window on the selected row.</summary>
+    public static void Manage(InventoryGui gui) =>
+        gui.transform.GetComponentsInChildren<Button>(true).First(b => b.name == "Manage").OnPointerClick(new UnityEngine.EventSystems.PointerEventData(UnityEngine.EventSystems.EventSystem.current));
+
+    static Transform Window() => InventoryGui.instance.GetComponentInParent<Canvas>().transform.Find("VAsc_SocketWindow");
+    public static InventoryGrid SocketGrid() => Window().GetComponentInChildren<InventoryGrid>(true);
+    public static string WindowText(string name) => Window().Find(name)?.GetComponent<TMP_Text>()?.text ?? "";
+    public static ItemDrop.ItemData SocketRune(int socket) => SocketGrid().m_inventory.GetItemAt(socket, 0);
+
+    /// <summary>Hovers the item's cell in the player's grid; returns the tooltip shown.</summary>
+    public static GameObject Hover(InventoryGui gui, ItemDrop.ItemData item)
+    {
+        var grid = gui.m_playerGrid;
+        var element = grid.GetElement(item.m_gridPos.x, item.m_gridPos.y, grid.m_inventory.GetWidth());
+        element.m_tooltip.OnHoverStart(element.gameObject);
+        return UITooltip.m_tooltip;
+    }
+    public static string Line(GameObject root, string path) => root ? root.transform.Find(path)?.GetComponent<TMP_Text>()?.text ?? "" : "";
+
+    public static Vector3 WindowPosition() => Window().localPosition;
+    /// <summary>Presses on the window's title strip at one screen point and lets go at another.</summary>
+    public static void DragWindow(Vector2 from, Vector2 to)
+    {
+        var handle = Window().GetComponentInChildren<AscensionSocketWindowDrag>(true);
+        var data = new UnityEngine.EventSystems.PointerEventData(UnityEngine.EventSystems.EventSystem.current) { position = from };
+        handle.OnBeginDrag(data);
+        data.position = to;
+        handle.OnDrag(data);
+        handle.OnEndDrag(data);
+    }
+
+    /// <summary>Drags an inventory item onto a cell of the station area (a click on the cell).</summary>
+    public static void Pick(InventoryGui gui, InventoryGrid grid, ItemDrop.ItemData item, string cell)
+    {
+        grid.m_onSelected(grid, item, item.m_gridPos, InventoryGrid.Modifier.Select);
+        EngineLoop.Step();
+        var area = gui.GetComponentsInChildren<RectTransform>(true).First(t => t.name == "va_station_area");
+        area.Find(cell).GetComponent<AscensionPointer>().OnPointerClick(new UnityEngine.EventSystems.PointerEventData(UnityEngine.EventSystems.EventSystem.current));
+        EngineLoop.Step();
+    }
+
+    /// <summary>The panel's tab of that name, clicked unless told otherwise.</summary>
+    public static Button Tab(InventoryGui gui, string name, bool click = true)
+    {
+        var tab = gui.GetComponentsInChildren<Button>(true).First(b => b.name == name);
+        if (click) tab.OnPointerClick(new UnityEngine.EventSystems.PointerEventData(UnityEngine.EventSystems.EventSystem.current));
+        return tab;
+    }
+
+    /// <summary>A click on a grid cell, as the grid reports it.</summary>
+    public static void Click(InventoryGui gui, InventoryGrid grid, ItemDrop.ItemData item, InventoryGrid.Modifier mod) =>
+        grid.m_onSelected(grid, item, item.m_gridPos, mod);
+
+    /// <summary>Picks the item up from one grid and puts it down on a cell of another (or the same) grid.</summary>
+    public static void DragDrop(InventoryGui gui, InventoryGrid from, ItemDrop.ItemData item, InventoryGrid to, Vector2i cell)
+    {
+        from.m_onSelected(from, item, item.m_gridPos, InventoryGrid.Modifier.Select);
+        to.m_onSelected(to, to.m_inventory.GetItemAt(cell.x, cell.y), cell, InventoryGrid.Modifier.Select);
+        if (gui.m_dragItem != null) gui.SetupDragItem(null, null, 1);
     }
 
     /// <summary>Selects the item's row on the station panel, presses craft and lets the timer run; returns the message shown.</summary>

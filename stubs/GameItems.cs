@@ -422,7 +422,27 @@ public class CraftingStation : MonoBehaviour
 
 public class DropTable
 {
-    public List<GameObject> GetDropList(int amount) => new List<GameObject>();
+    public class DropData { public GameObject m_item; public int m_stackMin = 1; public int m_stackMax = 1; public float m_weight = 1f; }
+    public List<DropData> m_drops = new List<DropData>();
+    public int m_dropMin = 1;
+    public int m_dropMax = 1;
+
+    public List<GameObject> GetDropList() => GetDropList(UnityEngine.Random.Range(m_dropMin, m_dropMax + 1));
+
+    /// <summary>Picks amount drops by weight, each adding its stack size of the item.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public List<GameObject> GetDropList(int amount)
+    {
+        var list = new List<GameObject>();
+        float total = m_drops.Sum(drop => drop.m_weight);
+        for (int i = 0; i < amount && total > 0f; i++)
+        {
+            float pick = UnityEngine.Random.Range(0f, total);
+            DropData chosen = m_drops.FirstOrDefault(drop => (pick -= drop.m_weight) <= 0f) ?? m_drops[m_drops.Count - 1];
+            for (int n = UnityEngine.Random.Range(chosen.m_stackMin, chosen.m_stackMax + 1); n > 0; n--) list.Add(chosen.m_item);
+        }
+        return list;
+    }
 }
 
 public class ItemStand : MonoBehaviour

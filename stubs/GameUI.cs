@@ -128,7 +128,12 @@ public class InventoryGui : MonoBehaviour
         m_availableRecipes.Clear();
         List<Recipe> available = new List<Recipe>();
         player.GetAvailableRecipes(ref available);
-        foreach (Recipe recipe in available) AddRecipeToList(player, recipe, null, true);
+        // The upgrade tab lists the player's items of each recipe that can still be raised in quality.
+        foreach (Recipe recipe in available)
+            if (!InUpradeTab()) AddRecipeToList(player, recipe, null, true);
+            else foreach (ItemDrop.ItemData item in player.GetInventory().GetAllItems())
+                    if (item.m_shared.m_name == recipe.m_item.m_itemData.m_shared.m_name && item.m_quality < item.m_shared.m_maxQuality)
+                        AddRecipeToList(player, recipe, item, true);
         SetRecipe(m_availableRecipes.Count > 0 ? 0 : -1, focusView);
     }
 
@@ -193,8 +198,13 @@ public class InventoryGui : MonoBehaviour
         if (m_craftUpgradeItem != null)
         {
             if (!inventory.ContainsItem(m_craftUpgradeItem)) return;
-            ItemDrop.ItemData upgraded = m_craftUpgradeItem.Clone();
-            upgraded.m_quality++;
+            // As the game does, the upgraded item is made anew from the recipe's item (its custom data is not carried over).
+            ItemDrop.ItemData upgraded = m_craftRecipe.m_item.m_itemData.Clone();
+            upgraded.m_customData.Clear();
+            upgraded.m_dropPrefab = m_craftRecipe.m_item.gameObject;
+            upgraded.m_quality = m_craftUpgradeItem.m_quality + 1;
+            upgraded.m_variant = m_craftUpgradeItem.m_variant;
+            upgraded.m_durability = upgraded.GetMaxDurability();
             Vector2i cell = m_craftUpgradeItem.m_gridPos;
             inventory.RemoveItem(m_craftUpgradeItem, m_craftUpgradeItem.m_stack);
             inventory.AddItem(upgraded, upgraded.m_stack, cell.x, cell.y);

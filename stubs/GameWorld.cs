@@ -148,6 +148,8 @@ public class TreeBase : MonoBehaviour
 {
     public ZNetView m_nview;
     public float m_health = 1f;
+    // What the fallen tree drops where it stood.
+    public DropTable m_dropWhenDestroyed = new DropTable();
 
     // As the game's prefab wakes: hits arrive as the object's "RPC_Damage" network call.
     private void Awake() { m_nview = GetComponent<ZNetView>(); if (m_nview && m_nview.GetZDO() != null) m_nview.Register<HitData>("RPC_Damage", RPC_Damage); }
@@ -162,7 +164,9 @@ public class TreeBase : MonoBehaviour
         if (health <= 0f) return;
         health -= hit.GetTotalDamage();
         zdo.Set(ZDOVars.s_health, health);
-        if (health <= 0f) Object.Destroy(gameObject);
+        if (health > 0f) return;
+        foreach (GameObject drop in m_dropWhenDestroyed.GetDropList()) Object.Instantiate(drop, transform.position + Vector3.up, Quaternion.identity);
+        Object.Destroy(gameObject);
     }
 }
 

@@ -1,0 +1,225 @@
+using System.Linq;
+using UnityEngine;
+using Xunit;
+
+namespace VikingsAscension.Tests;
+
+public class RuneTests : System.IDisposable
+{
+    static CraftingStation _station;
+
+    /// <summary>The player walks away: the inventory closes and the station is left.</summary>
+    public void Dispose()
+    {
+        if (InventoryGui.instance) InventoryGui.instance.Hide();
+        if (Player.m_localPlayer) { Player.m_localPlayer.m_currentStation = null; Player.m_localPlayer.GetInventory().m_inventory.Clear(); }
+        EngineLoop.Step();
+    }
+
+    /// <summary>The started plug-in, the rune world, the local player with an empty inventory at the rune station's open panel.</summary>
+    internal static (Player, InventoryGui) AtStation()
+    {
+        Host.Start();
+        RuneHost.World();
+        var player = Player.m_localPlayer && !Player.m_localPlayer.IsDead() ? Player.m_localPlayer : GameHost.SpawnPlayer();
+        player.GetInventory().m_inventory.Clear();
+        player.m_noPlacementCost = false;
+        player.transform.position = Vector3.zero;
+        if (!_station) _station = RuneHost.BuildStation(player);
+        _station.transform.position = Vector3.zero;
+        // The mod's own windows (left by other tests) close first, since they hide the inventory.
+        AscensionTree.Close(); AscensionCompendium.Close(); AscensionGuildWindow.Close(); AscensionRequirementWindow.Close();
+        for (int i = 0; i < 100 && AscensionUI.IsOpen; i++) EngineLoop.Step();
+        var gui = InventoryGui.instance;
+        gui.Hide();
+        Assert.True(_station.Interact(player, false, false));
+        gui.m_tabCraft.onClick.Invoke();
+        EngineLoop.Step();
+        AscensionPlugin.SocketCostMode.Value = AscensionSocketCost.CostsItems;
+        foreach (var chance in AscensionPlugin.SocketChances) chance.Value = 100;
+        AscensionPlugin.SocketExtractBreakChance.Value = 0f;
+        return (player, gui);
+    }
+
+    static string Raw(ItemDrop.ItemData item) => item.m_customData.TryGetValue(AscensionSockets.DataKey, out var raw) ? raw : "";
+    static ItemDrop.ItemData Socketed(Player player, string prefab, string sockets)
+    {
+        var item = RuneHost.Give(player, prefab);
+        item.m_customData[AscensionSockets.DataKey] = sockets;
+        return item;
+    }
+    static void Refresh(InventoryGui gui) { gui.UpdateCraftingPanel(); EngineLoop.Step(); }
+
+    [Fact]
+    public void StationPanelListsEquipmentAndOpensASocketWithItsCost()
+    {
+        var (player, gui) = AtStation();
+        var sword = RuneHost.Give(player, "SwordIron");
+        RuneHost.Give(player, "Coins", 500);
+        Refresh(gui);
+        Assert.Equal(new[] { sword }, gui.m_availableRecipes.Select(r => r.ItemData));
+
+        Assert.Equal(AscensionRuneActions.Opened, RuneHost.Craft(gui, player, sword));
+        Assert.Equal("-", Raw(sword));
+        Assert.Equal(50, player.GetInventory().CountItems("$item_coins"));
+        Assert.Equal("$va_socket_missing_materials", RuneHost.Craft(gui, player, sword));
+    }
+
+    [Theory]
+    [InlineData("SwordIron", "", "Coins:450")]
+    [InlineData("HelmetBronze", "", "Coins:350")]
+    [InlineData("SwordIron", "SwordIron:Mountain", "Coins:650")]
+    public void SocketCostFollowsRecipeTierOrOverride(string prefab, string overrides, string cost)
+    {
+        var (player, _) = AtStation();
+        AscensionPlugin.SocketBiomeOverrides.Value = overrides;
+        Assert.Equal(cost, AscensionSocketMaterials.GetCost(RuneHost.Give(player, prefab), 0));
+        AscensionPlugin.SocketBiomeOverrides.Value = "";
+    }
+
+    [Theory]
+    [InlineData("ItemMayBreak", "$va_socket_item_broken", false, 500)]
+    [InlineData("CostsItems", "$va_socket_open_failed", true, 50)]
+    [InlineData("BreakOrCost", "$va_socket_item_broken", false, 500)]
+    public void FailedOpenBreaksOrSpendsByCostMode(string mode, string message, bool kept, int coins)
+    {
+        var (player, gui) = AtStation();
+        var sword = Socketed(player, "SwordIron", "durability:3");
+        RuneHost.Give(player, "Coins", 500);
+        AscensionPlugin.SocketCostMode.Value = System.Enum.Parse<AscensionSocketCost>(mode);
+        AscensionPlugin.SocketChances[1].Value = 0;
+        Refresh(gui);
+
+        Assert.Equal(message, RuneHost.Craft(gui, player, sword));
+        Assert.Equal(kept, player.GetInventory().ContainsItem(sword));
+        Assert.Equal(coins, player.GetInventory().CountItems("$item_coins"));
+        // A broken item gives its runes back.
+        Assert.Equal(kept ? 0 : 3, player.GetInventory().GetAllItems().FirstOrDefault(i => i.m_shared.m_name == "$va_rune_durability")?.m_quality ?? 0);
+    }
+
+    [Fact]
+    public void SocketWindowInsertsSwapsReordersAndExtracts()
+    {
+        var (player, gui) = AtStation();
+        var sword = Socketed(player, "SwordIron", "-,-,-");
+        var durability = RuneHost.Give(player, "va_rune_durability");
+        var lightness = RuneHost.Give(player, "va_rune_lightness");
+        Refresh(gui);
+        RuneHost.Manage(gui);
+        EngineLoop.Step();
+        var window = RuneHost.SocketGrid();
+
+        RuneHost.DragDrop(gui, gui.m_playerGrid, durability, window, new Vector2i(0, 0));
+        Assert.Equal("durability:1,-,-", Raw(sword));
+        RuneHost.DragDrop(gui, gui.m_playerGrid, lightness, window, new Vector2i(0, 0));
+        Assert.Equal("lightness:1,-,-", Raw(sword));
+        Assert.Equal(AscensionRuneActions.Swapped, player.m_messages.Last());
+        RuneHost.DragDrop(gui, window, RuneHost.SocketRune(0), window, new Vector2i(2, 0));
+        Assert.Equal("-,-,lightness:1", Raw(sword));
+        RuneHost.DragDrop(gui, window, RuneHost.SocketRune(2), gui.m_playerGrid, player.GetInventory().FindEmptySlot(false));
+        Assert.Equal("-,-,-", Raw(sword));
+        Assert.Equal(2, player.GetInventory().GetAllItems().Count(i => AscensionSockets.TryRune(i, out _)));
+    }
+
+    [Fact]
+    public void SocketActionsAreRefusedWithoutAFreeSocketOrRoom()
+    {
+        var (player, gui) = AtStation();
+        var helmet = Socketed(player, "HelmetBronze", "blessing:1");
+        var rune = RuneHost.Give(player, "va_rune_durability");
+        Refresh(gui);
+        RuneHost.Manage(gui);
+        EngineLoop.Step();
+
+        RuneHost.Click(gui, gui.m_playerGrid, rune, InventoryGrid.Modifier.Move);
+        Assert.Equal("$va_socket_no_empty", player.m_messages.Last());
+        while (player.GetInventory().HaveEmptySlot()) RuneHost.Give(player, "Stone", 50);
+        RuneHost.Click(gui, RuneHost.SocketGrid(), RuneHost.SocketRune(0), InventoryGrid.Modifier.Move);
+        Assert.Equal("$va_socket_inventory_full", player.m_messages.Last());
+        Assert.Equal("blessing:1", Raw(helmet));
+    }
+
+    [Fact]
+    public void StationUpgradesRuneRankAndRefinesStones()
+    {
+        var (player, gui) = AtStation();
+        AscensionPlugin.RuneSuccessChances["lightness"].Value = "100,100,100,100,100,100,100,100,100";
+        AscensionPlugin.StoneRefineChance[1].Value = 100f;
+        var rune = RuneHost.Give(player, "va_rune_lightness");
+        var stones = RuneHost.Give(player, AscensionEvolutionStones.Prefab(1), 4);
+        RuneHost.Give(player, "Coins", 200);
+        gui.m_tabUpgrade.onClick.Invoke();
+        EngineLoop.Step();
+        RuneHost.Pick(gui, gui.m_playerGrid, stones, "Rune/Material");
+
+        Assert.Equal(AscensionRuneActions.Upgraded, RuneHost.Craft(gui, player, rune));
+        Assert.Equal(2, rune.m_quality);
+        Assert.Equal(3, stones.m_stack);
+
+        RuneHost.Tab(gui, "VAsc_RefineTab");
+        EngineLoop.Step();
+        Assert.Equal(AscensionRuneActions.Refined, RuneHost.Craft(gui, player, stones));
+        Assert.Equal(1, player.GetInventory().CountItems("$" + AscensionEvolutionStones.Prefab(2)));
+        Assert.Equal(0, player.GetInventory().CountItems("$" + AscensionEvolutionStones.Prefab(1)));
+        Assert.Equal(0, player.GetInventory().CountItems("$item_coins"));
+        AscensionPlugin.RuneSuccessChances["lightness"].Value = AscensionRunes.DefaultSuccess;
+    }
+
+    [Fact]
+    public void RegistryAddsRunesStonesAndStationToTheWorldDatabase()
+    {
+        AtStation();
+        Assert.All(AscensionRunes.Effects, effect => Assert.NotNull(ObjectDB.instance.GetItemPrefab(effect.Prefab)));
+        Assert.NotNull(ObjectDB.instance.GetItemPrefab(AscensionEvolutionStones.Prefab(8)));
+        Assert.Contains(RuneHost.HammerPieces(), piece => piece.name == "va_rune_station");
+    }
+
+    [Theory]
+    [InlineData("", 100f, true)]
+    [InlineData("Swamp", 100f, false)]
+    [InlineData("Meadows, Swamp", 0f, false)]
+    public void KilledCreatureGetsRuneDropsForItsBiome(string biomes, float chance, bool drops)
+    {
+        var (player, gui) = AtStation();
+        gui.Hide();
+        WorldGenerator.Initialize();
+        AscensionPlugin.DropBiomes["comfort"].Value = biomes;
+        AscensionPlugin.DropChance["comfort"].Value = chance;
+        var boar = RuneHost.Creature("Boar", new Vector3(2f, 0f, 0f));
+        RuneHost.Kill(boar, player);
+        Assert.Equal(drops, boar.GetComponent<CharacterDrop>().m_drops.Any(d => d.m_prefab.name == "va_rune_comfort"));
+        AscensionPlugin.DropBiomes["comfort"].Value = "";
+        AscensionPlugin.DropChance["comfort"].Value = 0.5f;
+        Object.Destroy(boar.gameObject);
+    }
+
+    [Fact]
+    public void WorkbenchUpgradeKeepsTheSockets()
+    {
+        var (player, gui) = AtStation();
+        var sword = Socketed(player, "SwordIron", "durability:2,-");
+        var bench = RuneHost.Workbench(player);
+        bench.Interact(player, false, false);
+        player.m_knownRecipes.Add(sword.m_shared.m_name);
+        gui.m_tabUpgrade.onClick.Invoke();
+        EngineLoop.Step();
+        RuneHost.Craft(gui, player, sword);
+
+        var upgraded = player.GetInventory().GetItemAt(sword.m_gridPos.x, sword.m_gridPos.y);
+        Assert.NotSame(sword, upgraded);
+        Assert.Equal(2, upgraded.m_quality);
+        Assert.Equal("durability:2,-", Raw(upgraded));
+        gui.m_tabCraft.onClick.Invoke();
+        Object.Destroy(bench.gameObject);
+    }
+
+    [Theory]
+    [InlineData("durability:12,-,lightness:0", "durability:9|-|lightness:1")]
+    [InlineData("durability:2,durability:3,bogus:1", "durability:2|?durability:3|?bogus:1")]
+    public void SocketTextParsesRanksDuplicatesAndUnknownRunes(string raw, string expected)
+    {
+        var item = new ItemDrop.ItemData();
+        item.m_customData[AscensionSockets.DataKey] = raw;
+        Assert.Equal(expected, string.Join("|", AscensionSockets.Read(item).Select(s => s.Occupied ? s.Key + ":" + s.Rank : s.IsInactive ? "?" + s.Raw : "-")));
+    }
+}
