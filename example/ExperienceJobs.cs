@@ -19,12 +19,16 @@ internal static class ExperienceJobs
     {
         System.Console.WriteLine("== Experience: sources, requirements, admin commands, settings ==");
         ExperienceHost.Identify(player, "Astrid", 1001L);
+        var world = ExperienceHost.Snapshot();
         Sources(player);
+        Drops(player);
+        Combat(player);
         Tables(player);
         Admin(player);
         Requirements(player);
         Settings();
         Marketplace(player);
+        ExperienceHost.Sweep(world);
     }
 
     // 1. Experience sources, each reward read from the seeded YAML tables.
@@ -43,6 +47,64 @@ internal static class ExperienceJobs
         var workbench = ExperienceHost.Piece("piece_workbench");
         Report("Build piece_workbench", () => player.PlacePiece(workbench, near, Quaternion.identity, true, false));
         Report("Build piece_workbench again (cooldown)", () => player.PlacePiece(workbench, near, Quaternion.identity, true, false));
+        var potion = ExperienceHost.Consumable("va_xppotion_meadows", "SE_VAsc_XpBoost_meadows");
+        System.Console.WriteLine($"Drink va_xppotion_meadows: consumed {potion != null && player.ConsumeItem(player.GetInventory(), potion)}, XP multiplier now {AscensionPotions.Multiplier(player)}");
+        Report("Kill Greydwarf under the potion", () => { var c = ExperienceHost.Creature("Greydwarf", near, 10f); ExperienceHost.Hit(c, player, 25f); });
+        player.GetSEMan().RemoveStatusEffect("SE_VAsc_XpBoost_meadows".GetStableHashCode());
+        Report("Eat va_orb_meadows", () => { player.ConsumeItem(player.GetInventory(), ExperienceHost.Consumable("va_orb_meadows")); });
+    }
+
+    // 2. Extra drops: a woodcutter with the exploration passive that gives extra Wood fells trees.
+    static void Drops(Player player)
+    {
+        var wood = new GameObject("Wood").AddComponent<ItemDrop>();
+        int Fell(int trees)
+        {
+            int before = UnityEngine.Object.FindObjectsOfType<ItemDrop>().Count(d => d.name.StartsWith("Wood("));
+            for (int i = 0; i < trees; i++)
+            {
+                var tree = ExperienceHost.Thing<TreeBase>("Beech1", player.transform.position + new Vector3(3f, 0f, 0f));
+                tree.m_dropWhenDestroyed.m_drops.Add(new DropTable.DropData { m_item = wood.gameObject, m_stackMin = 2, m_stackMax = 2 });
+                ExperienceHost.Chop(tree, player, 60f);
+            }
+            return UnityEngine.Object.FindObjectsOfType<ItemDrop>().Count(d => d.name.StartsWith("Wood(")) - before;
+        }
+        int plain = Fell(20);
+        string learned = ExperienceHost.Learn(player, "dropWood", 30);
+        System.Console.WriteLine($"20 trees felled (2 Wood each): {plain} Wood; learned [{learned}] (dropWood {AscensionPassives.Bonus(player, "dropWood")}%), 20 more: {Fell(20)} Wood");
+        ExperienceHost.Learn(player, null, 1);
+    }
+
+    // 2. Combat passives and the level damage cap on the game's damage path.
+    static void Combat(Player player)
+    {
+        float Loss(string prefab, float slash)
+        {
+            var creature = ExperienceHost.Creature(prefab, player.transform.position + new Vector3(3f, 0f, 0f), 1000f);
+            ExperienceHost.Hit(creature, player, slash);
+            return 1000f - creature.GetHealth();
+        }
+        ExperienceHost.Learn(player, null, 1);
+        float greydwarf = Loss("Greydwarf", 20f), troll = Loss("Troll", 20f);
+        string learned = ExperienceHost.Learn(player, "lifeSteal", 40);
+        player.SetHealth(10f);
+        float boosted = Loss("Greydwarf", 20f);
+        System.Console.WriteLine($"Level 1 hits for 20 slash: Greydwarf (level 8) loses {greydwarf:0.#}, Troll (level 20, capped) loses {troll:0.#}; " +
+            $"learned [{learned}] (lifeSteal {AscensionPassives.Bonus(player, "lifeSteal")}%): Greydwarf loses {boosted:0.#}, player health 10 -> {player.GetHealth():0.#}");
+        player.SetHealth(player.GetMaxHealth());
+
+        // Sailing: the player takes the helm; the ship's physics step reads its sail force.
+        var ship = ExperienceHost.Thing<Ship>("Karve", player.transform.position);
+        ship.m_shipControlls = ship.gameObject.AddComponent<ShipControlls>();
+        ship.m_shipControlls.m_nview = ship.GetComponent<ZNetView>();
+        ship.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_user, player.GetPlayerID());
+        var sailForce = typeof(Ship).GetMethod("GetSailForce", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!;
+        ExperienceHost.Learn(player, null, 1);
+        var plainForce = (Vector3)sailForce.Invoke(ship, new object[] { 1f, 0.02f })!;
+        learned = ExperienceHost.Learn(player, "sailSpeed", 40);
+        var boostedForce = (Vector3)sailForce.Invoke(ship, new object[] { 1f, 0.02f })!;
+        System.Console.WriteLine($"At the helm, sail force {plainForce.magnitude:0.###}; learned [{learned}] (sailSpeed {AscensionPassives.Bonus(player, "sailSpeed")}%): {boostedForce.magnitude:0.###}");
+        ExperienceHost.Learn(player, null, 1);
     }
 
     static void Report(string what, Action job)
@@ -133,7 +195,7 @@ internal static class ExperienceJobs
         entry.Value = 1000;
         long pending = AscensionPlugin.Thresholds[2];
         EngineLoop.Run(0.5f);
-        System.Console.WriteLine($"BaseExperience 300 -> 1000: level 2 at {before} XP, right after the change {pending}, after the delay {AscensionPlugin.Thresholds[2]} ({AscensionPlugin.Experience.BaseExperience}); {State()}");
+        System.Console.WriteLine($"BaseExperience 300 -> 1000: level 3 at {before} XP, right after the change {pending}, after the delay {AscensionPlugin.Thresholds[2]} ({AscensionPlugin.Experience.BaseExperience}); {State()}");
         entry.Value = 300;
         EngineLoop.Run(0.5f);
     }
@@ -160,6 +222,60 @@ public static class ExperienceHost
         ZDO zdo = player.m_nview.GetZDO();
         if (zdo.GetLong(ZDOVars.s_playerID, 0L) == 0L) zdo.Set(ZDOVars.s_playerID, id);
         zdo.Set(ZDOVars.s_playerName, name);
+    }
+
+    /// <summary>
+    /// The player spawns with a stored record at the level given, holding the exploration path from
+    /// a root to the first node with the effect (combat tree first) (none when effect is null); returns the path.
+    /// </summary>
+    public static string Learn(Player player, string effect, int level)
+    {
+        var nodes = AscensionPlugin.Tree.Nodes.Any(n => n.Effects.ContainsKey(effect ?? "")) ? AscensionPlugin.Tree.Nodes : AscensionPlugin.Exploration.Nodes;
+        var links = PassiveGraph.Adjacency(nodes);
+        var from = nodes.Where(n => n.Root).ToDictionary(n => n.Id, n => (string)null);
+        var queue = new Queue<string>(from.Keys);
+        string target = effect == null ? null : nodes.First(n => n.Effects.ContainsKey(effect)).Id;
+        while (target != null && queue.Count > 0 && !from.ContainsKey(target))
+        {
+            string id = queue.Dequeue();
+            foreach (string next in links[id]) if (!from.ContainsKey(next)) { from[next] = id; queue.Enqueue(next); }
+        }
+        var path = new List<string>();
+        for (string id = target; id != null; id = from[id]) path.Insert(0, id);
+        player.m_customData[AscensionProgression.DataKey] = $"1|{AscensionPlugin.Thresholds[level - 1]}|{string.Join(",", path)}";
+        player.OnSpawned(false);
+        return string.Join(",", path);
+    }
+
+    /// <summary>
+    /// One of the mod's consumables in the player's inventory: from the mod's bundle, or (the
+    /// bundle here has no prefabs) built as the bundle's prefab is, named by its token, with its
+    /// consume effect when it has one.
+    /// </summary>
+    public static ItemDrop.ItemData Consumable(string prefab, string effect = null)
+    {
+        var drop = AscensionAssets.Prefab(prefab)?.GetComponent<ItemDrop>();
+        var item = drop ? drop.m_itemData.Clone() : Item(prefab, ItemDrop.ItemData.ItemType.Consumable);
+        item.m_shared.m_name = "$" + prefab;
+        if (effect != null && !item.m_shared.m_consumeStatusEffect)
+        {
+            item.m_shared.m_consumeStatusEffect = ScriptableObject.CreateInstance<SE_Stats>();
+            item.m_shared.m_consumeStatusEffect.name = effect;
+            item.m_shared.m_consumeStatusEffect.m_ttl = 600f;
+        }
+        return Player.m_localPlayer.GetInventory().AddItem(item) ? item : null;
+    }
+
+    /// <summary>The world objects (creatures, resources, items, pieces, ships) alive now.</summary>
+    public static HashSet<GameObject> Snapshot() => new(UnityEngine.Object.FindObjectsOfType<GameObject>(true).Where(g => !g.GetComponent<Player>() &&
+        (g.GetComponent<Character>() || g.GetComponent<ItemDrop>() || g.GetComponent<TreeBase>() || g.GetComponent<TreeLog>() || g.GetComponent<MineRock>() ||
+         g.GetComponent<Pickable>() || g.GetComponent<Fish>() || g.GetComponent<FishingFloat>() || g.GetComponent<Piece>() || g.GetComponent<Ship>())));
+
+    /// <summary>Removes the world objects made since the snapshot, as the game unloads them.</summary>
+    public static void Sweep(HashSet<GameObject> before)
+    {
+        foreach (GameObject made in Snapshot()) if (!before.Contains(made)) UnityEngine.Object.Destroy(made);
+        EngineLoop.Step();
     }
 
     public static Character Creature(string prefab, Vector3 at, float health)

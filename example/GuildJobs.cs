@@ -214,7 +214,7 @@ public static class GuildHost
         ZNet.instance.m_worldName = world;
         ZNet.instance.m_worldUID = world.GetStableHashCode();
         AscensionGuilds.Send(new GuildCommand { Action = "refresh" });
-        EngineLoop.Step();
+        EngineLoop.Run(0.3f);
         return player;
     }
 

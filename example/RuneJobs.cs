@@ -64,6 +64,7 @@ internal static class RuneJobs
         var tip = RuneHost.Hover(gui, sword);
         System.Console.WriteLine($"Tooltip: prefab {tip?.name}, column '{RuneHost.Line(tip, "Sockets/Title")}', rows: {string.Join(" | ", Enumerable.Range(1, 4).Select(i => tip?.transform.Find("Sockets/Socket_" + i)).Where(r => r && r.gameObject.activeSelf).Select(r => r.Find("Text").GetComponent<TMP_Text>().text))}, help '{RuneHost.Line(tip, "Sockets/Help")}'");
         UITooltip.HideTooltip();
+        System.Console.WriteLine($"Rarity frames in the player's grid: sword {RuneHost.Frame(gui, sword)}, helmet {RuneHost.Frame(gui, helmet)}, coins {RuneHost.Frame(gui, inventory.GetAllItems().First(i => i.m_shared.m_name == "$item_coins"))}");
         // The window dragged by its title strip: the spot is saved and used on the next open.
         var before = RuneHost.WindowPosition();
         RuneHost.DragWindow(new Vector2(960f, 540f), new Vector2(1260f, 340f));
@@ -123,6 +124,9 @@ internal static class RuneJobs
         gui.Hide();
         player.m_currentStation = null;
 
+        Powers(player);
+        Visuals(player);
+
         // Drops: a creature the player kills in the meadows gets the rune and stone drop entries.
         WorldGenerator.Initialize();
         AscensionPlugin.DropChance["comfort"].Value = 100f;
@@ -132,6 +136,117 @@ internal static class RuneJobs
         RuneHost.Kill(boar, player);
         System.Console.WriteLine($"Drops after the kill: {drops.m_drops.Count} ({string.Join(", ", drops.m_drops.Where(d => d.m_chance >= 0.1f).Select(d => d.m_prefab.name + " " + d.m_chance * 100f + "%"))} ...); dropped: {string.Join(", ", UnityEngine.Object.FindObjectsOfType<ItemDrop>().Where(d => d.name.Contains("(Clone)") && d.name.StartsWith("va_")).Select(d => d.m_itemData.m_shared.m_name))}");
         AscensionPlugin.DropChance["comfort"].Value = 0.5f;
+    }
+
+    /// <summary>Rune powers: gear carrying runes (as a saved character brings them) is worn and the game's methods run.</summary>
+    static void Powers(Player player)
+    {
+        System.Console.WriteLine("Rune powers on worn gear:");
+        ItemDrop.ItemData Wear(string prefab, string sockets)
+        {
+            var item = RuneHost.Give(player, prefab);
+            item.m_customData[AscensionSockets.DataKey] = sockets;
+            player.EquipItem(item);
+            return item;
+        }
+        player.GetInventory().m_inventory.Clear();
+        if (!player.m_body) player.m_body = player.gameObject.AddComponent<Rigidbody>();
+        var legs = Wear("ArmorIronLegs", "doublejump:5");
+        player.m_stamina = 50f; player.m_groundContact = false;
+        var jump = typeof(Character).GetMethod("Jump", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!;
+        jump.Invoke(player, new object[] { false });
+        var first = player.m_body.linearVelocity.y; var stamina = player.m_stamina;
+        jump.Invoke(player, new object[] { false });
+        System.Console.WriteLine($"  air jump (legs doublejump +5): midair jump velocity {first:0.#}, stamina 50 -> {stamina:0.#}; second midair jump refused: {player.m_stamina == stamina}");
+        player.m_groundContact = true;
+
+        var sword = Wear("SwordIron", "adrenaline:9,durability:9,lightness:9");
+        player.m_adrenaline = 0f; player.AddAdrenaline(10f);
+        System.Console.WriteLine($"  adrenaline (sword +9): +10 gives {player.m_adrenaline:0.#}; durability +9: max {sword.GetMaxDurability():0.#} (base 100); lightness +9: weight {sword.GetWeight():0.##} (base 2)");
+        Wear("CapeDeerHide", "comfort:9");
+        System.Console.WriteLine($"  comfort (cape +9): comfort level {SE_Rested.CalculateComfortLevel(player)} (base 1)");
+        Wear("HelmetBronze", "blessing:9");
+        var power = ScriptableObject.CreateInstance<StatusEffect>(); power.name = "GP_Eikthyr"; power.m_cooldown = 1200f; power.m_ttl = 300f;
+        player.m_guardianSE = power; player.m_guardianPowerCooldown = 0f;
+        player.ActivateGuardianPower();
+        System.Console.WriteLine($"  blessing (helmet +9): power cooldown 1200 -> {player.m_guardianPowerCooldown:0.#}, duration 300 -> {player.GetSEMan().GetStatusEffect(power.NameHash()).m_ttl:0.#}");
+        Wear("ArmorIronChest", "firmness:9");
+        player.Damage(new HitData { m_dir = Vector3.forward, m_pushForce = 100f, m_point = player.transform.position });
+        System.Console.WriteLine($"  firmness (chest +9): push 100 -> {player.m_pushForce.magnitude:0.#}");
+        player.m_pushForce = Vector3.zero;
+        var spear = RuneHost.Give(player, "SpearBronze");
+        spear.m_customData[AscensionSockets.DataKey] = "return:9";
+        player.GetInventory().RemoveItem(spear);
+        var projectile = new GameObject("spear_projectile").AddComponent<Projectile>();
+        projectile.m_owner = player; projectile.m_spawnItem = spear;
+        UnityEngine.Random.InitState(3);
+        typeof(Projectile).GetMethod("SpawnOnHit", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.Invoke(projectile, new object[] { null, null });
+        System.Console.WriteLine($"  return (spear +9, thrown): back in the inventory {player.GetInventory().GetAllItems().Any(i => i.m_shared.m_name == "$item_spearbronze")}, message '{player.m_messages.LastOrDefault()}'");
+        UnityEngine.Object.Destroy(projectile.gameObject);
+        foreach (var item in player.GetInventory().GetEquippedItems().ToList()) player.UnequipItem(item);
+        var belt = RuneHost.Give(player, "BeltStrength");
+        belt.m_customData[AscensionSockets.DataKey] = "soulbound:9";
+        var grave = new Inventory("Grave", null, 8, 4);
+        grave.MoveInventoryToGrave(player.GetInventory());
+        System.Console.WriteLine($"  soulbound (belt +9), death: kept [{string.Join(", ", player.GetInventory().GetAllItems().Select(i => i.m_shared.m_name))}], grave [{string.Join(", ", grave.GetAllItems().Select(i => i.m_shared.m_name))}]");
+        player.GetInventory().m_inventory.Clear();
+
+        // Challenge: a utility item whose rune (set to a sure 100% here) gives a nearby creature a star, lost when out of range.
+        AscensionPlugin.RuneValues["challenge"].Value = "100,100,100,100,100,100,100,100,100";
+        var wolf = RuneHost.Creature("Wolf", player.transform.position + new Vector3(10f, 0f, 0f));
+        var challenge = RuneHost.Give(player, "BeltStrength");
+        challenge.m_customData[AscensionSockets.DataKey] = "challenge:1";
+        System.Console.Write($"  challenge (belt +1): wolf level {wolf.GetLevel()}");
+        player.EquipItem(challenge);
+        EngineLoop.Run(1.5f);
+        System.Console.Write($" -> {wolf.GetLevel()} with the belt worn nearby");
+        wolf.transform.position += new Vector3(200f, 0f, 0f);
+        EngineLoop.Run(1.5f);
+        System.Console.WriteLine($" -> {wolf.GetLevel()} once it is out of range");
+        player.UnequipItem(challenge);
+        player.GetInventory().m_inventory.Clear();
+        AscensionPlugin.RuneValues["challenge"].Value = AscensionRunes.ByKey["challenge"].Values;
+        UnityEngine.Object.Destroy(wolf.gameObject);
+    }
+
+    /// <summary>Glow on the worn sword's model, on an item stand's sword and on an armor stand's chest.</summary>
+    static void Visuals(Player player)
+    {
+        var looks = player.GetComponent<VisEquipment>() ?? player.gameObject.AddComponent<VisEquipment>();
+        looks.m_isPlayer = true;
+        looks.m_rightItemInstance = RuneHost.Model("SwordIron_model");
+        var sword = RuneHost.Give(player, "SwordIron");
+        sword.m_customData[AscensionSockets.DataKey] = "durability:9,lightness:9,resilience:9";
+        string Glow(GameObject model) => string.Join("+", model.GetComponentInChildren<Renderer>(true).sharedMaterials.Select(m => m.name));
+        System.Console.WriteLine($"Visuals: sword model before equipping [{Glow(looks.m_rightItemInstance)}]");
+        player.EquipItem(sword);
+        EngineLoop.Step();
+        System.Console.WriteLine($"  equipped (grade {AscensionRunes.Grade(sword)}): [{Glow(looks.m_rightItemInstance)}]");
+        player.UnequipItem(sword);
+        EngineLoop.Step();
+        System.Console.WriteLine($"  unequipped: [{Glow(looks.m_rightItemInstance)}]");
+
+        var stand = RuneHost.Stand<ItemStand>("itemstand");
+        stand.m_visualItem = RuneHost.Model("stand_sword"); stand.m_visualItem.transform.SetParent(stand.transform, false);
+        stand.m_visualHash = "SwordIron".GetStableHashCode();
+        RuneHost.Store(stand.m_nview.GetZDO(), "", sword);
+        typeof(ItemStand).GetMethod("UpdateVisual", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.Invoke(stand, null);
+        System.Console.WriteLine($"  item stand holding the sword: [{Glow(stand.m_visualItem)}]");
+
+        var armor = RuneHost.Stand<ArmorStand>("ArmorStand");
+        var chest = RuneHost.Give(player, "ArmorIronChest");
+        chest.m_customData[AscensionSockets.DataKey] = "firmness:2,-";
+        armor.m_slots.Add(new ArmorStand.ArmorStandSlot { m_slot = VisSlot.Chest, m_visualHash = "ArmorIronChest".GetStableHashCode() });
+        RuneHost.Store(armor.m_nview.GetZDO(), "0_", chest);
+        var body = new GameObject("body");
+        body.transform.SetParent(armor.transform, false);
+        body.AddComponent<ZNetView>();
+        var dummy = body.AddComponent<VisEquipment>();
+        dummy.m_nview = armor.m_nview; dummy.m_isPlayer = true; dummy.m_isArmorStand = true;
+        dummy.m_chestItemInstances = new System.Collections.Generic.List<GameObject> { RuneHost.Model("stand_chest") };
+        EngineLoop.Step();
+        System.Console.WriteLine($"  armor stand wearing the chest (grade {AscensionRunes.Grade(chest)}): [{Glow(dummy.m_chestItemInstances[0])}]");
+        player.GetInventory().m_inventory.Clear();
     }
 
     static void Act(Player player, string what, ItemDrop.ItemData item, Action action)
@@ -201,6 +316,8 @@ public static class RuneHost
         crafting.m_name = "$va_rune_station";
         crafting.m_icon = _icon;
         AssetBundle.Supply(AscensionAssets.BundleName, station, Area(), SocketTooltip());
+        for (int grade = 1; grade <= 5; grade++)
+            AssetBundle.Supply(AscensionAssets.BundleName, new Material(Shader.Find("Custom/Glow")) { name = "va_equipfx_glow_" + grade });
     }
 
     /// <summary>The socket tooltip: the game's Topic and Text, and a Sockets column of four rows and a help line.</summary>
@@ -241,9 +358,7 @@ public static class RuneHost
     static void Panel(InventoryGui gui)
     {
         if (gui.m_tabCraft) return;
-        var canvas = new GameObject("GUI", typeof(RectTransform));
-        canvas.AddComponent<Canvas>();
-        gui.transform.SetParent(canvas.transform, false);
+        ProgressionHost.BuildHud();
         var root = gui.transform;
         gui.m_tabCraft = Button(root, "TabCraft"); Text(gui.m_tabCraft.transform, "Text").text = "Craft";
         gui.m_tabUpgrade = Button(root, "TabUpgrade"); Text(gui.m_tabUpgrade.transform, "Text").text = "Upgrade";
@@ -358,6 +473,35 @@ public static class RuneHost
     public static System.Collections.Generic.IEnumerable<GameObject> HammerPieces() =>
         ObjectDB.instance.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces.m_pieces;
 
+    /// <summary>An item model: an object with a mesh renderer and its base material.</summary>
+    public static GameObject Model(string name)
+    {
+        var model = new GameObject(name);
+        new GameObject("mesh").transform.SetParent(model.transform, false);
+        model.transform.GetChild(0).gameObject.AddComponent<MeshRenderer>().sharedMaterials = new[] { new Material(Shader.Find("Standard")) { name = "iron" } };
+        return model;
+    }
+
+    /// <summary>A networked stand piece (item stand or armor stand).</summary>
+    public static T Stand<T>(string name) where T : Component
+    {
+        var go = new GameObject(name);
+        var view = go.AddComponent<ZNetView>();
+        var stand = go.AddComponent<T>();
+        if (stand is ItemStand item) item.m_nview = view;
+        if (stand is ArmorStand armor) armor.m_nview = view;
+        return stand;
+    }
+
+    /// <summary>Writes an item into a stand's network data as the game saves it (prefix "" or "i_").</summary>
+    public static void Store(ZDO zdo, string prefix, ItemDrop.ItemData item)
+    {
+        zdo.Set(prefix + "quality", item.m_quality);
+        zdo.Set(prefix + "dataCount", item.m_customData.Count);
+        int i = 0;
+        foreach (var pair in item.m_customData) { zdo.Set(prefix + "data_" + i, pair.Key); zdo.Set(prefix + "data__" + i, pair.Value); i++; }
+    }
+
     /// <summary>A workbench placed beside the player.</summary>
     public static CraftingStation Workbench(Player player)
     {
@@ -425,6 +569,13 @@ public static class RuneHost
         var element = grid.GetElement(item.m_gridPos.x, item.m_gridPos.y, grid.m_inventory.GetWidth());
         element.m_tooltip.OnHoverStart(element.gameObject);
         return UITooltip.m_tooltip;
+    }
+    /// <summary>The rarity frame drawn on the item's cell: its glow colour, or "none".</summary>
+    public static string Frame(InventoryGui gui, ItemDrop.ItemData item)
+    {
+        var element = gui.m_playerGrid.GetElement(item.m_gridPos.x, item.m_gridPos.y, gui.m_playerGrid.m_inventory.GetWidth());
+        var frame = element.transform.Find("VAsc_RuneRarity");
+        return frame && frame.gameObject.activeSelf ? "glow " + frame.Find("Glow").GetComponent<Image>().color : "none";
     }
     public static string Line(GameObject root, string path) => root ? root.transform.Find(path)?.GetComponent<TMP_Text>()?.text ?? "" : "";
 

@@ -1,7 +1,8 @@
 // Stand-in for the game's world objects and helpers (global namespace of the game assembly).
 // Only the members the mod reads, writes, calls or patches; no game logic is rebuilt beyond that.
 // Resources (trees, logs, rocks, destructibles, pickables, fish) take damage and break in their
-// RPC methods, which is where the mod's patches sit; there is no physics, terrain or weather:
+// RPC methods, which is where the mod's patches sit (their Awake registers them on the object's
+// ZNetView, as the game's prefabs do; a fallen tree drops its DropTable); there is no physics, terrain or weather:
 // the world is flat, ground is where a point is, and ships only keep their forces.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;

@@ -11,8 +11,11 @@ using Xunit;
 
 namespace VikingsAscension.Tests;
 
-public class ExperienceTests
+public class ExperienceTests : IDisposable
 {
+    readonly HashSet<GameObject> _world = Host.Start() ? ExperienceHost.Snapshot() : null;
+    public void Dispose() => ExperienceHost.Sweep(_world);
+
     static readonly Vector3 Near = new Vector3(3f, 0f, 0f);
     static string Folder(string name) => Path.Combine(Paths.ConfigPath, AscensionPlugin.ModName, name);
 
@@ -22,6 +25,7 @@ public class ExperienceTests
         Host.Start();
         var player = Player.m_localPlayer && !Player.m_localPlayer.IsDead() ? Player.m_localPlayer : GameHost.SpawnPlayer();
         ExperienceHost.Identify(player, "Astrid", 1001L);
+        player.transform.position = Vector3.zero;
         AscensionPlugin.AdminBypass.Value = true;
         ProgressionHost.Spawn(player, "1|0|");
         return player;
@@ -77,6 +81,63 @@ public class ExperienceTests
         };
 
         Assert.InRange(Gain(job), min, max);
+    }
+
+    [Fact]
+    public void AGathererWithTheDropPassiveGetsExtraDropsFromFelledTrees()
+    {
+        var player = Start();
+        var wood = new GameObject("Wood").AddComponent<ItemDrop>();
+        int Fell(int trees)
+        {
+            int before = UnityEngine.Object.FindObjectsOfType<ItemDrop>().Count(d => d.name.StartsWith("Wood("));
+            for (int i = 0; i < trees; i++)
+            {
+                var tree = ExperienceHost.Thing<TreeBase>("Beech1", Near);
+                tree.m_dropWhenDestroyed.m_drops.Add(new DropTable.DropData { m_item = wood.gameObject, m_stackMin = 2, m_stackMax = 2 });
+                ExperienceHost.Chop(tree, player, 60f);
+            }
+            return UnityEngine.Object.FindObjectsOfType<ItemDrop>().Count(d => d.name.StartsWith("Wood(")) - before;
+        }
+
+        Assert.Equal(100, Fell(50));
+        ExperienceHost.Learn(player, "dropWood", 30);
+        Assert.InRange(Fell(50), 101, 200);
+    }
+
+    [Fact]
+    public void HitsOnCreaturesFarAboveThePlayerAreCappedAndLifeStealHeals()
+    {
+        var player = Start();
+        float Loss(string prefab)
+        {
+            var creature = ExperienceHost.Creature(prefab, Near, 1000f);
+            ExperienceHost.Hit(creature, player, 20f);
+            return 1000f - creature.GetHealth();
+        }
+
+        Assert.Equal(20f, Loss("Greydwarf"));
+        Assert.Equal(2f, Loss("Troll"), 3);
+        ExperienceHost.Learn(player, "lifeSteal", 40);
+        player.SetHealth(10f);
+        Loss("Greydwarf");
+        Assert.True(player.GetHealth() > 10f);
+        player.SetHealth(player.GetMaxHealth());
+    }
+
+    [Fact]
+    public void AnEatenOrbGivesItsExperienceAndAPotionRaisesKillExperience()
+    {
+        var player = Start();
+        int hash = "SE_VAsc_XpBoost_meadows".GetStableHashCode();
+        try
+        {
+            Assert.Equal(300, Gain(() => player.ConsumeItem(player.GetInventory(), ExperienceHost.Consumable("va_orb_meadows"))));
+            Assert.True(player.ConsumeItem(player.GetInventory(), ExperienceHost.Consumable("va_xppotion_meadows", "SE_VAsc_XpBoost_meadows")));
+            Assert.Equal(1.1, AscensionPotions.Multiplier(player), 3);
+            Assert.InRange(Gain(() => ExperienceHost.Hit(ExperienceHost.Creature("Greydwarf", Near, 10f), player, 30f)), 28, 39);
+        }
+        finally { player.GetSEMan().RemoveStatusEffect(hash); }
     }
 
     [Fact]

@@ -23,7 +23,8 @@ public class ProgressionTests
         if (AscensionUI.IsOpen) Escape();
         player.GetInventory().RemoveItem("$item_coins", int.MaxValue);
         Spawn(player, record);
-        Frames(2);
+        // A settings rebuild another test left pending (0.2 s) runs before any window opens.
+        Frames(15);
         return player;
     }
 

@@ -213,6 +213,111 @@ public class RuneTests : System.IDisposable
         Object.Destroy(bench.gameObject);
     }
 
+    [Fact]
+    public void SocketTooltipShowsTheRowsAndTheWindowKeepsItsDraggedSpot()
+    {
+        var (player, gui) = AtStation();
+        var sword = Socketed(player, "SwordIron", "durability:2,-");
+        var plain = RuneHost.Give(player, "HelmetBronze");
+        EngineLoop.Step();
+        var tip = RuneHost.Hover(gui, sword);
+        Assert.Equal("va_socket_tooltip(Clone)", tip.name);
+        Assert.Contains("$va_runename_durability +2", RuneHost.Line(tip, "Sockets/Socket_1/Text"));
+        Assert.Equal("$va_socket_empty", RuneHost.Line(tip, "Sockets/Socket_2/Text"));
+        Assert.False(tip.transform.Find("Sockets/Socket_3").gameObject.activeSelf);
+        UITooltip.HideTooltip();
+        Assert.StartsWith("glow", RuneHost.Frame(gui, sword));
+        Assert.Equal("none", RuneHost.Frame(gui, plain));
+
+        Refresh(gui);
+        RuneHost.Manage(gui);
+        EngineLoop.Step();
+        RuneHost.DragWindow(new Vector2(960f, 540f), new Vector2(1152f, 540f));
+        Assert.Equal(0.6f, AscensionPlugin.SocketWindowPosition.Value.x, 3);
+        AscensionSocketPanel.Close(gui);
+        RuneHost.Manage(gui);
+        Assert.Equal(192f, RuneHost.WindowPosition().x, 1);
+        AscensionPlugin.SocketWindowPosition.Value = new Vector2(-1f, -1f);
+    }
+
+    [Fact]
+    public void RunePowersActOnWornGear()
+    {
+        var (player, gui) = AtStation();
+        gui.Hide();
+        foreach (var (prefab, sockets) in new[] { ("SwordIron", "adrenaline:9"), ("CapeDeerHide", "comfort:9"), ("ArmorIronChest", "firmness:9") })
+            player.EquipItem(Socketed(player, prefab, sockets));
+        player.m_adrenaline = 0f;
+        player.AddAdrenaline(10f);
+        Assert.Equal(15f, player.m_adrenaline, 2);
+        Assert.Equal(4, SE_Rested.CalculateComfortLevel(player));
+        player.Damage(new HitData { m_dir = Vector3.forward, m_pushForce = 100f, m_point = player.transform.position });
+        Assert.Equal(10f, player.m_pushForce.magnitude, 2);
+        player.m_pushForce = Vector3.zero;
+        foreach (var item in player.GetInventory().GetEquippedItems().ToList()) player.UnequipItem(item);
+        // Off the body, the runes do nothing.
+        player.AddAdrenaline(10f);
+        Assert.Equal(25f, player.m_adrenaline, 2);
+    }
+
+    [Fact]
+    public void ChallengeRuneStarsANearbyCreatureUntilItIsOutOfRange()
+    {
+        var (player, gui) = AtStation();
+        gui.Hide();
+        AscensionPlugin.RuneValues["challenge"].Value = "100,100,100,100,100,100,100,100,100";
+        var wolf = RuneHost.Creature("Wolf", new Vector3(10f, 0f, 0f));
+        player.EquipItem(Socketed(player, "BeltStrength", "challenge:1"));
+        EngineLoop.Run(1.5f);
+        Assert.Equal(2, wolf.GetLevel());
+        wolf.transform.position = new Vector3(200f, 0f, 0f);
+        EngineLoop.Run(1.5f);
+        Assert.Equal(1, wolf.GetLevel());
+        player.UnequipItem(player.m_utilityItem);
+        AscensionPlugin.RuneValues["challenge"].Value = AscensionRunes.ByKey["challenge"].Values;
+        Object.Destroy(wolf.gameObject);
+    }
+
+    [Theory]
+    [InlineData("soulbound:9", true)]
+    [InlineData("durability:9", false)]
+    public void SoulboundGearStaysOutOfTheGrave(string sockets, bool kept)
+    {
+        var (player, gui) = AtStation();
+        gui.Hide();
+        var belt = Socketed(player, "BeltStrength", sockets);
+        var grave = new Inventory("Grave", null, 8, 4);
+        grave.MoveInventoryToGrave(player.GetInventory());
+        Assert.Equal(kept, player.GetInventory().ContainsItem(belt));
+        Assert.Equal(!kept, grave.ContainsItem(belt));
+    }
+
+    [Fact]
+    public void EquippedRunedGearAndStandItemsGlowByGrade()
+    {
+        var (player, gui) = AtStation();
+        gui.Hide();
+        var looks = player.GetComponent<VisEquipment>() ?? player.gameObject.AddComponent<VisEquipment>();
+        looks.m_isPlayer = true;
+        looks.m_rightItemInstance = RuneHost.Model("model");
+        var sword = Socketed(player, "SwordIron", "durability:1");
+        string Glow(GameObject model) => string.Join("+", model.GetComponentInChildren<Renderer>(true).sharedMaterials.Select(m => m.name));
+        player.EquipItem(sword);
+        EngineLoop.Step();
+        Assert.Equal("iron+va_equipfx_glow_1", Glow(looks.m_rightItemInstance));
+        player.UnequipItem(sword);
+        EngineLoop.Step();
+        Assert.Equal("iron", Glow(looks.m_rightItemInstance));
+
+        var stand = RuneHost.Stand<ItemStand>("itemstand");
+        stand.m_visualItem = RuneHost.Model("stand_sword");
+        stand.m_visualHash = "SwordIron".GetStableHashCode();
+        RuneHost.Store(stand.m_nview.GetZDO(), "", Socketed(player, "SwordIron", "-"));
+        typeof(ItemStand).GetMethod("UpdateVisual", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.Invoke(stand, null);
+        Assert.Equal("iron+va_equipfx_glow_5", Glow(stand.m_visualItem));
+        Object.Destroy(stand.gameObject);
+    }
+
     [Theory]
     [InlineData("durability:12,-,lightness:0", "durability:9|-|lightness:1")]
     [InlineData("durability:2,durability:3,bogus:1", "durability:2|?durability:3|?bogus:1")]
