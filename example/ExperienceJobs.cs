@@ -368,14 +368,6 @@ public static class ExperienceHost
         return recipe;
     }
 
-    private sealed class Socket : ISocket
-    {
-        private readonly string _host;
-        public Socket(string host) => _host = host;
-        public bool IsConnected() => true;
-        public string GetHostName() => _host;
-    }
-
     /// <summary>
     /// A remote player's connection. Its client side is played here: the messages the server sends
     /// it are read back, and a level change the server asks for is applied to Level and answered.
@@ -389,7 +381,7 @@ public static class ExperienceHost
 
         public Peer(string name, long uid, string host)
         {
-            Net = new ZNetPeer(new Socket(host), false) { m_uid = uid, m_playerName = name };
+            Net = new ZNetPeer(new GameHost.Socket(host), false) { m_uid = uid, m_playerName = name };
             ZNet.instance.OnNewConnection(Net);
             Net.m_rpc.Register<ZPackage>("VAsc_Admin_Message", (rpc, package) =>
             {

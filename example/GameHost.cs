@@ -34,4 +34,13 @@ public static class GameHost
         player.OnSpawned(false);
         return player;
     }
+
+    /// <summary>A second machine's connection, as a simulated peer holds it: its host name is its platform id.</summary>
+    public sealed class Socket : ISocket
+    {
+        private readonly string _host;
+        public Socket(string host) => _host = host;
+        public bool IsConnected() => true;
+        public string GetHostName() => _host;
+    }
 }

@@ -307,15 +307,6 @@ public static class GuildHost
         public Splatform.PlatformUserID PlatformUserID { get; }
     }
 
-    /// <summary>A second machine's connection: its socket names its Steam id.</summary>
-    private sealed class Socket : ISocket
-    {
-        private readonly string _host;
-        public Socket(string host) => _host = host;
-        public bool IsConnected() => true;
-        public string GetHostName() => _host;
-    }
-
     /// <summary>
     /// A remote player: connected through ZNet.OnNewConnection, its character ZDO and object made as
     /// ZNetScene makes remote ones. Its commands are encoded as the client's AscensionGuilds writes
@@ -344,7 +335,7 @@ public static class GuildHost
             go.transform.position = new Vector3(5f, 0f, 5f);
             go.AddComponent<ZNetView>();
             Character = go.AddComponent<Player>();
-            Net = new ZNetPeer(new Socket(steamId), false) { m_uid = uid, m_playerName = name, m_characterID = id, m_refPos = go.transform.position };
+            Net = new ZNetPeer(new GameHost.Socket(steamId), false) { m_uid = uid, m_playerName = name, m_characterID = id, m_refPos = go.transform.position };
             // The remote client's handlers: its view of snapshots, events and acknowledgements.
             Net.m_rpc.Register<ZPackage>("VAsc_Guild_State", (rpc, package) =>
             {

@@ -49,7 +49,7 @@ internal static class RuneJobs
         RuneHost.Manage(gui);
         EngineLoop.Step();
         var window = RuneHost.SocketGrid();
-        System.Console.WriteLine($"Socket window open: {AscensionSocketPanel.IsOpen}, title '{RuneHost.WindowText("Name")}', {window.m_elements.Count} cells.");
+        System.Console.WriteLine($"Socket window open: {AscensionSocketPanel.IsOpen}, title '{RuneHost.WindowTitle()}', {window.m_elements.Count} cells.");
         Sockets("Sword before actions", sword);
         Act(player, "insert durability into socket 1 (drag)", sword, () => RuneHost.DragDrop(gui, gui.m_playerGrid, durability, window, new Vector2i(0, 0)));
         Act(player, "insert lightness (shift-click)", sword, () => RuneHost.Click(gui, gui.m_playerGrid, lightness, InventoryGrid.Modifier.Move));
@@ -393,7 +393,8 @@ public static class RuneHost
         gui.m_tabUpgrade.onClick.AddListener(gui.OnTabUpgradePressed);
         // The container panel (which the socket window copies) and the player's grid, with cells carrying tooltips.
         gui.m_container = Node(root, "Container");
-        gui.m_containerName = Text(gui.m_container, "Name");
+        if (gui.m_containerName) gui.m_containerName.transform.SetParent(gui.m_container, false);
+        else gui.m_containerName = Text(gui.m_container, "Name");
         gui.m_containerWeight = Text(gui.m_container, "Weight");
         gui.m_takeAllButton = Button(gui.m_container, "TakeAll"); Text(gui.m_takeAllButton.transform, "Text");
         gui.m_stackAllButton = Button(gui.m_container, "StackAll"); Text(gui.m_stackAllButton.transform, "Text");
@@ -559,7 +560,7 @@ public static class RuneHost
 
     static Transform Window() => InventoryGui.instance.GetComponentInParent<Canvas>().transform.Find("VAsc_SocketWindow");
     public static InventoryGrid SocketGrid() => Window().GetComponentInChildren<InventoryGrid>(true);
-    public static string WindowText(string name) => Window().Find(name)?.GetComponent<TMP_Text>()?.text ?? "";
+    public static string WindowTitle() => Window().GetComponentsInChildren<TMP_Text>(true).FirstOrDefault(t => t.name == InventoryGui.instance.m_containerName.name)?.text ?? "";
     public static ItemDrop.ItemData SocketRune(int socket) => SocketGrid().m_inventory.GetItemAt(socket, 0);
 
     /// <summary>Hovers the item's cell in the player's grid; returns the tooltip shown.</summary>
