@@ -23,6 +23,7 @@ internal static class ExperienceJobs
         Sources(player);
         Drops(player);
         Combat(player);
+        Passives(player);
         Tables(player);
         Admin(player);
         Requirements(player);
@@ -104,6 +105,60 @@ internal static class ExperienceJobs
         learned = ExperienceHost.Learn(player, "sailSpeed", 40);
         var boostedForce = (Vector3)sailForce.Invoke(ship, new object[] { 1f, 0.02f })!;
         System.Console.WriteLine($"At the helm, sail force {plainForce.magnitude:0.###}; learned [{learned}] (sailSpeed {AscensionPassives.Bonus(player, "sailSpeed")}%): {boostedForce.magnitude:0.###}");
+        ExperienceHost.Learn(player, null, 1);
+    }
+
+    // 2b. Summon, cost, map and weather passives through the game methods the mod patches.
+    static void Passives(Player player)
+    {
+        GuildHost.Identify(player, "Astrid", 1001L, "76561190000000001");
+        Vector3 near = player.transform.position + new Vector3(3f, 0f, 0f);
+        string Learn(string effect) => $"learned [{ExperienceHost.Learn(player, effect, 40)}] ({effect} {AscensionPassives.Bonus(player, effect)}%)";
+        ExperienceHost.Learn(player, null, 1);
+        float factor = ExperienceHost.Summon(player, near, 1f).GetRandomSkillFactor(Skills.SkillType.BloodMagic);
+        string learned = Learn("bloodDamage");
+        System.Console.WriteLine($"Blood magic summon's damage factor {factor:0.##}; {learned}: {ExperienceHost.Summon(player, near, 1f).GetRandomSkillFactor(Skills.SkillType.BloodMagic):0.##}");
+        learned = Learn("summonDuration");
+        var lasting = ExperienceHost.Summon(player, near, 1f);
+        var other = ExperienceHost.Creature("Skeleton_Friendly", near, 100f);
+        other.m_nview.GetZDO().Set("VS_OwnerSteamID", UserInfo.GetLocalUser().UserId.ToString());
+        other.m_nview.GetZDO().Set("VS_OwnerID", player.GetPlayerID());
+        other.m_nview.GetZDO().Set("vs_decayLifetimeSec", 300f);
+        other.gameObject.AddComponent<MonsterAI>();
+        EngineLoop.Step();
+        ExperienceHost.Learn(player, null, 1);
+        var brief = ExperienceHost.Summon(player, near, 1f);
+        EngineLoop.Run(1.1f);
+        System.Console.WriteLine($"Summons with a 1 s timer, after 1.1 s: plain {(brief ? "alive" : "gone")}, {learned}: {(lasting ? "alive" : "gone")}; " +
+            $"a summoner mod's creature lifetime 300 s -> {other.m_nview.GetZDO().GetFloat("vs_decayLifetimeSec", 0f)} s");
+
+        var staff = ExperienceHost.Item("StaffSkeleton", ItemDrop.ItemData.ItemType.TwoHandedWeapon);
+        staff.m_shared.m_skillType = Skills.SkillType.BloodMagic;
+        var embers = ExperienceHost.Item("StaffFireball", ItemDrop.ItemData.ItemType.TwoHandedWeapon);
+        embers.m_shared.m_skillType = Skills.SkillType.ElementalMagic;
+        var axe = ExperienceHost.Item("AxeBronze", ItemDrop.ItemData.ItemType.OneHandedWeapon);
+        axe.m_shared.m_damages.m_chop = 20f;
+        var blood = new Attack { m_character = player, m_weapon = staff, m_attackHealth = 20f };
+        var chop = new Attack { m_character = player, m_weapon = axe, m_attackStamina = 20f };
+        var fire = new Attack { m_character = player, m_weapon = embers, m_attackEitr = 20f };
+        float Food() { player.GetTotalFoodValue(out float hp, out _, out _); return hp; }
+        var explored = (HashSet<(int, int)>)typeof(Minimap).GetField("m_explored", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(Minimap.instance)!;
+        float spot = 10000f;
+        int Reveal() { int before = explored.Count; Minimap.instance.Explore(new Vector3(spot += 1000f, 0f, 0f), 200f); return explored.Count - before; }
+        float Wet() { var wet = ScriptableObject.CreateInstance<SE_Wet>(); wet.m_character = player; wet.UpdateStatusEffect(1f); return wet.m_time; }
+        (string, Func<string>)[] passives = {
+            ("bloodCost", () => $"blood magic health cost 20 -> {blood.GetAttackHealth():0.##}"),
+            ("toolCost", () => $"axe stamina cost 20 -> {chop.GetAttackStamina():0.##}"),
+            ("elementalCost", () => $"fire staff eitr cost 20 -> {fire.GetAttackEitr(player, embers):0.##}"),
+            ("maxHealth", () => $"health from food {player.m_baseHP} -> {Food():0.##}"),
+            ("exploreRadius", () => $"map cells revealed in 200 m -> {Reveal()}"),
+            ("wetDuration", () => $"wet timer after 1 s -> {Wet():0.##} s") };
+        foreach (var (effect, show) in passives)
+        {
+            ExperienceHost.Learn(player, null, 1);
+            string plain = show();
+            System.Console.WriteLine($"{plain}; {Learn(effect)}: {show().Split(" -> ")[1]}");
+        }
         ExperienceHost.Learn(player, null, 1);
     }
 
@@ -286,6 +341,22 @@ public static class ExperienceHost
         var creature = body.AddComponent<Humanoid>();
         creature.m_name = prefab;
         creature.m_health = health;
+        return creature;
+    }
+
+    /// <summary>A creature raised by the caster's blood magic spawn ability, with the game's destroy timer.</summary>
+    public static Character Summon(Player caster, Vector3 at, float timeout)
+    {
+        var creature = Creature("Skeleton_Friendly", at, 100f);
+        creature.m_tamed = true;
+        var timer = creature.gameObject.AddComponent<CharacterTimedDestruction>();
+        timer.m_timeoutMin = timer.m_timeoutMax = timeout;
+        timer.Trigger(timeout);
+        var ability = new GameObject("BloodMagic_Summon").AddComponent<SpawnAbility>();
+        ability.m_copySkill = Skills.SkillType.BloodMagic;
+        ability.m_owner = caster;
+        typeof(SpawnAbility).GetMethod("SetupAoe", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
+            .Invoke(ability, new object[] { creature, Vector3.zero, null });
         return creature;
     }
 
