@@ -120,39 +120,23 @@ internal static class ExperienceJobs
         System.Console.WriteLine($"Blood magic summon's damage factor {factor:0.##}; {learned}: {ExperienceHost.Summon(player, near, 1f).GetRandomSkillFactor(Skills.SkillType.BloodMagic):0.##}");
         learned = Learn("summonDuration");
         var lasting = ExperienceHost.Summon(player, near, 1f);
-        var other = ExperienceHost.Creature("Skeleton_Friendly", near, 100f);
-        other.m_nview.GetZDO().Set("VS_OwnerSteamID", UserInfo.GetLocalUser().UserId.ToString());
-        other.m_nview.GetZDO().Set("VS_OwnerID", player.GetPlayerID());
-        other.m_nview.GetZDO().Set("vs_decayLifetimeSec", 300f);
-        other.gameObject.AddComponent<MonsterAI>();
-        EngineLoop.Step();
+        ZDO other = ExperienceHost.SummonerModCreature(player, near, 300f);
         ExperienceHost.Learn(player, null, 1);
         var brief = ExperienceHost.Summon(player, near, 1f);
         EngineLoop.Run(1.1f);
         System.Console.WriteLine($"Summons with a 1 s timer, after 1.1 s: plain {(brief ? "alive" : "gone")}, {learned}: {(lasting ? "alive" : "gone")}; " +
-            $"a summoner mod's creature lifetime 300 s -> {other.m_nview.GetZDO().GetFloat("vs_decayLifetimeSec", 0f)} s");
+            $"a summoner mod's creature lifetime 300 s -> {other.GetFloat("vs_decayLifetimeSec", 0f)} s");
 
-        var staff = ExperienceHost.Item("StaffSkeleton", ItemDrop.ItemData.ItemType.TwoHandedWeapon);
-        staff.m_shared.m_skillType = Skills.SkillType.BloodMagic;
-        var embers = ExperienceHost.Item("StaffFireball", ItemDrop.ItemData.ItemType.TwoHandedWeapon);
-        embers.m_shared.m_skillType = Skills.SkillType.ElementalMagic;
-        var axe = ExperienceHost.Item("AxeBronze", ItemDrop.ItemData.ItemType.OneHandedWeapon);
-        axe.m_shared.m_damages.m_chop = 20f;
-        var blood = new Attack { m_character = player, m_weapon = staff, m_attackHealth = 20f };
-        var chop = new Attack { m_character = player, m_weapon = axe, m_attackStamina = 20f };
-        var fire = new Attack { m_character = player, m_weapon = embers, m_attackEitr = 20f };
-        float Food() { player.GetTotalFoodValue(out float hp, out _, out _); return hp; }
-        var explored = (HashSet<(int, int)>)typeof(Minimap).GetField("m_explored", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(Minimap.instance)!;
-        float spot = 10000f;
-        int Reveal() { int before = explored.Count; Minimap.instance.Explore(new Vector3(spot += 1000f, 0f, 0f), 200f); return explored.Count - before; }
-        float Wet() { var wet = ScriptableObject.CreateInstance<SE_Wet>(); wet.m_character = player; wet.UpdateStatusEffect(1f); return wet.m_time; }
+        var blood = ExperienceHost.Attack(player, "StaffSkeleton", Skills.SkillType.BloodMagic);
+        var chop = ExperienceHost.Attack(player, "AxeBronze", Skills.SkillType.Axes);
+        var fire = ExperienceHost.Attack(player, "StaffFireball", Skills.SkillType.ElementalMagic);
         (string, Func<string>)[] passives = {
             ("bloodCost", () => $"blood magic health cost 20 -> {blood.GetAttackHealth():0.##}"),
             ("toolCost", () => $"axe stamina cost 20 -> {chop.GetAttackStamina():0.##}"),
-            ("elementalCost", () => $"fire staff eitr cost 20 -> {fire.GetAttackEitr(player, embers):0.##}"),
-            ("maxHealth", () => $"health from food {player.m_baseHP} -> {Food():0.##}"),
-            ("exploreRadius", () => $"map cells revealed in 200 m -> {Reveal()}"),
-            ("wetDuration", () => $"wet timer after 1 s -> {Wet():0.##} s") };
+            ("elementalCost", () => $"fire staff eitr cost 20 -> {fire.GetAttackEitr(player, fire.m_weapon):0.##}"),
+            ("maxHealth", () => $"health from food {player.m_baseHP} -> {ExperienceHost.FoodHealth(player):0.##}"),
+            ("exploreRadius", () => $"map cells revealed in 200 m -> {ExperienceHost.Reveal(200f)}"),
+            ("wetDuration", () => $"wet timer after 1 s -> {ExperienceHost.Wet(player, 1f):0.##} s") };
         foreach (var (effect, show) in passives)
         {
             ExperienceHost.Learn(player, null, 1);
@@ -358,6 +342,54 @@ public static class ExperienceHost
         typeof(SpawnAbility).GetMethod("SetupAoe", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
             .Invoke(ability, new object[] { creature, Vector3.zero, null });
         return creature;
+    }
+
+    /// <summary>A creature a summoner mod raised for the owner, with its lifetime on the ZDO, once its AI has started.</summary>
+    public static ZDO SummonerModCreature(Player owner, Vector3 at, float lifetime)
+    {
+        var creature = Creature("Skeleton_Friendly", at, 100f);
+        ZDO zdo = creature.m_nview.GetZDO();
+        zdo.Set("VS_OwnerSteamID", UserInfo.GetLocalUser().UserId.ToString());
+        zdo.Set("VS_OwnerID", owner.GetPlayerID());
+        zdo.Set("vs_decayLifetimeSec", lifetime);
+        creature.gameObject.AddComponent<MonsterAI>();
+        EngineLoop.Step();
+        return zdo;
+    }
+
+    /// <summary>An attack with a weapon of the skill (an axe chops for 20), costing 20 health, stamina and eitr.</summary>
+    public static Attack Attack(Humanoid character, string prefab, Skills.SkillType skill)
+    {
+        var weapon = Item(prefab, skill == Skills.SkillType.Axes ? ItemDrop.ItemData.ItemType.OneHandedWeapon : ItemDrop.ItemData.ItemType.TwoHandedWeapon);
+        weapon.m_shared.m_skillType = skill;
+        if (skill == Skills.SkillType.Axes) weapon.m_shared.m_damages.m_chop = 20f;
+        return new Attack { m_character = character, m_weapon = weapon, m_attackHealth = 20f, m_attackStamina = 20f, m_attackEitr = 20f };
+    }
+
+    public static float FoodHealth(Player player)
+    {
+        player.GetTotalFoodValue(out float hp, out _, out _);
+        return hp;
+    }
+
+    private static float _unexplored = 10000f;
+
+    /// <summary>The map cells a reveal of the radius newly explores, at a place not explored before.</summary>
+    public static int Reveal(float radius)
+    {
+        var explored = (HashSet<(int, int)>)typeof(Minimap).GetField("m_explored", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(Minimap.instance)!;
+        int before = explored.Count;
+        Minimap.instance.Explore(new Vector3(_unexplored += 1000f, 0f, 0f), radius);
+        return explored.Count - before;
+    }
+
+    /// <summary>The timer of a fresh wet status on the player after the seconds given.</summary>
+    public static float Wet(Player player, float seconds)
+    {
+        var wet = ScriptableObject.CreateInstance<SE_Wet>();
+        wet.m_character = player;
+        wet.UpdateStatusEffect(seconds);
+        return wet.m_time;
     }
 
     public static HitData Hit(Character attacker, Vector3 at, float slash = 0f, float chop = 0f, float pickaxe = 0f)

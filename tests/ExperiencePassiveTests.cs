@@ -74,13 +74,7 @@ public class ExperiencePassiveTests
             ExperienceHost.Learn(player, "summonDuration", top);
             float duration = AscensionRules.Effective("summonDuration", AscensionPassives.Get("summonDuration"));
             var lasting = ExperienceHost.Summon(player, near, 1f);
-            var other = ExperienceHost.Creature("Skeleton_Friendly", near, 100f);
-            ZDO zdo = other.m_nview.GetZDO();
-            zdo.Set("VS_OwnerSteamID", UserInfo.GetLocalUser().UserId.ToString());
-            zdo.Set("VS_OwnerID", player.GetPlayerID());
-            zdo.Set("vs_decayLifetimeSec", 300f);
-            other.gameObject.AddComponent<MonsterAI>();
-            EngineLoop.Step();
+            ZDO zdo = ExperienceHost.SummonerModCreature(player, near, 300f);
             Assert.Equal(300f * (1f + duration / 100f), zdo.GetFloat("vs_decayLifetimeSec", 0f), 3);
             ExperienceHost.Learn(player, null, top);
             var brief = ExperienceHost.Summon(player, near, 1f);
@@ -101,32 +95,20 @@ public class ExperiencePassiveTests
         var player = Enter();
         int top = AscensionPlugin.Thresholds.Length;
         var made = ExperienceHost.Snapshot();
-        var staff = ExperienceHost.Item("StaffSkeleton", ItemDrop.ItemData.ItemType.TwoHandedWeapon);
-        staff.m_shared.m_skillType = Skills.SkillType.BloodMagic;
-        var embers = ExperienceHost.Item("StaffFireball", ItemDrop.ItemData.ItemType.TwoHandedWeapon);
-        embers.m_shared.m_skillType = Skills.SkillType.ElementalMagic;
-        var axe = ExperienceHost.Item("AxeBronze", ItemDrop.ItemData.ItemType.OneHandedWeapon);
-        axe.m_shared.m_damages.m_chop = 20f;
-        var blood = new Attack { m_character = player, m_weapon = staff, m_attackHealth = 20f };
-        var chop = new Attack { m_character = player, m_weapon = axe, m_attackStamina = 20f };
-        var fire = new Attack { m_character = player, m_weapon = embers, m_attackEitr = 20f };
-        float Food() { player.GetTotalFoodValue(out float hp, out _, out _); return hp; }
-        var stranger = new Attack { m_character = (Humanoid)ExperienceHost.Creature("Greydwarf_Shaman", Vector3.zero, 100f), m_weapon = staff, m_attackHealth = 20f };
-        var explored = (System.Collections.Generic.HashSet<(int, int)>)typeof(Minimap).GetField("m_explored",
-            System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(Minimap.instance)!;
-        float spot = 20000f;
-        int Reveal() { int before = explored.Count; Minimap.instance.Explore(new Vector3(spot += 1000f, 0f, 5000f), 200f); return explored.Count - before; }
-        float Wet() { var wet = ScriptableObject.CreateInstance<SE_Wet>(); wet.m_character = player; wet.UpdateStatusEffect(1f); return wet.m_time; }
+        var blood = ExperienceHost.Attack(player, "StaffSkeleton", Skills.SkillType.BloodMagic);
+        var chop = ExperienceHost.Attack(player, "AxeBronze", Skills.SkillType.Axes);
+        var fire = ExperienceHost.Attack(player, "StaffFireball", Skills.SkillType.ElementalMagic);
+        var stranger = ExperienceHost.Attack((Humanoid)ExperienceHost.Creature("Greydwarf_Shaman", Vector3.zero, 100f), "StaffSkeleton", Skills.SkillType.BloodMagic);
         float Passive(string effect) { ExperienceHost.Learn(player, effect, top); return AscensionRules.Effective(effect, AscensionPassives.Get(effect)); }
         try
         {
             ExperienceHost.Learn(player, null, top);
             Assert.Equal(20f, blood.GetAttackHealth());
             Assert.Equal(20f, chop.GetAttackStamina());
-            Assert.Equal(20f, fire.GetAttackEitr(player, embers));
-            Assert.Equal(player.m_baseHP, Food());
-            int plainCells = Reveal();
-            Assert.Equal(1f, Wet());
+            Assert.Equal(20f, fire.GetAttackEitr(player, fire.m_weapon));
+            Assert.Equal(player.m_baseHP, ExperienceHost.FoodHealth(player));
+            int plainCells = ExperienceHost.Reveal(200f);
+            Assert.Equal(1f, ExperienceHost.Wet(player, 1f));
 
             float cost = Passive("bloodCost");
             Assert.True(cost > 0f);
@@ -136,13 +118,13 @@ public class ExperiencePassiveTests
             Assert.True(tool > 0f);
             Assert.Equal(20f * (100f - tool) / 100f, chop.GetAttackStamina(), 4);
             Assert.True(Passive("elementalCost") > 0f);
-            Assert.Equal(20f * (1f - System.Math.Min(0.4f, AscensionPassives.Get("elementalCost") / 100f)), fire.GetAttackEitr(player, embers), 4);
+            Assert.Equal(20f * (1f - System.Math.Min(0.4f, AscensionPassives.Get("elementalCost") / 100f)), fire.GetAttackEitr(player, fire.m_weapon), 4);
             Passive("maxHealth");
-            Assert.Equal(player.m_baseHP + AscensionPassives.Get("maxHealth"), Food(), 4);
+            Assert.Equal(player.m_baseHP + AscensionPassives.Get("maxHealth"), ExperienceHost.FoodHealth(player), 4);
             Passive("exploreRadius");
-            Assert.True(Reveal() > plainCells);
+            Assert.True(ExperienceHost.Reveal(200f) > plainCells);
             float wet = Passive("wetDuration");
-            Assert.Equal(1f / (1f - wet / 100f), Wet(), 4);
+            Assert.Equal(1f / (1f - wet / 100f), ExperienceHost.Wet(player, 1f), 4);
         }
         finally
         {
