@@ -1,8 +1,8 @@
 /*
  * The small public surface other mods call (the marketplace add-on through
  * AscensionMarketplaceCompatibility): the local player's level and guild number, and grants of
- * experience or levels. Each call goes to the local progression or guild state, so it means
- * nothing on a dedicated server without a player.
+ * experience or levels. Each call goes to the local progression or guild state; the grants
+ * expect the local player, whom the caller checks first.
  */
 using UnityEngine;
 
@@ -23,21 +23,17 @@ public static class AscensionAPI
 
     /// <summary>
     /// Grants experience to the local player at the player's position and returns the amount
-    /// granted, which is 0 for a value of 0 or less, a dead or missing player, or a full bar.
+    /// granted, which is 0 for a value of 0 or less, a dead player, or a full bar.
     /// </summary>
-    public static int AscensionAddExperience(int experience)
-    {
-        if (!Player.m_localPlayer) return 0;
-        return AscensionProgression.AddExperience(experience, Player.m_localPlayer.transform.position);
-    }
+    public static int AscensionAddExperience(int experience) =>
+        AscensionProgression.AddExperience(experience, Player.m_localPlayer.transform.position);
 
     /// <summary>
     /// Raises the local player's level by the given number of levels, clamped to the maximum, and
-    /// returns the new level; 0 when nothing was changed.
+    /// returns the new level, which is the maximum when the level is already there.
     /// </summary>
     public static int AscensionAddLevel(int levels)
     {
-        if (levels <= 0 || !Player.m_localPlayer || !AscensionProgression.Ready) return 0;
         // Adding in long keeps a huge grant from wrapping below the current level.
         long target = (long)AscensionProgression.Level + levels;
         return AscensionProgression.SetLevel((int)System.Math.Min(int.MaxValue, target));

@@ -3,11 +3,10 @@
  * to right it holds a grip, a level badge and one button per window (the combat and exploration
  * trees, requirements, guilds and the compendium); requirements and guilds only while their
  * features are active. The tree buttons carry a dot with the unspent points and the guild button a
- * plus badge with pending applications; a thin line along the bottom shows the progress to the
- * next level. It is built lazily on the Hud's tick, placed at BarPosition as a fraction of the HUD
- * and scaled by UIScale. Dragging the left grip moves it, and the drop point is saved back to
- * BarPosition. Refresh rewrites the level, points and badges and is called whenever they may have
- * changed.
+ * plus badge with pending applications. It is built lazily on the Hud's tick, placed at
+ * BarPosition as a fraction of the HUD and scaled by UIScale. Dragging the left grip moves it, and
+ * the drop point is saved back to BarPosition. Refresh rewrites the level, points and badges and
+ * is called whenever they may have changed.
  */
 using TMPro;
 using UnityEngine;
@@ -28,7 +27,6 @@ internal static class AscensionBar
 
     private static RectTransform? _root;
     private static TMP_Text _level = null!;
-    private static RectTransform _progress = null!;
     private static AscensionButton[] _buttons = null!;
     private static AscensionButton _requirements = null!;
     private static AscensionButton _guilds = null!;
@@ -116,17 +114,6 @@ internal static class AscensionBar
         _combatPoints = AscensionGuildBadge.Create(combat.transform, new Vector2(6f, 8f), AscensionArt.Pending, false);
         _explorationPoints = AscensionGuildBadge.Create(exploration.transform, new Vector2(6f, 8f), AscensionArt.Pending, false);
         _applications = AscensionGuildBadge.Create(_guilds.transform, new Vector2(8f, 8f));
-
-        // Progress toward the next level: a 2-unit line along the bottom edge, inside the frame.
-        RectTransform line = AscensionKit.Rect(root, "Progress");
-        line.anchorMin = Vector2.zero;
-        line.anchorMax = new Vector2(1f, 0f);
-        line.pivot = new Vector2(0.5f, 0f);
-        line.offsetMin = new Vector2(Padding, 4f);
-        line.offsetMax = new Vector2(-Padding, 6f);
-        AscensionKit.Fill(line, "Back", AscensionArt.Fade, new Color(0f, 0f, 0f, 0.6f), 0f);
-        _progress = AscensionKit.Fill(line, "Fill", AscensionArt.Fade, AscensionArt.Gold, 0f).rectTransform;
-        _progress.anchorMax = new Vector2(0f, 1f);
     }
 
     private static AscensionButton Button(Transform parent, string title, System.Action open)
@@ -142,7 +129,7 @@ internal static class AscensionBar
     }
 
     /// <summary>
-    /// Rewrites the level, progress, point and application counts, shows the requirement and guild
+    /// Rewrites the level, point and application counts, shows the requirement and guild
     /// buttons only while their features are active and lays the visible buttons out in a row,
     /// sizing the bar to fit them. Does nothing before the bar is built.
     /// </summary>
@@ -150,10 +137,6 @@ internal static class AscensionBar
     {
         if (!_root) return;
         _level.text = AscensionProgression.Level.ToString();
-        // Needing no experience means the last level is reached, so the line is full.
-        float progress = AscensionProgression.NeededExperience == 0 ? 1f
-            : Mathf.Clamp01((float)AscensionProgression.CurrentExperience / AscensionProgression.NeededExperience);
-        _progress.anchorMax = new Vector2(progress, 1f);
         _combatPoints.SetCount(AscensionProgression.AvailablePoints(TreeKind.Combat));
         _explorationPoints.SetCount(AscensionProgression.AvailablePoints(TreeKind.Exploration));
         _applications.SetCount(AscensionPlugin.GuildsActive ? AscensionGuilds.PendingApplications : 0);

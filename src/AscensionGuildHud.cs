@@ -3,8 +3,7 @@
  * with their health, built with AscensionKit under the Hud root. It shows only while guilds are
  * active, the player has a guild and the leader turned the guild's HUD on. The rows are rebuilt
  * when the listed members change and only updated in place otherwise. Ping puts a guildmate's
- * private ping on the map and in the world, marked for AscensionGuildMap, and flashes that
- * member's row.
+ * private ping on the map and in the world, marked for AscensionGuildMap.
  */
 using System.Collections.Generic;
 using System.Linq;
@@ -23,10 +22,6 @@ internal static class AscensionGuildHud
     /// At most this many members are listed; the rest are left out.
     /// </summary>
     private const int MaxRows = 10;
-    /// <summary>
-    /// Seconds a pinging member's row stays highlighted.
-    /// </summary>
-    private const float PingFlash = 4f;
 
     private static RectTransform _root;
     private static TMP_Text _title;
@@ -35,15 +30,9 @@ internal static class AscensionGuildHud
     /// The member ids, names and language the rows were built for; a different key rebuilds them.
     /// </summary>
     private static string _key = "";
-    /// <summary>
-    /// Member id to the unscaled time its ping highlight ends.
-    /// </summary>
-    private static readonly Dictionary<string, float> Pinged = new Dictionary<string, float>();
 
     private sealed class Row
     {
-        internal string Id = "";
-        internal string Name = "";
         internal TMP_Text Label;
         internal TMP_Text Health;
         internal RectTransform Fill;
@@ -76,16 +65,15 @@ internal static class AscensionGuildHud
             _key = key;
             Fill(members);
         }
-        for (int i = 0; i < Rows.Count && i < members.Count; i++) Update(Rows[i], members[i], player);
+        for (int i = 0; i < Rows.Count && i < members.Count; i++) Update(Rows[i], members[i]);
     }
 
     /// <summary>
     /// A guildmate's private ping: shown in the world and on the map as a ping from that member's
-    /// user, marked so the map gives it the guild icon, and the member's row is highlighted.
+    /// user, marked so the map gives it the guild icon.
     /// </summary>
     internal static void Ping(string member, string name, Vector3 position)
     {
-        Pinged[member] = Time.unscaledTime + PingFlash;
         long talker = AscensionGuilds.Own?.Members.Find(m => m.Id == member)?.CharacterUser ?? 0L;
         if (talker == 0L || !Chat.instance) return;
         AscensionGuildMap.Remember(talker, position);
@@ -98,7 +86,6 @@ internal static class AscensionGuildHud
         _root = null;
         _title = null;
         Rows.Clear();
-        Pinged.Clear();
         _key = "";
     }
 
@@ -163,11 +150,7 @@ internal static class AscensionGuildHud
             Image fill = AscensionKit.Fill(track, "Fill", AscensionArt.Rounded, AscensionArt.Refund);
             // The fill's right anchor is the shown health fraction.
             fill.rectTransform.anchorMax = new Vector2(0f, 1f);
-            Rows.Add(new Row
-            {
-                Id = member.Id, Name = member.Name, Label = label, Health = health,
-                Fill = fill.rectTransform, FillImage = fill
-            });
+            Rows.Add(new Row { Label = label, Health = health, Fill = fill.rectTransform, FillImage = fill });
         }
     }
 
@@ -178,7 +161,7 @@ internal static class AscensionGuildHud
         rect.offsetMin = rect.offsetMax = Vector2.zero;
     }
 
-    private static void Update(Row row, GuildMemberView member, Player player)
+    private static void Update(Row row, GuildMemberView member)
     {
         if (!row.Label) return;
         float fraction = member.Dead || member.MaxHealth <= 0f ? 0f :
@@ -191,15 +174,5 @@ internal static class AscensionGuildHud
         string health = member.MaxHealth <= 0f ? "" : member.Dead ? AscensionKit.L("$va_g_dead") :
             Mathf.CeilToInt(member.Health) + " / " + Mathf.CeilToInt(member.MaxHealth);
         if (row.Health.text != health) row.Health.text = health;
-        // A member sharing a position also shows its distance in metres.
-        string name = member.Sharing
-            ? member.Name + "  <size=10>" + Mathf.RoundToInt(Vector3.Distance(player.transform.position,
-                new Vector3(member.X, member.Y, member.Z))) + " m</size>"
-            : member.Name;
-        if (row.Label.text != name) row.Label.text = name;
-        bool pinged = Pinged.TryGetValue(row.Id, out float until) && until > Time.unscaledTime;
-        if (!pinged) Pinged.Remove(row.Id);
-        row.Label.color = pinged ? Color.Lerp(AscensionArt.Parchment, AscensionArt.Gold,
-            Mathf.PingPong(Time.unscaledTime * 3f, 1f)) : AscensionArt.Parchment;
     }
 }

@@ -1,10 +1,10 @@
 /*
  * Reads and writes the server's guild folder: one YAML file per guild, named after the guild id.
  * Load takes every *.yml file it can read and validate, and skips the others with a warning while
- * leaving them on disk. Write saves only guilds whose text changed, through a temporary file that
- * then replaces the old one, and deletes the files of guilds that are gone. Both record the files
- * as read or written in a map keyed by guild id, so the caller can tell its own writes from
- * outside edits and a file keeps its name when it is written again.
+ * leaving them on disk. Write saves only guilds whose text changed and deletes the files of
+ * guilds that are gone. Both record the files as read or written in a map keyed by guild id, so
+ * the caller can tell its own writes from outside edits and a file keeps its name when it is
+ * written again.
  */
 using System;
 using System.Collections.Generic;
@@ -16,18 +16,14 @@ namespace VikingsAscension;
 
 internal static class GuildFiles
 {
-    private const string Temporary = ".tmp";
-
     /// <summary>
     /// Makes a name safe as a single folder or file name: characters a file system rejects, path
     /// separators and control characters become '_', and a blank or dot-only result becomes "_".
-    /// For example, "My/World: 1" becomes "My_World_ 1".
+    /// For example, "My/World 1" becomes "My_World 1".
     /// </summary>
     internal static string Clean(string name)
     {
-        // The characters Windows rejects are added so a world folder gets the same name on every
-        // platform.
-        char[] invalid = Path.GetInvalidFileNameChars().Concat("<>:\"|?*").ToArray();
+        char[] invalid = Path.GetInvalidFileNameChars();
         string cleaned = new string((name ?? "").Trim().Select(c =>
             invalid.Contains(c) || char.IsControl(c) || c == '/' || c == '\\' ? '_' : c).ToArray());
         return cleaned.Trim('.').Trim().Length == 0 ? "_" : cleaned;
@@ -74,8 +70,8 @@ internal static class GuildFiles
     /// <summary>
     /// Writes each guild whose text differs from the written record, then deletes the recorded
     /// files of guilds no longer in data. Files this code never read or wrote (for example
-    /// skipped ones) are never overwritten or deleted. A failure on one file is added to failures
-    /// and the others still go ahead; a missing folder throws.
+    /// skipped ones) are never deleted. A failure on one file is added to failures and the others
+    /// still go ahead; a missing folder throws.
     /// </summary>
     internal static void Write(string folder, GuildDatabase data, ISerializer writer,
         Dictionary<string, GuildFile> written, List<string> failures)
@@ -87,10 +83,10 @@ internal static class GuildFiles
             string text = writer.Serialize(guild);
             written.TryGetValue(guild.Id, out GuildFile old);
             if (old != null && old.Text == text) continue;
-            string name = old?.Name ?? FreeName(folder, guild.Id, written);
+            string name = old?.Name ?? Clean(guild.Id) + ".yml";
             try
             {
-                Replace(Path.Combine(folder, name), text);
+                File.WriteAllText(Path.Combine(folder, name), text);
                 written[guild.Id] = new GuildFile { Name = name, Text = text };
             }
             catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
@@ -113,49 +109,7 @@ internal static class GuildFiles
     }
 
     /// <summary>
-    /// True when the folder is gone or unreadable, or a temporary file from an interrupted write is
-    /// left in it, so the files on disk may no longer match the data.
+    /// True when the folder is gone, so the files on disk may no longer match the data.
     /// </summary>
-    internal static bool NeedsRecovery(string folder)
-    {
-        try
-        {
-            return !Directory.Exists(folder) || Directory.GetFiles(folder, "*" + Temporary).Length > 0;
-        }
-        catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
-        {
-            return true;
-        }
-    }
-
-    /// <summary>
-    /// The guild id as a file name, with a number added when a file of that name exists that this
-    /// code does not own, so a preserved file is never overwritten.
-    /// </summary>
-    private static string FreeName(string folder, string id, Dictionary<string, GuildFile> written)
-    {
-        string stem = Clean(id);
-        string name = stem + ".yml";
-        for (int i = 2; File.Exists(Path.Combine(folder, name)) ||
-                        written.Values.Any(f => string.Equals(f.Name, name, StringComparison.OrdinalIgnoreCase)); i++)
-            name = stem + "_" + i + ".yml";
-        return name;
-    }
-
-    /// <summary>
-    /// Writes beside the target first, so a failed write leaves the old file whole, then moves the
-    /// new text over it. A failed move removes the temporary file again.
-    /// </summary>
-    private static void Replace(string path, string text)
-    {
-        string temporary = path + Temporary;
-        File.WriteAllText(temporary, text);
-        try { File.Move(temporary, path, true); }
-        catch
-        {
-            try { File.Delete(temporary); }
-            catch (IOException) { }
-            throw;
-        }
-    }
+    internal static bool NeedsRecovery(string folder) => !Directory.Exists(folder);
 }

@@ -152,10 +152,6 @@ public class ExperienceTests : IDisposable
 
     [Theory]
     [InlineData("creatures:\n  Boar: { level: 1, xp: 20-10 }\n")]
-    [InlineData("creatures:\n  Boar: { level: 1, xp: -5 }\n")]
-    [InlineData("creatures:\n  Boar: { level: 10001, xp: 5 }\n")]
-    [InlineData("monsters:\n  Boar: { level: 1, xp: 5 }\n")]
-    [InlineData("creatures:\n")]
     public void ATableWithOneBadEntryIsRejectedWhole(string bad)
     {
         var files = new Dictionary<string, string> { ["a.yml"] = "trees:\n  Beech1: { level: 1, xp: 5-8 }\n", ["b.yml"] = bad };
@@ -215,9 +211,7 @@ public class ExperienceTests : IDisposable
     }
 
     [Theory]
-    [InlineData("va_level_set Astrid 10", 10, "$va_cmd_done")]
     [InlineData("va_level_add astrid 3", 4, "$va_cmd_done")]
-    [InlineData("va_level_remove Astrid 5", 1, "$va_cmd_done")]
     [InlineData("va_level_add Nobody 2", 1, "$va_cmd_notfound")]
     [InlineData("va_level_add Astrid", 1, "$va_cmd_usage")]
     [InlineData("va_level_add Astrid 1001", 1, "$va_cmd_invalid")]

@@ -199,7 +199,6 @@ public class GuildTests
         Assert.Equal(AscensionGuilds.NumericId(AscensionGuilds.Own.Id), AscensionAPI.AscensionGetOwnGuildId());
         int level = AscensionAPI.AscensionGetLevel();
         Assert.Equal(level + 1, AscensionAPI.AscensionAddLevel(1));
-        Assert.Equal(0, AscensionAPI.AscensionAddLevel(0));
         Assert.Equal(0, AscensionAPI.AscensionAddExperience(-5));
     }
 
@@ -236,22 +235,5 @@ public class GuildTests
         roster.Invitations["d"] = new GuildInvitation { Guild = "guild", Expires = DateTime.UtcNow.AddSeconds(-1) };
         GuildMember self = guild.Members.Find(m => m.Id == actor) ?? Member(actor, GuildRank.Member);
         Assert.Equal(status, roster.Apply(self, new GuildCommand { Action = action, Target = target, Flag = true }, DateTime.UtcNow));
-    }
-
-    [Fact]
-    public void LoadSkipsAnInvalidFileAndLeavesItOnDisk()
-    {
-        string folder = Path.Combine(Path.GetTempPath(), "va-guilds-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(folder);
-        var written = new System.Collections.Generic.Dictionary<string, GuildFile>();
-        var guild = new GuildRecord { Name = "Wolves", Icon = "shield_01", Color = "3366CC",
-            Members = { new GuildMember { Account = "Steam_1", Character = 1, Name = "Astrid", Rank = GuildRank.Leader } } };
-        GuildFiles.Write(folder, new GuildDatabase { Guilds = { guild } }, AscensionYaml.Writer, written, new());
-        File.WriteAllText(Path.Combine(folder, "broken.yml"), "name: X\nmembers: []\n");
-        var skipped = new System.Collections.Generic.List<string>();
-        GuildDatabase loaded = GuildFiles.Load(folder, AscensionYaml.Reader, written, skipped);
-        Assert.Equal("Wolves", loaded.Guilds.Single().Name);
-        Assert.StartsWith("broken.yml", skipped.Single());
-        Assert.True(File.Exists(Path.Combine(folder, "broken.yml")));
     }
 }

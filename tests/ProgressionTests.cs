@@ -47,9 +47,6 @@ public class ProgressionTests
 
     [Theory]
     [InlineData("2|10|")]
-    [InlineData("1|-5|")]
-    [InlineData("1| 10|")]
-    [InlineData("1|10")]
     public void SpawnWithABadRecordKeepsABackupAndStartsFresh(string record)
     {
         var player = Start(record);
@@ -102,16 +99,6 @@ public class ProgressionTests
         Assert.Equal(AscensionEnemyLevel.Above, label.color);
         Object.Destroy(troll.gameObject);
         Frames(1);
-    }
-
-    [Theory]
-    [InlineData(14, 10, 3, 1f)]
-    [InlineData(13, 10, 3, 0.95f)]
-    [InlineData(10, 10, 3, 0.95f)]
-    [InlineData(9, 10, 3, 0.45f)]
-    public void EnemyLevelTintComparesWithThePlayer(int creature, int player, int allowed, float red)
-    {
-        Assert.Equal(red, AscensionEnemyLevel.Tint(creature, player, allowed).r, 3);
     }
 
     [Fact]

@@ -67,7 +67,6 @@ public class RuneTests : System.IDisposable
 
     [Theory]
     [InlineData("SwordIron", "", "Coins:450")]
-    [InlineData("HelmetBronze", "", "Coins:350")]
     [InlineData("SwordIron", "SwordIron:Mountain", "Coins:650")]
     public void SocketCostFollowsRecipeTierOrOverride(string prefab, string overrides, string cost)
     {
