@@ -3,13 +3,31 @@
 // Also the optional creature level mod (CreatureLevelControl.API), which is absent until a host marks it loaded.
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using YamlDotNet.Serialization;
 
 namespace LocalizationManager
 {
-    /// <summary>Outside translation loader; the plug-in ships no translation files, so Load finds nothing to add.</summary>
+    /// <summary>Outside translation loader: adds the calling plug-in's embedded translation files
+    /// (resources ending in "Language.yml", each line key: text) to the game's words, English
+    /// first, then the selected language over it.</summary>
     public static class Localizer
     {
-        public static void Load() { }
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static void Load()
+        {
+            Assembly plugin = Assembly.GetCallingAssembly();
+            foreach (string language in new[] { "English", Localization.instance.GetSelectedLanguage() }.Distinct())
+                foreach (string resource in plugin.GetManifestResourceNames().Where(name => name.EndsWith(language + ".yml")))
+                {
+                    using StreamReader reader = new StreamReader(plugin.GetManifestResourceStream(resource));
+                    foreach (KeyValuePair<string, string> word in new DeserializerBuilder().Build().Deserialize<Dictionary<string, string>>(reader) ?? new Dictionary<string, string>())
+                        Localization.instance.AddWord(word.Key, word.Value);
+                }
+        }
     }
 }
 

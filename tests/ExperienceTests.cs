@@ -215,12 +215,12 @@ public class ExperienceTests : IDisposable
     }
 
     [Theory]
-    [InlineData("va_level_set Astrid 10", 10, "$va_cmd_done")]
-    [InlineData("va_level_add astrid 3", 4, "$va_cmd_done")]
-    [InlineData("va_level_remove Astrid 5", 1, "$va_cmd_done")]
-    [InlineData("va_level_add Nobody 2", 1, "$va_cmd_notfound")]
-    [InlineData("va_level_add Astrid", 1, "$va_cmd_usage")]
-    [InlineData("va_level_add Astrid 1001", 1, "$va_cmd_invalid")]
+    [InlineData("va_level_set Astrid 10", 10, "Astrid is now level 10.")]
+    [InlineData("va_level_add astrid 3", 4, "Astrid is now level 4.")]
+    [InlineData("va_level_remove Astrid 5", 1, "Astrid is now level 1.")]
+    [InlineData("va_level_add Nobody 2", 1, "No player named Nobody.")]
+    [InlineData("va_level_add Astrid", 1, "Usage: va_level_add <player> <amount>")]
+    [InlineData("va_level_add Astrid 1001", 1, "The amount must be from 1 to 1000.")]
     public void ConsoleCommandsChangeTheNamedPlayersLevel(string line, int level, string reply)
     {
         Start();
@@ -246,7 +246,7 @@ public class ExperienceTests : IDisposable
         finally { ZNet.instance.m_adminList.Remove("host-bjorn"); }
 
         Assert.Equal(9, target.Level);
-        Assert.Equal(new[] { "$va_cmd_notadmin", "$va_cmd_done", "$va_cmd_sent" }, admin.Messages);
+        Assert.Equal(new[] { "Only admins can use this command.", "Carl is now level 9.", "Sent to Carl." }, admin.Messages);
     }
 
     [Fact]
@@ -259,8 +259,8 @@ public class ExperienceTests : IDisposable
         {
             AscensionPlugin.AdminBypass.Value = false;
             Assert.False(player.EquipItem(bow));
-            Assert.Equal("$va_item_denied", player.m_messages.Last());
-            Assert.Contains("$va_group_hunter", ItemDrop.ItemData.GetTooltip(bow, 1, false, 0f, -1, false));
+            Assert.Equal("Requires Hunter 20.", player.m_messages.Last());
+            Assert.Contains("Hunter", ItemDrop.ItemData.GetTooltip(bow, 1, false, 0f, -1, false));
             AscensionPlugin.AdminBypass.Value = true;
             Assert.True(player.EquipItem(bow));
         }

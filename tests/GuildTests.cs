@@ -31,20 +31,20 @@ public class GuildTests
         Enter("commands");
         using var bjorn = GuildHost.AddPeer("Bjorn", 2002L, "76561190000000002");
         GuildHost.Send("create", name: " ");
-        Assert.Equal("profile", GuildHost.LastStatus);
+        Assert.Equal("The name needs 3 to 32 characters and the description at most 400, without < or >.", GuildHost.LastStatus);
         CreateWolves();
-        Assert.Equal("ok", GuildHost.LastStatus);
+        Assert.Equal("Done.", GuildHost.LastStatus);
         Assert.Equal("ok", bjorn.Send("apply", target: AscensionGuilds.Own.Id));
         GuildHost.Send("accept", target: AscensionGuilds.Own.Applications.Single().Id);
         GuildHost.Send("promote", target: bjorn.MemberId);
         Assert.Equal("Astrid Leader, Bjorn Veteran", GuildHost.Members());
         Assert.Equal("permission", bjorn.Send("kick", target: AscensionGuilds.Snapshot.Self));
         GuildHost.Send("leave");
-        Assert.Equal("transferfirst", GuildHost.LastStatus);
+        Assert.Equal("Make another member leader first.", GuildHost.LastStatus);
         GuildHost.Send("kick", target: bjorn.MemberId);
         Assert.Equal("Astrid Leader", GuildHost.Members());
         GuildHost.Send("invite", target: bjorn.MemberId);
-        Assert.Equal("invited", GuildHost.LastStatus);
+        Assert.Equal("Invitation sent.", GuildHost.LastStatus);
         Assert.Equal("ok", bjorn.Send("acceptinvite", target: AscensionGuilds.Own.Id));
         Assert.Equal(2, AscensionGuilds.Own.Members.Count);
     }
@@ -105,17 +105,17 @@ public class GuildTests
         try
         {
             Assert.True(AscensionGuildWindow.IsOpen);
-            Assert.True(GuildWindowHost.Click("$va_g_catalog"));
+            Assert.True(GuildWindowHost.Click("All guilds"));
             EngineLoop.Step();
             Assert.Contains("Wolves", GuildWindowHost.Text(3));
-            Assert.True(GuildWindowHost.Click("$va_g_my_guild"));
+            Assert.True(GuildWindowHost.Click("My guild"));
             EngineLoop.Step();
-            Assert.Equal("$VA_G_MY_GUILD", GuildWindowHost.Heading);
-            Assert.True(GuildWindowHost.Click("$va_g_quests"));
+            Assert.Equal("MY GUILD", GuildWindowHost.Heading);
+            Assert.True(GuildWindowHost.Click("Quests"));
             EngineLoop.Step();
             Assert.Contains("0/2", GuildWindowHost.Text(1));
-            Assert.True(GuildWindowHost.Click("$va_g_quest_start"));
-            Assert.Equal("ok", GuildHost.LastStatus);
+            Assert.True(GuildWindowHost.Click("Start"));
+            Assert.Equal("Done.", GuildHost.LastStatus);
         }
         finally { AscensionGuildWindow.Close(); }
     }
@@ -133,7 +133,7 @@ public class GuildTests
         Assert.Equal(10, AscensionGuilds.Own.Points);
         Assert.Equal("cooldown", AscensionGuilds.Snapshot.Quests.Single(q => q.Id == "boar_hunt").State);
         GuildHost.Send("quest_start", target: "boar_hunt");
-        Assert.Equal("cooldown", GuildHost.LastStatus);
+        Assert.Equal("That quest is still recharging.", GuildHost.LastStatus);
     }
 
     [Fact]
@@ -142,7 +142,7 @@ public class GuildTests
         Enter("chat");
         var console = Console.instance ? Console.instance : new GameObject("Console").AddComponent<Console>();
         console.TryRunCommand("g hello");
-        Assert.Equal("$va_g_no_guild", console.m_chatBuffer.Last());
+        Assert.Equal("You are not in a guild.", console.m_chatBuffer.Last());
         CreateWolves();
         console.TryRunCommand("g Meet at <b>the</b> longhouse");
         EngineLoop.Step();

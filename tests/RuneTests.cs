@@ -59,10 +59,10 @@ public class RuneTests : System.IDisposable
         Refresh(gui);
         Assert.Equal(new[] { sword }, gui.m_availableRecipes.Select(r => r.ItemData));
 
-        Assert.Equal(AscensionRuneActions.Opened, RuneHost.Craft(gui, player, sword));
+        Assert.Equal("Socket opened.", RuneHost.Craft(gui, player, sword));
         Assert.Equal("-", Raw(sword));
         Assert.Equal(50, player.GetInventory().CountItems("$item_coins"));
-        Assert.Equal("$va_socket_missing_materials", RuneHost.Craft(gui, player, sword));
+        Assert.Equal("Missing materials.", RuneHost.Craft(gui, player, sword));
     }
 
     [Theory]
@@ -78,9 +78,9 @@ public class RuneTests : System.IDisposable
     }
 
     [Theory]
-    [InlineData("ItemMayBreak", "$va_socket_item_broken", false, 500)]
-    [InlineData("CostsItems", "$va_socket_open_failed", true, 50)]
-    [InlineData("BreakOrCost", "$va_socket_item_broken", false, 500)]
+    [InlineData("ItemMayBreak", "The socket failed and the item broke.", false, 500)]
+    [InlineData("CostsItems", "The socket failed to open.", true, 50)]
+    [InlineData("BreakOrCost", "The socket failed and the item broke.", false, 500)]
     public void FailedOpenBreaksOrSpendsByCostMode(string mode, string message, bool kept, int coins)
     {
         var (player, gui) = AtStation();
@@ -113,7 +113,7 @@ public class RuneTests : System.IDisposable
         Assert.Equal("durability:1,-,-", Raw(sword));
         RuneHost.DragDrop(gui, gui.m_playerGrid, lightness, window, new Vector2i(0, 0));
         Assert.Equal("lightness:1,-,-", Raw(sword));
-        Assert.Equal(AscensionRuneActions.Swapped, player.m_messages.Last());
+        Assert.Equal("Runes swapped.", player.m_messages.Last());
         RuneHost.DragDrop(gui, window, RuneHost.SocketRune(0), window, new Vector2i(2, 0));
         Assert.Equal("-,-,lightness:1", Raw(sword));
         RuneHost.DragDrop(gui, window, RuneHost.SocketRune(2), gui.m_playerGrid, player.GetInventory().FindEmptySlot(false));
@@ -132,10 +132,10 @@ public class RuneTests : System.IDisposable
         EngineLoop.Step();
 
         RuneHost.Click(gui, gui.m_playerGrid, rune, InventoryGrid.Modifier.Move);
-        Assert.Equal("$va_socket_no_empty", player.m_messages.Last());
+        Assert.Equal("No empty socket.", player.m_messages.Last());
         while (player.GetInventory().HaveEmptySlot()) RuneHost.Give(player, "Stone", 50);
         RuneHost.Click(gui, RuneHost.SocketGrid(), RuneHost.SocketRune(0), InventoryGrid.Modifier.Move);
-        Assert.Equal("$va_socket_inventory_full", player.m_messages.Last());
+        Assert.Equal("Your inventory is full.", player.m_messages.Last());
         Assert.Equal("blessing:1", Raw(helmet));
     }
 
@@ -152,13 +152,13 @@ public class RuneTests : System.IDisposable
         EngineLoop.Step();
         RuneHost.Pick(gui, gui.m_playerGrid, stones, "Rune/Material");
 
-        Assert.Equal(AscensionRuneActions.Upgraded, RuneHost.Craft(gui, player, rune));
+        Assert.Equal("Rune evolved.", RuneHost.Craft(gui, player, rune));
         Assert.Equal(2, rune.m_quality);
         Assert.Equal(3, stones.m_stack);
 
         RuneHost.Tab(gui, "VAsc_RefineTab");
         EngineLoop.Step();
-        Assert.Equal(AscensionRuneActions.Refined, RuneHost.Craft(gui, player, stones));
+        Assert.Equal("Stone refined.", RuneHost.Craft(gui, player, stones));
         Assert.Equal(1, player.GetInventory().CountItems("$" + AscensionEvolutionStones.Prefab(2)));
         Assert.Equal(0, player.GetInventory().CountItems("$" + AscensionEvolutionStones.Prefab(1)));
         Assert.Equal(0, player.GetInventory().CountItems("$item_coins"));
@@ -222,8 +222,8 @@ public class RuneTests : System.IDisposable
         EngineLoop.Step();
         var tip = RuneHost.Hover(gui, sword);
         Assert.Equal("va_socket_tooltip(Clone)", tip.name);
-        Assert.Contains("$va_runename_durability +2", RuneHost.Line(tip, "Sockets/Socket_1/Text"));
-        Assert.Equal("$va_socket_empty", RuneHost.Line(tip, "Sockets/Socket_2/Text"));
+        Assert.Contains("Durability +2", RuneHost.Line(tip, "Sockets/Socket_1/Text"));
+        Assert.Equal("Empty socket", RuneHost.Line(tip, "Sockets/Socket_2/Text"));
         Assert.False(tip.transform.Find("Sockets/Socket_3").gameObject.activeSelf);
         UITooltip.HideTooltip();
         Assert.StartsWith("glow", RuneHost.Frame(gui, sword));
