@@ -2,8 +2,9 @@
 // Only the members the mod reads, writes, calls or patches; no game logic is rebuilt beyond that.
 // Resources (trees, logs, rocks, destructibles, pickables, fish) take damage and break in their
 // RPC methods, which is where the mod's patches sit (their Awake registers them on the object's
-// ZNetView, as the game's prefabs do; a fallen tree drops its DropTable); there is no physics, terrain or weather:
-// the world is flat, ground is where a point is, and ships only keep their forces.
+// ZNetView, as the game's prefabs do; a fallen tree, a broken log, rock area or destructible drops its
+// DropTable); there is no physics, terrain or weather: the world is flat and of one biome the host
+// gives it, ground is where a point is, and ships only keep their forces.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -30,13 +31,15 @@ public class WorldGenerator
 {
     private static WorldGenerator m_instance;
     public static WorldGenerator instance => m_instance;
+    private Heightmap.Biome m_biome;
 
-    // The game builds the generator for the loaded world; here the host calls this.
-    public static void Initialize() => m_instance = new WorldGenerator();
+    // The game builds the generator for the loaded world; here the host calls this and gives the
+    // world its biome (Meadows unless it names another).
+    public static void Initialize(Heightmap.Biome biome = Heightmap.Biome.Meadows) => m_instance = new WorldGenerator { m_biome = biome };
     public static void Deitialize() => m_instance = null;
 
-    // The world here is one flat meadow.
-    public Heightmap.Biome GetBiome(Vector3 point) => Heightmap.Biome.Meadows;
+    // The world here is flat and of one biome.
+    public Heightmap.Biome GetBiome(Vector3 point) => m_biome;
 }
 
 public struct Vector2i : System.IEquatable<Vector2i>
@@ -123,6 +126,8 @@ public class Destructible : MonoBehaviour
     public ZNetView m_nview;
     public float m_health = 1f;
     public bool m_destroyed;
+    // What the broken object drops where it stood.
+    public DropTable m_dropWhenDestroyed = new DropTable();
 
     // As the game's prefab wakes: hits arrive as the object's "RPC_Damage" network call.
     private void Awake() { m_nview = GetComponent<ZNetView>(); if (m_nview && m_nview.GetZDO() != null) m_nview.Register<HitData>("RPC_Damage", RPC_Damage); }
@@ -141,6 +146,7 @@ public class Destructible : MonoBehaviour
     {
         if (m_destroyed) return;
         m_destroyed = true;
+        foreach (GameObject drop in m_dropWhenDestroyed.GetDropList()) Object.Instantiate(drop, transform.position + Vector3.up, Quaternion.identity);
         Object.Destroy(gameObject);
     }
 }
@@ -175,6 +181,8 @@ public class TreeLog : MonoBehaviour
 {
     public ZNetView m_nview;
     public float m_health = 1f;
+    // What the broken log drops where it lay.
+    public DropTable m_dropWhenDestroyed = new DropTable();
 
     // As the game's prefab wakes: hits arrive as the object's "RPC_Damage" network call.
     private void Awake() { m_nview = GetComponent<ZNetView>(); if (m_nview && m_nview.GetZDO() != null) m_nview.Register<HitData>("RPC_Damage", RPC_Damage); }
@@ -195,6 +203,7 @@ public class TreeLog : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Destroy(HitData hitData)
     {
+        foreach (GameObject drop in m_dropWhenDestroyed.GetDropList()) Object.Instantiate(drop, transform.position + Vector3.up, Quaternion.identity);
         Object.Destroy(gameObject);
     }
 }
@@ -206,6 +215,8 @@ public class MineRock : MonoBehaviour
     // Parent of the hit areas (this object when unset); each child is one area.
     public GameObject m_areaRoot;
     public ZNetView m_nview;
+    // What each broken area drops where it stood.
+    public DropTable m_dropItems = new DropTable();
     private Transform[] m_hitAreas;
 
     // As the game's prefab wakes: hits arrive as the object's "Hit" network call (hit, area index).
@@ -225,7 +236,7 @@ public class MineRock : MonoBehaviour
     }
 
     /// <summary>Each area's health lives in the ZDO as "Health&lt;index&gt;" (falling back to m_health);
-    /// an area at zero is removed, and the rock when no area is left.</summary>
+    /// an area at zero drops the rock's DropTable and is removed, and the rock when no area is left.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void RPC_Hit(long sender, HitData hit, int hitAreaIndex)
     {
@@ -238,6 +249,7 @@ public class MineRock : MonoBehaviour
         health -= hit.GetTotalDamage();
         zdo.Set(key, health);
         if (health > 0f) return;
+        foreach (GameObject drop in m_dropItems.GetDropList()) Object.Instantiate(drop, area.position + Vector3.up, Quaternion.identity);
         area.gameObject.SetActive(false);
         foreach (Transform other in m_hitAreas) if (other && other.gameObject.activeSelf) return;
         Object.Destroy(gameObject);
@@ -255,7 +267,12 @@ public class MineRock5 : MonoBehaviour
     public string m_name = "";
     public float m_health = 2f;
     public ZNetView m_nview;
+    // What each broken area drops by the rock.
+    public DropTable m_dropItems = new DropTable();
     private List<HitArea> m_hitAreas;
+
+    // As the game's prefab wakes: hits arrive as the object's "Damage" network call (hit, area index).
+    private void Awake() { m_nview = GetComponent<ZNetView>(); if (m_nview && m_nview.GetZDO() != null) m_nview.Register<HitData, int>("Damage", (sender, hit, area) => DamageArea(area, hit)); }
 
     /// <summary>One area per child of the rock, each starting at m_health.</summary>
     public HitArea GetHitArea(int index)
@@ -272,7 +289,7 @@ public class MineRock5 : MonoBehaviour
     // areas themselves hold it.
     public void LoadHealth() { }
 
-    /// <summary>Damages one area; false when the area is missing or already broken.</summary>
+    /// <summary>Damages one area (a broken one drops the rock's DropTable); false when the area is missing or already broken.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool DamageArea(int hitAreaIndex, HitData hit)
     {
@@ -283,6 +300,7 @@ public class MineRock5 : MonoBehaviour
         area.m_health -= hit.GetTotalDamage();
         if (area.m_health <= 0f)
         {
+            foreach (GameObject drop in m_dropItems.GetDropList()) Object.Instantiate(drop, transform.position + Vector3.up, Quaternion.identity);
             if (area.m_collider) area.m_collider.gameObject.SetActive(false);
             if (m_hitAreas.TrueForAll(a => a.m_health <= 0f)) Object.Destroy(gameObject);
         }

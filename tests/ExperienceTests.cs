@@ -64,6 +64,7 @@ public class ExperienceTests : IDisposable
     [InlineData("trees", 5, 8)]
     [InlineData("logs", 3, 5)]
     [InlineData("mining", 10, 14)]
+    [InlineData("mining areas", 8, 12)]
     [InlineData("gathering", 2, 2)]
     [InlineData("fishing", 15, 20)]
     [InlineData("building", 20, 20)]
@@ -75,6 +76,7 @@ public class ExperienceTests : IDisposable
             "trees" => () => ExperienceHost.Chop(ExperienceHost.Thing<TreeBase>("Beech1", Near), player, 60f),
             "logs" => () => ExperienceHost.Chop(ExperienceHost.Thing<TreeLog>("beech_log", Near), player, 60f),
             "mining" => () => ExperienceHost.Mine(ExperienceHost.Rock("rock4_copper", Near), player, 0, 60f),
+            "mining areas" => () => Rock5("MineRock_Tin").m_nview.InvokeRPC("Damage", ExperienceHost.Hit(player, Near, pickaxe: 60f), 0),
             "gathering" => () => ExperienceHost.Thing<Pickable>("Pickable_Mushroom", Near).m_nview.InvokeRPC("RPC_Pick", 0),
             "fishing" => () => ExperienceHost.Fish("Fish1", Near, player),
             _ => () => player.PlacePiece(ExperienceHost.Piece("piece_workbench"), Near, Quaternion.identity, true, false),
@@ -103,6 +105,36 @@ public class ExperienceTests : IDisposable
         Assert.Equal(100, Fell(50));
         ExperienceHost.Learn(player, "dropWood", 30);
         Assert.InRange(Fell(50), 101, 200);
+    }
+
+    /// <summary>A rock of hit areas (one here) as the game's larger rocks are, its damage arriving over the network.</summary>
+    static MineRock5 Rock5(string prefab)
+    {
+        var rock = ExperienceHost.Thing<MineRock5>(prefab, Near);
+        new GameObject("area").transform.SetParent(rock.transform, false);
+        return rock;
+    }
+
+    [Fact]
+    public void AGathererWithTheDropPassiveGetsExtraDropsFromMinedRocks()
+    {
+        var player = Start();
+        var ore = new GameObject("CopperOre").AddComponent<ItemDrop>();
+        int Mine(int rocks)
+        {
+            int before = UnityEngine.Object.FindObjectsOfType<ItemDrop>().Count(d => d.name.StartsWith("CopperOre("));
+            for (int i = 0; i < rocks; i++)
+            {
+                var rock = ExperienceHost.Rock("rock4_copper", Near);
+                rock.m_dropItems.m_drops.Add(new DropTable.DropData { m_item = ore.gameObject, m_stackMin = 2, m_stackMax = 2 });
+                ExperienceHost.Mine(rock, player, 0, 60f);
+            }
+            return UnityEngine.Object.FindObjectsOfType<ItemDrop>().Count(d => d.name.StartsWith("CopperOre(")) - before;
+        }
+
+        Assert.Equal(100, Mine(50));
+        ExperienceHost.Learn(player, "dropCopperOre", 30);
+        Assert.InRange(Mine(50), 101, 200);
     }
 
     [Fact]

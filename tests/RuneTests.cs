@@ -175,14 +175,14 @@ public class RuneTests : System.IDisposable
     }
 
     [Theory]
-    [InlineData("", 100f, true)]
-    [InlineData("Swamp", 100f, false)]
-    [InlineData("Meadows, Swamp", 0f, false)]
-    public void KilledCreatureGetsRuneDropsForItsBiome(string biomes, float chance, bool drops)
+    [InlineData("", Heightmap.Biome.Meadows, 100f, true)]
+    [InlineData("Meadows", Heightmap.Biome.Swamp, 100f, false)]
+    [InlineData("Meadows, Swamp", Heightmap.Biome.Meadows, 0f, false)]
+    public void KilledCreatureGetsRuneDropsForItsBiome(string biomes, Heightmap.Biome world, float chance, bool drops)
     {
         var (player, gui) = AtStation();
         gui.Hide();
-        WorldGenerator.Initialize();
+        WorldGenerator.Initialize(world);
         AscensionPlugin.DropBiomes["comfort"].Value = biomes;
         AscensionPlugin.DropChance["comfort"].Value = chance;
         var boar = RuneHost.Creature("Boar", new Vector3(2f, 0f, 0f));
@@ -190,6 +190,7 @@ public class RuneTests : System.IDisposable
         Assert.Equal(drops, boar.GetComponent<CharacterDrop>().m_drops.Any(d => d.m_prefab.name == "va_rune_comfort"));
         AscensionPlugin.DropBiomes["comfort"].Value = "";
         AscensionPlugin.DropChance["comfort"].Value = 0.5f;
+        WorldGenerator.Initialize();
         Object.Destroy(boar.gameObject);
     }
 
