@@ -48,7 +48,7 @@ internal static class ExperienceJobs
         var workbench = ExperienceHost.Piece("piece_workbench");
         Report("Build piece_workbench", () => player.PlacePiece(workbench, near, Quaternion.identity, true, false));
         Report("Build piece_workbench again (cooldown)", () => player.PlacePiece(workbench, near, Quaternion.identity, true, false));
-        var potion = ExperienceHost.Consumable("va_xppotion_meadows", "SE_VAsc_XpBoost_meadows");
+        var potion = ExperienceHost.Consumable("va_xppotion_meadows");
         System.Console.WriteLine($"Drink va_xppotion_meadows: consumed {potion != null && player.ConsumeItem(player.GetInventory(), potion)}, XP multiplier now {AscensionPotions.Multiplier(player)}");
         Report("Kill Greydwarf under the potion", () => { var c = ExperienceHost.Creature("Greydwarf", near, 10f); ExperienceHost.Hit(c, player, 25f); });
         player.GetSEMan().RemoveStatusEffect("SE_VAsc_XpBoost_meadows".GetStableHashCode());
@@ -286,22 +286,10 @@ public static class ExperienceHost
         return string.Join(",", path);
     }
 
-    /// <summary>
-    /// One of the mod's consumables in the player's inventory: from the mod's bundle, or (the
-    /// bundle here has no prefabs) built as the bundle's prefab is, named by its token, with its
-    /// consume effect when it has one.
-    /// </summary>
-    public static ItemDrop.ItemData Consumable(string prefab, string effect = null)
+    /// <summary>One of the mod's consumables, as the network scene holds its prefab, in the local player's inventory.</summary>
+    public static ItemDrop.ItemData Consumable(string prefab)
     {
-        var drop = AscensionAssets.Prefab(prefab)?.GetComponent<ItemDrop>();
-        var item = drop ? drop.m_itemData.Clone() : Item(prefab, ItemDrop.ItemData.ItemType.Consumable);
-        item.m_shared.m_name = "$" + prefab;
-        if (effect != null && !item.m_shared.m_consumeStatusEffect)
-        {
-            item.m_shared.m_consumeStatusEffect = ScriptableObject.CreateInstance<SE_Stats>();
-            item.m_shared.m_consumeStatusEffect.name = effect;
-            item.m_shared.m_consumeStatusEffect.m_ttl = 600f;
-        }
+        var item = ZNetScene.instance.GetPrefab(prefab).GetComponent<ItemDrop>().m_itemData.Clone();
         return Player.m_localPlayer.GetInventory().AddItem(item) ? item : null;
     }
 

@@ -1,6 +1,6 @@
-// The host's part shared by the example and the tests: the game's singletons, then the plug-in
-// created as the plug-in host creates it (a GameObject with the AscensionPlugin component, so
-// Awake runs with its config under the given folder), and the local player spawned.
+// The host's part shared by the example and the tests: the plug-in created as the plug-in host
+// creates it (a GameObject with the AscensionPlugin component, so Awake runs with its config under
+// the given folder), then the game's world objects, and the local player spawned.
 using BepInEx;
 using UnityEngine;
 using VikingsAscension;
@@ -11,7 +11,8 @@ public static class GameHost
     {
         Paths.ConfigPath = configPath;
         System.IO.Directory.CreateDirectory(configPath);
-        // The game's world: network, scene, item database and the HUD the mod draws on.
+        var plugin = new GameObject("BepInEx_Manager").AddComponent<AscensionPlugin>();
+        // The world, loaded after the plug-ins: network, scene, item database and the HUD the mod draws on.
         new GameObject("_NetworkRoot").AddComponent<ZNet>();
         new GameObject("_ZNetScene").AddComponent<ZNetScene>();
         new GameObject("_GameMain").AddComponent<Game>();
@@ -21,7 +22,7 @@ public static class GameHost
         new GameObject("Chat").AddComponent<Chat>();
         new GameObject("Minimap").AddComponent<Minimap>();
         new GameObject("MessageHud").AddComponent<MessageHud>();
-        return new GameObject("BepInEx_Manager").AddComponent<AscensionPlugin>();
+        return plugin;
     }
 
     /// <summary>The local player joins: its object is built as the game's prefab is, then it spawns.</summary>

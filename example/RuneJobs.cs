@@ -269,13 +269,12 @@ public static class RuneHost
     static bool _world;
     static Sprite _icon;
 
-    /// <summary>Supplies the bundle, fills the game's item database and builds the crafting panel's widgets, once.</summary>
+    /// <summary>Fills the game's item database and builds the crafting panel's widgets, once.</summary>
     public static void World()
     {
         if (_world) return;
         _world = true;
         _icon = Sprite.Create(new Texture2D(4, 4, TextureFormat.RGBA32, false), new Rect(0, 0, 4, 4), new Vector2(.5f, .5f));
-        SupplyBundle();
         // The game's items, then the world's item database copied from them as the game does on entering a world.
         var source = ObjectDB.instance;
         var workbench = Prefab("piece_workbench");
@@ -300,58 +299,6 @@ public static class RuneHost
         var world = new GameObject("ObjectDB").AddComponent<ObjectDB>();
         world.CopyOtherDB(source);
         Panel(InventoryGui.instance);
-    }
-
-    /// <summary>The mod's asset bundle: rune and stone items, the rune station and the station's panel area.</summary>
-    static void SupplyBundle()
-    {
-        foreach (var effect in AscensionRunes.Effects)
-            AssetBundle.Supply(AscensionAssets.BundleName, Drop(effect.Prefab, "$va_rune_" + effect.Key, ItemDrop.ItemData.ItemType.Material, 10).gameObject);
-        for (int tier = 1; tier <= 8; tier++)
-            AssetBundle.Supply(AscensionAssets.BundleName, Drop(AscensionEvolutionStones.Prefab(tier), "$" + AscensionEvolutionStones.Prefab(tier), ItemDrop.ItemData.ItemType.Material, 20).gameObject);
-        var station = Prefab("va_rune_station");
-        station.AddComponent<ZNetView>();
-        station.AddComponent<Piece>().m_name = "$va_rune_station";
-        var crafting = station.AddComponent<CraftingStation>();
-        crafting.m_name = "$va_rune_station";
-        crafting.m_icon = _icon;
-        AssetBundle.Supply(AscensionAssets.BundleName, station, Area(), SocketTooltip());
-        for (int grade = 1; grade <= 5; grade++)
-            AssetBundle.Supply(AscensionAssets.BundleName, new Material(Shader.Find("Custom/Glow")) { name = "va_equipfx_glow_" + grade });
-    }
-
-    /// <summary>The socket tooltip: the game's Topic and Text, and a Sockets column of four rows and a help line.</summary>
-    static GameObject SocketTooltip()
-    {
-        var tooltip = new GameObject("va_socket_tooltip", typeof(RectTransform));
-        Text(tooltip.transform, "Topic"); Text(tooltip.transform, "Text");
-        var sockets = Node(tooltip.transform, "Sockets");
-        Text(sockets, "Title"); Text(sockets, "Help");
-        for (int i = 1; i <= 4; i++)
-        {
-            var row = Node(sockets, "Socket_" + i);
-            Cell(row, "Slot"); Text(row, "Text");
-        }
-        return tooltip;
-    }
-
-    /// <summary>The station area: the Sockets, Rune and Refine screens with the cells and texts the panel fills.</summary>
-    static GameObject Area()
-    {
-        var area = new GameObject("va_station_area", typeof(RectTransform));
-        area.SetActive(false);
-        var sockets = Node(area.transform, "Sockets");
-        foreach (var name in new[] { "Count", "Effects", "Info", "Notice", "Hint" }) Text(sockets, name);
-        for (int i = 0; i < 10; i++) Cell(Node(sockets, "Slots/Row_" + (i / 5 + 1)), "Slot_" + (i + 1));
-        Text(Button(sockets, "Manage").transform, "Text");
-        var rune = Node(area.transform, "Rune");
-        foreach (var name in new[] { "Principal", "Material", "Result" }) { Cell(rune, name); Text(rune, name + "Caption"); }
-        foreach (var name in new[] { "Values", "Info", "Notice", "Hint" }) Text(rune, name);
-        var refine = Node(area.transform, "Refine");
-        foreach (var name in new[] { "Stone_1", "Stone_2", "Stone_3", "Result" }) Cell(refine, name);
-        foreach (var name in new[] { "StonesCaption", "ResultCaption", "Info", "Notice", "Hint" }) Text(refine, name);
-        area.SetActive(true);
-        return area;
     }
 
     /// <summary>The crafting panel's widgets the game's InventoryGui carries.</summary>

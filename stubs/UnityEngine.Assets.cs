@@ -4,7 +4,9 @@
 // simulated or played.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
+using System.Reflection;
 using UnityEngine.Audio;
 
 namespace UnityEngine
@@ -86,45 +88,114 @@ namespace UnityEngine
         public Material(Material source) { shader = source.shader; name = source.name; }
     }
 
-    // Holds named assets. LoadFromMemory only accepts data produced by BuildFromAssets (the host's way to
-    // hand the mod a bundle) or a bundle file "UnityFS-standin:<name>" whose assets the host supplies
-    // with Supply; any other bytes are not a bundle and give null, as in the engine.
+    // Holds named assets. LoadFromMemory reads a bundle file in the stand-in's plain text form; any other
+    // bytes are not a bundle and give null, as in the engine. The lines of the text:
+    //   UnityFS-standin:<bundle name>      the first line
+    //   # ...                              a comment
+    //   <name>: <Type> [<Component> ...]   an asset of that type; a GameObject gets the components listed
+    //     <child/path>: [<Component> ...]  (indented) a child of that GameObject, missing parents made on the
+    //                                      way, each with the same kind of transform as the GameObject
+    //     <member.member> = <value>        (indented) a field or property of the asset or child above, set by
+    //                                      reflection; on a GameObject the first name is one of its component
+    //                                      types; "@name" is the asset of that name (defined above or itself)
+    // A material is just its name. GameObjects in a bundle are assets: they neither wake nor are in the
+    // scene until they are instantiated.
     public class AssetBundle : Object
     {
-        static readonly Dictionary<string, AssetBundle> s_built = new Dictionary<string, AssetBundle>();
+        const string Header = "UnityFS-standin:";
+        const BindingFlags Members = BindingFlags.Public | BindingFlags.Instance;
+        static Dictionary<string, Type> s_types;
         readonly Dictionary<string, Object> m_assets = new Dictionary<string, Object>(StringComparer.OrdinalIgnoreCase);
 
         public static AssetBundle LoadFromMemory(byte[] binary)
         {
-            if (binary == null) return null;
-            string key = Convert.ToBase64String(binary);
-            if (s_built.TryGetValue(key, out var b) && b) return b;
-            // A bundle file shipped with a mod holds only its header "UnityFS-standin:<name>"; its assets
-            // are the ones the host supplies under that name with Supply (before or after the load).
-            string text = System.Text.Encoding.UTF8.GetString(binary).Trim();
-            const string header = "UnityFS-standin:";
-            return text.StartsWith(header) && text.IndexOf(':', header.Length) < 0 ? Named(text.Substring(header.Length)) : null;
+            string[] lines = binary == null ? new string[0] : System.Text.Encoding.UTF8.GetString(binary).Split('\n');
+            if (lines.Length == 0 || !lines[0].StartsWith(Header)) return null;
+            var bundle = new AssetBundle { name = lines[0].Substring(Header.Length).Trim() };
+            GameObject root = null;
+            object target = null;
+            foreach (string line in lines.Skip(1))
+            {
+                string text = line.Trim();
+                if (text.Length == 0 || text.StartsWith("#")) continue;
+                int equals = text.IndexOf(" = ", StringComparison.Ordinal);
+                if (equals > 0) { bundle.Set(target, text.Substring(0, equals).Split('.'), 0, text.Substring(equals + 3).Trim()); continue; }
+                int colon = text.IndexOf(':');
+                if (colon <= 0) throw new FormatException("Not a bundle line: " + text);
+                string name = text.Substring(0, colon);
+                string[] types = text.Substring(colon + 1).Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                GameObject made = null;
+                if (char.IsWhiteSpace(line[0])) target = made = Child(root, name);
+                else
+                {
+                    Unscene(root);
+                    Type type = Find(types[0]);
+                    types = types.Skip(1).ToArray();
+                    Object asset = type == typeof(GameObject) ? root = made = new GameObject(name) { m_activeSelf = false }
+                        : typeof(ScriptableObject).IsAssignableFrom(type) ? ScriptableObject.CreateInstance(type)
+                        : type == typeof(Material) ? new Material((Shader)null) : (Object)Activator.CreateInstance(type, true);
+                    asset.name = name;
+                    bundle.m_assets[name] = asset;
+                    target = asset;
+                }
+                foreach (string component in types) made.AddComponent(Find(component));
+            }
+            Unscene(root);
+            return bundle;
         }
-        static readonly Dictionary<string, AssetBundle> s_named = new Dictionary<string, AssetBundle>();
-        static AssetBundle Named(string bundleName)
+
+        static GameObject Child(GameObject root, string path)
         {
-            if (!s_named.TryGetValue(bundleName, out var b) || !b) s_named[bundleName] = b = new AssetBundle { name = bundleName };
-            return b;
+            Transform parent = root.transform;
+            foreach (string part in path.Split('/'))
+            {
+                Transform child = parent.Find(part);
+                if (child == null)
+                {
+                    child = new GameObject(part, root.transform is RectTransform ? new[] { typeof(RectTransform) } : Type.EmptyTypes).transform;
+                    child.SetParent(parent, false);
+                }
+                parent = child;
+            }
+            return parent.gameObject;
         }
-        /// <summary>Host side: adds assets to the named bundle whose file is "UnityFS-standin:<name>".</summary>
-        public static void Supply(string bundleName, params Object[] assets)
+
+        // A finished GameObject asset is taken out of the scene, active in itself but not awoken.
+        static void Unscene(GameObject go)
         {
-            var b = Named(bundleName);
-            foreach (var a in assets) b.m_assets[a.name] = a;
+            if (go == null) return;
+            go.m_activeSelf = true;
+            foreach (GameObject each in go.GetComponentsInChildren<Transform>(true).Select(t => t.gameObject)) EngineLoop.Unregister(each);
         }
-        /// <summary>Host side: registers assets and returns the bytes that LoadFromMemory turns back into this bundle.</summary>
-        public static byte[] BuildFromAssets(string bundleName, params Object[] assets)
+
+        static Type Find(string name)
         {
-            var b = new AssetBundle { name = bundleName };
-            foreach (var a in assets) b.m_assets[a.name] = a;
-            byte[] bytes = System.Text.Encoding.UTF8.GetBytes("UnityFS-standin:" + bundleName + ":" + Guid.NewGuid());
-            s_built[Convert.ToBase64String(bytes)] = b;
-            return bytes;
+            s_types ??= AppDomain.CurrentDomain.GetAssemblies().SelectMany(Types).Where(t => typeof(Object).IsAssignableFrom(t))
+                .GroupBy(t => t.Name).ToDictionary(g => g.Key, g => g.First());
+            return s_types.TryGetValue(name, out Type type) ? type : throw new FormatException("Unknown asset or component type: " + name);
+        }
+        static IEnumerable<Type> Types(Assembly assembly)
+        {
+            try { return assembly.GetTypes(); }
+            catch (ReflectionTypeLoadException e) { return e.Types.Where(t => t != null); }
+        }
+
+        // Sets the member at the end of the path; returns the target, so a struct on the way is written back.
+        object Set(object target, string[] path, int index, string value)
+        {
+            if (target is GameObject go)
+            {
+                Set(go.GetComponent(Find(path[index])) ?? throw new FormatException(go.name + " has no " + path[index]), path, index + 1, value);
+                return go;
+            }
+            FieldInfo field = target.GetType().GetField(path[index], Members);
+            PropertyInfo property = field == null ? target.GetType().GetProperty(path[index], Members) : null;
+            Type type = field?.FieldType ?? property?.PropertyType ?? throw new FormatException(target.GetType().Name + " has no " + path[index]);
+            object member = index < path.Length - 1 ? Set(field != null ? field.GetValue(target) : property.GetValue(target), path, index + 1, value)
+                : value.StartsWith("@") ? m_assets[value.Substring(1)]
+                : type == typeof(string) ? value : type.IsEnum ? Enum.Parse(type, value) : Convert.ChangeType(value, type, CultureInfo.InvariantCulture);
+            if (field != null) field.SetValue(target, member); else property.SetValue(target, member);
+            return target;
         }
 
         public T LoadAsset<T>(string name) where T : Object

@@ -132,4 +132,30 @@ public class ExperiencePassiveTests
             ExperienceHost.Learn(player, null, 1);
         }
     }
+
+    [Fact]
+    public void TheFadePassiveSavesFromALethalHitThenIgnoresHitsWhileFading()
+    {
+        var player = Enter();
+        var made = ExperienceHost.Snapshot();
+        var troll = ExperienceHost.Creature("Troll", Vector3.zero, 100f);
+        try
+        {
+            ExperienceHost.Learn(player, "fade", AscensionPlugin.Thresholds.Length);
+            player.SetHealth(40f);
+            ExperienceHost.Hit(player, troll, 100f);
+            Assert.Equal(1f, player.GetHealth(), 3);
+            Assert.True(player.GetSEMan().HaveStatusEffect("SE_VAsc_FadeCooldown".GetStableHashCode()));
+            ExperienceHost.Hit(player, troll, 100f);
+            Assert.Equal(1f, player.GetHealth(), 3);
+        }
+        finally
+        {
+            player.GetSEMan().RemoveStatusEffect("SE_VAsc_Fade".GetStableHashCode());
+            player.GetSEMan().RemoveStatusEffect("SE_VAsc_FadeCooldown".GetStableHashCode());
+            player.SetHealth(player.GetMaxHealth());
+            ExperienceHost.Sweep(made);
+            ExperienceHost.Learn(player, null, 1);
+        }
+    }
 }

@@ -133,7 +133,7 @@ public class ExperienceTests : IDisposable
         try
         {
             Assert.Equal(300, Gain(() => player.ConsumeItem(player.GetInventory(), ExperienceHost.Consumable("va_orb_meadows"))));
-            Assert.True(player.ConsumeItem(player.GetInventory(), ExperienceHost.Consumable("va_xppotion_meadows", "SE_VAsc_XpBoost_meadows")));
+            Assert.True(player.ConsumeItem(player.GetInventory(), ExperienceHost.Consumable("va_xppotion_meadows")));
             Assert.Equal(1.1, AscensionPotions.Multiplier(player), 3);
             Assert.InRange(Gain(() => ExperienceHost.Hit(ExperienceHost.Creature("Greydwarf", Near, 10f), player, 30f)), 28, 39);
         }
