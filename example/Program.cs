@@ -1,22 +1,44 @@
-// The host's part and no more: the plug-in started as the plug-in host starts it, the local player
-// spawned, then the game events the mod hooks driven, printing what the mod did.
+// The host's part and no more: the plug-in started as the plug-in host starts it, the world loaded,
+// the local player spawned and frames run; then the player kills a boar (a creature of the default
+// creature table) through the game's damage path, and the level and experience are printed.
 using System.IO;
 using System.Linq;
+using BepInEx;
 using UnityEngine;
 using VikingsAscension;
 
 string run = Path.GetFullPath("example-run");
 if (Directory.Exists(run)) Directory.Delete(run, true);
-var plugin = GameHost.Start(Path.Combine(run, "config"));
-var patched = HarmonyLib.Harmony.GetAllPatchedMethods().Count();
-System.Console.WriteLine($"Plug-in started: {Directory.GetFiles(Path.Combine(run, "config")).Length} config file(s), {patched} game methods patched.");
+Paths.ConfigPath = Path.Combine(run, "config");
+Directory.CreateDirectory(Paths.ConfigPath);
+new GameObject("BepInEx_Manager").AddComponent<AscensionPlugin>();
+System.Console.WriteLine($"Plug-in started: {HarmonyLib.Harmony.GetAllPatchedMethods().Count()} game methods patched.");
 
-var player = GameHost.SpawnPlayer();
+// The world, loaded after the plug-ins: network, scene, game, item database and messages.
+new GameObject("_NetworkRoot").AddComponent<ZNet>();
+new GameObject("_ZNetScene").AddComponent<ZNetScene>();
+new GameObject("_GameMain").AddComponent<Game>();
+new GameObject("ObjectDB").AddComponent<ObjectDB>();
+new GameObject("MessageHud").AddComponent<MessageHud>();
+
+var playerObject = new GameObject("Player");
+playerObject.AddComponent<ZNetView>();
+var player = playerObject.AddComponent<Player>();
+Player.m_localPlayer = player;
+player.OnSpawned(false);
 EngineLoop.Run(3f);
-System.Console.WriteLine($"Player spawned: level {AscensionProgression.Level}, experience {AscensionProgression.TotalExperience}.");
+string State() => $"level {AscensionProgression.Level}, experience {AscensionProgression.TotalExperience}";
+System.Console.WriteLine($"Player spawned: {State()}.");
 
-// The jobs of each part of the mod, driven as the game would drive them.
-ExperienceJobs.Run(player);
-ProgressionJobs.Run(player);
-RuneJobs.Run(player);
-GuildJobs.Run(player);
+var boar = new GameObject("Boar");
+boar.transform.position = player.transform.position + new Vector3(2f, 0f, 0f);
+boar.AddComponent<ZNetView>();
+var creature = boar.AddComponent<Humanoid>();
+creature.m_name = "$enemy_boar";
+creature.m_health = 10f;
+var hit = new HitData { m_attacker = player.GetZDOID(), m_point = boar.transform.position };
+hit.m_damage.m_slash = 30f;
+creature.Damage(hit);
+EngineLoop.Run(1f);
+var reward = AscensionPlugin.Experience.Sources["creatures"].Prefabs["Boar"];
+System.Console.WriteLine($"Boar killed (creatures.yml: {reward.Min}-{reward.Max} experience): {State()}.");

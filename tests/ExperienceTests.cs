@@ -1,5 +1,5 @@
 // Experience sources, tables, admin commands, item requirements, settings sync and the
-// marketplace tick, driven as the example drives them: the game's damage/hit/pick/pickup/place
+// marketplace tick, driven as the game drives them: the game's damage/hit/pick/pickup/place
 // calls, the console, files saved in the config folders while the engine loop runs.
 using System;
 using System.Collections.Generic;
@@ -234,19 +234,40 @@ public class ExperienceTests : IDisposable
     }
 
     [Fact]
-    public void ARemoteAdminsCommandIsAppliedOnTheTargetsClientAndANonAdminIsRefused()
+    public void ARemoteAdminsCommandIsSentToTheTargetsClientAndANonAdminIsRefused()
     {
         Start();
         using var admin = new ExperienceHost.Peer("Bjorn", 2002L, "host-bjorn");
-        using var target = new ExperienceHost.Peer("Carl", 3003L, "host-carl") { Level = 7 };
+        using var target = new ExperienceHost.Peer("Carl", 3003L, "host-carl") { Level = 9 };
 
         admin.Command("add", "Carl", 2);
         ZNet.instance.m_adminList.Add("host-bjorn");
         try { admin.Command("add", "Carl", 2); }
         finally { ZNet.instance.m_adminList.Remove("host-bjorn"); }
 
-        Assert.Equal(9, target.Level);
-        Assert.Equal(new[] { "$va_cmd_notadmin", "$va_cmd_done", "$va_cmd_sent" }, admin.Messages);
+        Assert.Equal(new[] { "add 2" }, target.Applied);
+        Assert.Equal(new[] { "$va_cmd_notadmin", "$va_cmd_done Carl 9", "$va_cmd_sent Carl" }, admin.Messages);
+    }
+
+    [Fact]
+    public void AClientAppliesTheServersLevelChangeAndRepliesWithItsNewLevel()
+    {
+        Start();
+        var server = new ZNetPeer(new GameHost.Socket("host-server"), true) { m_uid = 4004L };
+        var replies = new List<string>();
+        string id = Guid.NewGuid().ToString("N");
+        ZNet.instance.m_isServer = false;
+        try
+        {
+            ZNet.instance.OnNewConnection(server);
+            server.m_rpc.Register<ZPackage>("VAsc_Admin_Result_2", (_, package) => replies.Add(package.ReadString() + " " + package.ReadInt()));
+            var apply = new ZPackage(); apply.Write(id); apply.Write("add"); apply.Write(2);
+            server.m_rpc.Invoke("VAsc_Admin_Apply_2", apply);
+        }
+        finally { ZNet.instance.Disconnect(server); ZNet.instance.m_isServer = true; }
+
+        Assert.Equal(3, AscensionProgression.Level);
+        Assert.Equal(new[] { id + " 3" }, replies);
     }
 
     [Fact]

@@ -1,4 +1,4 @@
-// The guild jobs as the example drives them: the local player (the listen host) in a world of its
+// The guild jobs as the game drives them: the local player (the listen host) in a world of its
 // own per test, a second member as a simulated peer, commands through AscensionGuilds.Send and the
 // peer's RPCs, the engine stepped so the plug-in's TickServices runs.
 using System;

@@ -1,4 +1,4 @@
-// The tests start the game and the plug-in once per run, through the example's host part.
+// The tests start the plug-in and the game once per run, through the host part in GameHost.
 using System;
 using System.IO;
 using Xunit;

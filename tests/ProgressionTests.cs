@@ -1,4 +1,4 @@
-// The passive trees, progression windows and HUD, driven as the example drives them: the player's
+// The passive trees, progression windows and HUD, driven as the game drives them: the player's
 // spawn with a stored record, the Hud and EnemyHud updates, the HUD bar's buttons, the tree nodes,
 // the windows' tabs and the Escape key.
 using System.Linq;

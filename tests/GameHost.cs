@@ -1,6 +1,6 @@
-// The host's part shared by the example and the tests: the plug-in created as the plug-in host
-// creates it (a GameObject with the AscensionPlugin component, so Awake runs with its config under
-// the given folder), then the game's world objects, and the local player spawned.
+// Test helper, the host's part: the plug-in created as the plug-in host creates it (a GameObject with
+// the AscensionPlugin component, so Awake runs with its config under the given folder), then the
+// game's world objects, and the local player spawned.
 using BepInEx;
 using UnityEngine;
 using VikingsAscension;

@@ -1,164 +1,10 @@
-// The host's part for the guilds: this process is the listen host with the local player; a second
-// member joins as a simulated peer (its own socket, character ZDO and player object). Commands go
-// through AscensionGuilds.Send (local) or the peer's RPCs (remote), the engine is stepped so the
-// plug-in's TickServices runs, and what changed is printed.
+// Test helper: the local player as the listen host in a world of its own, second members joining as
+// simulated peers, and the guild window as the player sees it.
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using UnityEngine;
 using VikingsAscension;
-
-internal static class GuildJobs
-{
-    internal static void Run(Player player)
-    {
-        System.Console.WriteLine("-- Guilds --");
-        GuildHost.Enter("World");
-        var bjorn = GuildHost.AddPeer("Bjorn", 2002L, "76561190000000002");
-        EngineLoop.Run(2.1f);
-
-        // 1. Commands through AscensionGuilds.Send (Astrid, the host) and Bjorn's RPCs (a client).
-        GuildHost.Send("create", name: "  ");
-        System.Console.WriteLine($"create with an empty name -> {GuildHost.LastStatus}");
-        GuildHost.Send("create", name: "Wolves", icon: "shield_03", color: "3366CC", flag: true);
-        System.Console.WriteLine($"create Wolves -> {GuildHost.LastStatus}; own guild {AscensionGuilds.Own?.Name}, {GuildHost.Members()}");
-        GuildHost.Send("edit", name: "Wolves", icon: "shield_03", color: "3366CC", flag: true, text: "Hunters of the north");
-        System.Console.WriteLine($"edit description -> {GuildHost.LastStatus}: \"{AscensionGuilds.Own.Description}\"");
-        System.Console.WriteLine($"Bjorn creates Crows -> {bjorn.Send("create", name: "Crows", icon: "shield_07", color: "222222")}; guilds: {GuildHost.GuildNames()}");
-        System.Console.WriteLine($"Bjorn leaves Crows as sole leader (disband) -> {bjorn.Send("leave")}; guilds: {GuildHost.GuildNames()}");
-        GuildHost.Send("invite", target: bjorn.MemberId);
-        System.Console.WriteLine($"invite Bjorn -> {GuildHost.LastStatus}; Bjorn's events: {string.Join(", ", bjorn.Events)}");
-        System.Console.WriteLine($"Bjorn declines -> {bjorn.Send("declineinvite")}");
-        System.Console.WriteLine($"Bjorn applies to Wolves -> {bjorn.Send("apply", target: AscensionGuilds.Own.Id)}; applications: {AscensionGuilds.PendingApplications}");
-        GuildHost.Send("accept", target: AscensionGuilds.Own.Applications[0].Id);
-        System.Console.WriteLine($"accept Bjorn's application -> {GuildHost.LastStatus}; {GuildHost.Members()}");
-        GuildHost.Send("promote", target: bjorn.MemberId);
-        GuildHost.Send("promote", target: bjorn.MemberId);
-        System.Console.WriteLine($"promote Bjorn twice -> {GuildHost.LastStatus}; {GuildHost.Members()}");
-        GuildHost.Send("demote", target: bjorn.MemberId);
-        System.Console.WriteLine($"demote Bjorn -> {GuildHost.LastStatus}; {GuildHost.Members()}");
-        System.Console.WriteLine($"Bjorn (Veteran) kicks Astrid -> {bjorn.Send("kick", target: AscensionGuilds.Snapshot.Self)}");
-        GuildHost.Send("leave");
-        System.Console.WriteLine($"Astrid leaves while leading others -> {GuildHost.LastStatus}");
-        GuildHost.Send("kick", target: bjorn.MemberId);
-        System.Console.WriteLine($"kick Bjorn -> {GuildHost.LastStatus}; {GuildHost.Members()}");
-        System.Console.WriteLine($"Bjorn creates Ravens -> {bjorn.Send("create", name: "Ravens", icon: "shield_07", color: "AA2222", flag: true)}");
-        GuildHost.Send("invite", target: bjorn.MemberId);
-        System.Console.WriteLine($"invite Bjorn, who leads Ravens -> {GuildHost.LastStatus}");
-        // Bjorn leaves Ravens to rejoin Wolves through an invitation, then Ravens is created again by him later.
-        bjorn.Send("leave");
-        GuildHost.Send("invite", target: bjorn.MemberId);
-        System.Console.WriteLine($"Bjorn leaves Ravens, is invited -> {GuildHost.LastStatus}, accepts -> {bjorn.Send("acceptinvite", target: AscensionGuilds.Own.Id)}; {GuildHost.Members()}");
-        GuildHost.Send("create", name: "Ravens", icon: "shield_07", color: "AA2222");
-        System.Console.WriteLine($"Astrid, in a guild, creates another -> {GuildHost.LastStatus}");
-        var carl = GuildHost.AddPeer("Carl", 3003L, "76561190000000003");
-        EngineLoop.Run(2.1f);
-        System.Console.WriteLine($"Carl creates wolves (name taken) -> {carl.Send("create", name: "wolves")}");
-        System.Console.WriteLine($"Carl creates Ravens -> {carl.Send("create", name: "Ravens", icon: "shield_07", color: "AA2222", flag: true)}; guilds: {GuildHost.GuildNames()}");
-
-        // Saved per world and reloaded: another world has its own folder, coming back reloads the files.
-        string folder = Path.Combine(AscensionPlugin.GuildDirectory, GuildFiles.Clean(ZNet.instance.GetWorldName()));
-        foreach (string file in Directory.GetFiles(folder, "*.yml"))
-            System.Console.WriteLine($"{Path.GetFileName(file)}: {string.Join(" | ", File.ReadAllLines(file).Where(l => l.StartsWith("name:") || l.StartsWith("- id:") || l.TrimStart().StartsWith("rank:")))}");
-        ZNet.instance.m_worldName = "Other World";
-        ZNet.instance.m_worldUID = "Other World".GetStableHashCode();
-        EngineLoop.Run(2.1f);
-        System.Console.WriteLine($"world 'Other World': guilds [{GuildHost.GuildNames()}], own {AscensionGuilds.Own?.Name ?? "none"}");
-        ZNet.instance.m_worldName = "World";
-        ZNet.instance.m_worldUID = "World".GetStableHashCode();
-        EngineLoop.Run(2.1f);
-        System.Console.WriteLine($"back to 'World': guilds [{GuildHost.GuildNames()}] reloaded from {Directory.GetFiles(folder).Length} file(s), own {AscensionGuilds.Own?.Name}, {GuildHost.Members()}");
-
-        // 2. Snapshots: the public registry in the ServerSync value, the catalog built from it, and
-        // the private snapshot sent to Bjorn, resent until he acknowledges it.
-        var entries = GuildHost.SyncedEntries();
-        System.Console.WriteLine($"synced GuildEntries: {entries.Count} entries ({string.Join(", ", entries.Keys.Where(k => k.StartsWith("$")))} + {entries.Keys.Count(k => !k.StartsWith("$"))} guilds)");
-        foreach (GuildSummary g in AscensionGuilds.Catalog.Values)
-            System.Console.WriteLine($"catalog: {g.Name} leader {g.Leader}, {g.MemberCount} members, {g.OnlineCount} online, recruiting {g.Recruiting}");
-        bjorn.Acknowledge = false;
-        int before = bjorn.Snapshots.Count;
-        GuildHost.Send("share_position", flag: true);
-        System.Console.WriteLine($"share_position -> {GuildHost.LastStatus}; snapshot sent to Bjorn, not acknowledged ({bjorn.Snapshots.Count - before})");
-        bjorn.Acknowledge = true;
-        System.Threading.Thread.Sleep(4100);
-        EngineLoop.Run(2.1f);
-        int resent = bjorn.Snapshots.Count;
-        EngineLoop.Run(4.2f);
-        System.Console.WriteLine($"4 s later it is resent ({resent - before} sends) and acknowledged, then no more ({bjorn.Snapshots.Count - resent}); Bjorn's snapshot: guild {GuildHost.Field(bjorn.Snapshots.Last(), "guild")}");
-
-        // 3. The guild window's tabs, clicked as the player clicks them.
-        AscensionGuildWindow.Open();
-        EngineLoop.Run(1f);
-        foreach (string button in new[] { "$va_g_catalog", "$va_g_view", "$va_g_my_guild", "$va_g_edit", "$va_g_quests" })
-        {
-            GuildWindowHost.Click(button);
-            EngineLoop.Step();
-            System.Console.WriteLine($"window [{button}] -> {GuildWindowHost.Heading}: {GuildWindowHost.Text(3)}");
-        }
-
-        // 4. Quests: started from the quests tab, counted from boar kills, completed for points.
-        GuildWindowHost.Click("$va_g_quest_start");
-        EngineLoop.Step();
-        System.Console.WriteLine($"quest start -> {GuildHost.LastStatus}; {GuildHost.Quests()}");
-        for (int i = 0; i < 20; i++) GuildHost.Kill(player, "Boar");
-        EngineLoop.Run(2.1f);
-        System.Console.WriteLine($"20 boars killed -> {GuildHost.Quests()}; Wolves points {AscensionGuilds.Own.Points}; message: {MessageHud.instance.m_msgQeue.LastOrDefault()?.m_text.Replace("\n", " ")}");
-        GuildHost.Send("quest_start", target: "boar_hunt");
-        System.Console.WriteLine($"start boar_hunt again -> {GuildHost.LastStatus}");
-
-        // 5. Guild chat: "g <text>" typed in the console.
-        var console = Console.instance ? Console.instance : new GameObject("Console").AddComponent<Console>();
-        console.TryRunCommand("g Meet at the longhouse");
-        EngineLoop.Step();
-        System.Console.WriteLine($"console 'g Meet at the longhouse' -> chat: {Chat.instance.m_chatBuffer.LastOrDefault()}; routed to Bjorn: {bjorn.Net.m_routedRpcs.Count(r => r.m_methodHash == "VAsc_Guild_ChatMessage".GetStableHashCode())}");
-        console.TryRunCommand("g");
-        System.Console.WriteLine($"console 'g' -> {console.m_chatBuffer.LastOrDefault()}");
-
-        // 6. HUD and map: the leader turns the HUD on, Bjorn reports his health, Astrid pings with Shift held.
-        GuildHost.Send("show_hud", flag: true);
-        bjorn.Heartbeat(80f, 120f);
-        EngineLoop.Run(2.1f);
-        System.Console.WriteLine($"guild HUD: {GuildHost.HudRows()}");
-        Input.SimulateKey(KeyCode.LeftShift, true);
-        Chat.instance.SendPing(new Vector3(40f, 0f, 60f));
-        Input.ReleaseKey(KeyCode.LeftShift);
-        EngineLoop.Step();
-        System.Console.WriteLine($"guild ping -> world text '{Chat.instance.m_worldTexts.LastOrDefault()?.m_name}' (also routed to Bjorn: {bjorn.Net.m_routedRpcs.Count(r => r.m_methodHash == "VAsc_Guild_MapPing".GetStableHashCode())}); {GuildHost.Pins()}");
-        System.Console.WriteLine($"name tag above Bjorn: {GuildHost.NameTag(bjorn.Character)}");
-
-        // 7. Friendly fire: Bjorn hits Astrid.
-        float health = player.GetHealth();
-        GuildHost.Hit(bjorn.Character, player, 15f);
-        System.Console.WriteLine($"Bjorn hits guildmate Astrid for 15 -> health {health} -> {player.GetHealth()}");
-        GuildHost.AreaHit(bjorn.Character, player, 5f);
-        System.Console.WriteLine($"Bjorn's area attack (hits friends) for 5 -> health {player.GetHealth()}");
-        AscensionPlugin.GuildFriendlyFire.Value = true;
-        GuildHost.Hit(bjorn.Character, player, 15f);
-        AscensionPlugin.GuildFriendlyFire.Value = false;
-        System.Console.WriteLine($"with FriendlyFire on -> health {player.GetHealth()}");
-
-        // 8. The public API the marketplace add-on calls.
-        System.Console.WriteLine($"API: level {AscensionAPI.AscensionGetLevel()}, guild id {AscensionAPI.AscensionGetOwnGuildId()} (= {AscensionGuilds.NumericId(AscensionGuilds.Own?.Id)}), " +
-            $"add 250 xp -> {AscensionAPI.AscensionAddExperience(250)}, add 2 levels -> {AscensionAPI.AscensionAddLevel(2)}");
-
-        // Leadership passes to Bjorn, Astrid leaves and joins Ravens through Carl's invitation (invites tab).
-        GuildHost.Send("transfer", target: bjorn.MemberId);
-        GuildHost.Send("leave");
-        System.Console.WriteLine($"transfer to Bjorn, leave -> {GuildHost.LastStatus}; own guild {AscensionGuilds.Own?.Name ?? "none"}");
-        System.Console.WriteLine($"Carl invites Astrid -> {carl.Send("invite", target: AscensionGuilds.Snapshot.Self)}");
-        EngineLoop.Step();
-        GuildWindowHost.Click("$va_g_invitations (1)");
-        EngineLoop.Step();
-        System.Console.WriteLine($"window [invitations] -> {GuildWindowHost.Heading}: {GuildWindowHost.Text(2)}");
-        GuildWindowHost.Click("$va_g_accept");
-        EngineLoop.Step();
-        System.Console.WriteLine($"accept in the window -> {GuildHost.LastStatus}; own guild {AscensionGuilds.Own?.Name}, {GuildHost.Members()}");
-        AscensionGuildWindow.Close();
-        foreach (string file in Directory.GetFiles(folder, "*.yml"))
-            System.Console.WriteLine($"{Path.GetFileName(file)}: {string.Join(" | ", File.ReadAllLines(file).Where(l => l.StartsWith("name:") || l.TrimStart().StartsWith("name:") || l.TrimStart().StartsWith("rank:") || l.StartsWith("points:")))}");
-    }
-}
 
 /// <summary>The guild window as the player sees it: its heading, its body texts and its buttons.</summary>
 public static class GuildWindowHost
@@ -184,7 +30,7 @@ public static class GuildWindowHost
     }
 }
 
-/// <summary>Host-side helpers for the guild jobs (also used by the tests).</summary>
+/// <summary>Host-side helpers for the guild jobs.</summary>
 public static class GuildHost
 {
     /// <summary>The status the guild window toasts after the last local command ("$va_g_result_" + status).</summary>
@@ -235,9 +81,6 @@ public static class GuildHost
     /// <summary>A top-level field of a YAML text.</summary>
     public static string Field(string yaml, string key) =>
         yaml.Split('\n').FirstOrDefault(l => l.StartsWith(key + ":"))?.Substring(key.Length + 1).Trim() ?? "";
-
-    public static string Quests() => string.Join("; ", AscensionGuilds.Snapshot.Quests.Where(q => q.State != "available")
-        .Select(q => q.Name + " " + q.State + " " + string.Join(" ", q.Targets.Select(t => t.Prefab + " " + t.Count + "/" + t.Required))));
 
     /// <summary>A creature of that prefab killed by the player's hit.</summary>
     public static void Kill(Player player, string prefab)
@@ -290,8 +133,6 @@ public static class GuildHost
             ? label.GetComponent<TMPro.TMP_Text>().text : "(none)";
     }
 
-    public static string GuildNames() => string.Join(", ", AscensionGuilds.Catalog.Values.Select(g => g.Name));
-
     public static string Members() => AscensionGuilds.Own == null ? "(no guild)" :
         string.Join(", ", AscensionGuilds.Own.Members.Select(m => m.Name + " " + m.Rank));
 
@@ -317,7 +158,6 @@ public static class GuildHost
         public readonly ZNetPeer Net;
         public readonly Player Character;
         public readonly List<string> Snapshots = new List<string>();
-        public readonly List<string> Events = new List<string>();
         public bool Acknowledge = true;
         private string _ack = "";
         private long _request = 1;
@@ -336,7 +176,7 @@ public static class GuildHost
             go.AddComponent<ZNetView>();
             Character = go.AddComponent<Player>();
             Net = new ZNetPeer(new GameHost.Socket(steamId), false) { m_uid = uid, m_playerName = name, m_characterID = id, m_refPos = go.transform.position };
-            // The remote client's handlers: its view of snapshots, events and acknowledgements.
+            // The remote client's handlers: its view of snapshots and acknowledgements.
             Net.m_rpc.Register<ZPackage>("VAsc_Guild_State", (rpc, package) =>
             {
                 long revision = package.ReadLong();
@@ -344,7 +184,6 @@ public static class GuildHost
                 if (Acknowledge) rpc.Invoke("VAsc_Guild_StateAck", revision);
             });
             Net.m_rpc.Register<long, string>("VAsc_Guild_UpdateAck", (_, _, result) => _ack = result);
-            Net.m_rpc.Register<ZPackage>("VAsc_Guild_Event", (_, package) => Events.Add(package.ReadString() + ":" + package.ReadString()));
             ZNet.instance.OnNewConnection(Net);
             ZNet.instance.m_players.Add(new ZNet.PlayerInfo { m_name = name, m_characterID = id,
                 m_userInfo = new CrossNetworkUserInfo { m_id = new Splatform.PlatformUserID(new Splatform.Platform("Steam"), steamId), m_displayName = name } });
