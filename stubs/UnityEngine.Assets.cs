@@ -129,6 +129,7 @@ namespace UnityEngine
                 else
                 {
                     Unscene(root);
+                    root = null;
                     Type type = Find(types[0]);
                     types = types.Skip(1).ToArray();
                     Object asset = type == typeof(GameObject) ? root = made = new GameObject(name) { m_activeSelf = false }
