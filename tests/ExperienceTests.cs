@@ -85,28 +85,6 @@ public class ExperienceTests : IDisposable
         Assert.InRange(Gain(job), min, max);
     }
 
-    [Fact]
-    public void AGathererWithTheDropPassiveGetsExtraDropsFromFelledTrees()
-    {
-        var player = Start();
-        var wood = new GameObject("Wood").AddComponent<ItemDrop>();
-        int Fell(int trees)
-        {
-            int before = UnityEngine.Object.FindObjectsOfType<ItemDrop>().Count(d => d.name.StartsWith("Wood("));
-            for (int i = 0; i < trees; i++)
-            {
-                var tree = ExperienceHost.Thing<TreeBase>("Beech1", Near);
-                tree.m_dropWhenDestroyed.m_drops.Add(new DropTable.DropData { m_item = wood.gameObject, m_stackMin = 2, m_stackMax = 2 });
-                ExperienceHost.Chop(tree, player, 60f);
-            }
-            return UnityEngine.Object.FindObjectsOfType<ItemDrop>().Count(d => d.name.StartsWith("Wood(")) - before;
-        }
-
-        Assert.Equal(100, Fell(50));
-        ExperienceHost.Learn(player, "dropWood", 30);
-        Assert.InRange(Fell(50), 101, 200);
-    }
-
     /// <summary>A rock of hit areas (one here) as the game's larger rocks are, its damage arriving over the network.</summary>
     static MineRock5 Rock5(string prefab)
     {
@@ -115,26 +93,30 @@ public class ExperienceTests : IDisposable
         return rock;
     }
 
-    [Fact]
-    public void AGathererWithTheDropPassiveGetsExtraDropsFromMinedRocks()
+    [Theory]
+    [InlineData("Wood")]
+    [InlineData("CopperOre")]
+    public void AGathererWithTheDropPassiveGetsExtraDropsFromFelledTreesAndMinedRocks(string item)
     {
         var player = Start();
-        var ore = new GameObject("CopperOre").AddComponent<ItemDrop>();
-        int Mine(int rocks)
+        var data = new DropTable.DropData { m_item = new GameObject(item).AddComponent<ItemDrop>().gameObject, m_stackMin = 2, m_stackMax = 2 };
+        int Break(int count)
         {
-            int before = UnityEngine.Object.FindObjectsOfType<ItemDrop>().Count(d => d.name.StartsWith("CopperOre("));
-            for (int i = 0; i < rocks; i++)
-            {
-                var rock = ExperienceHost.Rock("rock4_copper", Near);
-                rock.m_dropItems.m_drops.Add(new DropTable.DropData { m_item = ore.gameObject, m_stackMin = 2, m_stackMax = 2 });
-                ExperienceHost.Mine(rock, player, 0, 60f);
-            }
-            return UnityEngine.Object.FindObjectsOfType<ItemDrop>().Count(d => d.name.StartsWith("CopperOre(")) - before;
+            int before = UnityEngine.Object.FindObjectsOfType<ItemDrop>().Count(d => d.name.StartsWith(item + "("));
+            for (int i = 0; i < count; i++)
+                if (item == "Wood") { var tree = ExperienceHost.Thing<TreeBase>("Beech1", Near); tree.m_dropWhenDestroyed.m_drops.Add(data); ExperienceHost.Chop(tree, player, 60f); }
+                else { var rock = ExperienceHost.Rock("rock4_copper", Near); rock.m_dropItems.m_drops.Add(data); ExperienceHost.Mine(rock, player, 0, 60f); }
+            return UnityEngine.Object.FindObjectsOfType<ItemDrop>().Count(d => d.name.StartsWith(item + "(")) - before;
         }
 
-        Assert.Equal(100, Mine(50));
-        ExperienceHost.Learn(player, "dropCopperOre", 30);
-        Assert.InRange(Mine(50), 101, 200);
+        try
+        {
+            Assert.Equal(100, Break(50));
+            ExperienceHost.Learn(player, "drop" + item, 30);
+            Assert.InRange(Break(50), 101, 200);
+        }
+        // Each break asked the server for its experience: the next tests wait out this second's 128 requests.
+        finally { System.Threading.Thread.Sleep(1000); }
     }
 
     [Fact]
