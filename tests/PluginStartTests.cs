@@ -1,4 +1,5 @@
 using System.Linq;
+using BepInEx.Configuration;
 using HarmonyLib;
 using Xunit;
 
@@ -12,8 +13,9 @@ public class PluginStartTests
         AscensionPlugin plugin = Host.Start();
 
         Assert.Same(plugin, AscensionPlugin.Instance);
-        Assert.True(plugin.Config.Count > 0);
-        Assert.True(System.IO.File.Exists(plugin.Config.ConfigFilePath));
+        Assert.True(((ConfigEntry<bool>)plugin.Config["01 - General", "LockConfiguration"]).Value);
+        Assert.Equal(1f, ((ConfigEntry<float>)plugin.Config["02 - Interface", "UIScale"]).Value);
+        Assert.Equal(50, ((ConfigEntry<int>)plugin.Config["12 - Guilds", "MemberLimit"]).Value);
         Assert.Contains(Harmony.GetAllPatchedMethods(), method => method.DeclaringType == typeof(Player) && method.Name == "OnSpawned");
     }
 }
