@@ -615,7 +615,7 @@ public class Player : Humanoid
 
 public class HitData
 {
-    public enum HitType { Undefined, EnemyHit, PlayerHit, Fall, Drowning, Burning, Freezing, Poisoned }
+    public enum HitType { Undefined, Burning = 5, Poisoned = 7 }
     public struct DamageTypes
     {
         public float m_damage, m_blunt, m_slash, m_pierce, m_chop, m_pickaxe, m_fire, m_frost, m_lightning, m_poison, m_spirit;
@@ -637,7 +637,6 @@ public class HitData
     public short m_weakSpot = -1;
     public bool m_ranged;
     public bool m_blockable;
-    public bool m_dodgeable;
     public float m_pushForce;
     public float m_backstabBonus = 1f;
     public float m_staggerMultiplier = 1f;

@@ -18,8 +18,8 @@ public class ItemDrop : MonoBehaviour
         public enum ItemType
         {
             None = 0, Material = 1, Consumable = 2, OneHandedWeapon = 3, Bow = 4, Shield = 5, Helmet = 6, Chest = 7,
-            Ammo = 9, Customization = 10, Legs = 11, Hands = 12, Trophy = 13, TwoHandedWeapon = 14, Torch = 15,
-            Misc = 16, Shoulder = 17, Utility = 18, Tool = 19, Attach_Atgeir = 20, Fish = 21, TwoHandedWeaponLeft = 22,
+            Ammo = 9, Legs = 11, Hands = 12, TwoHandedWeapon = 14, Torch = 15,
+            Misc = 16, Shoulder = 17, Utility = 18, Tool = 19, Fish = 21, TwoHandedWeaponLeft = 22,
             AmmoNonEquipable = 23, Trinket = 24
         }
 
@@ -32,18 +32,14 @@ public class ItemDrop : MonoBehaviour
             public int m_maxStackSize = 1;
             public int m_maxQuality = 1;
             public float m_weight = 1f;
-            public int m_value;
             public bool m_teleportable = true;
             public bool m_useDurability;
             public float m_maxDurability = 100f;
             public float m_durabilityPerLevel = 50f;
             public float m_durabilityDrain = 1f;
-            public float m_armor;
-            public float m_armorPerLevel;
             public float m_timedBlockBonus = 1.5f;
             public HitData.DamageTypes m_damages;
             public Attack m_attack = new Attack();
-            public Attack m_secondaryAttack = new Attack();
             public Skills.SkillType m_skillType;
             public string m_ammoType = "";
             public StatusEffect m_equipStatusEffect;
@@ -98,8 +94,6 @@ public class ItemDrop : MonoBehaviour
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public float GetNonStackedWeight() => m_shared.m_weight;
-
-        public int GetValue() => m_shared.m_value * m_stack;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public float GetWeaponLoadingTime() => 1f;  // seconds to load a crossbow bolt; the skill part is not simulated
@@ -172,12 +166,10 @@ public class Inventory
         m_height = h;
     }
 
-    public string GetName() => m_name;
     public Sprite GetBkg() => m_bkg;
     public int GetWidth() => m_width;
     public int GetHeight() => m_height;
     public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
-    public int NrOfItems() => m_inventory.Count;
     public bool ContainsItem(ItemDrop.ItemData item) => m_inventory.Contains(item);
     public ItemDrop.ItemData GetItemAt(int x, int y) => m_inventory.Find(i => i.m_gridPos.x == x && i.m_gridPos.y == y);
     public bool HaveEmptySlot() => FindEmptySlot(false).x >= 0;
@@ -383,7 +375,6 @@ public class Piece : MonoBehaviour
     }
 
     public string m_name = "";
-    public string m_description = "";
     public Sprite m_icon;
     public bool m_enabled = true;
     public Requirement[] m_resources = new Requirement[0];
@@ -488,10 +479,7 @@ public class Fermenter : MonoBehaviour
 
 public class WearNTear : MonoBehaviour
 {
-    public float m_health = 100f;
     private float m_damage;
-
-    public float GetHealth() => m_health - m_damage;
 
     /// <summary>A hit on a building piece (or a ship's hull) takes its total damage off the piece's health.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -24,7 +24,7 @@ using System.Runtime.CompilerServices;
 using System.Text;
 using UnityEngine;
 
-public enum OnlineBackendType { Steamworks, PlayFab, CustomSocket }
+public enum OnlineBackendType { Steamworks, PlayFab }
 
 /// <summary>A connection's socket; the host implements it for its simulated peers.</summary>
 public interface ISocket
@@ -68,11 +68,8 @@ public class ZNet : MonoBehaviour
     public struct PlayerInfo
     {
         public string m_name;
-        public string m_host;
         public ZDOID m_characterID;
         public CrossNetworkUserInfo m_userInfo;
-        public string m_serverAssignedDisplayName;
-        public bool m_publicPosition;
         public Vector3 m_position;
     }
 
@@ -169,7 +166,6 @@ public class ZNetPeer
     public long m_uid;
     public bool m_server;
     public Vector3 m_refPos;
-    public bool m_publicRefPos;
     public ZDOID m_characterID = ZDOID.None;
     public string m_playerName = "";
     internal bool m_connected = true;
@@ -195,13 +191,10 @@ public class ZRpc
 
     public ISocket GetSocket() => m_socket;
 
-    public void Register(string name, Action<ZRpc> f) => m_functions[name] = (rpc, pkg) => f(rpc);
     public void Register<T>(string name, Action<ZRpc, T> f) =>
         m_functions[name] = (rpc, pkg) => f(rpc, (T)pkg.ReadObject(typeof(T)));
     public void Register<T, U>(string name, Action<ZRpc, T, U> f) =>
         m_functions[name] = (rpc, pkg) => f(rpc, (T)pkg.ReadObject(typeof(T)), (U)pkg.ReadObject(typeof(U)));
-    public void Register<T, U, V>(string name, Action<ZRpc, T, U, V> f) =>
-        m_functions[name] = (rpc, pkg) => f(rpc, (T)pkg.ReadObject(typeof(T)), (U)pkg.ReadObject(typeof(U)), (V)pkg.ReadObject(typeof(V)));
     public void Unregister(string name) => m_functions.Remove(name);
 
     /// <summary>Loop-back: runs this ZRpc's own handler for the method with the arguments read back from a package.</summary>
@@ -261,16 +254,8 @@ public class ZRoutedRpc
         instance = this;
     }
 
-    public void Register(string name, Action<long> f) => m_functions[name.GetStableHashCode()] = (sender, pkg) => f(sender);
     public void Register<T>(string name, Action<long, T> f) =>
         m_functions[name.GetStableHashCode()] = (sender, pkg) => f(sender, (T)pkg.ReadObject(typeof(T)));
-    public void Register<T, U>(string name, Action<long, T, U> f) =>
-        m_functions[name.GetStableHashCode()] = (sender, pkg) => f(sender, (T)pkg.ReadObject(typeof(T)), (U)pkg.ReadObject(typeof(U)));
-    public void Register<T, U, V>(string name, Action<long, T, U, V> f) =>
-        m_functions[name.GetStableHashCode()] = (sender, pkg) => f(sender, (T)pkg.ReadObject(typeof(T)), (U)pkg.ReadObject(typeof(U)), (V)pkg.ReadObject(typeof(V)));
-
-    /// <summary>Sends to the server.</summary>
-    public void InvokeRoutedRPC(string methodName, params object[] parameters) => InvokeRoutedRPC(GetServerPeerID(), methodName, parameters);
 
     public void InvokeRoutedRPC(long targetPeerID, string methodName, params object[] parameters) =>
         InvokeRoutedRPC(targetPeerID, ZDOID.None, methodName, parameters);
@@ -287,13 +272,6 @@ public class ZRoutedRpc
         };
         foreach (object parameter in parameters ?? Array.Empty<object>()) data.m_parameters.WriteObject(parameter);
         Route(data);
-    }
-
-    private long GetServerPeerID()
-    {
-        if (ZNet.instance ? ZNet.instance.IsServer() : m_server) return m_id;
-        ZNetPeer server = ZNet.instance ? ZNet.instance.GetServerPeer() : null;
-        return server?.m_uid ?? 0L;
     }
 
     private void Route(RoutedRPCData data)
@@ -348,11 +326,6 @@ public class ZPackage
     }
 
     public ZPackage(byte[] data) : this() => Load(data);
-
-    public ZPackage(string base64String) : this()
-    {
-        if (!string.IsNullOrEmpty(base64String)) Load(Convert.FromBase64String(base64String));
-    }
 
     public void Load(byte[] data)
     {
@@ -442,8 +415,6 @@ public class ZPackage
         m_writer.Flush();
         return m_stream.ToArray();
     }
-
-    public string GetBase64() => Convert.ToBase64String(GetArray());
 
     public void SetPos(int pos)
     {
@@ -545,9 +516,6 @@ public class ZDO
     private readonly Dictionary<int, int> m_ints = new Dictionary<int, int>();
     private readonly Dictionary<int, long> m_longs = new Dictionary<int, long>();
     private readonly Dictionary<int, string> m_strings = new Dictionary<int, string>();
-    private readonly Dictionary<int, Vector3> m_vec3 = new Dictionary<int, Vector3>();
-    private readonly Dictionary<int, Quaternion> m_quats = new Dictionary<int, Quaternion>();
-    private readonly Dictionary<int, byte[]> m_byteArrays = new Dictionary<int, byte[]>();
 
     public ZDO(ZDOID id, Vector3 position)
     {
@@ -561,12 +529,8 @@ public class ZDO
     public bool IsValid() => !m_uid.IsNone();
     public long GetOwner() => m_owner;
     public void SetOwner(long uid) => m_owner = uid;
-    public bool HasOwner() => m_owner != 0L;
     public bool IsOwner() => m_owner == ZNet.GetUID();
-    public int GetPrefab() => m_prefab;
     public void SetPrefab(int prefab) => m_prefab = prefab;
-    public Vector3 GetPosition() => m_position;
-    public void SetPosition(Vector3 pos) => m_position = pos;
 
     private void Store<TValue>(Dictionary<int, TValue> values, int hash, TValue value)
     {
@@ -585,18 +549,6 @@ public class ZDO
     public void Set(int hash, long value) => Store(m_longs, hash, value);
     public void Set(string name, string value) => Set(name.GetStableHashCode(), value);
     public void Set(int hash, string value) => Store(m_strings, hash, value ?? "");
-    public void Set(string name, Vector3 value) => Set(name.GetStableHashCode(), value);
-    public void Set(int hash, Vector3 value) => Store(m_vec3, hash, value);
-    public void Set(string name, Quaternion value) => Set(name.GetStableHashCode(), value);
-    public void Set(int hash, Quaternion value) => Store(m_quats, hash, value);
-    public void Set(string name, byte[] value) => Set(name.GetStableHashCode(), value);
-    public void Set(int hash, byte[] value) => Store(m_byteArrays, hash, value);
-    /// <summary>Stored as two longs under "&lt;name&gt;_u" and "&lt;name&gt;_i", as the game does.</summary>
-    public void Set(string name, ZDOID id)
-    {
-        Set(name + "_u", id.UserID);
-        Set(name + "_i", (long)id.ID);
-    }
 
     public float GetFloat(string name, float defaultValue = 0f) => GetFloat(name.GetStableHashCode(), defaultValue);
     public float GetFloat(int hash, float defaultValue = 0f) => m_floats.TryGetValue(hash, out float value) ? value : defaultValue;
@@ -608,13 +560,6 @@ public class ZDO
     public long GetLong(int hash, long defaultValue = 0L) => m_longs.TryGetValue(hash, out long value) ? value : defaultValue;
     public string GetString(string name, string defaultValue = "") => GetString(name.GetStableHashCode(), defaultValue);
     public string GetString(int hash, string defaultValue = "") => m_strings.TryGetValue(hash, out string value) ? value : defaultValue;
-    public Vector3 GetVec3(string name, Vector3 defaultValue) => GetVec3(name.GetStableHashCode(), defaultValue);
-    public Vector3 GetVec3(int hash, Vector3 defaultValue) => m_vec3.TryGetValue(hash, out Vector3 value) ? value : defaultValue;
-    public Quaternion GetQuaternion(string name, Quaternion defaultValue) => GetQuaternion(name.GetStableHashCode(), defaultValue);
-    public Quaternion GetQuaternion(int hash, Quaternion defaultValue) => m_quats.TryGetValue(hash, out Quaternion value) ? value : defaultValue;
-    public byte[] GetByteArray(string name, byte[] defaultValue = null) => GetByteArray(name.GetStableHashCode(), defaultValue);
-    public byte[] GetByteArray(int hash, byte[] defaultValue = null) => m_byteArrays.TryGetValue(hash, out byte[] value) ? value : defaultValue;
-    public ZDOID GetZDOID(string name) => new ZDOID(GetLong(name + "_u"), (uint)GetLong(name + "_i"));
 }
 
 /// <summary>Holds this process's ZDOs by id (created by ZNet.Awake).</summary>
@@ -664,8 +609,6 @@ public class ZDOMan
 public class ZNetView : MonoBehaviour
 {
     public static long Everybody = 0L;
-    public bool m_persistent;
-    public bool m_distant;
     private ZDO m_zdo;
     private static uint s_standaloneIds = 1U;
     private readonly Dictionary<string, Action<long, object[]>> m_functions = new Dictionary<string, Action<long, object[]>>();
@@ -695,7 +638,6 @@ public class ZNetView : MonoBehaviour
     public ZDO GetZDO() => m_zdo;
     public bool IsValid() => m_zdo != null && m_zdo.IsValid();
     public bool IsOwner() => m_zdo != null && m_zdo.IsOwner();
-    public bool HasOwner() => m_zdo != null && m_zdo.HasOwner();
     public void ClaimOwnership()
     {
         if (m_zdo != null) m_zdo.SetOwner(ZNet.GetUID());
@@ -704,8 +646,6 @@ public class ZNetView : MonoBehaviour
     public void Register(string name, Action<long> f) => m_functions[name] = (sender, args) => f(sender);
     public void Register<T>(string name, Action<long, T> f) => m_functions[name] = (sender, args) => f(sender, (T)args[0]);
     public void Register<T, U>(string name, Action<long, T, U> f) => m_functions[name] = (sender, args) => f(sender, (T)args[0], (U)args[1]);
-    public void Register<T, U, V>(string name, Action<long, T, U, V> f) => m_functions[name] = (sender, args) => f(sender, (T)args[0], (U)args[1], (V)args[2]);
-    public void Unregister(string name) => m_functions.Remove(name);
 
     /// <summary>Runs the handler here when the target is Everybody or this process; another target receives nothing.</summary>
     public void InvokeRPC(long targetID, string method, params object[] parameters)
@@ -751,10 +691,5 @@ public class ZNetScene : MonoBehaviour
         foreach (ZNetView view in FindObjectsOfType<ZNetView>())
             if (view.GetZDO() != null && view.GetZDO().m_uid == id) return view.gameObject;
         return null;
-    }
-
-    public void Destroy(GameObject go)
-    {
-        if (go) UnityEngine.Object.Destroy(go);
     }
 }

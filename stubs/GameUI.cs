@@ -4,7 +4,7 @@
 // The UI is not drawn: widgets (buttons, texts, images) are the fields the host assigns, and the
 // windows only keep their state (visible, selected recipe, drag item, messages, chat lines).
 // Input goes through ZInput, which reads the engine stand-in's UnityEngine.Input.
-// Stored settings (PlatformPrefs) are set by the host with PlatformPrefs.SetFloat.
+// Stored settings (PlatformPrefs) hold nothing, so reads give their defaults.
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -506,7 +506,7 @@ public class EnemyHud : MonoBehaviour
 
 public class Minimap : MonoBehaviour
 {
-    public enum PinType { Icon0, Icon1, Icon2, Icon3, Death, Bed, Icon4, Shout, None, Boss, Player, RandomEvent, Ping, EventArea }
+    public enum PinType { Icon0, None = 8, Player = 10, Ping = 12 }
 
     public class PinData
     {
@@ -514,7 +514,6 @@ public class Minimap : MonoBehaviour
         public PinType m_type;
         public Sprite m_icon;
         public Vector3 m_pos;
-        public RectTransform m_uiElement;
         public Image m_iconElement;
     }
 
@@ -608,7 +607,7 @@ public class Minimap : MonoBehaviour
 
 public class Talker : MonoBehaviour
 {
-    public enum Type { Whisper, Normal, Shout, Ping }
+    public enum Type { Whisper, Ping = 3 }
 }
 
 public class Terminal : MonoBehaviour
@@ -841,7 +840,6 @@ public class UIGroupHandler : MonoBehaviour
 public class Menu : MonoBehaviour
 {
     private static Menu m_instance;
-    public static Menu instance => m_instance;
     public GameObject m_root;
     private bool m_visible;
 
@@ -946,7 +944,6 @@ public class HotkeyBar : MonoBehaviour
 public class TextInput : MonoBehaviour
 {
     private static TextInput m_instance;
-    public static TextInput instance => m_instance;
     public GameObject m_panel;
 
     private void Awake() => m_instance = this;
@@ -958,7 +955,7 @@ public class TextInput : MonoBehaviour
 
 public class DamageText : MonoBehaviour
 {
-    public enum TextType { Normal, Resistant, Weak, Immune, Heal, TooHard, Blocked, Bonus }
+    public enum TextType { Normal, Bonus = 7 }
 
     public class WorldTextInstance
     {
@@ -1094,7 +1091,6 @@ public static class PlatformPrefs
 {
     private static readonly Dictionary<string, float> m_floats = new Dictionary<string, float>();
     public static float GetFloat(string key, float defaultValue = 0f) => m_floats.TryGetValue(key, out float value) ? value : defaultValue;
-    public static void SetFloat(string key, float value) => m_floats[key] = value;
 }
 
 public class AudioMan : MonoBehaviour

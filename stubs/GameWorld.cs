@@ -36,7 +36,6 @@ public class WorldGenerator
     // The game builds the generator for the loaded world; here the host calls this and gives the
     // world its biome (Meadows unless it names another).
     public static void Initialize(Heightmap.Biome biome = Heightmap.Biome.Meadows) => m_instance = new WorldGenerator { m_biome = biome };
-    public static void Deitialize() => m_instance = null;
 
     // The world here is flat and of one biome.
     public Heightmap.Biome GetBiome(Vector3 point) => m_biome;
