@@ -1,8 +1,7 @@
 // Stand-in for the ServerSync library: config entries and custom values shared from the server
 // to its clients. In one process the values are set locally and their change events fire.
 // There is no other machine: this process is always its own source of truth (IsSourceOfTruth is
-// true, the initial sync counts as done), so synced entries keep their local values and nothing
-// is sent or received.
+// true), so synced entries keep their local values and nothing is sent or received.
 using System;
 using System.Collections.Generic;
 using BepInEx.Configuration;
@@ -23,14 +22,6 @@ namespace ServerSync
         public ConfigSync(string name) => Name = name;
 
         public bool IsSourceOfTruth { get; private set; } = true;
-        public bool InitialSyncDone { get; private set; } = true;
-
-        /// <summary>True when the locking entry is set (or there is none); it only matters to clients.</summary>
-        public bool IsLocked
-        {
-            get => _lockingEntry == null || Convert.ToBoolean(_lockingEntry.BaseConfig.BoxedValue);
-            set { if (_lockingEntry != null) _lockingEntry.BaseConfig.BoxedValue = Convert.ChangeType(value, _lockingEntry.BaseConfig.SettingType); }
-        }
 
         public SyncedConfigEntry<T> AddConfigEntry<T>(ConfigEntry<T> configEntry)
         {
@@ -56,17 +47,13 @@ namespace ServerSync
 
     public abstract class OwnConfigEntryBase
     {
-        public object LocalBaseValue;
         public bool SynchronizedConfig = true;
-        public abstract ConfigEntryBase BaseConfig { get; }
     }
 
     public class SyncedConfigEntry<T> : OwnConfigEntryBase
     {
         public readonly ConfigEntry<T> SourceConfig;
         public SyncedConfigEntry(ConfigEntry<T> sourceConfig) => SourceConfig = sourceConfig;
-        public override ConfigEntryBase BaseConfig => SourceConfig;
-        public T Value { get => SourceConfig.Value; set => SourceConfig.Value = value; }
     }
 
     public abstract class CustomSyncedValueBase
