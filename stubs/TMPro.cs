@@ -1,8 +1,7 @@
 // Stand-in for the engine's text package (TMPro): text labels and input fields that hold their
 // text and settings, with no glyph layout or drawing. Preferred sizes are a plain estimate from
 // the character count, font size, spacing and a greedy word wrap. An input field fires
-// onValueChanged when its text changes; selecting it (EventSystem.SetSelectedGameObject or
-// ActivateInputField) focuses it and fires onSelect, deselecting fires onEndEdit then onDeselect.
+// onValueChanged when its text changes.
 using System;
 using System.Text;
 using UnityEngine;
@@ -43,7 +42,6 @@ namespace TMPro
             get => m_text;
             set { value ??= ""; if (m_text != value) { m_text = value; SetVerticesDirty(); } }
         }
-        public void SetText(string sourceText) => text = sourceText;
 
         // Assigning a font also brings in that font's default material.
         public TMP_FontAsset font
@@ -52,7 +50,6 @@ namespace TMPro
             set { if (m_fontAsset == value) return; m_fontAsset = value; if (value) m_sharedMaterial = value.material; }
         }
         public virtual Material fontSharedMaterial { get => m_sharedMaterial; set => m_sharedMaterial = value; }
-        public override Material material { get => m_sharedMaterial; set => m_sharedMaterial = value; }
 
         public float fontSize { get; set; } = 36f;
         public float fontSizeMin { get; set; }
@@ -75,8 +72,7 @@ namespace TMPro
             set { Color c = color; c.a = value; color = c; }
         }
 
-        // Preferred sizes for the current text: the width unwrapped, the height wrapped to the rect.
-        public float preferredWidth => GetPreferredValues(m_text, float.PositiveInfinity, float.PositiveInfinity).x;
+        // Preferred height for the current text, wrapped to the rect.
         public float preferredHeight
         {
             get
@@ -155,7 +151,7 @@ namespace TMPro
 
     public class TMP_InputField : Selectable
     {
-        public enum LineType { SingleLine, MultiLineSubmit, MultiLineNewline }
+        public enum LineType { SingleLine, MultiLineNewline = 2 }
         public class OnChangeEvent : UnityEvent<string> { }
         public class SubmitEvent : UnityEvent<string> { }
         public class SelectionEvent : UnityEvent<string> { }
@@ -201,8 +197,6 @@ namespace TMPro
             set => SetText(value, true);
         }
 
-        public void SetTextWithoutNotify(string input) => SetText(input, false);
-
         // Applies the character limit and line type, shows the text on the label, hides the
         // placeholder while there is text, and reports a change to onValueChanged.
         protected virtual void SetText(string value, bool sendCallback)
@@ -217,33 +211,11 @@ namespace TMPro
             if (sendCallback) onValueChanged.Invoke(value);
         }
 
-        public void ActivateInputField()
-        {
-            if (!IsActive() || !IsInteractable()) return;
-            if (EventSystem.current && EventSystem.current.currentSelectedGameObject != gameObject)
-                EventSystem.current.SetSelectedGameObject(gameObject);
-            m_AllowInput = true;
-        }
-
         public void DeactivateInputField()
         {
             if (!m_AllowInput) return;
             m_AllowInput = false;
             onEndEdit.Invoke(m_Text);
-        }
-
-        public override void OnSelect(BaseEventData eventData)
-        {
-            base.OnSelect(eventData);
-            onSelect.Invoke(m_Text);
-            ActivateInputField();
-        }
-
-        public override void OnDeselect(BaseEventData eventData)
-        {
-            DeactivateInputField();
-            onDeselect.Invoke(m_Text);
-            base.OnDeselect(eventData);
         }
 
         protected override void OnDisable()

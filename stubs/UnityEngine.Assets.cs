@@ -11,11 +11,11 @@ using UnityEngine.Audio;
 
 namespace UnityEngine
 {
-    public enum FilterMode { Point, Bilinear, Trilinear }
-    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
-    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
+    public enum FilterMode { Point, Bilinear }
+    public enum TextureWrapMode { Repeat, Clamp }
+    public enum TextureFormat { RGBA32 = 4 }
     public enum SpriteMeshType { FullRect, Tight }
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
+    public enum TextAnchor { UpperLeft, MiddleLeft = 3, MiddleCenter, MiddleRight }
 
     public class Texture : Object
     {
@@ -57,8 +57,6 @@ namespace UnityEngine
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => Create(texture, rect, pivot, 100f, 0, SpriteMeshType.Tight, Vector4.zero);
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) => Create(texture, rect, pivot, pixelsPerUnit, 0, SpriteMeshType.Tight, Vector4.zero);
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude) => Create(texture, rect, pivot, pixelsPerUnit, extrude, SpriteMeshType.Tight, Vector4.zero);
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType) => Create(texture, rect, pivot, pixelsPerUnit, extrude, meshType, Vector4.zero);
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType, Vector4 border)
         {
             if (texture == null) return null;
@@ -85,7 +83,6 @@ namespace UnityEngine
     {
         public Shader shader { get; set; }
         public Material(Shader shader) { this.shader = shader; name = shader ? shader.name : ""; }
-        public Material(Material source) { shader = source.shader; name = source.name; }
     }
 
     // Holds named assets. LoadFromMemory reads a bundle file in the stand-in's plain text form; any other
@@ -215,10 +212,7 @@ namespace UnityEngine
     }
 
     // ---- audio: values only, nothing is heard
-    public sealed class AudioClip : Object
-    {
-        public float length { get; set; }
-    }
+    public sealed class AudioClip : Object { }
 
     public class AudioSource : Behaviour
     {
@@ -233,7 +227,6 @@ namespace UnityEngine
         public bool isPlaying { get; private set; }
         public void Play() => isPlaying = clip != null;
         public void Stop() => isPlaying = false;
-        public void PlayOneShot(AudioClip clip) { }
         public void PlayOneShot(AudioClip clip, float volumeScale) { }
     }
 
@@ -241,7 +234,6 @@ namespace UnityEngine
     public class Renderer : Component
     {
         Material[] m_materials = new Material[0];
-        public bool enabled { get; set; } = true;
         public Material[] sharedMaterials { get => (Material[])m_materials.Clone(); set => m_materials = value != null ? (Material[])value.Clone() : new Material[0]; }
         public Material sharedMaterial
         {
@@ -259,10 +251,7 @@ namespace UnityEngine
         public float speed { get; set; } = 1f;
     }
 
-    public class Collider : Component
-    {
-        public bool enabled { get; set; } = true;
-    }
+    public class Collider : Component { }
 
     public class Rigidbody : Component
     {
@@ -270,7 +259,6 @@ namespace UnityEngine
         public Vector3 angularVelocity { get; set; }
         // Position and rotation of the body are those of its transform.
         public Vector3 position { get => transform.position; set => transform.position = value; }
-        public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
         public void MoveRotation(Quaternion rot) => transform.rotation = rot;
     }
 
@@ -306,16 +294,11 @@ namespace UnityEngine.Audio
     public class AudioMixer : UnityEngine.Object
     {
         readonly List<AudioMixerGroup> m_groups = new List<AudioMixerGroup>();
-        /// <summary>Host side: adds a named group (as authored in the mixer asset).</summary>
-        public AudioMixerGroup AddGroup(string name) { var g = new AudioMixerGroup { name = name, audioMixer = this }; m_groups.Add(g); return g; }
         // Groups whose name contains the sub-path, like the engine's search.
         public AudioMixerGroup[] FindMatchingGroups(string subPath) =>
             m_groups.Where(g => subPath == null || g.name.IndexOf(subPath, StringComparison.OrdinalIgnoreCase) >= 0).ToArray();
     }
-    public class AudioMixerGroup : UnityEngine.Object
-    {
-        public AudioMixer audioMixer { get; internal set; }
-    }
+    public class AudioMixerGroup : UnityEngine.Object { }
 }
 
 namespace UnityEngine.Animations
@@ -334,10 +317,6 @@ namespace UnityEngine.Animations
         public Vector3 translationOffset { get; set; }
         public bool locked { get; set; }
         public bool constraintActive { get; set; }
-        public float weight { get; set; } = 1f;
-        public int sourceCount => m_sources.Count;
         public int AddSource(ConstraintSource source) { m_sources.Add(source); return m_sources.Count - 1; }
-        public ConstraintSource GetSource(int index) => m_sources[index];
-        public void RemoveSource(int index) => m_sources.RemoveAt(index);
     }
 }

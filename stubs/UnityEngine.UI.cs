@@ -3,8 +3,7 @@
 // Graphics keep their settings; marking a graphic's vertices dirty rebuilds its mesh at once into
 // a VertexHelper (OnPopulateMesh runs, nothing is drawn). Layout components only hold their
 // settings (no layout pass). Input is driven by the host: it calls the handler interfaces with a
-// PointerEventData (e.g. Button.OnPointerClick fires onClick) and selects objects through
-// EventSystem.SetSelectedGameObject (which calls OnDeselect/OnSelect, focusing input fields).
+// PointerEventData (e.g. Button.OnPointerClick fires onClick).
 using System.Collections.Generic;
 using UnityEngine.Events;
 
@@ -19,39 +18,20 @@ namespace UnityEngine.EventSystems
         public virtual bool IsActive() => isActiveAndEnabled;
     }
 
-    public abstract class AbstractEventData
-    {
-        protected bool m_Used;
-        public virtual bool used => m_Used;
-        public virtual void Use() => m_Used = true;
-        public virtual void Reset() => m_Used = false;
-    }
-
-    public class BaseEventData : AbstractEventData
+    public class BaseEventData
     {
         private readonly EventSystem m_EventSystem;
         public BaseEventData(EventSystem eventSystem) { m_EventSystem = eventSystem; }
-        public GameObject selectedObject
-        {
-            get => m_EventSystem ? m_EventSystem.currentSelectedGameObject : null;
-            set { if (m_EventSystem) m_EventSystem.SetSelectedGameObject(value, this); }
-        }
     }
 
     public class PointerEventData : BaseEventData
     {
-        public enum InputButton { Left = 0, Right = 1, Middle = 2 }
+        public enum InputButton { Left = 0, Right = 1 }
         public PointerEventData(EventSystem eventSystem) : base(eventSystem) { }
         public InputButton button { get; set; }
         public Vector2 position { get; set; }
         public Vector2 delta { get; set; }
-        public Vector2 pressPosition { get; set; }
         public Vector2 scrollDelta { get; set; }
-        public GameObject pointerEnter { get; set; }
-        public GameObject pointerPress { get; set; }
-        public GameObject pointerDrag { get; set; }
-        public bool dragging { get; set; }
-        public int clickCount { get; set; }
         // Cameras of the canvases under the pointer; null for screen-space overlay canvases.
         public Camera pressEventCamera { get; set; }
         public Camera enterEventCamera { get; set; }
@@ -65,17 +45,12 @@ namespace UnityEngine.EventSystems
     public interface IDragHandler : IEventSystemHandler { void OnDrag(PointerEventData eventData); }
     public interface IEndDragHandler : IEventSystemHandler { void OnEndDrag(PointerEventData eventData); }
     public interface IScrollHandler : IEventSystemHandler { void OnScroll(PointerEventData eventData); }
-    public interface ISelectHandler : IEventSystemHandler { void OnSelect(BaseEventData eventData); }
-    public interface IDeselectHandler : IEventSystemHandler { void OnDeselect(BaseEventData eventData); }
 
-    // The current event system (the last one enabled) and the selected object.
+    // The current event system (the last one enabled); nothing is selected here.
     public class EventSystem : UIBehaviour
     {
         public static EventSystem current { get; set; }
-        private GameObject m_CurrentSelected;
-        private bool m_SelectionGuard;
-        public GameObject currentSelectedGameObject => m_CurrentSelected;
-        public bool alreadySelecting => m_SelectionGuard;
+        public GameObject currentSelectedGameObject => null;
 
         protected override void OnEnable() { base.OnEnable(); current = this; }
         protected override void OnDisable()
@@ -83,30 +58,7 @@ namespace UnityEngine.EventSystems
             if (current == this) current = null;
             base.OnDisable();
         }
-
-        public void SetSelectedGameObject(GameObject selected) => SetSelectedGameObject(selected, new BaseEventData(this));
-
-        // Calls OnDeselect on the previously selected object's handlers, then OnSelect on the new one's.
-        public void SetSelectedGameObject(GameObject selected, BaseEventData pointer)
-        {
-            if (m_SelectionGuard || selected == m_CurrentSelected) return;
-            m_SelectionGuard = true;
-            try
-            {
-                GameObject previous = m_CurrentSelected;
-                if (previous)
-                    foreach (var c in previous.GetComponents<Component>())
-                        if (c is IDeselectHandler h) h.OnDeselect(pointer);
-                m_CurrentSelected = selected;
-                if (selected)
-                    foreach (var c in selected.GetComponents<Component>())
-                        if (c is ISelectHandler h) h.OnSelect(pointer);
-            }
-            finally { m_SelectionGuard = false; }
-        }
     }
-
-    public abstract class BaseRaycaster : UIBehaviour { }
 }
 
 namespace UnityEngine.UI
@@ -119,21 +71,11 @@ namespace UnityEngine.UI
         private readonly List<UIVertex> m_Vertices = new List<UIVertex>();
         private readonly List<int> m_Indices = new List<int>();
         public int currentVertCount => m_Vertices.Count;
-        public int currentIndexCount => m_Indices.Count;
         public void Clear() { m_Vertices.Clear(); m_Indices.Clear(); }
-        public void PopulateUIVertex(ref UIVertex vertex, int i) => vertex = m_Vertices[i];
-        public void SetUIVertex(UIVertex vertex, int i) => m_Vertices[i] = vertex;
         public void AddVert(Vector3 position, Color32 color, Vector4 uv0) =>
             AddVert(new UIVertex { position = position, color = color, uv0 = uv0, normal = Vector3.back, tangent = new Vector4(1f, 0f, 0f, -1f) });
         public void AddVert(UIVertex v) => m_Vertices.Add(v);
         public void AddTriangle(int idx0, int idx1, int idx2) { m_Indices.Add(idx0); m_Indices.Add(idx1); m_Indices.Add(idx2); }
-        public void AddUIVertexQuad(UIVertex[] verts)
-        {
-            int start = currentVertCount;
-            for (int i = 0; i < 4; i++) AddVert(verts[i]);
-            AddTriangle(start, start + 1, start + 2);
-            AddTriangle(start + 2, start + 3, start);
-        }
     }
 
     public struct UIVertex
@@ -143,20 +85,17 @@ namespace UnityEngine.UI
         public Vector4 tangent;
         public Color32 color;
         public Vector4 uv0;
-        public Vector4 uv1;
     }
 
     public abstract class Graphic : UIBehaviour
     {
         protected static Texture2D s_WhiteTexture => Texture2D.whiteTexture;
         private VertexHelper m_Geometry = new VertexHelper();
-        protected Material m_Material;
         private Color m_Color = Color.white;
         private bool m_RaycastTarget = true;
 
         public virtual Color color { get => m_Color; set { if (m_Color != value) { m_Color = value; SetVerticesDirty(); } } }
         public virtual bool raycastTarget { get => m_RaycastTarget; set => m_RaycastTarget = value; }
-        public virtual Material material { get => m_Material; set => m_Material = value; }
         public virtual Texture mainTexture => s_WhiteTexture;
         public RectTransform rectTransform => transform as RectTransform;
 
@@ -189,16 +128,13 @@ namespace UnityEngine.UI
         }
     }
 
-    public abstract class MaskableGraphic : Graphic
-    {
-        public bool maskable { get; set; } = true;
-    }
+    public abstract class MaskableGraphic : Graphic { }
 
     public class Image : MaskableGraphic
     {
         public enum Type { Simple, Sliced, Tiled, Filled }
-        public enum FillMethod { Horizontal, Vertical, Radial90, Radial180, Radial360 }
-        public enum Origin360 { Bottom, Right, Top, Left }
+        public enum FillMethod { Horizontal, Radial360 = 4 }
+        public enum Origin360 { Bottom, Top = 2 }
 
         private Sprite m_Sprite;
         private float m_FillAmount = 1f;
@@ -207,10 +143,8 @@ namespace UnityEngine.UI
         public Sprite sprite { get => m_Sprite; set { if (m_Sprite != value) { m_Sprite = value; SetVerticesDirty(); } } }
         public Type type { get; set; } = Type.Simple;
         public bool preserveAspect { get; set; }
-        public bool fillCenter { get; set; } = true;
         public FillMethod fillMethod { get; set; } = FillMethod.Radial360;
         public float fillAmount { get => m_FillAmount; set { m_FillAmount = Mathf.Clamp01(value); SetVerticesDirty(); } }
-        public bool fillClockwise { get; set; } = true;
         public int fillOrigin { get; set; }
         public float pixelsPerUnitMultiplier { get => m_PixelsPerUnitMultiplier; set => m_PixelsPerUnitMultiplier = Mathf.Max(0.01f, value); }
         public override Texture mainTexture => m_Sprite ? m_Sprite.texture : s_WhiteTexture;
@@ -232,23 +166,16 @@ namespace UnityEngine.UI
 
     public class RectMask2D : UIBehaviour { }
 
-    public class GraphicRaycaster : BaseRaycaster { }
+    public class GraphicRaycaster : UIBehaviour { }
 
-    public class Selectable : UIBehaviour, ISelectHandler, IDeselectHandler
+    public class Selectable : UIBehaviour
     {
-        public enum Transition { None, ColorTint, SpriteSwap, Animation }
+        public enum Transition { None, ColorTint }
         private bool m_Interactable = true;
         public Transition transition { get; set; } = Transition.ColorTint;
         public Graphic targetGraphic { get; set; }
         public bool interactable { get => m_Interactable; set => m_Interactable = value; }
         public virtual bool IsInteractable() => m_Interactable;
-        public virtual void Select()
-        {
-            if (EventSystem.current && !EventSystem.current.alreadySelecting)
-                EventSystem.current.SetSelectedGameObject(gameObject);
-        }
-        public virtual void OnSelect(BaseEventData eventData) { }
-        public virtual void OnDeselect(BaseEventData eventData) { }
     }
 
     // A left click on an active, interactable button invokes onClick.
@@ -274,11 +201,7 @@ namespace UnityEngine.UI
         }
     }
 
-    public class Scrollbar : Selectable
-    {
-        public float value { get; set; }
-        public float size { get; set; } = 0.2f;
-    }
+    public class Scrollbar : Selectable { }
 
     // Scrolls its content by moving content.anchoredPosition. Without a layout pass the scroll
     // range is taken from the content and viewport sizes, with the content pinned to the viewport's
@@ -292,7 +215,6 @@ namespace UnityEngine.UI
         public bool horizontal { get; set; } = true;
         public bool vertical { get; set; } = true;
         public MovementType movementType { get; set; } = MovementType.Elastic;
-        public bool inertia { get; set; } = true;
         public float scrollSensitivity { get; set; } = 1f;
         public Vector2 velocity { get; set; }
 
@@ -320,12 +242,6 @@ namespace UnityEngine.UI
         {
             get { float r = Range().y; return r <= 0f ? 1f : 1f - content.anchoredPosition.y / r; }
             set => SetNormalizedPosition(value, 1);
-        }
-
-        public Vector2 normalizedPosition
-        {
-            get => new Vector2(horizontalNormalizedPosition, verticalNormalizedPosition);
-            set { SetNormalizedPosition(value.x, 0); SetNormalizedPosition(value.y, 1); }
         }
 
         protected virtual void SetNormalizedPosition(float value, int axis)
@@ -399,8 +315,6 @@ namespace UnityEngine.UI
     public class LayoutElement : UIBehaviour
     {
         public virtual bool ignoreLayout { get; set; }
-        public virtual float minWidth { get; set; } = -1f;
-        public virtual float minHeight { get; set; } = -1f;
         public virtual float preferredWidth { get; set; } = -1f;
         public virtual float preferredHeight { get; set; } = -1f;
         public virtual float flexibleWidth { get; set; } = -1f;
@@ -433,7 +347,7 @@ namespace UnityEngine.UI
 
     public class GridLayoutGroup : LayoutGroup
     {
-        public enum Constraint { Flexible, FixedColumnCount, FixedRowCount }
+        public enum Constraint { Flexible, FixedColumnCount }
         public Vector2 cellSize { get; set; } = new Vector2(100f, 100f);
         public Vector2 spacing { get; set; }
         public Constraint constraint { get; set; }
@@ -443,7 +357,7 @@ namespace UnityEngine.UI
 
     public class ContentSizeFitter : UIBehaviour
     {
-        public enum FitMode { Unconstrained, MinSize, PreferredSize }
+        public enum FitMode { Unconstrained, PreferredSize = 2 }
         public FitMode horizontalFit { get; set; }
         public FitMode verticalFit { get; set; }
     }

@@ -48,10 +48,6 @@ namespace UnityEngine
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)CloneObject(original, parent, false, null);
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => (T)CloneObject(original, parent, worldPositionStays, null);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)CloneObject(original, null, false, (position, rotation));
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => (T)CloneObject(original, parent, true, (position, rotation));
-        public static Object Instantiate(Object original) => CloneObject(original, null, false, null);
-        public static Object Instantiate(Object original, Transform parent, bool instantiateInWorldSpace) => CloneObject(original, parent, instantiateInWorldSpace, null);
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation) => CloneObject(original, null, false, (position, rotation));
 
         static Object CloneObject(Object original, Transform parent, bool worldPositionStays, (Vector3 pos, Quaternion rot)? placement)
         {
@@ -131,7 +127,6 @@ namespace UnityEngine
             DestroyNow(obj);
         }
         public static void DestroyImmediate(Object obj) => DestroyNow(obj);
-        public static void DestroyImmediate(Object obj, bool allowDestroyingAssets) => DestroyNow(obj);
 
         internal static void DestroyNow(Object obj)
         {
@@ -147,8 +142,6 @@ namespace UnityEngine
 
         public static void DontDestroyOnLoad(Object target) { }
 
-        public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
-        public static T FindObjectOfType<T>(bool includeInactive) where T : Object => FindObjectsOfType<T>(includeInactive).FirstOrDefault();
         public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsOfType<T>(false);
         public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object =>
             EngineLoop.AllObjects().Where(g => includeInactive || g.activeInHierarchy)
@@ -177,12 +170,10 @@ namespace UnityEngine
         }
 
         public Transform transform => m_transform;
-        public GameObject gameObject => this;
         public string tag { get; set; } = "Untagged";
         public int layer { get; set; }
         public bool activeSelf => m_activeSelf;
         public bool activeInHierarchy => !__destroyed && m_activeSelf && (m_transform.m_parent == null || m_transform.m_parent.gameObject.activeInHierarchy);
-        public bool CompareTag(string t) => tag == t;
 
         public void SetActive(bool value)
         {
@@ -259,10 +250,7 @@ namespace UnityEngine
             return null;
         }
         public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
-        public bool TryGetComponent(Type type, out Component component) { component = GetComponent(type); return component != null; }
         public T[] GetComponents<T>() => m_components.Where(c => !c.__destroyed).OfType<T>().ToArray();
-        public void GetComponents<T>(List<T> results) { results.Clear(); results.AddRange(GetComponents<T>()); }
-        public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
         public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive)
@@ -288,8 +276,6 @@ namespace UnityEngine
                 }
             return default;
         }
-
-        public static GameObject Find(string name) => EngineLoop.AllObjects().FirstOrDefault(g => g.activeInHierarchy && g.__objName == name);
     }
 
     public class Component : Object
@@ -297,22 +283,14 @@ namespace UnityEngine
         internal GameObject __gameObject;
         public GameObject gameObject => __gameObject;
         public Transform transform => __gameObject?.transform;
-        public string tag { get => __gameObject.tag; set => __gameObject.tag = value; }
-        public bool CompareTag(string t) => __gameObject.CompareTag(t);
         internal virtual void ResetEngineState() { __destroyed = false; }
 
         public T GetComponent<T>() => __gameObject.GetComponent<T>();
-        public Component GetComponent(Type type) => __gameObject.GetComponent(type);
         public bool TryGetComponent<T>(out T component) => __gameObject.TryGetComponent(out component);
-        public bool TryGetComponent(Type type, out Component component) => __gameObject.TryGetComponent(type, out component);
-        public T[] GetComponents<T>() => __gameObject.GetComponents<T>();
-        public void GetComponents<T>(List<T> results) => __gameObject.GetComponents(results);
-        public T GetComponentInChildren<T>() => __gameObject.GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => __gameObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>() => __gameObject.GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) => __gameObject.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>() => __gameObject.GetComponentInParent<T>(false);
-        public T GetComponentInParent<T>(bool includeInactive) => __gameObject.GetComponentInParent<T>(includeInactive);
     }
 
     public class Behaviour : Component
@@ -344,13 +322,8 @@ namespace UnityEngine
         public void InvokeRepeating(string methodName, float time, float repeatRate) => EngineLoop.AddInvoke(this, methodName, time, repeatRate);
         public void CancelInvoke() => EngineLoop.CancelInvokes(this, null);
         public void CancelInvoke(string methodName) => EngineLoop.CancelInvokes(this, methodName);
-        public bool IsInvoking() => EngineLoop.IsInvoking(this, null);
-        public bool IsInvoking(string methodName) => EngineLoop.IsInvoking(this, methodName);
 
         public Coroutine StartCoroutine(IEnumerator routine) => EngineLoop.StartCoroutine(this, routine);
-        public void StopCoroutine(Coroutine routine) { if (routine != null) routine.m_stopped = true; }
-        public void StopCoroutine(IEnumerator routine) => EngineLoop.StopCoroutines(this, routine);
-        public void StopAllCoroutines() => EngineLoop.StopCoroutines(this, null);
     }
 
     public class ScriptableObject : Object
@@ -366,15 +339,14 @@ namespace UnityEngine
     }
 
     // ---- coroutines and yield instructions
-    public class YieldInstruction { }
-    public sealed class Coroutine : YieldInstruction
+    public sealed class Coroutine
     {
         internal MonoBehaviour m_owner;
         internal IEnumerator m_routine;
         internal object m_wait;
         internal bool m_stopped, m_done;
     }
-    public sealed class WaitForSeconds : YieldInstruction
+    public sealed class WaitForSeconds
     {
         internal float m_seconds;
         public WaitForSeconds(float seconds) { m_seconds = seconds; }
@@ -520,8 +492,6 @@ namespace UnityEngine
             foreach (var e in s_invokes) if (e.target == (object)target && (method == null || e.method == method)) e.cancelled = true;
             s_invokes.RemoveAll(e => e.cancelled);
         }
-        internal static bool IsInvoking(MonoBehaviour target, string method) =>
-            s_invokes.Any(e => !e.cancelled && e.target == (object)target && (method == null || e.method == method));
 
         // Coroutines run at once up to their first yield, then resume each frame once their wait is over.
         internal static Coroutine StartCoroutine(MonoBehaviour owner, IEnumerator routine)
@@ -568,7 +538,6 @@ namespace UnityEngine
         public static float realtimeSinceStartup { get; private set; }
         public static int frameCount { get; private set; }
         public static float timeScale { get; set; } = 1f;
-        public static float fixedDeltaTime { get; set; } = 0.02f;
         internal static void Advance(float dt)
         {
             frameCount++;
@@ -577,26 +546,7 @@ namespace UnityEngine
         }
     }
 
-    public enum KeyCode
-    {
-        None = 0, Backspace = 8, Tab = 9, Clear = 12, Return = 13, Pause = 19, Escape = 27, Space = 32,
-        Exclaim = 33, DoubleQuote = 34, Hash = 35, Dollar = 36, Percent = 37, Ampersand = 38, Quote = 39,
-        LeftParen = 40, RightParen = 41, Asterisk = 42, Plus = 43, Comma = 44, Minus = 45, Period = 46, Slash = 47,
-        Alpha0 = 48, Alpha1, Alpha2, Alpha3, Alpha4, Alpha5, Alpha6, Alpha7, Alpha8, Alpha9,
-        Colon = 58, Semicolon = 59, Less = 60, Equals = 61, Greater = 62, Question = 63, At = 64,
-        LeftBracket = 91, Backslash = 92, RightBracket = 93, Caret = 94, Underscore = 95, BackQuote = 96,
-        A = 97, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
-        LeftCurlyBracket = 123, Pipe = 124, RightCurlyBracket = 125, Tilde = 126, Delete = 127,
-        Keypad0 = 256, Keypad1, Keypad2, Keypad3, Keypad4, Keypad5, Keypad6, Keypad7, Keypad8, Keypad9,
-        KeypadPeriod = 266, KeypadDivide, KeypadMultiply, KeypadMinus, KeypadPlus, KeypadEnter, KeypadEquals,
-        UpArrow = 273, DownArrow, RightArrow, LeftArrow, Insert, Home, End, PageUp, PageDown,
-        F1 = 282, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12, F13, F14, F15,
-        Numlock = 300, CapsLock = 301, ScrollLock = 302, RightShift = 303, LeftShift = 304, RightControl = 305,
-        LeftControl = 306, RightAlt = 307, LeftAlt = 308, RightCommand = 309, LeftCommand = 310,
-        Mouse0 = 323, Mouse1, Mouse2, Mouse3, Mouse4, Mouse5, Mouse6,
-        JoystickButton0 = 330, JoystickButton1, JoystickButton2, JoystickButton3, JoystickButton4, JoystickButton5,
-        JoystickButton6, JoystickButton7, JoystickButton8, JoystickButton9,
-    }
+    public enum KeyCode { None = 0, Escape = 27, E = 101, Home = 278, LeftShift = 304 }
 
     // Input state is simulated by the host (see the file header); nothing reads a real device.
     public static class Input
@@ -635,7 +585,7 @@ namespace UnityEngine
         public static int height => 1080;
     }
 
-    public enum CursorLockMode { None, Locked, Confined }
+    public enum CursorLockMode { None, Locked }
 
     public static class Application
     {
@@ -645,9 +595,6 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static void Log(object message) => global::System.Console.WriteLine(message);
-        public static void LogWarning(object message) => global::System.Console.WriteLine("Warning: " + message);
-        public static void LogError(object message) => global::System.Console.Error.WriteLine("Error: " + message);
         public static void LogException(Exception exception) => global::System.Console.Error.WriteLine("Exception: " + exception);
     }
 
@@ -656,29 +603,9 @@ namespace UnityEngine
         // No graphics device exists here.
         public static Rendering.GraphicsDeviceType graphicsDeviceType => Rendering.GraphicsDeviceType.Null;
     }
-
-    public static class Resources
-    {
-        public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.FindObjectsOfType<T>(true);
-    }
 }
 
 namespace UnityEngine.Rendering
 {
-    public enum GraphicsDeviceType { Direct3D11 = 2, Null = 4, OpenGLES3 = 11, Metal = 16, OpenGLCore = 17, Direct3D12 = 18, Vulkan = 21 }
-}
-
-namespace UnityEngine.SceneManagement { }
-
-namespace UnityEngine.AI { }
-
-// The mod imports these engine namespaces without calling into them; one type each keeps the imports valid.
-namespace UnityEngine.SceneManagement
-{
-    public static class SceneManager { }
-}
-
-namespace UnityEngine.AI
-{
-    public class NavMeshAgent : Behaviour { }
+    public enum GraphicsDeviceType { Null = 4 }
 }
