@@ -168,11 +168,7 @@ namespace BepInEx.Configuration
         }
     }
 
-    public abstract class ConfigEntryBase
-    {
-        public abstract Type SettingType { get; }
-        public abstract object BoxedValue { get; set; }
-    }
+    public abstract class ConfigEntryBase { }
 
     public sealed class ConfigEntry<T> : ConfigEntryBase
     {
@@ -200,9 +196,6 @@ namespace BepInEx.Configuration
                 SettingChanged?.Invoke(this, EventArgs.Empty);
             }
         }
-
-        public override Type SettingType => typeof(T);
-        public override object BoxedValue { get => Value; set => Value = (T)value; }
     }
 
     /// <summary>A plug-in's settings by section and key, in memory.</summary>
