@@ -157,7 +157,6 @@ namespace TMPro
         public class SelectionEvent : UnityEvent<string> { }
 
         private string m_Text = "";
-        private bool m_AllowInput;
 
         public OnChangeEvent onValueChanged { get; set; } = new OnChangeEvent();
         public SubmitEvent onEndEdit { get; set; } = new SubmitEvent();
@@ -171,13 +170,13 @@ namespace TMPro
         public int characterLimit { get; set; }
         public LineType lineType { get; set; } = LineType.SingleLine;
         public bool richText { get; set; } = true;
-        public bool isFocused => m_AllowInput;
+        // Nothing selects a field here, so none has the focus.
+        public bool isFocused => false;
 
-        // A clone gets its own events, starting with the original's listeners, and no focus.
+        // A clone gets its own events, starting with the original's listeners.
         internal override void ResetEngineState()
         {
             base.ResetEngineState();
-            m_AllowInput = false;
             onValueChanged = Copy(new OnChangeEvent(), onValueChanged);
             onEndEdit = Copy(new SubmitEvent(), onEndEdit);
             onSubmit = Copy(new SubmitEvent(), onSubmit);
@@ -209,19 +208,6 @@ namespace TMPro
             if (textComponent) textComponent.text = value;
             if (placeholder) placeholder.enabled = value.Length == 0;
             if (sendCallback) onValueChanged.Invoke(value);
-        }
-
-        public void DeactivateInputField()
-        {
-            if (!m_AllowInput) return;
-            m_AllowInput = false;
-            onEndEdit.Invoke(m_Text);
-        }
-
-        protected override void OnDisable()
-        {
-            DeactivateInputField();
-            base.OnDisable();
         }
     }
 }
