@@ -994,6 +994,8 @@ public static class ZInput
 
     public static bool GetButtonDown(string name) => Active(name, out KeyCode key) && Input.GetKeyDown(key);
     public static bool GetButton(string name) => Active(name, out KeyCode key) && Input.GetKey(key);
+    // The name of the key bound to a button, or null when the button is not bound.
+    internal static string BoundKey(string name) => m_buttons.TryGetValue(name, out KeyCode key) ? key.ToString() : null;
     public static void ResetButtonStatus(string name) => m_reset[name] = Time.frameCount;
     public static bool GetKeyDown(KeyCode key, bool logWarning = true) => Input.GetKeyDown(key);
     public static bool GetKey(KeyCode key, bool logWarning = true) => Input.GetKey(key);
@@ -1025,7 +1027,8 @@ public class Localization
 
     public void AddWord(string key, string value) => m_translations[key] = value;
 
-    /// <summary>Replaces each $token (letters, digits and '_') by its word; unknown tokens stay.</summary>
+    /// <summary>Replaces each $token (letters, digits and '_') by its word, and $KEY_&lt;button&gt; by the key
+    /// bound to that button; unknown tokens stay.</summary>
     public string Localize(string text)
     {
         if (string.IsNullOrEmpty(text) || text.IndexOf('$') < 0) return text ?? "";
@@ -1039,7 +1042,8 @@ public class Localization
             int end = start + 1;
             while (end < text.Length && (char.IsLetterOrDigit(text[end]) || text[end] == '_')) end++;
             string word = text.Substring(start + 1, end - start - 1);
-            result.Append(word.Length > 0 && m_translations.TryGetValue(word, out string value) ? value : text.Substring(start, end - start));
+            string key = word.StartsWith("KEY_", StringComparison.Ordinal) ? ZInput.BoundKey(word.Substring(4)) : null;
+            result.Append(key ?? (word.Length > 0 && m_translations.TryGetValue(word, out string value) ? value : text.Substring(start, end - start)));
             index = end;
         }
         return result.ToString();

@@ -151,7 +151,33 @@ public class ExperienceTests : IDisposable
             Assert.Equal(1.1, AscensionPotions.Multiplier(player), 3);
             Assert.InRange(Gain(() => ExperienceHost.Hit(ExperienceHost.Creature("Greydwarf", Near, 10f), player, 30f)), 28, 39);
         }
-        finally { player.GetSEMan().RemoveStatusEffect(hash); }
+        finally
+        {
+            player.GetSEMan().RemoveStatusEffect(hash);
+            player.GetSEMan().RemoveStatusEffect("SE_VAsc_OrbCooldown".GetStableHashCode());
+        }
+    }
+
+    [Fact]
+    public void WhileAnOrbsCooldownRunsNoOrbIsEatenAndEachTierKeepsItsOwnLength()
+    {
+        var player = Start();
+        int cooldown = "SE_VAsc_OrbCooldown".GetStableHashCode();
+        AscensionPlugin.OrbCooldown["meadows"].Value = 2;
+        try
+        {
+            Assert.Equal(300, Gain(() => player.ConsumeItem(player.GetInventory(), ExperienceHost.Consumable("va_orb_meadows"))));
+            var orb = ExperienceHost.Consumable("va_orb_blackforest");
+            Assert.Equal(0, Gain(() => Assert.False(player.ConsumeItem(player.GetInventory(), orb))));
+            for (int second = 0; second < 3; second++) EngineLoop.Step(1f);
+            Assert.Equal(600, Gain(() => player.ConsumeItem(player.GetInventory(), orb)));
+            Assert.Equal(60f, player.GetSEMan().GetStatusEffect(cooldown).m_ttl);
+        }
+        finally
+        {
+            AscensionPlugin.OrbCooldown["meadows"].Value = 60;
+            player.GetSEMan().RemoveStatusEffect(cooldown);
+        }
     }
 
     [Fact]

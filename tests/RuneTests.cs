@@ -225,6 +225,7 @@ public class RuneTests : System.IDisposable
         Assert.Contains("Durability +2", RuneHost.Line(tip, "Sockets/Socket_1/Text"));
         Assert.Equal("Empty socket", RuneHost.Line(tip, "Sockets/Socket_2/Text"));
         Assert.False(tip.transform.Find("Sockets/Socket_3").gameObject.activeSelf);
+        Assert.Equal("Press E to manage sockets.", RuneHost.Line(tip, "Sockets/Help"));
         UITooltip.HideTooltip();
         Assert.StartsWith("glow", RuneHost.Frame(gui, sword));
         Assert.Equal("none", RuneHost.Frame(gui, plain));
