@@ -1090,11 +1090,10 @@ public class GameCamera : MonoBehaviour
     }
 }
 
-/// <summary>The game's stored settings (volumes and the like): values the host sets, read back by key.</summary>
+/// <summary>The game's stored settings (volumes and the like); none are stored here, so each read gives its default.</summary>
 public static class PlatformPrefs
 {
-    private static readonly Dictionary<string, float> m_floats = new Dictionary<string, float>();
-    public static float GetFloat(string key, float defaultValue = 0f) => m_floats.TryGetValue(key, out float value) ? value : defaultValue;
+    public static float GetFloat(string key, float defaultValue = 0f) => defaultValue;
 }
 
 public class AudioMan : MonoBehaviour
