@@ -174,10 +174,11 @@ internal static class AscensionBar
     }
 
     /// <summary>
-    /// Drops the reference only; the bar belongs to the HUD, which destroys it with itself.
+    /// Destroys the bar, since the HUD it belongs to may outlive the plugin.
     /// </summary>
     internal static void Dispose()
     {
+        if (_root) Object.Destroy(_root!.gameObject);
         _root = null;
     }
 }

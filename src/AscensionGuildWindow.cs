@@ -452,7 +452,7 @@ internal static class AscensionGuildWindow
         // Includes only what `DrawSidebar` shows: the tab for highlighting, the own guild's
         // emblem, name, colour and counts, the player's rank, the pending invitation and the
         // quests setting.
-        return _tab + "|" + ((own != null) ? (own.Id + own.Name + own.Icon + own.Color + own.Members.Count + own.Applications.Count) : "") + "|" + AscensionGuilds.Self?.Rank + "|" + AscensionGuilds.Snapshot.Invitation + "|" + AscensionPlugin.QuestsEnabled.Value;
+        return _tab + "|" + ((own != null) ? (own.Id + own.Name + own.Icon + own.Color + own.Members.Count((GuildMemberView m) => m.Online) + "/" + own.Members.Count + own.Applications.Count) : "") + "|" + AscensionGuilds.Self?.Rank + "|" + AscensionGuilds.Snapshot.Invitation + "|" + AscensionPlugin.QuestsEnabled.Value;
     }
 
     private static string BodyKey()
@@ -503,7 +503,7 @@ internal static class AscensionGuildWindow
         case "catalog":
             // The catalog key covers the search text, the online filter and every summary field
             // that `Catalog` shows, so filtering or any listed change redraws the list.
-            return _tab + "|" + _search + "|" + _online.ToString() + "|" + string.Join(";", AscensionGuilds.Catalog.Values.Select((GuildSummary g) => g.Id + g.Name + g.Points + g.Icon + g.Color + g.Recruiting + g.MemberCount + "/" + g.OnlineCount));
+            return _tab + "|" + _search + "|" + _online.ToString() + "|" + string.Join(";", AscensionGuilds.Catalog.Values.Select((GuildSummary g) => g.Id + g.Name + g.Leader + g.Points + g.Icon + g.Color + g.Recruiting + g.MemberCount + "/" + g.OnlineCount));
         case "detail":
         {
             string result7 = _tab + "|";
@@ -1267,7 +1267,7 @@ internal static class AscensionGuildWindow
         Section(_body!, L("members_title"));
         // Members sort by rank in enum order, then online before offline, then by name. The
         // comparisons below treat a lower rank value as higher standing, with `Leader` at or below
-        // `Officer`.
+        // `CoLeader`.
         foreach (GuildMemberView member in guild.Members.OrderBy((GuildMemberView m) => m.Rank).ThenByDescending((GuildMemberView m) => m.Online).ThenBy((GuildMemberView m) => m.Name))
         {
             RectTransform rectTransform2 = Row(_body!, 54f);
@@ -1287,23 +1287,23 @@ internal static class AscensionGuildWindow
             {
                 continue;
             }
-            // Officers and the leader may manage only members of strictly lower standing.
-            if (self.Rank <= GuildRank.Officer && self.Rank < member.Rank)
+            // Co-leaders and the leader may manage only members of strictly lower standing.
+            if (self.Rank <= GuildRank.CoLeader && self.Rank < member.Rank)
             {
-                // Promotion is offered to members below officer, and only if one step up still
-                // leaves them below the player. For example, an officer cannot promote someone to
-                // officer, because `member.Rank - 1` would equal the officer's own rank. Only
+                // Promotion is offered to members below co-leader, and only if one step up still
+                // leaves them below the player. For example, a co-leader cannot promote someone to
+                // co-leader, because `member.Rank - 1` would equal the co-leader's own rank. Only
                 // transfer can make someone leader.
-                if (member.Rank > GuildRank.Officer && member.Rank - 1 > self.Rank)
+                if (member.Rank > GuildRank.CoLeader && member.Rank - 1 > self.Rank)
                 {
                     Button(rectTransform2, L("promote"), delegate
                     {
                         Send("promote", member.Id);
                     }, 120f);
                 }
-                // Demotion is offered until the member reaches `Initiate`, the lowest rank this
+                // Demotion is offered until the member reaches `Veteran`, the lowest rank this
                 // code compares against.
-                if (member.Rank < GuildRank.Initiate)
+                if (member.Rank < GuildRank.Veteran)
                 {
                     Button(rectTransform2, L("demote"), delegate
                     {
@@ -1358,7 +1358,7 @@ internal static class AscensionGuildWindow
     private static void OwnActions(RectTransform row, GuildView guild, GuildMemberView? self)
     {
         // Leave is open to every member but goes through a confirmation prompt first. Edit appears
-        // only for officers and above.
+        // only for co-leaders and above.
         Button(row, L("leave"), delegate
         {
             Confirm(L("confirm_leave"), delegate
@@ -1366,7 +1366,7 @@ internal static class AscensionGuildWindow
                 Send("leave");
             });
         }, 180f, enabled: true, AscensionArt.Refund);
-        if (self != null && self.Rank <= GuildRank.Officer)
+        if (self != null && self.Rank <= GuildRank.CoLeader)
         {
             Button(row, L("edit"), delegate
             {
@@ -1584,9 +1584,9 @@ internal static class AscensionGuildWindow
             return;
         }
         GuildMemberView self = AscensionGuilds.Self;
-        // Every rank above `Initiate` counts as an officer for quests and may start or cancel
+        // Every rank above `Veteran` counts as an officer for quests and may start or cancel
         // them.
-        bool officer = self != null && self.Rank < GuildRank.Initiate;
+        bool officer = self != null && self.Rank < GuildRank.Veteran;
         int num = quests.Count((GuildQuestView q) => q.State == "active");
         int value = AscensionPlugin.QuestsActiveLimit.Value;
         Label(_body!, num + "/" + value + " " + L("quests_active_count") + "  ·  " + own.Points + " " + L("points"), 16f, 30f, AscensionArt.Grey);

@@ -189,10 +189,13 @@ namespace VikingsAscension
 
         private static IEnumerator Watch(Character character)
         {
-            // Claim starts this coroutine before the owner writes the contributor list. Without
-            // skipping the first frame, the loop condition would see an empty list and end at
-            // once.
+            // Claim starts this coroutine before the owner writes the contributor list, and other
+            // peers get that list later still. Without waiting for it, the main loop would see an
+            // empty list and end at once.
             yield return null;
+            while (character && character.m_nview.IsValid() &&
+                   Contributors(character.m_nview.GetZDO()).Count == 0)
+                yield return new WaitForSeconds(Interval);
             while (character && character.m_nview.IsValid() &&
                    Contributors(character.m_nview.GetZDO()).Count > 0)
             {

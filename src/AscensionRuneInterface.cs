@@ -260,7 +260,9 @@ internal static class AscensionRuneInterface
 
     internal static void Dispose()
     {
-        // Only empties the caches; frames already created stay in the scene.
+        // Destroys the frames and empties the caches, so the next paint builds them again.
+        foreach (var frame in Frames.Values) if (frame.Root) UnityEngine.Object.Destroy(frame.Root);
+        Painted.Clear();
         Frames.Clear();
         EquippedFrames.Clear();
     }

@@ -71,8 +71,7 @@ namespace VikingsAscension
 
         /// <summary>
         /// Tree ambience is stopped and any switch is cancelled before the surfaces that might use
-        /// them are torn down. The experience bar's Dispose only drops its reference and leaves its
-        /// GameObject in place.
+        /// them are torn down.
         /// </summary>
         internal static void Dispose()
         {
@@ -479,10 +478,11 @@ namespace VikingsAscension
         }
 
         /// <summary>
-        /// Clears the reference only; the next Tick builds a fresh bar if the HUD is still there.
+        /// Destroys the bar; the next Tick builds a fresh one if the HUD is still there.
         /// </summary>
         internal static void Dispose()
         {
+            if (_root) UnityEngine.Object.Destroy(_root.gameObject);
             _root = null;
         }
     }

@@ -389,7 +389,7 @@ internal sealed class GuildRoster
             }
             if (raw == null || !ids.Add(raw.Id) || string.IsNullOrEmpty(raw.Id) || !ValidText(raw.Name, 3, 32) || !names.Add(raw.Name) || !ValidText(raw.Description, 0, 400) || !Icons.Contains(raw.Icon)
                 || raw.Color is not { Length: 6 } || !raw.Color.All(Uri.IsHexDigit) || raw.Members == null || raw.Applications == null || raw.Members.Count == 0 || raw.Members.Count > 500 || raw.Applications.Count > 200
-                || raw.Members.Count(m => m.Rank == GuildRank.Leader) != 1)
+                || raw.Members.Count(m => m?.Rank == GuildRank.Leader) != 1)
                 throw new InvalidOperationException("Invalid guild record.");
             foreach (var member in raw.Members)
                 if (member == null || string.IsNullOrEmpty(member.Id) || string.IsNullOrEmpty(member.Account) || !ids.Add(member.Id) || !identities.Add(member.Account + ":" + member.Character)

@@ -395,9 +395,9 @@ namespace VikingsAscension
                 .rectTransform;
             shade.anchorMin = new Vector2(0f, anchor.y);
             shade.anchorMax = new Vector2(1f, anchor.y);
-            // Anchored across the full width at one edge with the pivot on that edge, so the
-            // 220-unit band grows into the window.
-            shade.pivot = new Vector2(0.5f, anchor.y);
+            // Anchored across the full width at one edge with the band's dark top side pivoted on
+            // that edge, so the 220-unit band grows into the window once it is turned.
+            shade.pivot = new Vector2(0.5f, 1f);
             shade.sizeDelta = new Vector2(0f, 220f);
             shade.localRotation = Quaternion.Euler(0f, 0f, rotation);
         }
@@ -1164,9 +1164,10 @@ internal static class AscensionRuneWear
         var restored = item.GetMaxDurability() * AscensionRunes.Value("laststand", level) / 100;
         if (restored <= 0) return false;
         var now = ZNet.instance.GetTime().Ticks;
-        // A missing or unreadable timestamp counts as no earlier use, so the rune can fire.
+        // A missing or unreadable timestamp, or one ahead of this world's clock, counts as no
+        // earlier use, so the rune can fire.
         if (item.m_customData.TryGetValue("VAsc_RuneLastStand", out var text) &&
-            long.TryParse(text, out var last) &&
+            long.TryParse(text, out var last) && last <= now &&
             TimeSpan.FromTicks(now - last).TotalMinutes < AscensionRunes.LastStandCooldownMinutes(level)) return false;
         item.m_durability = restored;
         item.m_customData["VAsc_RuneLastStand"] = now.ToString(CultureInfo.InvariantCulture);

@@ -121,6 +121,42 @@ public class GuildTests
     }
 
     [Fact]
+    public void WindowOffersTheActionsTheRosterAllowsEachRank()
+    {
+        Enter("ranks");
+        using var bjorn = GuildHost.AddPeer("Bjorn", 2002L, "76561190000000002");
+        using var erik = GuildHost.AddPeer("Erik", 3003L, "76561190000000003");
+        CreateWolves();
+        void Join(GuildHost.Peer peer)
+        {
+            GuildHost.Send("invite", target: peer.MemberId);
+            peer.Send("acceptinvite", target: AscensionGuilds.Own.Id);
+        }
+        bool Click(string label) { EngineLoop.Step(); return GuildWindowHost.Click(label); }
+        Join(bjorn);
+        AscensionGuildWindow.Open();
+        EngineLoop.Run(1f);
+        try
+        {
+            Assert.True(Click("My guild"));
+            Assert.False(Click("Demote"));
+            for (int i = 0; i < 3; i++) Assert.True(Click("Promote"));
+            Assert.Equal("Astrid Leader, Bjorn CoLeader", GuildHost.Members());
+
+            // Astrid steps down to officer, then to veteran, with Erik below her.
+            Join(erik);
+            GuildHost.Send("transfer", target: bjorn.MemberId);
+            Assert.Equal("ok", bjorn.Send("demote", target: AscensionGuilds.Snapshot.Self));
+            Assert.False(Click("Kick"));
+            Assert.False(Click("Edit guild"));
+            Assert.Equal("ok", bjorn.Send("demote", target: AscensionGuilds.Snapshot.Self));
+            Assert.True(Click("Quests"));
+            Assert.False(Click("Start"));
+        }
+        finally { AscensionGuildWindow.Close(); }
+    }
+
+    [Fact]
     public void QuestCountsKillsAndCompletesWithPointsAndCooldown()
     {
         var player = Enter("quests");

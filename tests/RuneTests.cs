@@ -274,6 +274,17 @@ public class RuneTests : System.IDisposable
         wolf.transform.position = new Vector3(200f, 0f, 0f);
         EngineLoop.Run(1.5f);
         Assert.Equal(1, wolf.GetLevel());
+
+        // Another peer owns the wolf: its star and list arrive well after the claim, then ownership moves here.
+        var zdo = wolf.m_nview.GetZDO();
+        zdo.SetOwner(2002L);
+        wolf.m_nview.InvokeRPC(ZNetView.Everybody, "VAsc_Challenge");
+        EngineLoop.Run(1.5f);
+        wolf.SetLevel(2);
+        zdo.Set("VAsc_Challenge", ZNet.GetUID().ToString());
+        wolf.m_nview.ClaimOwnership();
+        EngineLoop.Run(1.5f);
+        Assert.Equal(1, wolf.GetLevel());
         player.UnequipItem(player.m_utilityItem);
         AscensionPlugin.RuneValues["challenge"].Value = AscensionRunes.ByKey["challenge"].Values;
         Object.Destroy(wolf.gameObject);
