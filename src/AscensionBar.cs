@@ -178,8 +178,7 @@ internal static class AscensionBar
     /// </summary>
     internal static void Dispose()
     {
-        if (_root) Object.Destroy(_root!.gameObject);
-        _root = null;
+        Rebuild();
     }
 }
 

@@ -482,8 +482,7 @@ namespace VikingsAscension
         /// </summary>
         internal static void Dispose()
         {
-            if (_root) UnityEngine.Object.Destroy(_root.gameObject);
-            _root = null;
+            Rebuild();
         }
     }
 }

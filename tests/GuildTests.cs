@@ -23,6 +23,12 @@ public class GuildTests
         if (hud) GuildHost.Send("show_hud", flag: true);
     }
 
+    static void Join(GuildHost.Peer peer)
+    {
+        GuildHost.Send("invite", target: peer.MemberId);
+        peer.Send("acceptinvite", target: AscensionGuilds.Own.Id);
+    }
+
     static string Folder => Path.Combine(AscensionPlugin.GuildDirectory, GuildFiles.Clean(ZNet.instance.GetWorldName()));
 
     [Fact]
@@ -127,11 +133,6 @@ public class GuildTests
         using var bjorn = GuildHost.AddPeer("Bjorn", 2002L, "76561190000000002");
         using var erik = GuildHost.AddPeer("Erik", 3003L, "76561190000000003");
         CreateWolves();
-        void Join(GuildHost.Peer peer)
-        {
-            GuildHost.Send("invite", target: peer.MemberId);
-            peer.Send("acceptinvite", target: AscensionGuilds.Own.Id);
-        }
         bool Click(string label) { EngineLoop.Step(); return GuildWindowHost.Click(label); }
         Join(bjorn);
         AscensionGuildWindow.Open();
@@ -191,8 +192,7 @@ public class GuildTests
         Enter("hud");
         using var bjorn = GuildHost.AddPeer("Bjorn", 2002L, "76561190000000002");
         CreateWolves(hud: true);
-        GuildHost.Send("invite", target: bjorn.MemberId);
-        bjorn.Send("acceptinvite", target: AscensionGuilds.Own.Id);
+        Join(bjorn);
         bjorn.Heartbeat(80f, 120f);
         EngineLoop.Run(2.1f);
         Assert.Equal("Wolves | Bjorn | 80 / 120", GuildHost.HudRows());
@@ -215,8 +215,7 @@ public class GuildTests
         var player = Enter("pvp");
         using var bjorn = GuildHost.AddPeer("Bjorn", 2002L, "76561190000000002");
         CreateWolves();
-        GuildHost.Send("invite", target: bjorn.MemberId);
-        bjorn.Send("acceptinvite", target: AscensionGuilds.Own.Id);
+        Join(bjorn);
         float health = player.GetHealth();
         AscensionPlugin.GuildFriendlyFire.Value = friendlyFire;
         try { GuildHost.Hit(bjorn.Character, player, 15f); }
