@@ -363,10 +363,10 @@ internal static class AscensionGuildWindow
                 // Each label is rewritten when any displayed input changed, including the UI
                 // language, because `HealthText` localises "dead". The label must also still
                 // exist, since destroyed Unity objects test false.
-                if (MemberHealth.TryGetValue(member.Id, out (TMP_Text, float, float, bool, bool, string) label) && label.Item1 && (label.Item2 != member.Health || label.Item3 != member.MaxHealth || label.Item4 != member.Online || label.Item5 != member.Dead || !(label.Item6 == selectedLanguage)))
+                if (MemberHealth.TryGetValue(member.Id, out var label) && label.Text && (label.Health != member.Health || label.MaxHealth != member.MaxHealth || label.Online != member.Online || label.Dead != member.Dead || !(label.Language == selectedLanguage)))
                 {
-                    label.Item1!.text = HealthText(member);
-                    MemberHealth[member.Id] = (label.Item1, member.Health, member.MaxHealth, member.Online, member.Dead, selectedLanguage);
+                    label.Text!.text = HealthText(member);
+                    MemberHealth[member.Id] = (label.Text, member.Health, member.MaxHealth, member.Online, member.Dead, selectedLanguage);
                 }
             }
         }
@@ -378,17 +378,17 @@ internal static class AscensionGuildWindow
         // Alpha is the remaining time divided by 0.6, clamped to 0..1. With a 4 second toast, the
         // text stays fully visible for 3.4 seconds, then fades linearly and is blanked once alpha
         // reaches 0.
-        float num = Mathf.Clamp01((_statusUntil - Time.unscaledTime) / 0.6f);
-        string text = ((num > 0f) ? _statusText : "");
-        if (_status!.text != text)
+        float alpha = Mathf.Clamp01((_statusUntil - Time.unscaledTime) / 0.6f);
+        string status = ((alpha > 0f) ? _statusText : "");
+        if (_status!.text != status)
         {
-            _status!.text = text;
+            _status!.text = status;
         }
-        _status!.alpha = num;
-        string text2 = SideKey();
-        if (text2 != _sideKey)
+        _status!.alpha = alpha;
+        string sideKey = SideKey();
+        if (sideKey != _sideKey)
         {
-            _sideKey = text2;
+            _sideKey = sideKey;
             DrawSidebar();
         }
         // While an input field has focus, the body is left alone. A redraw destroys and recreates
@@ -396,10 +396,10 @@ internal static class AscensionGuildWindow
         // The key is checked again once focus leaves.
         if (!Typing())
         {
-            string text3 = BodyKey();
-            if (!(text3 == _bodyKey))
+            string bodyKey = BodyKey();
+            if (!(bodyKey == _bodyKey))
             {
-                _bodyKey = text3;
+                _bodyKey = bodyKey;
                 Draw();
             }
         }
@@ -407,10 +407,10 @@ internal static class AscensionGuildWindow
 
     private static bool Typing()
     {
-        GameObject? gameObject = (EventSystem.current ? EventSystem.current.currentSelectedGameObject : null);
+        GameObject? selected = (EventSystem.current ? EventSystem.current.currentSelectedGameObject : null);
         // Reports typing only when the selected UI object has a `TMP_InputField` that has keyboard
         // focus.
-        return gameObject && gameObject!.TryGetComponent<TMP_InputField>(out TMP_InputField field) && field.isFocused;
+        return selected && selected!.TryGetComponent<TMP_InputField>(out TMP_InputField field) && field.isFocused;
     }
 
     private static string MemberKey(GuildMemberView m)
@@ -434,14 +434,14 @@ internal static class AscensionGuildWindow
     /// </summary>
     private static string SideKey()
     {
-        bool value = AscensionPlugin.QuestsEnabled.Value;
-        if (_sideRevision == AscensionGuilds.PresentationRevision && _sideTab == _tab && _sideQuests == value)
+        bool questsEnabled = AscensionPlugin.QuestsEnabled.Value;
+        if (_sideRevision == AscensionGuilds.PresentationRevision && _sideTab == _tab && _sideQuests == questsEnabled)
         {
             return _cachedSideKey;
         }
         _sideRevision = AscensionGuilds.PresentationRevision;
         _sideTab = _tab;
-        _sideQuests = value;
+        _sideQuests = questsEnabled;
         _cachedSideKey = BuildSideKey();
         return _cachedSideKey;
     }
@@ -470,12 +470,12 @@ internal static class AscensionGuildWindow
         // While the selected guild's members are not cached, this value changes every 5 seconds
         // (12.3 s gives 2, 15.0 s gives 3). The new key forces a redraw, so `Detail` can re-send
         // its request.
-        int num = ((_tab == "detail" && !AscensionGuilds.MemberCache.ContainsKey(_selected)) ? ((int)(Time.unscaledTime / 5f)) : 0);
-        int value = AscensionPlugin.GuildCapacity.Value;
+        int loadingTick = ((_tab == "detail" && !AscensionGuilds.MemberCache.ContainsKey(_selected)) ? ((int)(Time.unscaledTime / 5f)) : 0);
+        int capacity = AscensionPlugin.GuildCapacity.Value;
         // Every input to `BuildBodyKey` outside the presentation data is compared here as well.
         // Search, online filter, recruitment saving, capacity and loading tick can all change
         // without a revision bump.
-        if (_keyRevision == AscensionGuilds.PresentationRevision && _keyTab == _tab && _keySelected == _selected && _keySearch == _search && _keyOnline == _online && _keyRecruitment == _recruitmentSaving && _keyCapacity == value && _keyLoadingTick == num)
+        if (_keyRevision == AscensionGuilds.PresentationRevision && _keyTab == _tab && _keySelected == _selected && _keySearch == _search && _keyOnline == _online && _keyRecruitment == _recruitmentSaving && _keyCapacity == capacity && _keyLoadingTick == loadingTick)
         {
             return _cachedBodyKey;
         }
@@ -485,8 +485,8 @@ internal static class AscensionGuildWindow
         _keySearch = _search;
         _keyOnline = _online;
         _keyRecruitment = _recruitmentSaving;
-        _keyCapacity = value;
-        _keyLoadingTick = num;
+        _keyCapacity = capacity;
+        _keyLoadingTick = loadingTick;
         _cachedBodyKey = BuildBodyKey();
         return _cachedBodyKey;
     }
@@ -509,18 +509,18 @@ internal static class AscensionGuildWindow
             string result7 = _tab + "|";
             // A guild whose members are not cached uses the "loading" text plus the same 5 second
             // tick. Receiving the members swaps in the full guild key.
-            string value7 = (AscensionGuilds.MemberCache.TryGetValue(_selected, out GuildView guildView5) ? GuildKey(guildView5) : ("loading" + ((int)(Time.unscaledTime / 5f))));
-            return result7 + value7 + "|" + AscensionGuilds.Catalog.ContainsKey(_selected) + "|" + snapshot.Guild;
+            string guildKey = (AscensionGuilds.MemberCache.TryGetValue(_selected, out GuildView guild) ? GuildKey(guild) : ("loading" + ((int)(Time.unscaledTime / 5f))));
+            return result7 + guildKey + "|" + AscensionGuilds.Catalog.ContainsKey(_selected) + "|" + snapshot.Guild;
         }
         case "own":
         {
             string result6 = _tab + "|" + _recruitmentSaving + "|";
-            GuildView guildView2 = AscensionGuilds.Own;
-            string value5 = ((guildView2 != null) ? GuildKey(guildView2) : "");
-            string value6 = AscensionGuilds.Self?.Rank.ToString() ?? "";
+            GuildView own = AscensionGuilds.Own;
+            string guildKey = ((own != null) ? GuildKey(own) : "");
+            string rank = AscensionGuilds.Self?.Rank.ToString() ?? "";
             // The own tab also depends on the player's rank, the guild capacity and the list of
             // nearby players offered for invitation in `Recruitment`.
-            return result6 + value5 + "|" + value6 + "|" + AscensionPlugin.GuildCapacity.Value + "|" + string.Join(",", snapshot.Players.Select((GuildMemberView p) => p.Id + p.Name + p.Level));
+            return result6 + guildKey + "|" + rank + "|" + AscensionPlugin.GuildCapacity.Value + "|" + string.Join(",", snapshot.Players.Select((GuildMemberView p) => p.Id + p.Name + p.Level));
         }
         case "invites":
             return _tab + "|" + snapshot.Invitation + "|" + snapshot.Guild;
@@ -558,18 +558,18 @@ internal static class AscensionGuildWindow
     {
         Clear(_side);
         GuildView own = AscensionGuilds.Own;
-        RectTransform parent = AscensionKit.Rect(_side!, "Emblem");
-        AscensionKit.Layout(parent, 132f);
-        AscensionKit.Image(parent, "Glow", AscensionArt.Glow, new Color(0.8f, 0.6f, 0.2f, 0.22f), new Vector2(180f, 180f), Vector2.zero);
+        RectTransform emblem = AscensionKit.Rect(_side!, "Emblem");
+        AscensionKit.Layout(emblem, 132f);
+        AscensionKit.Image(emblem, "Glow", AscensionArt.Glow, new Color(0.8f, 0.6f, 0.2f, 0.22f), new Vector2(180f, 180f), Vector2.zero);
         // Without a guild, the emblem falls back to "shield_01", the same icon `BeginEdit` picks
         // as the create default.
-        AscensionKit.Image(parent, "Icon", AscensionAssets.Icon(own?.Icon ?? "shield_01"), Color.white, new Vector2(116f, 116f), Vector2.zero).preserveAspect = true;
-        TMP_Text tMP_Text = Label(_side!, (own != null) ? Colored(own.Color, own.Name) : L("no_guild"), 22f, SwitchHeight);
-        tMP_Text.alignment = TextAlignmentOptions.Center;
-        tMP_Text.richText = true;
+        AscensionKit.Image(emblem, "Icon", AscensionAssets.Icon(own?.Icon ?? "shield_01"), Color.white, new Vector2(116f, 116f), Vector2.zero).preserveAspect = true;
+        TMP_Text name = Label(_side!, (own != null) ? Colored(own.Color, own.Name) : L("no_guild"), 22f, SwitchHeight);
+        name.alignment = TextAlignmentOptions.Center;
+        name.richText = true;
         RectTransform side = _side!;
-        TMP_Text tMP_Text2 = Label(side, (own != null) ? (own.Members.Count((GuildMemberView m) => m.Online) + " online  ·  " + own.Members.Count + " " + L("members")) : L("find_clan"), 14f, 22f, AscensionArt.Grey);
-        tMP_Text2.alignment = TextAlignmentOptions.Center;
+        TMP_Text summary = Label(side, (own != null) ? (own.Members.Count((GuildMemberView m) => m.Online) + " online  ·  " + own.Members.Count + " " + L("members")) : L("find_clan"), 14f, 22f, AscensionArt.Grey);
+        summary.alignment = TextAlignmentOptions.Center;
         AscensionKit.Divider(_side!, 230f, AscensionArt.GoldDim);
         Menu("catalog", L("catalog"), "catalog");
         if (own == null)
@@ -580,14 +580,14 @@ internal static class AscensionGuildWindow
             });
             // `Invitation` is a single id string, so the badge can only ever read "(1)". It shows
             // whenever that string is non-empty.
-            int num = ((AscensionGuilds.Snapshot.Invitation.Length > 0) ? 1 : 0);
-            Menu("invites", L("invitations") + ((num > 0) ? (" (" + num + ")") : ""), "invites");
+            int invitations = ((AscensionGuilds.Snapshot.Invitation.Length > 0) ? 1 : 0);
+            Menu("invites", L("invitations") + ((invitations > 0) ? (" (" + invitations + ")") : ""), "invites");
             return;
         }
         // The My Guild badge counts pending applications, for example "(3)" when three players
         // have applied.
-        int num2 = own.Applications.Count;
-        Menu("own", L("my_guild") + ((num2 > 0) ? (" (" + num2 + ")") : ""), "own");
+        int applications = own.Applications.Count;
+        Menu("own", L("my_guild") + ((applications > 0) ? (" (" + applications + ")") : ""), "own");
         if (AscensionPlugin.QuestsEnabled.Value)
         {
             Menu("quests", L("quests"), "quests");
@@ -599,7 +599,7 @@ internal static class AscensionGuildWindow
         // The scroll position is captured before the rebuild and restored after it, so data
         // updates do not jump the list. `Tab` sets the position to 1 beforehand, which makes a tab
         // change open at the top.
-        float num = ((bool)_scroll ? _scroll!.verticalNormalizedPosition : 1f);
+        float scrollPosition = ((bool)_scroll ? _scroll!.verticalNormalizedPosition : 1f);
         Clear(_body);
         // These references point at widgets `Clear` is about to destroy, so they are dropped.
         // `Edit` and `Details` fill them again when they draw.
@@ -611,10 +611,10 @@ internal static class AscensionGuildWindow
         if (_confirmation != null)
         {
             _heading!.text = L("confirm").ToUpperInvariant();
-            TMP_Text obj = Label(_body!, _confirmText, 20f, 80f);
-            obj.textWrappingMode = TextWrappingModes.Normal;
-            RectTransform orow = Row(_body!);
-            Button(orow, L("confirm"), delegate
+            TMP_Text prompt = Label(_body!, _confirmText, 20f, 80f);
+            prompt.textWrappingMode = TextWrappingModes.Normal;
+            RectTransform row = Row(_body!);
+            Button(row, L("confirm"), delegate
             {
                 // The action is taken and the field cleared before invoking. An action that itself
                 // calls `Confirm` therefore keeps its new prompt instead of having it wiped.
@@ -623,7 +623,7 @@ internal static class AscensionGuildWindow
                 _bodyKey = "";
                 confirmation?.Invoke();
             }, 170f, enabled: true, AscensionArt.Refund);
-            Button(orow, L("cancel"), delegate
+            Button(row, L("cancel"), delegate
             {
                 _confirmation = null;
                 _bodyKey = "";
@@ -673,7 +673,7 @@ internal static class AscensionGuildWindow
         }
         if ((bool)_scroll)
         {
-            _scroll!.verticalNormalizedPosition = num;
+            _scroll!.verticalNormalizedPosition = scrollPosition;
         }
     }
 
@@ -686,12 +686,12 @@ internal static class AscensionGuildWindow
             Details(guild);
             return;
         }
-        if (!AscensionGuilds.Catalog.TryGetValue(_selected, out GuildSummary guild2))
+        if (!AscensionGuilds.Catalog.TryGetValue(_selected, out GuildSummary summary))
         {
             Tab("catalog");
             return;
         }
-        _heading!.text = guild2.Name.ToUpperInvariant();
+        _heading!.text = summary.Name.ToUpperInvariant();
         Label(_body!, L("loading"), 17f, 60f, AscensionArt.Grey);
         // Sends "members" when this guild was not the last one requested, or when 5 seconds have
         // passed since that request. The loading tick in `BodyKey` redraws this view often enough
@@ -790,8 +790,8 @@ internal static class AscensionGuildWindow
         {
             // The button is enabled only when nothing is saving and the draft differs. The colour
             // follows the same test: `Pending` when usable and `GoldDim` otherwise.
-            bool flag = !_saving && Dirty();
-            _save!.SetState(flag, flag ? AscensionArt.Pending : AscensionArt.GoldDim);
+            bool canSave = !_saving && Dirty();
+            _save!.SetState(canSave, canSave ? AscensionArt.Pending : AscensionArt.GoldDim);
         }
     }
 
@@ -854,34 +854,34 @@ internal static class AscensionGuildWindow
             RefreshSave();
         });
         Section(_body!, L("pick_color"));
-        RectTransform rectTransform = AscensionKit.Rect(_body!, "Palette");
+        RectTransform colors = AscensionKit.Rect(_body!, "Palette");
         // A height of 116 fits two rows of 44-unit cells plus 16 of spacing and 6 of padding at
         // the top and bottom: 44 + 44 + 16 + 12 = 116.
-        AscensionKit.Layout(rectTransform, 116f);
-        GridLayoutGroup gridLayoutGroup = rectTransform.gameObject.AddComponent<GridLayoutGroup>();
-        gridLayoutGroup.cellSize = new Vector2(44f, 44f);
-        gridLayoutGroup.spacing = new Vector2(16f, 16f);
-        gridLayoutGroup.padding = new RectOffset(6, 6, 6, 6);
-        gridLayoutGroup.constraint = GridLayoutGroup.Constraint.FixedColumnCount;
-        gridLayoutGroup.constraintCount = 12;
+        AscensionKit.Layout(colors, 116f);
+        GridLayoutGroup colorGrid = colors.gameObject.AddComponent<GridLayoutGroup>();
+        colorGrid.cellSize = new Vector2(44f, 44f);
+        colorGrid.spacing = new Vector2(16f, 16f);
+        colorGrid.padding = new RectOffset(6, 6, 6, 6);
+        colorGrid.constraint = GridLayoutGroup.Constraint.FixedColumnCount;
+        colorGrid.constraintCount = 12;
         string[] palette = Palette;
         foreach (string color in palette)
         {
-            RectTransform rectTransform2 = AscensionKit.Rect(rectTransform, color);
+            RectTransform swatch = AscensionKit.Rect(colors, color);
             // Each swatch stacks four layers: a gold ring, a dark gap, the colour and a dim
             // border. `ColorCells` keeps the ring and the border so that `PaintColors` can show
             // one or the other.
-            Image ring = AscensionKit.Fill(rectTransform2, "Ring", AscensionArt.Rounded, AscensionArt.Gold, -4f);
+            Image ring = AscensionKit.Fill(swatch, "Ring", AscensionArt.Rounded, AscensionArt.Gold, -4f);
             ring.pixelsPerUnitMultiplier = 2.2f;
-            Image image = AscensionKit.Fill(rectTransform2, "Gap", AscensionArt.Rounded, new Color(0.03f, 0.025f, 0.02f, 1f), 2f);
-            image.pixelsPerUnitMultiplier = 2.5f;
-            Image image2 = AscensionKit.Fill(rectTransform2, "Color", AscensionArt.Rounded, Hex(color), 5f);
-            image2.pixelsPerUnitMultiplier = 2.5f;
-            image2.raycastTarget = true;
-            Image image3 = AscensionKit.Fill(rectTransform2, "Border", AscensionArt.RoundedBorder, AscensionArt.GoldDim);
-            image3.pixelsPerUnitMultiplier = 2.5f;
-            Button button = rectTransform2.gameObject.AddComponent<Button>();
-            button.targetGraphic = image2;
+            Image gap = AscensionKit.Fill(swatch, "Gap", AscensionArt.Rounded, new Color(0.03f, 0.025f, 0.02f, 1f), 2f);
+            gap.pixelsPerUnitMultiplier = 2.5f;
+            Image fill = AscensionKit.Fill(swatch, "Color", AscensionArt.Rounded, Hex(color), 5f);
+            fill.pixelsPerUnitMultiplier = 2.5f;
+            fill.raycastTarget = true;
+            Image border = AscensionKit.Fill(swatch, "Border", AscensionArt.RoundedBorder, AscensionArt.GoldDim);
+            border.pixelsPerUnitMultiplier = 2.5f;
+            Button button = swatch.gameObject.AddComponent<Button>();
+            button.targetGraphic = fill;
             button.transition = Selectable.Transition.None;
             button.onClick.AddListener(delegate
             {
@@ -889,39 +889,39 @@ internal static class AscensionGuildWindow
                 PaintColors();
                 RefreshSave();
             });
-            ColorCells[color] = (ring, image3);
+            ColorCells[color] = (ring, border);
         }
         PaintColors();
         Section(_body!, L("choose_icon"));
-        RectTransform parent = AscensionKit.Rect(_body!, "Icons");
+        RectTransform icons = AscensionKit.Rect(_body!, "Icons");
         // The icon grid gets one 86-unit row (a 78 cell plus 8 spacing) per 11 icons, rounded up.
         // For example, 23 icons need 3 rows and 258 units.
-        int num = Mathf.CeilToInt((float)GuildRoster.Icons.Length / 11f);
-        AscensionKit.Layout(parent, num * 86);
-        GridLayoutGroup gridLayoutGroup2 = parent.gameObject.AddComponent<GridLayoutGroup>();
-        gridLayoutGroup2.cellSize = new Vector2(78f, 78f);
-        gridLayoutGroup2.spacing = new Vector2(8f, 8f);
-        gridLayoutGroup2.constraint = GridLayoutGroup.Constraint.FixedColumnCount;
-        gridLayoutGroup2.constraintCount = 11;
+        int rows = Mathf.CeilToInt((float)GuildRoster.Icons.Length / 11f);
+        AscensionKit.Layout(icons, rows * 86);
+        GridLayoutGroup iconGrid = icons.gameObject.AddComponent<GridLayoutGroup>();
+        iconGrid.cellSize = new Vector2(78f, 78f);
+        iconGrid.spacing = new Vector2(8f, 8f);
+        iconGrid.constraint = GridLayoutGroup.Constraint.FixedColumnCount;
+        iconGrid.constraintCount = 11;
         palette = GuildRoster.Icons;
         foreach (string icon in palette)
         {
-            RectTransform rectTransform3 = AscensionKit.Rect(parent, icon);
+            RectTransform cell = AscensionKit.Rect(icons, icon);
             // `Plaque` returns a fill and a border. `PaintIcons` later uses them to brighten the
             // selected icon's background and to switch its border between `Gold` and `GoldDim`.
-            var (image, dim) = AscensionKit.Plaque(rectTransform3, new Color(0.04f, 0.035f, 0.03f, 1f), AscensionArt.GoldDim);
-            image.raycastTarget = true;
-            AscensionKit.Image(rectTransform3, "Shield", AscensionAssets.Icon(icon), Color.white, new Vector2(70f, 70f), Vector2.zero).preserveAspect = true;
-            Button button2 = rectTransform3.gameObject.AddComponent<Button>();
-            button2.targetGraphic = image;
-            button2.transition = Selectable.Transition.None;
-            button2.onClick.AddListener(delegate
+            var (fill, border) = AscensionKit.Plaque(cell, new Color(0.04f, 0.035f, 0.03f, 1f), AscensionArt.GoldDim);
+            fill.raycastTarget = true;
+            AscensionKit.Image(cell, "Shield", AscensionAssets.Icon(icon), Color.white, new Vector2(70f, 70f), Vector2.zero).preserveAspect = true;
+            Button button = cell.gameObject.AddComponent<Button>();
+            button.targetGraphic = fill;
+            button.transition = Selectable.Transition.None;
+            button.onClick.AddListener(delegate
             {
                 _draft.Icon = icon;
                 PaintIcons();
                 RefreshSave();
             });
-            IconCells[icon] = (image, dim);
+            IconCells[icon] = (fill, border);
         }
         PaintIcons();
         // Sets the save button's first state. In edit mode an unchanged draft starts disabled, and
@@ -980,9 +980,9 @@ internal static class AscensionGuildWindow
         {
             // The selected icon gets a warm fill and a gold border; all others keep the dark fill
             // and dim border.
-            bool flag = iconCell.Key == _draft.Icon;
-            iconCell.Value.Icon.color = (flag ? new Color(0.45f, 0.3f, 0.1f, 1f) : new Color(0.04f, 0.035f, 0.03f, 1f));
-            iconCell.Value.Border.color = (flag ? AscensionArt.Gold : AscensionArt.GoldDim);
+            bool selected = iconCell.Key == _draft.Icon;
+            iconCell.Value.Icon.color = (selected ? new Color(0.45f, 0.3f, 0.1f, 1f) : new Color(0.04f, 0.035f, 0.03f, 1f));
+            iconCell.Value.Border.color = (selected ? AscensionArt.Gold : AscensionArt.GoldDim);
         }
     }
 
@@ -992,9 +992,9 @@ internal static class AscensionGuildWindow
         {
             // Colour codes are compared ignoring case, as in `Dirty`. The selected swatch shows
             // its gold ring and hides the dim border; the others do the opposite.
-            bool flag = string.Equals(colorCell.Key, _draft.Color, StringComparison.OrdinalIgnoreCase);
-            colorCell.Value.Color.enabled = flag;
-            colorCell.Value.Border.enabled = !flag;
+            bool selected = string.Equals(colorCell.Key, _draft.Color, StringComparison.OrdinalIgnoreCase);
+            colorCell.Value.Color.enabled = selected;
+            colorCell.Value.Border.enabled = !selected;
         }
     }
 
@@ -1028,13 +1028,13 @@ internal static class AscensionGuildWindow
         // The toast label sits at the bottom centre of the window, 64 units up, and is 1000 by 28
         // units. `Tick` drives its text and alpha.
         _status = AscensionKit.Body(AscensionKit.Text(_screen.Window, "Status", "", 17f, AscensionArt.Pending, TextAlignmentOptions.Center));
-        RectTransform rectTransform = _status.rectTransform;
+        RectTransform statusRect = _status.rectTransform;
         Vector2 anchor = new(0.5f, 0f);
-        rectTransform.anchorMax = anchor;
-        rectTransform.anchorMin = anchor;
-        rectTransform.sizeDelta = new Vector2(1000f, 28f);
-        rectTransform.anchoredPosition = new Vector2(0f, 64f);
-        _screen.Cards.Add(rectTransform);
+        statusRect.anchorMax = anchor;
+        statusRect.anchorMin = anchor;
+        statusRect.sizeDelta = new Vector2(1000f, 28f);
+        statusRect.anchoredPosition = new Vector2(0f, 64f);
+        _screen.Cards.Add(statusRect);
         _screen.Hint(string.Join("   ·   ", new string[3] { AscensionScreen.Key("$va_key_esc", "$va_ctrl_esc"), AscensionScreen.Key("$va_key_guild_chat", "$va_ctrl_guild_chat"), AscensionScreen.Key("$va_key_guild_ping", "$va_ctrl_guild_ping") }));
         // The window is built hidden. `Open` activates it.
         _root!.SetActive(false);
@@ -1042,16 +1042,16 @@ internal static class AscensionGuildWindow
 
     private static void Clear(Transform? parent)
     {
-        foreach (Transform item in parent!)
+        foreach (Transform child in parent!)
         {
             // Children marked `ignoreLayout` are kept, so fixed decoration placed directly in a
             // panel survives redraws. The others are deactivated first because `Destroy` only
             // takes effect at the end of the frame, and inactive children drop out of layout at
             // once.
-            if (!item.TryGetComponent<LayoutElement>(out LayoutElement component) || !component.ignoreLayout)
+            if (!child.TryGetComponent<LayoutElement>(out LayoutElement element) || !element.ignoreLayout)
             {
-                item.gameObject.SetActive(false);
-                UnityEngine.Object.Destroy(item.gameObject);
+                child.gameObject.SetActive(false);
+                UnityEngine.Object.Destroy(child.gameObject);
             }
         }
     }
@@ -1060,52 +1060,52 @@ internal static class AscensionGuildWindow
     {
         // Body text defaults to 17-point `Parchment`, left-aligned in a layout slot of the given
         // height.
-        TMP_Text result = AscensionKit.Body(AscensionKit.Text(parent, "Text", text, size, color ?? AscensionArt.Parchment, TextAlignmentOptions.MidlineLeft));
-        AscensionKit.Layout(result, height);
-        return result;
+        TMP_Text label = AscensionKit.Body(AscensionKit.Text(parent, "Text", text, size, color ?? AscensionArt.Parchment, TextAlignmentOptions.MidlineLeft));
+        AscensionKit.Layout(label, height);
+        return label;
     }
 
     private static TMP_Text Section(Transform parent, string text)
     {
-        TMP_Text tMP_Text = AscensionKit.Text(parent, "Section", text.ToUpperInvariant(), 15f, AscensionArt.Gold, TextAlignmentOptions.BottomLeft);
-        tMP_Text.characterSpacing = 5f;
-        tMP_Text.fontStyle = FontStyles.Bold;
-        AscensionKit.Layout(tMP_Text, 34f);
-        return tMP_Text;
+        TMP_Text label = AscensionKit.Text(parent, "Section", text.ToUpperInvariant(), 15f, AscensionArt.Gold, TextAlignmentOptions.BottomLeft);
+        label.characterSpacing = 5f;
+        label.fontStyle = FontStyles.Bold;
+        AscensionKit.Layout(label, 34f);
+        return label;
     }
 
     private static RectTransform Row(Transform parent, float height = 44f)
     {
-        RectTransform rectTransform = AscensionKit.Rect(parent, "Row");
-        AscensionKit.Layout(rectTransform, height);
+        RectTransform row = AscensionKit.Rect(parent, "Row");
+        AscensionKit.Layout(row, height);
         // Children are laid out left to right with 10 units of spacing, centred vertically.
-        AscensionKit.Row(rectTransform.gameObject, 10f).childAlignment = TextAnchor.MiddleLeft;
-        return rectTransform;
+        AscensionKit.Row(row.gameObject, 10f).childAlignment = TextAnchor.MiddleLeft;
+        return row;
     }
 
     private static AscensionButton Button(Transform parent, string text, Action action, float width = 150f, bool enabled = true, Color? accent = null)
     {
         // Every window button is 38 units high. Its label auto-sizes between 12 and 15 points so
         // longer translations still fit the fixed width.
-        AscensionButton ascensionButton = AscensionButton.Create(parent, text, width, 38f, delegate
+        AscensionButton button = AscensionButton.Create(parent, text, width, 38f, delegate
         {
             action();
         }, accent);
-        ascensionButton.Label.fontSize = 15f;
-        ascensionButton.Label.characterSpacing = 2f;
-        ascensionButton.Label.enableAutoSizing = true;
-        ascensionButton.Label.fontSizeMin = 12f;
-        ascensionButton.Label.fontSizeMax = 15f;
-        ascensionButton.Interactable = enabled;
-        return ascensionButton;
+        button.Label.fontSize = 15f;
+        button.Label.characterSpacing = 2f;
+        button.Label.enableAutoSizing = true;
+        button.Label.fontSizeMin = 12f;
+        button.Label.fontSizeMax = 15f;
+        button.Interactable = enabled;
+        return button;
     }
 
     private static void Menu(string tab, string text, string active, Action? open = null)
     {
         // The menu entry is highlighted for its own tab. Catalog also lights up while a guild's
         // details are open, and My Guild while an existing guild is being edited.
-        bool flag = _tab == active || (tab == "catalog" && _tab == "detail") || (tab == "own" && _tab == "edit" && _draft.Action == "edit");
-        AscensionButton ascensionButton = Button(_side!, text, delegate
+        bool current = _tab == active || (tab == "catalog" && _tab == "detail") || (tab == "own" && _tab == "edit" && _draft.Action == "edit");
+        AscensionButton button = Button(_side!, text, delegate
         {
             // Entries given an `open` action run it instead of switching tab. Create uses this to
             // go through `BeginEdit`.
@@ -1117,70 +1117,70 @@ internal static class AscensionGuildWindow
             {
                 Tab(tab);
             }
-        }, 256f, enabled: true, flag ? AscensionArt.Parchment : AscensionArt.Gold);
-        if (flag)
+        }, 256f, enabled: true, current ? AscensionArt.Parchment : AscensionArt.Gold);
+        if (current)
         {
-            ascensionButton.Border.color = AscensionArt.Parchment;
+            button.Border.color = AscensionArt.Parchment;
         }
     }
 
     private static TMP_InputField Input(Transform parent, string hint, string value, int limit, float width, float height = 42f)
     {
-        RectTransform rectTransform = AscensionKit.Rect(parent, "Input");
-        AscensionKit.Layout(rectTransform, height, width);
-        var (image, image2) = AscensionKit.Plaque(rectTransform, new Color(0.03f, 0.024f, 0.02f, 1f), AscensionArt.GoldDim);
-        image.raycastTarget = true;
-        RectTransform rectTransform2 = AscensionKit.Stretch(AscensionKit.Rect(rectTransform, "Viewport"), 10f);
-        rectTransform2.gameObject.AddComponent<RectMask2D>();
+        RectTransform rect = AscensionKit.Rect(parent, "Input");
+        AscensionKit.Layout(rect, height, width);
+        var (fill, border) = AscensionKit.Plaque(rect, new Color(0.03f, 0.024f, 0.02f, 1f), AscensionArt.GoldDim);
+        fill.raycastTarget = true;
+        RectTransform viewport = AscensionKit.Stretch(AscensionKit.Rect(rect, "Viewport"), 10f);
+        viewport.gameObject.AddComponent<RectMask2D>();
         // Fields taller than 50 units get top-aligned text and, below, a multi-line type that
         // accepts newlines. Shorter fields are single-line and centred vertically.
-        TMP_Text tMP_Text = AscensionKit.Body(AscensionKit.Text(rectTransform2, "Text", "", 17f, AscensionArt.Parchment, (height > 50f) ? TextAlignmentOptions.TopLeft : TextAlignmentOptions.MidlineLeft));
-        AscensionKit.Stretch(tMP_Text.rectTransform);
+        TMP_Text text = AscensionKit.Body(AscensionKit.Text(viewport, "Text", "", 17f, AscensionArt.Parchment, (height > 50f) ? TextAlignmentOptions.TopLeft : TextAlignmentOptions.MidlineLeft));
+        AscensionKit.Stretch(text.rectTransform);
         // Rich text is off for both the text component and the field, so typed tags appear
         // literally rather than styling the text.
-        tMP_Text.richText = false;
-        TMP_Text tMP_Text2 = AscensionKit.Body(AscensionKit.Text(rectTransform2, "Placeholder", hint, 16f, AscensionArt.Grey, (height > 50f) ? TextAlignmentOptions.TopLeft : TextAlignmentOptions.MidlineLeft));
-        AscensionKit.Stretch(tMP_Text2.rectTransform);
-        tMP_Text2.fontStyle = FontStyles.Italic;
-        TMP_InputField tMP_InputField = rectTransform.gameObject.AddComponent<TMP_InputField>();
-        tMP_InputField.textViewport = rectTransform2;
-        tMP_InputField.textComponent = tMP_Text;
-        tMP_InputField.placeholder = tMP_Text2;
-        tMP_InputField.targetGraphic = image;
-        tMP_InputField.characterLimit = limit;
-        tMP_InputField.richText = false;
-        tMP_InputField.text = value;
+        text.richText = false;
+        TMP_Text placeholder = AscensionKit.Body(AscensionKit.Text(viewport, "Placeholder", hint, 16f, AscensionArt.Grey, (height > 50f) ? TextAlignmentOptions.TopLeft : TextAlignmentOptions.MidlineLeft));
+        AscensionKit.Stretch(placeholder.rectTransform);
+        placeholder.fontStyle = FontStyles.Italic;
+        TMP_InputField input = rect.gameObject.AddComponent<TMP_InputField>();
+        input.textViewport = viewport;
+        input.textComponent = text;
+        input.placeholder = placeholder;
+        input.targetGraphic = fill;
+        input.characterLimit = limit;
+        input.richText = false;
+        input.text = value;
         if (height > 50f)
         {
-            tMP_InputField.lineType = TMP_InputField.LineType.MultiLineNewline;
+            input.lineType = TMP_InputField.LineType.MultiLineNewline;
         }
         // The placeholder is hidden while the field is selected and shown again when focus leaves.
         // The border brightens to `Gold` during editing.
-        tMP_InputField.onSelect.AddListener(delegate
+        input.onSelect.AddListener(delegate
         {
-            tMP_Text2.alpha = 0f;
-            image2.color = AscensionArt.Gold;
+            placeholder.alpha = 0f;
+            border.color = AscensionArt.Gold;
         });
-        tMP_InputField.onDeselect.AddListener(delegate
+        input.onDeselect.AddListener(delegate
         {
-            tMP_Text2.alpha = 1f;
-            image2.color = AscensionArt.GoldDim;
+            placeholder.alpha = 1f;
+            border.color = AscensionArt.GoldDim;
         });
-        return tMP_InputField;
+        return input;
     }
 
     private static void Catalog()
     {
         _heading!.text = L("catalog").ToUpperInvariant();
-        RectTransform row = Row(_body!, 48f);
-        TMP_InputField input = Input(row, L("search"), _search, 32, 520f);
+        RectTransform filters = Row(_body!, 48f);
+        TMP_InputField input = Input(filters, L("search"), _search, 32, 520f);
         // The search text is stored only when editing ends, not per keystroke. The new `_search`
         // changes the body key, and the redraw happens once `Typing` turns false.
         input.onEndEdit.AddListener(delegate(string text)
         {
             _search = text;
         });
-        Button(row, L(_online ? "online_only" : "all"), delegate
+        Button(filters, L(_online ? "online_only" : "all"), delegate
         {
             // Flipping `_online` changes the memoised inputs of `BodyKey`, so the list redraws on
             // the next `Tick` without clearing `_bodyKey`.
@@ -1189,28 +1189,28 @@ internal static class AscensionGuildWindow
         // Keeps names containing the search text, ignoring case; an empty search matches every
         // name. With the online filter, only guilds with at least one member online are kept.
         // Results sort by points, highest first, then by name.
-        List<GuildSummary> list = AscensionGuilds.Catalog.Values
+        List<GuildSummary> guilds = AscensionGuilds.Catalog.Values
             .Where((GuildSummary g) => g.Name.IndexOf(_search, StringComparison.OrdinalIgnoreCase) >= 0 && (!_online || g.OnlineCount > 0))
             .OrderByDescending((GuildSummary g) => g.Points)
             .ThenBy((GuildSummary g) => g.Name, StringComparer.OrdinalIgnoreCase)
             .ToList();
-        foreach (GuildSummary guild in list)
+        foreach (GuildSummary guild in guilds)
         {
-            RectTransform rectTransform = Row(_body!, 74f);
-            Image image = AscensionKit.Image(rectTransform, "Icon", AscensionAssets.Icon(guild.Icon), Color.white, new Vector2(64f, 64f), Vector2.zero);
-            AscensionKit.Layout(image, 64f, 64f);
-            image.preserveAspect = true;
-            TMP_Text tMP_Text = Label(rectTransform, Colored(guild.Color, guild.Name) + "\n<size=14><color=" + AscensionArt.Hex(AscensionArt.Grey) + ">" + L("leader") + ": " + guild.Leader + "  ·  " + guild.MemberCount + " " + L("members") + "  ·  " + guild.OnlineCount + " online  ·  " + L(guild.Recruiting ? "recruiting" : "closed") + "  ·  " + guild.Points + " " + L("points") + "</color></size>", 20f, 68f);
-            tMP_Text.richText = true;
-            AscensionKit.Layout(tMP_Text, 68f, -1f, -1f, 1f);
-            Button(rectTransform, L("view"), delegate
+            RectTransform row = Row(_body!, 74f);
+            Image icon = AscensionKit.Image(row, "Icon", AscensionAssets.Icon(guild.Icon), Color.white, new Vector2(64f, 64f), Vector2.zero);
+            AscensionKit.Layout(icon, 64f, 64f);
+            icon.preserveAspect = true;
+            TMP_Text label = Label(row, Colored(guild.Color, guild.Name) + "\n<size=14><color=" + AscensionArt.Hex(AscensionArt.Grey) + ">" + L("leader") + ": " + guild.Leader + "  ·  " + guild.MemberCount + " " + L("members") + "  ·  " + guild.OnlineCount + " online  ·  " + L(guild.Recruiting ? "recruiting" : "closed") + "  ·  " + guild.Points + " " + L("points") + "</color></size>", 20f, 68f);
+            label.richText = true;
+            AscensionKit.Layout(label, 68f, -1f, -1f, 1f);
+            Button(row, L("view"), delegate
             {
                 _selected = guild.Id;
                 Tab("detail");
             }, 160f);
         }
         // When nothing matches, the row list is empty and a single grey message is shown instead.
-        if (list.Count == 0)
+        if (guilds.Count == 0)
         {
             Label(_body!, L("empty_catalog"), 17f, 60f, AscensionArt.Grey);
         }
@@ -1224,29 +1224,29 @@ internal static class AscensionGuildWindow
         bool own = _tab == "own" && guild.Id == AscensionGuilds.Snapshot.Guild;
         GuildMemberView? self = (own ? AscensionGuilds.Self : null);
         _heading!.text = (own ? L("my_guild") : guild.Name).ToUpperInvariant();
-        RectTransform rectTransform = Row(_body!, own ? 144f : 92f);
-        Image image = AscensionKit.Image(rectTransform, "Icon", AscensionAssets.Icon(guild.Icon), Color.white, new Vector2(84f, 84f), Vector2.zero);
-        AscensionKit.Layout(image, 84f, 84f);
-        image.preserveAspect = true;
-        TMP_Text tMP_Text = Label(rectTransform, Colored(guild.Color, guild.Name) + "\n<size=15><color=" + AscensionArt.Hex(AscensionArt.Grey) + ">" + guild.Members.Count + "/" + AscensionPlugin.GuildCapacity.Value + " " + L("members") + "  ·  " + L(guild.Recruiting ? "recruiting" : "closed") + "  ·  " + guild.Points + " " + L("points") + "</color></size>", 26f, 84f);
-        tMP_Text.richText = true;
-        AscensionKit.Layout(tMP_Text, 84f, -1f, -1f, 1f);
+        RectTransform header = Row(_body!, own ? 144f : 92f);
+        Image icon = AscensionKit.Image(header, "Icon", AscensionAssets.Icon(guild.Icon), Color.white, new Vector2(84f, 84f), Vector2.zero);
+        AscensionKit.Layout(icon, 84f, 84f);
+        icon.preserveAspect = true;
+        TMP_Text title = Label(header, Colored(guild.Color, guild.Name) + "\n<size=15><color=" + AscensionArt.Hex(AscensionArt.Grey) + ">" + guild.Members.Count + "/" + AscensionPlugin.GuildCapacity.Value + " " + L("members") + "  ·  " + L(guild.Recruiting ? "recruiting" : "closed") + "  ·  " + guild.Points + " " + L("points") + "</color></size>", 26f, 84f);
+        title.richText = true;
+        AscensionKit.Layout(title, 84f, -1f, -1f, 1f);
         if (own)
         {
-            Switches(rectTransform, guild, self);
+            Switches(header, guild, self);
         }
         if (guild.Description.Length > 0)
         {
-            TMP_Text tMP_Text2 = Label(_body!, guild.Description, 16f, 0f, AscensionArt.Parchment);
-            tMP_Text2.textWrappingMode = TextWrappingModes.Normal;
+            TMP_Text description = Label(_body!, guild.Description, 16f, 0f, AscensionArt.Parchment);
+            description.textWrappingMode = TextWrappingModes.Normal;
             // The description row's height is measured at a width of 960 plus 6 units. Short
             // descriptions still get at least 28.
-            AscensionKit.Layout(tMP_Text2, Mathf.Max(28f, tMP_Text2.GetPreferredValues(guild.Description, 960f, 0f).y + 6f));
+            AscensionKit.Layout(description, Mathf.Max(28f, description.GetPreferredValues(guild.Description, 960f, 0f).y + 6f));
         }
-        RectTransform parent = Row(_body!, 44f);
+        RectTransform actions = Row(_body!, 44f);
         if (!own)
         {
-            Button(parent, L("back"), delegate
+            Button(actions, L("back"), delegate
             {
                 Tab("catalog");
             }, 150f, enabled: true, AscensionArt.GoldDim);
@@ -1255,14 +1255,14 @@ internal static class AscensionGuildWindow
         // guild is not recruiting.
         if (!own && AscensionGuilds.Own == null)
         {
-            Button(parent, L("apply"), delegate
+            Button(actions, L("apply"), delegate
             {
                 Send("apply", guild.Id);
             }, 200f, guild.Recruiting);
         }
         if (own)
         {
-            OwnActions(parent, guild, self);
+            OwnActions(actions, guild, self);
         }
         Section(_body!, L("members_title"));
         // Members sort by rank in enum order, then online before offline, then by name. The
@@ -1270,17 +1270,17 @@ internal static class AscensionGuildWindow
         // `CoLeader`.
         foreach (GuildMemberView member in guild.Members.OrderBy((GuildMemberView m) => m.Rank).ThenByDescending((GuildMemberView m) => m.Online).ThenBy((GuildMemberView m) => m.Name))
         {
-            RectTransform rectTransform2 = Row(_body!, 54f);
-            TMP_Text subject = Label(rectTransform2, (member.Online ? "<color=#9ECD96>●</color> " : "<color=#777777>●</color> ") + member.Name + "\n<size=14><color=" + AscensionArt.Hex(AscensionArt.Grey) + ">" + Rank(member.Rank) + "  ·  " + L("level") + " " + member.Level + "</color></size>", 18f, 52f);
-            subject.richText = true;
-            AscensionKit.Layout(subject, 52f, -1f, -1f, 1f);
+            RectTransform row = Row(_body!, 54f);
+            TMP_Text label = Label(row, (member.Online ? "<color=#9ECD96>●</color> " : "<color=#777777>●</color> ") + member.Name + "\n<size=14><color=" + AscensionArt.Hex(AscensionArt.Grey) + ">" + Rank(member.Rank) + "  ·  " + L("level") + " " + member.Level + "</color></size>", 18f, 52f);
+            label.richText = true;
+            AscensionKit.Layout(label, 52f, -1f, -1f, 1f);
             if (own)
             {
                 // Health labels exist only in the own-guild view. Each one is registered with the
                 // values it shows so `Tick` can update it in place.
-                TMP_Text tMP_Text3 = Label(rectTransform2, HealthText(member), 14f, 52f, AscensionArt.Pending);
-                AscensionKit.Layout(tMP_Text3, 52f, 130f);
-                MemberHealth[member.Id] = (tMP_Text3, member.Health, member.MaxHealth, member.Online, member.Dead, Localization.instance.GetSelectedLanguage());
+                TMP_Text health = Label(row, HealthText(member), 14f, 52f, AscensionArt.Pending);
+                AscensionKit.Layout(health, 52f, 130f);
+                MemberHealth[member.Id] = (health, member.Health, member.MaxHealth, member.Online, member.Dead, Localization.instance.GetSelectedLanguage());
             }
             // Outside the own view, or on the player's own row, no action buttons are added.
             if (self == null || member.Id == self.Id)
@@ -1296,7 +1296,7 @@ internal static class AscensionGuildWindow
                 // transfer can make someone leader.
                 if (member.Rank > GuildRank.CoLeader && member.Rank - 1 > self.Rank)
                 {
-                    Button(rectTransform2, L("promote"), delegate
+                    Button(row, L("promote"), delegate
                     {
                         Send("promote", member.Id);
                     }, 120f);
@@ -1305,12 +1305,12 @@ internal static class AscensionGuildWindow
                 // code compares against.
                 if (member.Rank < GuildRank.Veteran)
                 {
-                    Button(rectTransform2, L("demote"), delegate
+                    Button(row, L("demote"), delegate
                     {
                         Send("demote", member.Id);
                     }, 120f, enabled: true, AscensionArt.GoldDim);
                 }
-                Button(rectTransform2, L("kick"), delegate
+                Button(row, L("kick"), delegate
                 {
                     Confirm(L("confirm_kick") + " " + member.Name, delegate
                     {
@@ -1322,7 +1322,7 @@ internal static class AscensionGuildWindow
             // and it is guarded by a confirmation prompt.
             if (self.Rank == GuildRank.Leader)
             {
-                Button(rectTransform2, L("transfer"), delegate
+                Button(row, L("transfer"), delegate
                 {
                     Confirm(L("confirm_transfer") + " " + member.Name, delegate
                     {
@@ -1380,78 +1380,78 @@ internal static class AscensionGuildWindow
         // Only the leader can operate the switches; others see them greyed out with their current
         // values. Each switch sends the opposite of the state shown now, and the change shows on
         // the next redraw.
-        bool flag = self?.Rank == GuildRank.Leader;
-        RectTransform parent = AscensionKit.Rect(top, "Switches");
-        AscensionKit.Layout(parent, 144f);
-        VerticalLayoutGroup verticalLayoutGroup = AscensionKit.Column(parent.gameObject);
-        verticalLayoutGroup.childForceExpandWidth = false;
-        verticalLayoutGroup.childAlignment = TextAnchor.MiddleRight;
+        bool leader = self?.Rank == GuildRank.Leader;
+        RectTransform column = AscensionKit.Rect(top, "Switches");
+        AscensionKit.Layout(column, 144f);
+        VerticalLayoutGroup layout = AscensionKit.Column(column.gameObject);
+        layout.childForceExpandWidth = false;
+        layout.childAlignment = TextAnchor.MiddleRight;
         // While a recruitment change is pending, the label reads "saving" and the switch is
         // disabled until `OperationCompleted` clears the flag.
-        Switch(parent, L(_recruitmentSaving ? "saving" : "recruitment_open"), guild.Recruiting, delegate
+        Switch(column, L(_recruitmentSaving ? "saving" : "recruitment_open"), guild.Recruiting, delegate
         {
             ChangeRecruitment(guild);
-        }, flag && !_recruitmentSaving);
-        Switch(parent, L("share_position"), guild.SharePosition, delegate
+        }, leader && !_recruitmentSaving);
+        Switch(column, L("share_position"), guild.SharePosition, delegate
         {
             AscensionGuilds.Send(new GuildCommand
             {
                 Action = "share_position",
                 Flag = !guild.SharePosition
             });
-        }, flag);
-        Switch(parent, L("share_xp"), guild.ShareXp, delegate
+        }, leader);
+        Switch(column, L("share_xp"), guild.ShareXp, delegate
         {
             AscensionGuilds.Send(new GuildCommand
             {
                 Action = "share_xp",
                 Flag = !guild.ShareXp
             });
-        }, flag);
-        Switch(parent, L("show_hud"), guild.ShowHud, delegate
+        }, leader);
+        Switch(column, L("show_hud"), guild.ShowHud, delegate
         {
             AscensionGuilds.Send(new GuildCommand
             {
                 Action = "show_hud",
                 Flag = !guild.ShowHud
             });
-        }, flag);
+        }, leader);
     }
 
     private static void Switch(Transform parent, string text, bool on, Action toggle, bool interactive = true)
     {
-        RectTransform rectTransform = AscensionKit.Rect(parent, "Switch");
-        TMP_Text tMP_Text = Label(rectTransform, text, 16f, SwitchHeight, (interactive && on) ? AscensionArt.Parchment : AscensionArt.Grey);
-        tMP_Text.alignment = TextAlignmentOptions.MidlineRight;
+        RectTransform row = AscensionKit.Rect(parent, "Switch");
+        TMP_Text label = Label(row, text, 16f, SwitchHeight, (interactive && on) ? AscensionArt.Parchment : AscensionArt.Grey);
+        label.alignment = TextAlignmentOptions.MidlineRight;
         // The label width is measured for the text plus 6 units. The row adds 74 units, enough for
         // the 40-unit track placed 4 units in from the right edge.
-        float x = tMP_Text.GetPreferredValues(text, 600f, SwitchHeight).x + 6f;
-        AscensionKit.Layout(rectTransform, SwitchHeight, x + 74f);
-        RectTransform rectTransform2 = tMP_Text.rectTransform;
+        float labelWidth = label.GetPreferredValues(text, 600f, SwitchHeight).x + 6f;
+        AscensionKit.Layout(row, SwitchHeight, labelWidth + 74f);
+        RectTransform labelRect = label.rectTransform;
         Vector2 pivot = new(0f, 0.5f);
-        Vector2 vector = (rectTransform2.pivot = pivot);
-        rectTransform2.anchorMax = (rectTransform2.anchorMin = vector);
-        rectTransform2.sizeDelta = new Vector2(x, SwitchHeight);
-        rectTransform2.anchoredPosition = Vector2.zero;
-        RectTransform rectTransform3 = AscensionKit.Rect(rectTransform, "Track", new Vector2(40f, 20f), Vector2.zero);
+        Vector2 vector = (labelRect.pivot = pivot);
+        labelRect.anchorMax = (labelRect.anchorMin = vector);
+        labelRect.sizeDelta = new Vector2(labelWidth, SwitchHeight);
+        labelRect.anchoredPosition = Vector2.zero;
+        RectTransform track = AscensionKit.Rect(row, "Track", new Vector2(40f, 20f), Vector2.zero);
         pivot = new Vector2(1f, 0.5f);
-        vector = (rectTransform3.pivot = pivot);
-        rectTransform3.anchorMax = (rectTransform3.anchorMin = vector);
-        rectTransform3.anchoredPosition = new Vector2(-4f, 0f);
+        vector = (track.pivot = pivot);
+        track.anchorMax = (track.anchorMin = vector);
+        track.anchoredPosition = new Vector2(-4f, 0f);
         // Disabled switches are grey. An enabled switch is green with a `Pending` rim when on, and
         // dark with a `GoldDim` rim when off.
         Color rim = (!interactive ? AscensionArt.Grey : (on ? AscensionArt.Pending : AscensionArt.GoldDim));
-        UnityEngine.UI.Image[] edge = Pill(rectTransform3, "Edge", new Vector2(40f, 20f), rim);
-        Pill(rectTransform3, "Fill", new Vector2(38f, 18f), !interactive ? new Color(0.12f, 0.12f, 0.12f, 1f) : (on ? new Color(0.17f, 0.36f, 0.15f, 1f) : new Color(0.07f, 0.055f, 0.045f, 1f)));
+        UnityEngine.UI.Image[] edge = Pill(track, "Edge", new Vector2(40f, 20f), rim);
+        Pill(track, "Fill", new Vector2(38f, 18f), !interactive ? new Color(0.12f, 0.12f, 0.12f, 1f) : (on ? new Color(0.17f, 0.36f, 0.15f, 1f) : new Color(0.07f, 0.055f, 0.045f, 1f)));
         // The knob sits 10 units right of the track's centre when on and 10 units left when off.
-        AscensionKit.Image(rectTransform3, "Knob", AscensionAssets.Circle, on ? AscensionArt.Parchment : AscensionArt.Grey, new Vector2(14f, 14f), new Vector2((on ? 10 : (-10)), 0f));
+        AscensionKit.Image(track, "Knob", AscensionAssets.Circle, on ? AscensionArt.Parchment : AscensionArt.Grey, new Vector2(14f, 14f), new Vector2((on ? 10 : (-10)), 0f));
         if (interactive)
         {
             // A transparent fill over the whole row catches pointer events, so the label also
             // toggles the switch.
-            AscensionKit.Fill(rectTransform, "Hit", null, Color.clear).raycastTarget = true;
-            AscensionPointer ascensionPointer = rectTransform.gameObject.AddComponent<AscensionPointer>();
-            ascensionPointer.Enter = delegate
+            AscensionKit.Fill(row, "Hit", null, Color.clear).raycastTarget = true;
+            AscensionPointer pointer = row.gameObject.AddComponent<AscensionPointer>();
+            pointer.Enter = delegate
             {
                 UnityEngine.UI.Image[] array = edge;
                 foreach (UnityEngine.UI.Image image in array)
@@ -1460,18 +1460,18 @@ internal static class AscensionGuildWindow
                     // colours that were used when the switch was drawn.
                     image.color = Color.Lerp(rim, Color.white, 0.3f);
                 }
-                tMP_Text.color = AscensionArt.Parchment;
+                label.color = AscensionArt.Parchment;
             };
-            ascensionPointer.Exit = delegate
+            pointer.Exit = delegate
             {
                 UnityEngine.UI.Image[] array = edge;
                 foreach (UnityEngine.UI.Image image in array)
                 {
                     image.color = rim;
                 }
-                tMP_Text.color = (on ? AscensionArt.Parchment : AscensionArt.Grey);
+                label.color = (on ? AscensionArt.Parchment : AscensionArt.Grey);
             };
-            ascensionPointer.Click = delegate
+            pointer.Click = delegate
             {
                 // Only the toggle callback runs here; the switch's look changes when the data
                 // update redraws the body.
@@ -1486,11 +1486,11 @@ internal static class AscensionGuildWindow
         // Builds a pill from two end circles with a diameter equal to the height, and a rectangle
         // between them. For a 40 by 20 pill, the circles sit at x = -10 and x = 10 and the middle
         // is 20 by 20, giving a total width of 40.
-        float num = size.y / 2f;
+        float radius = size.y / 2f;
         return new UnityEngine.UI.Image[3]
         {
-            AscensionKit.Image(parent, name + "Left", AscensionAssets.Circle, color, new Vector2(size.y, size.y), new Vector2(0f - size.x / 2f + num, 0f)),
-            AscensionKit.Image(parent, name + "Right", AscensionAssets.Circle, color, new Vector2(size.y, size.y), new Vector2(size.x / 2f - num, 0f)),
+            AscensionKit.Image(parent, name + "Left", AscensionAssets.Circle, color, new Vector2(size.y, size.y), new Vector2(0f - size.x / 2f + radius, 0f)),
+            AscensionKit.Image(parent, name + "Right", AscensionAssets.Circle, color, new Vector2(size.y, size.y), new Vector2(size.x / 2f - radius, 0f)),
             AscensionKit.Image(parent, name + "Middle", null, color, new Vector2(size.x - size.y, size.y), Vector2.zero)
         };
     }
@@ -1507,13 +1507,13 @@ internal static class AscensionGuildWindow
         // that applicant's id.
         foreach (GuildMemberView member in guild.Applications)
         {
-            RectTransform rectTransform = Row(_body!, 48f);
-            AscensionKit.Layout(Label(rectTransform, member.Name + "  ·  " + L("level") + " " + member.Level, 17f, 40f), 40f, -1f, -1f, 1f);
-            Button(rectTransform, L("accept"), delegate
+            RectTransform row = Row(_body!, 48f);
+            AscensionKit.Layout(Label(row, member.Name + "  ·  " + L("level") + " " + member.Level, 17f, 40f), 40f, -1f, -1f, 1f);
+            Button(row, L("accept"), delegate
             {
                 Send("accept", member.Id);
             }, 140f, enabled: true, AscensionArt.Pending);
-            Button(rectTransform, L("decline"), delegate
+            Button(row, L("decline"), delegate
             {
                 Send("reject", member.Id);
             }, 140f, enabled: true, AscensionArt.Refund);
@@ -1528,9 +1528,9 @@ internal static class AscensionGuildWindow
         }
         foreach (GuildMemberView player in players)
         {
-            RectTransform rectTransform2 = Row(_body!, 48f);
-            AscensionKit.Layout(Label(rectTransform2, player.Name + "  ·  " + L("level") + " " + player.Level, 17f, 40f), 40f, -1f, -1f, 1f);
-            Button(rectTransform2, L("invite"), delegate
+            RectTransform row = Row(_body!, 48f);
+            AscensionKit.Layout(Label(row, player.Name + "  ·  " + L("level") + " " + player.Level, 17f, 40f), 40f, -1f, -1f, 1f);
+            Button(row, L("invite"), delegate
             {
                 Send("invite", player.Id);
             }, 140f);
@@ -1542,27 +1542,27 @@ internal static class AscensionGuildWindow
         _heading!.text = L("invitations").ToUpperInvariant();
         // The invitation id is resolved through the catalog. An empty id, or a guild missing from
         // the catalog, shows the "no invites" message.
-        AscensionGuilds.Catalog.TryGetValue(AscensionGuilds.Snapshot.Invitation, out GuildSummary? value);
-        if (value == null)
+        AscensionGuilds.Catalog.TryGetValue(AscensionGuilds.Snapshot.Invitation, out GuildSummary? guild);
+        if (guild == null)
         {
             Label(_body!, L("no_invites"), 17f, 60f, AscensionArt.Grey);
             return;
         }
-        RectTransform rectTransform = Row(_body!, 84f);
-        Image image = AscensionKit.Image(rectTransform, "Icon", AscensionAssets.Icon(value.Icon), Color.white, new Vector2(76f, 76f), Vector2.zero);
-        AscensionKit.Layout(image, 76f, 76f);
-        image.preserveAspect = true;
+        RectTransform row = Row(_body!, 84f);
+        Image icon = AscensionKit.Image(row, "Icon", AscensionAssets.Icon(guild.Icon), Color.white, new Vector2(76f, 76f), Vector2.zero);
+        AscensionKit.Layout(icon, 76f, 76f);
+        icon.preserveAspect = true;
         // The invitation's description is placed inside the rich-text label as is.
-        TMP_Text tMP_Text = Label(rectTransform, Colored(value.Color, value.Name) + "\n<size=15>" + value.Description + "</size>", 24f, 80f);
-        tMP_Text.richText = true;
-        AscensionKit.Layout(tMP_Text, 80f, -1f, -1f, 1f);
+        TMP_Text label = Label(row, Colored(guild.Color, guild.Name) + "\n<size=15>" + guild.Description + "</size>", 24f, 80f);
+        label.richText = true;
+        AscensionKit.Layout(label, 80f, -1f, -1f, 1f);
         Label(_body!, L("invite_expires"), 15f, 28f, AscensionArt.Grey);
-        RectTransform parent = Row(_body!, 44f);
-        Button(parent, L("accept"), delegate
+        RectTransform actions = Row(_body!, 44f);
+        Button(actions, L("accept"), delegate
         {
-            Send("acceptinvite", value.Id);
+            Send("acceptinvite", guild.Id);
         }, 170f, enabled: true, AscensionArt.Pending);
-        Button(parent, L("decline"), delegate
+        Button(actions, L("decline"), delegate
         {
             Send("declineinvite");
         }, 170f, enabled: true, AscensionArt.Refund);
@@ -1587,49 +1587,49 @@ internal static class AscensionGuildWindow
         // Every rank above `Veteran` counts as an officer for quests and may start or cancel
         // them.
         bool officer = self != null && self.Rank < GuildRank.Veteran;
-        int num = quests.Count((GuildQuestView q) => q.State == "active");
-        int value = AscensionPlugin.QuestsActiveLimit.Value;
-        Label(_body!, num + "/" + value + " " + L("quests_active_count") + "  ·  " + own.Points + " " + L("points"), 16f, 30f, AscensionArt.Grey);
+        int active = quests.Count((GuildQuestView q) => q.State == "active");
+        int limit = AscensionPlugin.QuestsActiveLimit.Value;
+        Label(_body!, active + "/" + limit + " " + L("quests_active_count") + "  ·  " + own.Points + " " + L("points"), 16f, 30f, AscensionArt.Grey);
         // Category tabs follow the order of `QuestRules.Categories`, keeping only categories that
         // have at least one quest in the snapshot.
-        List<string> list = QuestRules.Categories.Keys.Where((string t) => quests.Any((GuildQuestView q) => q.Type == t)).ToList();
+        List<string> types = QuestRules.Categories.Keys.Where((string t) => quests.Any((GuildQuestView q) => q.Type == t)).ToList();
         // When the remembered category is gone, the first category with an active quest is chosen,
         // or else the first category listed.
-        if (!list.Contains(_questType))
+        if (!types.Contains(_questType))
         {
-            _questType = list.FirstOrDefault((string t) => quests.Any((GuildQuestView q) => q.Type == t && q.State == "active")) ?? list[0];
+            _questType = types.FirstOrDefault((string t) => quests.Any((GuildQuestView q) => q.Type == t && q.State == "active")) ?? types[0];
         }
-        RectTransform rectTransform = Row(_body!, 46f);
-        Transform? anchor = null;
-        foreach (string item in list)
+        RectTransform tabs = Row(_body!, 46f);
+        Transform? selectedTab = null;
+        foreach (string item in types)
         {
-            int num2 = quests.Count((GuildQuestView q) => q.Type == item && q.State == "active");
-            bool flag = item == _questType;
+            int activeOfType = quests.Count((GuildQuestView q) => q.Type == item && q.State == "active");
+            bool current = item == _questType;
             string type = item;
-            AscensionButton ascensionButton = Button(rectTransform, L("quest_type_" + item) + ((num2 > 0) ? (" (" + num2 + ")") : ""), delegate
+            AscensionButton tab = Button(tabs, L("quest_type_" + item) + ((activeOfType > 0) ? (" (" + activeOfType + ")") : ""), delegate
             {
                 _questType = type;
                 // Clearing `_bodyKey` redraws with the new category. `QuestKey` includes
                 // `_questType` as well.
                 _bodyKey = "";
-            }, 130f, enabled: true, flag ? AscensionArt.Parchment : AscensionArt.GoldDim);
-            if (flag)
+            }, 130f, enabled: true, current ? AscensionArt.Parchment : AscensionArt.GoldDim);
+            if (current)
             {
-                ascensionButton.Border.color = AscensionArt.Parchment;
-                anchor = ascensionButton.transform;
+                tab.Border.color = AscensionArt.Parchment;
+                selectedTab = tab.transform;
             }
         }
-        if ((bool)anchor)
+        if ((bool)selectedTab)
         {
-            AscensionTabs.Point("guild_quests", _body!, anchor!);
+            AscensionTabs.Point("guild_quests", _body!, selectedTab!);
         }
-        List<GuildQuestView> quests2 = quests.Where((GuildQuestView q) => q.Type == _questType).ToList();
+        List<GuildQuestView> shown = quests.Where((GuildQuestView q) => q.Type == _questType).ToList();
         // Quests in the chosen category appear in three groups, in this order: active, available,
         // cooling down. Starting is allowed only while the active count across all categories is
         // below the limit.
-        QuestGroup(L("quests_active"), quests2.Where((GuildQuestView q) => q.State == "active"), own.Color, officer, num < value);
-        QuestGroup(L("quests_available"), quests2.Where((GuildQuestView q) => q.State == "available"), own.Color, officer, num < value);
-        QuestGroup(L("quests_cooldown"), quests2.Where((GuildQuestView q) => q.State == "cooldown"), own.Color, officer, num < value);
+        QuestGroup(L("quests_active"), shown.Where((GuildQuestView q) => q.State == "active"), own.Color, officer, active < limit);
+        QuestGroup(L("quests_available"), shown.Where((GuildQuestView q) => q.State == "available"), own.Color, officer, active < limit);
+        QuestGroup(L("quests_cooldown"), shown.Where((GuildQuestView q) => q.State == "cooldown"), own.Color, officer, active < limit);
     }
 
     private static void QuestGroup(string title, IEnumerable<GuildQuestView> quests, string color, bool officer, bool room)
@@ -1648,57 +1648,57 @@ internal static class AscensionGuildWindow
 
     private static void QuestCard(GuildQuestView quest, string color, bool officer, bool room)
     {
-        List<string> list = new List<string>
+        List<string> lines = new List<string>
         {
             "<size=19>" + Colored(color, quest.Name) + "</size>   " + Grey("+" + quest.Points + " " + L("points"), 14)
         };
         if (quest.Description.Length > 0)
         {
-            list.Add("<size=15>" + quest.Description + "</size>");
+            lines.Add("<size=15>" + quest.Description + "</size>");
         }
         // Active quests show progress per target. A target that has reached its required count is
         // coloured `Pending`, for example "12/12".
         if (quest.State == "active")
         {
-            list.Add("<size=16>" + string.Join("     ", quest.Targets.Select((GuildQuestTargetView t) => PrefabName(t.Prefab) + "  " + ((t.Count >= t.Required) ? Colored(AscensionArt.Hex(AscensionArt.Pending).TrimStart('#'), t.Count + "/" + t.Required) : (t.Count + "/" + t.Required)))) + "</size>");
+            lines.Add("<size=16>" + string.Join("     ", quest.Targets.Select((GuildQuestTargetView t) => PrefabName(t.Prefab) + "  " + ((t.Count >= t.Required) ? Colored(AscensionArt.Hex(AscensionArt.Pending).TrimStart('#'), t.Count + "/" + t.Required) : (t.Count + "/" + t.Required)))) + "</size>");
         }
         else if (quest.State == "available")
         {
             // Available quests list each target with its required count. If the quest has a
             // cooldown, the recharge time is appended as well, converted from days to seconds and
             // then shown in game hours.
-            list.Add(Grey(string.Join("     ", quest.Targets.Select((GuildQuestTargetView t) => PrefabName(t.Prefab) + " ×" + t.Required)) + ((quest.CooldownDays > 0.0) ? ("     ·     " + L("quest_recharge") + " " + GameDuration(quest.CooldownDays * DayLength())) : ""), 15));
+            lines.Add(Grey(string.Join("     ", quest.Targets.Select((GuildQuestTargetView t) => PrefabName(t.Prefab) + " ×" + t.Required)) + ((quest.CooldownDays > 0.0) ? ("     ·     " + L("quest_recharge") + " " + GameDuration(quest.CooldownDays * DayLength())) : ""), 15));
         }
         else
         {
             // The remaining cooldown is the stored end time minus the world time. `GameDuration`
             // turns a negative value into "<1h".
-            list.Add(Grey(L("quest_ready_in") + " " + GameDuration(quest.CooldownUntil - WorldTime()), 15));
+            lines.Add(Grey(L("quest_ready_in") + " " + GameDuration(quest.CooldownUntil - WorldTime()), 15));
         }
-        string text = string.Join("\n", list);
-        RectTransform rectTransform = AscensionKit.Rect(_body!, "Quest");
-        AscensionKit.Plaque(rectTransform, new Color(0.055f, 0.046f, 0.038f, 0.92f), (quest.State == "active") ? AscensionArt.Gold : AscensionArt.GoldDim, false);
+        string text = string.Join("\n", lines);
+        RectTransform card = AscensionKit.Rect(_body!, "Quest");
+        AscensionKit.Plaque(card, new Color(0.055f, 0.046f, 0.038f, 0.92f), (quest.State == "active") ? AscensionArt.Gold : AscensionArt.GoldDim, false);
         // The plaque's background images ignore layout, so the row group below positions only the
         // text and the optional button.
-        foreach (Transform item in rectTransform)
+        foreach (Transform child in card)
         {
-            item.gameObject.AddComponent<LayoutElement>().ignoreLayout = true;
+            child.gameObject.AddComponent<LayoutElement>().ignoreLayout = true;
         }
-        HorizontalLayoutGroup horizontalLayoutGroup = AscensionKit.Row(rectTransform.gameObject, 16f);
-        horizontalLayoutGroup.padding = new RectOffset(18, 16, 12, 12);
-        horizontalLayoutGroup.childAlignment = TextAnchor.MiddleLeft;
-        TMP_Text tMP_Text = AscensionKit.Body(AscensionKit.Text(rectTransform, "Text", text, 16f, AscensionArt.Parchment, TextAlignmentOptions.MidlineLeft));
-        tMP_Text.richText = true;
-        tMP_Text.textWrappingMode = TextWrappingModes.Normal;
+        HorizontalLayoutGroup layout = AscensionKit.Row(card.gameObject, 16f);
+        layout.padding = new RectOffset(18, 16, 12, 12);
+        layout.childAlignment = TextAnchor.MiddleLeft;
+        TMP_Text label = AscensionKit.Body(AscensionKit.Text(card, "Text", text, 16f, AscensionArt.Parchment, TextAlignmentOptions.MidlineLeft));
+        label.richText = true;
+        label.textWrappingMode = TextWrappingModes.Normal;
         // The text wraps at 920 units, or at 750 when a 150-unit button and its spacing share the
         // row. Its height is at least 48 units, and the card adds 24 for the top and bottom
         // padding.
-        float num = 920f - ((officer && quest.State != "cooldown") ? 170 : 0);
-        float num2 = Mathf.Max(48f, tMP_Text.GetPreferredValues(text, num, 0f).y + 4f);
-        AscensionKit.Layout(tMP_Text, num2, -1f, -1f, 1f);
+        float width = 920f - ((officer && quest.State != "cooldown") ? 170 : 0);
+        float height = Mathf.Max(48f, label.GetPreferredValues(text, width, 0f).y + 4f);
+        AscensionKit.Layout(label, height, -1f, -1f, 1f);
         if (officer && quest.State == "active")
         {
-            Button(rectTransform, L("quest_cancel"), delegate
+            Button(card, L("quest_cancel"), delegate
             {
                 Confirm(L("confirm_quest_cancel"), delegate
                 {
@@ -1708,12 +1708,12 @@ internal static class AscensionGuildWindow
         }
         else if (officer && quest.State == "available")
         {
-            Button(rectTransform, L("quest_start"), delegate
+            Button(card, L("quest_start"), delegate
             {
                 Send("quest_start", quest.Id);
             }, 150f, room, AscensionArt.Pending);
         }
-        AscensionKit.Layout(rectTransform, num2 + 24f);
+        AscensionKit.Layout(card, height + 24f);
     }
 
     private static string QuestKey()
@@ -1745,18 +1745,18 @@ internal static class AscensionGuildWindow
         // Converts seconds to in-game hours and rounds up. With a 1800 s day, 200 s gives 2.67,
         // shown as "3h". 3000 s gives 40 hours, shown as "1d 16h". Zero or negative input gives
         // "<1h".
-        int num = (int)Math.Ceiling(Math.Max(0.0, seconds) / DayLength() * 24.0);
-        if (num < 1)
+        int hours = (int)Math.Ceiling(Math.Max(0.0, seconds) / DayLength() * 24.0);
+        if (hours < 1)
         {
             return "<1h";
         }
-        int num2 = num / 24;
-        num %= 24;
-        if (num2 == 0)
+        int days = hours / 24;
+        hours %= 24;
+        if (days == 0)
         {
-            return num + "h";
+            return hours + "h";
         }
-        return num2 + "d" + ((num > 0) ? (" " + num + "h") : "");
+        return days + "d" + ((hours > 0) ? (" " + hours + "h") : "");
     }
 
     private static string PrefabName(string prefab)
@@ -1768,55 +1768,55 @@ internal static class AscensionGuildWindow
             PrefabNames.Clear();
             _prefabLanguage = selectedLanguage;
         }
-        if (PrefabNames.TryGetValue(prefab, out string value))
+        if (PrefabNames.TryGetValue(prefab, out string name))
         {
-            return value;
+            return name;
         }
-        GameObject? gameObject = (ZNetScene.instance ? ZNetScene.instance.GetPrefab(prefab) : null);
-        if (!gameObject)
+        GameObject? found = (ZNetScene.instance ? ZNetScene.instance.GetPrefab(prefab) : null);
+        if (!found)
         {
             return prefab;
         }
-        string text = "";
+        string token = "";
         // The name comes from the first matching component, checked in order: character, pickable
         // (its override name or its item's name), item, piece, rock, then hover text.
-        if (gameObject!.TryGetComponent<Character>(out Character component))
+        if (found!.TryGetComponent<Character>(out Character character))
         {
-            text = component.m_name;
+            token = character.m_name;
         }
-        else if (gameObject.TryGetComponent<Pickable>(out Pickable component2))
+        else if (found.TryGetComponent<Pickable>(out Pickable pickable))
         {
-            text = ((component2.m_overrideName.Length > 0) ? component2.m_overrideName : (((bool)component2.m_itemPrefab && component2.m_itemPrefab.TryGetComponent<ItemDrop>(out ItemDrop component3)) ? component3.m_itemData.m_shared.m_name : ""));
+            token = ((pickable.m_overrideName.Length > 0) ? pickable.m_overrideName : (((bool)pickable.m_itemPrefab && pickable.m_itemPrefab.TryGetComponent<ItemDrop>(out ItemDrop pickedItem)) ? pickedItem.m_itemData.m_shared.m_name : ""));
         }
-        else if (gameObject.TryGetComponent<ItemDrop>(out ItemDrop component4))
+        else if (found.TryGetComponent<ItemDrop>(out ItemDrop item))
         {
-            text = component4.m_itemData.m_shared.m_name;
+            token = item.m_itemData.m_shared.m_name;
         }
-        else if (gameObject.TryGetComponent<Piece>(out Piece component5))
+        else if (found.TryGetComponent<Piece>(out Piece piece))
         {
-            text = component5.m_name;
+            token = piece.m_name;
         }
-        else if (gameObject.TryGetComponent<MineRock5>(out MineRock5 component6))
+        else if (found.TryGetComponent<MineRock5>(out MineRock5 areaRock))
         {
-            text = component6.m_name;
+            token = areaRock.m_name;
         }
-        else if (gameObject.TryGetComponent<MineRock>(out MineRock component7))
+        else if (found.TryGetComponent<MineRock>(out MineRock rock))
         {
-            text = component7.m_name;
+            token = rock.m_name;
         }
-        else if (gameObject.TryGetComponent<HoverText>(out HoverText component8))
+        else if (found.TryGetComponent<HoverText>(out HoverText hover))
         {
-            text = component8.m_text;
+            token = hover.m_text;
         }
         // The localised name has '<' and '>' stripped, so it cannot add or close rich-text tags in
         // the quest card. A blank result falls back to the prefab id.
-        value = (string.IsNullOrWhiteSpace(text) ? prefab : Localization.instance.Localize(text).Replace("<", "").Replace(">", ""));
-        if (string.IsNullOrWhiteSpace(value))
+        name = (string.IsNullOrWhiteSpace(token) ? prefab : Localization.instance.Localize(token).Replace("<", "").Replace(">", ""));
+        if (string.IsNullOrWhiteSpace(name))
         {
-            value = prefab;
+            name = prefab;
         }
-        PrefabNames[prefab] = value;
-        return value;
+        PrefabNames[prefab] = name;
+        return name;
     }
 
     private static string Grey(string text, int size)

@@ -77,7 +77,7 @@ namespace VikingsAscension
         /// The serialized quest list of the last snapshot, compared so QuestRevision only moves
         /// when quest content actually differs.
         /// </summary>
-        private static string QuestPresentation = "";
+        private static string _questPresentation = "";
         internal static long QuestRevision;
         /// <summary>
         /// Incremented on every change the guild UI may need to redraw; readers compare it with the
@@ -626,9 +626,9 @@ namespace VikingsAscension
         {
             // QuestRevision moves only when the serialized quest list differs from the last one.
             string quests = AscensionYaml.Writer.Serialize(snapshot.Quests);
-            if (quests != QuestPresentation)
+            if (quests != _questPresentation)
             {
-                QuestPresentation = quests;
+                _questPresentation = quests;
                 QuestRevision++;
             }
             // Computed against the old Snapshot before it is replaced, so only a newly arrived
@@ -1063,7 +1063,7 @@ namespace VikingsAscension
         /// </summary>
         private static void Event([NotNull] Session session, [NotNull] string kind,
             [NotNull] string message, Vector3 position = default(Vector3),
-            [NotNull] string author = "")
+            [NotNull] string reward = "")
         {
             if (kind == "status" && session.Peer == null)
                 AscensionGuildWindow.OperationCompleted("", message);
@@ -1076,7 +1076,7 @@ namespace VikingsAscension
             package.Write(kind);
             package.Write(message);
             package.Write(position);
-            package.Write(author);
+            package.Write(reward);
             if (session.Peer == null)
             {
                 package.SetPos(0);
@@ -1146,33 +1146,33 @@ namespace VikingsAscension
         /// </summary>
         [NotNull]
         private static GuildCommand ReadCommand(
-            [NotNull] string action, [NotNull] ZPackage p)
+            [NotNull] string action, [NotNull] ZPackage package)
         {
-            p.SetPos(0);
-            if (p.ReadInt() != GuildCommandVersion) throw new FormatException("Guild protocol mismatch");
+            package.SetPos(0);
+            if (package.ReadInt() != GuildCommandVersion) throw new FormatException("Guild protocol mismatch");
             GuildCommand c = new GuildCommand
             {
                 Action = action,
-                RequestId = p.ReadLong(),
-                Character = p.ReadLong(),
-                Fields = p.ReadInt(),
-                Target = p.ReadString()
+                RequestId = package.ReadLong(),
+                Character = package.ReadLong(),
+                Fields = package.ReadInt(),
+                Target = package.ReadString()
             };
             if (c.Fields < 0 || c.Fields > 31) throw new FormatException("Invalid guild field mask");
-            if ((c.Fields & 1) != 0) c.Name = p.ReadString();
-            if ((c.Fields & 2) != 0) c.Description = p.ReadString();
-            if ((c.Fields & 4) != 0) c.Icon = p.ReadString();
-            if ((c.Fields & 8) != 0) c.Color = p.ReadString();
-            c.Flag = p.ReadBool();
-            c.Level = p.ReadInt();
-            c.Health = p.ReadSingle();
-            c.MaxHealth = p.ReadSingle();
-            c.X = p.ReadSingle();
-            c.Y = p.ReadSingle();
-            c.Z = p.ReadSingle();
+            if ((c.Fields & 1) != 0) c.Name = package.ReadString();
+            if ((c.Fields & 2) != 0) c.Description = package.ReadString();
+            if ((c.Fields & 4) != 0) c.Icon = package.ReadString();
+            if ((c.Fields & 8) != 0) c.Color = package.ReadString();
+            c.Flag = package.ReadBool();
+            c.Level = package.ReadInt();
+            c.Health = package.ReadSingle();
+            c.MaxHealth = package.ReadSingle();
+            c.X = package.ReadSingle();
+            c.Y = package.ReadSingle();
+            c.Z = package.ReadSingle();
             if (action == "create")
             {
-                c.Creation = AscensionYaml.Reader.Deserialize<GuildRecord>(p.ReadString());
+                c.Creation = AscensionYaml.Reader.Deserialize<GuildRecord>(package.ReadString());
                 if (c.Creation == null || c.Creation.Name == null || c.Creation.Description == null ||
                     c.Creation.Icon == null || c.Creation.Color == null)
                     throw new FormatException("Missing guild creation record");
@@ -1184,7 +1184,7 @@ namespace VikingsAscension
                 c.Color = c.Creation.Color;
                 c.Flag = c.Creation.Recruiting;
             }
-            if (p.GetPos() != p.Size() || c.Target.Length > 128 || c.Name.Length > 64 ||
+            if (package.GetPos() != package.Size() || c.Target.Length > 128 || c.Name.Length > 64 ||
                 c.Description.Length > 400 || c.Icon.Length > 64 ||
                 c.Color.Length > 8)
                 throw new FormatException("Invalid guild operation payload");
@@ -2089,13 +2089,13 @@ namespace VikingsAscension
             if (!Sessions.TryGetValue(uid, out Session actor) || !Online(actor)) return;
             Rebind(actor);
             SyncClock();
-            List<(GuildRecord Guild, GuildQuestDefinition Definition)> advanced =
+            List<(GuildRecord Guild, GuildQuestDefinition Definition)> completed =
                 Roster.Progress(actor.Member.Id, category, prefab, eventId, out bool changed);
             if (!changed) return;
             _questSave.Mark();
-            if (advanced.Count == 0) return;
+            if (completed.Count == 0) return;
             SaveQuests();
-            foreach ((GuildRecord guild, GuildQuestDefinition definition) in advanced)
+            foreach ((GuildRecord guild, GuildQuestDefinition definition) in completed)
                 foreach (Session member in Members(guild))
                     Event(member, "quest", definition.Name, default(Vector3),
                         definition.Points.ToString(CultureInfo.InvariantCulture));

@@ -376,26 +376,26 @@ internal sealed class GuildRoster
         var identities = new HashSet<string>();
         // Names are unique ignoring case, matching the clash check in IsValidGuildProfile.
         var names = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        foreach (var raw in data.Guilds)
+        foreach (var guild in data.Guilds)
         {
-            if (raw != null)
+            if (guild != null)
             {
-                raw.Quests ??= new List<QuestState>();
-                raw.Cooldowns ??= new Dictionary<string, double>();
-                if (raw.Points < 0 || raw.Quests.Any(q => q == null || string.IsNullOrEmpty(q.Id)))
+                guild.Quests ??= new List<QuestState>();
+                guild.Cooldowns ??= new Dictionary<string, double>();
+                if (guild.Points < 0 || guild.Quests.Any(q => q == null || string.IsNullOrEmpty(q.Id)))
                     throw new InvalidOperationException("Invalid guild quest data.");
-                foreach (var quest in raw.Quests)
+                foreach (var quest in guild.Quests)
                     quest.Counts ??= new Dictionary<string, int>();
             }
-            if (raw == null || !ids.Add(raw.Id) || string.IsNullOrEmpty(raw.Id) || !ValidText(raw.Name, 3, 32) || !names.Add(raw.Name) || !ValidText(raw.Description, 0, 400) || !Icons.Contains(raw.Icon)
-                || raw.Color is not { Length: 6 } || !raw.Color.All(Uri.IsHexDigit) || raw.Members == null || raw.Applications == null || raw.Members.Count == 0 || raw.Members.Count > 500 || raw.Applications.Count > 200
-                || raw.Members.Count(m => m?.Rank == GuildRank.Leader) != 1)
+            if (guild == null || !ids.Add(guild.Id) || string.IsNullOrEmpty(guild.Id) || !ValidText(guild.Name, 3, 32) || !names.Add(guild.Name) || !ValidText(guild.Description, 0, 400) || !Icons.Contains(guild.Icon)
+                || guild.Color is not { Length: 6 } || !guild.Color.All(Uri.IsHexDigit) || guild.Members == null || guild.Applications == null || guild.Members.Count == 0 || guild.Members.Count > 500 || guild.Applications.Count > 200
+                || guild.Members.Count(m => m?.Rank == GuildRank.Leader) != 1)
                 throw new InvalidOperationException("Invalid guild record.");
-            foreach (var member in raw.Members)
+            foreach (var member in guild.Members)
                 if (member == null || string.IsNullOrEmpty(member.Id) || string.IsNullOrEmpty(member.Account) || !ids.Add(member.Id) || !identities.Add(member.Account + ":" + member.Character)
                     || !ValidText(member.Name, 1, 64) || !Enum.IsDefined(typeof(GuildRank), member.Rank))
                     throw new InvalidOperationException("Invalid or duplicate guild member.");
-            if (raw.Applications.Any(m => m == null || string.IsNullOrEmpty(m.Id) || string.IsNullOrEmpty(m.Account) || !ValidText(m.Name, 1, 64)))
+            if (guild.Applications.Any(m => m == null || string.IsNullOrEmpty(m.Id) || string.IsNullOrEmpty(m.Account) || !ValidText(m.Name, 1, 64)))
                 throw new InvalidOperationException("Invalid application.");
         }
     }

@@ -239,13 +239,13 @@ public static class GuildHost
         /// <summary>The heartbeat and health the client sends every tick.</summary>
         public void Heartbeat(float health, float maxHealth, bool share = true)
         {
-            foreach ((string method, float h, float m, bool f) in new[] { ("VAsc_Guild_UpdatePosition", 0f, 0f, share), ("VAsc_Guild_UpdateHealth", health, maxHealth, false) })
+            foreach ((string method, float current, float maximum, bool sharing) in new[] { ("VAsc_Guild_UpdatePosition", 0f, 0f, share), ("VAsc_Guild_UpdateHealth", health, maxHealth, false) })
             {
                 var package = new ZPackage();
                 package.Write(4); package.Write(0L); package.Write(CharacterId); package.Write(0); package.Write("");
-                package.Write(f); package.Write(5); package.Write(h); package.Write(m);
+                package.Write(sharing); package.Write(5); package.Write(current); package.Write(maximum);
                 Vector3 p = Character.transform.position;
-                package.Write(f ? p.x : 0f); package.Write(f ? p.y : 0f); package.Write(f ? p.z : 0f);
+                package.Write(sharing ? p.x : 0f); package.Write(sharing ? p.y : 0f); package.Write(sharing ? p.z : 0f);
                 Routed(method, package);
             }
         }
