@@ -26,7 +26,7 @@ internal static class AscensionGuildWindow
     /// grid, which gives two rows. The selected code is stored in `_draft.Color`. `Hex` adds the
     /// '#' to parse a code, and `Colored` puts it into a rich-text colour tag.
     /// </summary>
-    private static readonly string[] Palette = new string[24]
+    private static readonly string[] Palette = new string[]
     {
         "D6AF68", "E0A040", "D9822B", "B5532A", "C0392B", "8E1B1B", "D46A8C", "8E44AD", "6C5CE7", "3F6FD8",
         "5DADE2", "1ABC9C", "2E8B57", "9ACD32", "808000", "C2B280", "8B5A2B", "A57C52", "BDC3C7", "708090",
@@ -210,8 +210,7 @@ internal static class AscensionGuildWindow
             // as not closing.
             if (_root && _root!.activeSelf)
             {
-                AscensionScreen? screen = _screen;
-                return screen == null || !screen.Closing;
+                return _screen == null || !_screen.Closing;
             }
             return false;
         }
@@ -276,7 +275,7 @@ internal static class AscensionGuildWindow
         _screen!.Fit();
         // Clearing both keys makes the first `Tick` after opening draw the sidebar and body from
         // current data, rather than keep what was drawn before the last close.
-        _sideKey = (_bodyKey = "");
+        _sideKey = _bodyKey = "";
         ZCursor.LockState = CursorLockMode.None;
         ZCursor.Show();
         // Asks for fresh guild data on every open. Later `Tick` calls redraw when the data changes
@@ -315,7 +314,7 @@ internal static class AscensionGuildWindow
         _root = null;
         _screen = null;
         _confirmation = null;
-        _description = (_name = null);
+        _description = _name = null;
         IconCells.Clear();
         ColorCells.Clear();
         _save = null;
@@ -327,7 +326,7 @@ internal static class AscensionGuildWindow
         // A join or leave ends any pending save or recruitment change, so both flags reset. If the
         // window is open, the view switches to the own guild after joining or to the catalog after
         // leaving.
-        _saving = (_recruitmentSaving = false);
+        _saving = _recruitmentSaving = false;
         if (IsOpen)
         {
             Tab(joined ? "own" : "catalog");
@@ -363,7 +362,7 @@ internal static class AscensionGuildWindow
                 // Each label is rewritten when any displayed input changed, including the UI
                 // language, because `HealthText` localises "dead". The label must also still
                 // exist, since destroyed Unity objects test false.
-                if (MemberHealth.TryGetValue(member.Id, out var label) && label.Text && (label.Health != member.Health || label.MaxHealth != member.MaxHealth || label.Online != member.Online || label.Dead != member.Dead || !(label.Language == selectedLanguage)))
+                if (MemberHealth.TryGetValue(member.Id, out var label) && label.Text && (label.Health != member.Health || label.MaxHealth != member.MaxHealth || label.Online != member.Online || label.Dead != member.Dead || label.Language != selectedLanguage))
                 {
                     label.Text!.text = HealthText(member);
                     MemberHealth[member.Id] = (label.Text, member.Health, member.MaxHealth, member.Online, member.Dead, selectedLanguage);
@@ -379,7 +378,7 @@ internal static class AscensionGuildWindow
         // text stays fully visible for 3.4 seconds, then fades linearly and is blanked once alpha
         // reaches 0.
         float alpha = Mathf.Clamp01((_statusUntil - Time.unscaledTime) / 0.6f);
-        string status = ((alpha > 0f) ? _statusText : "");
+        string status = (alpha > 0f) ? _statusText : "";
         if (_status!.text != status)
         {
             _status!.text = status;
@@ -397,7 +396,7 @@ internal static class AscensionGuildWindow
         if (!Typing())
         {
             string bodyKey = BodyKey();
-            if (!(bodyKey == _bodyKey))
+            if (bodyKey != _bodyKey)
             {
                 _bodyKey = bodyKey;
                 Draw();
@@ -407,7 +406,7 @@ internal static class AscensionGuildWindow
 
     private static bool Typing()
     {
-        GameObject? selected = (EventSystem.current ? EventSystem.current.currentSelectedGameObject : null);
+        GameObject? selected = EventSystem.current ? EventSystem.current.currentSelectedGameObject : null;
         // Reports typing only when the selected UI object has a `TMP_InputField` that has keyboard
         // focus.
         return selected && selected!.TryGetComponent<TMP_InputField>(out TMP_InputField field) && field.isFocused;
@@ -452,7 +451,7 @@ internal static class AscensionGuildWindow
         // Includes only what `DrawSidebar` shows: the tab for highlighting, the own guild's
         // emblem, name, colour and counts, the player's rank, the pending invitation and the
         // quests setting.
-        return _tab + "|" + ((own != null) ? (own.Id + own.Name + own.Icon + own.Color + own.Members.Count((GuildMemberView m) => m.Online) + "/" + own.Members.Count + own.Applications.Count) : "") + "|" + AscensionGuilds.Self?.Rank + "|" + AscensionGuilds.Snapshot.Invitation + "|" + AscensionPlugin.QuestsEnabled.Value;
+        return _tab + "|" + ((own != null) ? (own.Id + own.Name + own.Icon + own.Color + own.Members.Count(m => m.Online) + "/" + own.Members.Count + own.Applications.Count) : "") + "|" + AscensionGuilds.Self?.Rank + "|" + AscensionGuilds.Snapshot.Invitation + "|" + AscensionPlugin.QuestsEnabled.Value;
     }
 
     private static string BodyKey()
@@ -470,7 +469,7 @@ internal static class AscensionGuildWindow
         // While the selected guild's members are not cached, this value changes every 5 seconds
         // (12.3 s gives 2, 15.0 s gives 3). The new key forces a redraw, so `Detail` can re-send
         // its request.
-        int loadingTick = ((_tab == "detail" && !AscensionGuilds.MemberCache.ContainsKey(_selected)) ? ((int)(Time.unscaledTime / 5f)) : 0);
+        int loadingTick = (_tab == "detail" && !AscensionGuilds.MemberCache.ContainsKey(_selected)) ? (int)(Time.unscaledTime / 5f) : 0;
         int capacity = AscensionPlugin.GuildCapacity.Value;
         // Every input to `BuildBodyKey` outside the presentation data is compared here as well.
         // Search, online filter, recruitment saving, capacity and loading tick can all change
@@ -503,24 +502,22 @@ internal static class AscensionGuildWindow
         case "catalog":
             // The catalog key covers the search text, the online filter and every summary field
             // that `Catalog` shows, so filtering or any listed change redraws the list.
-            return _tab + "|" + _search + "|" + _online.ToString() + "|" + string.Join(";", AscensionGuilds.Catalog.Values.Select((GuildSummary g) => g.Id + g.Name + g.Leader + g.Points + g.Icon + g.Color + g.Recruiting + g.MemberCount + "/" + g.OnlineCount));
+            return _tab + "|" + _search + "|" + _online.ToString() + "|" + string.Join(";", AscensionGuilds.Catalog.Values.Select(g => g.Id + g.Name + g.Leader + g.Points + g.Icon + g.Color + g.Recruiting + g.MemberCount + "/" + g.OnlineCount));
         case "detail":
         {
-            string result7 = _tab + "|";
             // A guild whose members are not cached uses the "loading" text plus the same 5 second
             // tick. Receiving the members swaps in the full guild key.
-            string guildKey = (AscensionGuilds.MemberCache.TryGetValue(_selected, out GuildView guild) ? GuildKey(guild) : ("loading" + ((int)(Time.unscaledTime / 5f))));
-            return result7 + guildKey + "|" + AscensionGuilds.Catalog.ContainsKey(_selected) + "|" + snapshot.Guild;
+            string guildKey = AscensionGuilds.MemberCache.TryGetValue(_selected, out GuildView guild) ? GuildKey(guild) : "loading" + (int)(Time.unscaledTime / 5f);
+            return _tab + "|" + guildKey + "|" + AscensionGuilds.Catalog.ContainsKey(_selected) + "|" + snapshot.Guild;
         }
         case "own":
         {
-            string result6 = _tab + "|" + _recruitmentSaving + "|";
             GuildView own = AscensionGuilds.Own;
-            string guildKey = ((own != null) ? GuildKey(own) : "");
+            string guildKey = (own != null) ? GuildKey(own) : "";
             string rank = AscensionGuilds.Self?.Rank.ToString() ?? "";
             // The own tab also depends on the player's rank, the guild capacity and the list of
             // nearby players offered for invitation in `Recruitment`.
-            return result6 + guildKey + "|" + rank + "|" + AscensionPlugin.GuildCapacity.Value + "|" + string.Join(",", snapshot.Players.Select((GuildMemberView p) => p.Id + p.Name + p.Level));
+            return _tab + "|" + _recruitmentSaving + "|" + guildKey + "|" + rank + "|" + AscensionPlugin.GuildCapacity.Value + "|" + string.Join(",", snapshot.Players.Select(p => p.Id + p.Name + p.Level));
         }
         case "invites":
             return _tab + "|" + snapshot.Invitation + "|" + snapshot.Guild;
@@ -543,7 +540,7 @@ internal static class AscensionGuildWindow
         _confirmation = null;
         _bodyKey = "";
         _sideKey = "";
-        if ((bool)_scroll)
+        if (_scroll)
         {
             _scroll!.verticalNormalizedPosition = 1f;
         }
@@ -567,8 +564,7 @@ internal static class AscensionGuildWindow
         TMP_Text name = Label(_side!, (own != null) ? Colored(own.Color, own.Name) : L("no_guild"), 22f, SwitchHeight);
         name.alignment = TextAlignmentOptions.Center;
         name.richText = true;
-        RectTransform side = _side!;
-        TMP_Text summary = Label(side, (own != null) ? (own.Members.Count((GuildMemberView m) => m.Online) + " online  ·  " + own.Members.Count + " " + L("members")) : L("find_clan"), 14f, 22f, AscensionArt.Grey);
+        TMP_Text summary = Label(_side!, (own != null) ? (own.Members.Count(m => m.Online) + " online  ·  " + own.Members.Count + " " + L("members")) : L("find_clan"), 14f, 22f, AscensionArt.Grey);
         summary.alignment = TextAlignmentOptions.Center;
         AscensionKit.Divider(_side!, 230f, AscensionArt.GoldDim);
         Menu("catalog", L("catalog"), "catalog");
@@ -580,7 +576,7 @@ internal static class AscensionGuildWindow
             });
             // `Invitation` is a single id string, so the badge can only ever read "(1)". It shows
             // whenever that string is non-empty.
-            int invitations = ((AscensionGuilds.Snapshot.Invitation.Length > 0) ? 1 : 0);
+            int invitations = (AscensionGuilds.Snapshot.Invitation.Length > 0) ? 1 : 0;
             Menu("invites", L("invitations") + ((invitations > 0) ? (" (" + invitations + ")") : ""), "invites");
             return;
         }
@@ -599,11 +595,11 @@ internal static class AscensionGuildWindow
         // The scroll position is captured before the rebuild and restored after it, so data
         // updates do not jump the list. `Tab` sets the position to 1 beforehand, which makes a tab
         // change open at the top.
-        float scrollPosition = ((bool)_scroll ? _scroll!.verticalNormalizedPosition : 1f);
+        float scrollPosition = _scroll ? _scroll!.verticalNormalizedPosition : 1f;
         Clear(_body);
         // These references point at widgets `Clear` is about to destroy, so they are dropped.
         // `Edit` and `Details` fill them again when they draw.
-        _description = (_name = null);
+        _description = _name = null;
         IconCells.Clear();
         ColorCells.Clear();
         _save = null;
@@ -671,7 +667,7 @@ internal static class AscensionGuildWindow
             Edit();
             break;
         }
-        if ((bool)_scroll)
+        if (_scroll)
         {
             _scroll!.verticalNormalizedPosition = scrollPosition;
         }
@@ -696,7 +692,7 @@ internal static class AscensionGuildWindow
         // Sends "members" when this guild was not the last one requested, or when 5 seconds have
         // passed since that request. The loading tick in `BodyKey` redraws this view often enough
         // to retry.
-        if (!(_requested == _selected) || !(Time.unscaledTime < _requestedUntil))
+        if (_requested != _selected || Time.unscaledTime >= _requestedUntil)
         {
             _requested = _selected;
             _requestedUntil = Time.unscaledTime + 5f;
@@ -750,12 +746,12 @@ internal static class AscensionGuildWindow
         // the own guild's profile and its current recruiting state into `Flag`.
         _draft = new GuildCommand
         {
-            Action = (edit ? "edit" : "create"),
-            Name = (edit ? (own?.Name ?? "") : ""),
-            Description = (edit ? (own?.Description ?? "") : ""),
-            Icon = (edit ? (own?.Icon ?? "shield_01") : "shield_01"),
-            Color = (edit ? (own?.Color ?? "D6AF68") : "D6AF68"),
-            Flag = (!edit || (own != null && own.Recruiting))
+            Action = edit ? "edit" : "create",
+            Name = edit ? (own?.Name ?? "") : "",
+            Description = edit ? (own?.Description ?? "") : "",
+            Icon = edit ? (own?.Icon ?? "shield_01") : "shield_01",
+            Color = edit ? (own?.Color ?? "D6AF68") : "D6AF68",
+            Flag = !edit || (own != null && own.Recruiting)
         };
         // Copies the starting values so `Dirty` can tell whether anything was changed. `Flag` is
         // left out because `Dirty` never compares it.
@@ -786,7 +782,7 @@ internal static class AscensionGuildWindow
 
     private static void RefreshSave()
     {
-        if ((bool)_save)
+        if (_save)
         {
             // The button is enabled only when nothing is saving and the draft differs. The colour
             // follows the same test: `Pending` when usable and `GoldDim` otherwise.
@@ -799,11 +795,11 @@ internal static class AscensionGuildWindow
     {
         // The fields exist only while the edit view is drawn. Otherwise the draft keeps the values
         // it already has.
-        if ((bool)_name)
+        if (_name)
         {
             _draft.Name = _name!.text;
         }
-        if ((bool)_description)
+        if (_description)
         {
             _draft.Description = _description!.text;
         }
@@ -864,8 +860,7 @@ internal static class AscensionGuildWindow
         colorGrid.padding = new RectOffset(6, 6, 6, 6);
         colorGrid.constraint = GridLayoutGroup.Constraint.FixedColumnCount;
         colorGrid.constraintCount = 12;
-        string[] palette = Palette;
-        foreach (string color in palette)
+        foreach (string color in Palette)
         {
             RectTransform swatch = AscensionKit.Rect(colors, color);
             // Each swatch stacks four layers: a gold ring, a dark gap, the colour and a dim
@@ -896,15 +891,14 @@ internal static class AscensionGuildWindow
         RectTransform icons = AscensionKit.Rect(_body!, "Icons");
         // The icon grid gets one 86-unit row (a 78 cell plus 8 spacing) per 11 icons, rounded up.
         // For example, 23 icons need 3 rows and 258 units.
-        int rows = Mathf.CeilToInt((float)GuildRoster.Icons.Length / 11f);
+        int rows = Mathf.CeilToInt(GuildRoster.Icons.Length / 11f);
         AscensionKit.Layout(icons, rows * 86);
         GridLayoutGroup iconGrid = icons.gameObject.AddComponent<GridLayoutGroup>();
         iconGrid.cellSize = new Vector2(78f, 78f);
         iconGrid.spacing = new Vector2(8f, 8f);
         iconGrid.constraint = GridLayoutGroup.Constraint.FixedColumnCount;
         iconGrid.constraintCount = 11;
-        palette = GuildRoster.Icons;
-        foreach (string icon in palette)
+        foreach (string icon in GuildRoster.Icons)
         {
             RectTransform cell = AscensionKit.Rect(icons, icon);
             // `Plaque` returns a fill and a border. `PaintIcons` later uses them to brighten the
@@ -981,8 +975,8 @@ internal static class AscensionGuildWindow
             // The selected icon gets a warm fill and a gold border; all others keep the dark fill
             // and dim border.
             bool selected = iconCell.Key == _draft.Icon;
-            iconCell.Value.Icon.color = (selected ? new Color(0.45f, 0.3f, 0.1f, 1f) : new Color(0.04f, 0.035f, 0.03f, 1f));
-            iconCell.Value.Border.color = (selected ? AscensionArt.Gold : AscensionArt.GoldDim);
+            iconCell.Value.Icon.color = selected ? new Color(0.45f, 0.3f, 0.1f, 1f) : new Color(0.04f, 0.035f, 0.03f, 1f);
+            iconCell.Value.Border.color = selected ? AscensionArt.Gold : AscensionArt.GoldDim;
         }
     }
 
@@ -1035,7 +1029,7 @@ internal static class AscensionGuildWindow
         statusRect.sizeDelta = new Vector2(1000f, 28f);
         statusRect.anchoredPosition = new Vector2(0f, 64f);
         _screen.Cards.Add(statusRect);
-        _screen.Hint(string.Join("   ·   ", new string[3] { AscensionScreen.Key("$va_key_esc", "$va_ctrl_esc"), AscensionScreen.Key("$va_key_guild_chat", "$va_ctrl_guild_chat"), AscensionScreen.Key("$va_key_guild_ping", "$va_ctrl_guild_ping") }));
+        _screen.Hint(string.Join("   ·   ", new string[] { AscensionScreen.Key("$va_key_esc", "$va_ctrl_esc"), AscensionScreen.Key("$va_key_guild_chat", "$va_ctrl_guild_chat"), AscensionScreen.Key("$va_key_guild_ping", "$va_ctrl_guild_ping") }));
         // The window is built hidden. `Open` activates it.
         _root!.SetActive(false);
     }
@@ -1190,9 +1184,9 @@ internal static class AscensionGuildWindow
         // name. With the online filter, only guilds with at least one member online are kept.
         // Results sort by points, highest first, then by name.
         List<GuildSummary> guilds = AscensionGuilds.Catalog.Values
-            .Where((GuildSummary g) => g.Name.IndexOf(_search, StringComparison.OrdinalIgnoreCase) >= 0 && (!_online || g.OnlineCount > 0))
-            .OrderByDescending((GuildSummary g) => g.Points)
-            .ThenBy((GuildSummary g) => g.Name, StringComparer.OrdinalIgnoreCase)
+            .Where(g => g.Name.IndexOf(_search, StringComparison.OrdinalIgnoreCase) >= 0 && (!_online || g.OnlineCount > 0))
+            .OrderByDescending(g => g.Points)
+            .ThenBy(g => g.Name, StringComparer.OrdinalIgnoreCase)
             .ToList();
         foreach (GuildSummary guild in guilds)
         {
@@ -1222,7 +1216,7 @@ internal static class AscensionGuildWindow
         // as the player's own. Viewing the own guild from the catalog shows it like any other
         // guild.
         bool own = _tab == "own" && guild.Id == AscensionGuilds.Snapshot.Guild;
-        GuildMemberView? self = (own ? AscensionGuilds.Self : null);
+        GuildMemberView? self = own ? AscensionGuilds.Self : null;
         _heading!.text = (own ? L("my_guild") : guild.Name).ToUpperInvariant();
         RectTransform header = Row(_body!, own ? 144f : 92f);
         Image icon = AscensionKit.Image(header, "Icon", AscensionAssets.Icon(guild.Icon), Color.white, new Vector2(84f, 84f), Vector2.zero);
@@ -1268,7 +1262,7 @@ internal static class AscensionGuildWindow
         // Members sort by rank in enum order, then online before offline, then by name. The
         // comparisons below treat a lower rank value as higher standing, with `Leader` at or below
         // `CoLeader`.
-        foreach (GuildMemberView member in guild.Members.OrderBy((GuildMemberView m) => m.Rank).ThenByDescending((GuildMemberView m) => m.Online).ThenBy((GuildMemberView m) => m.Name))
+        foreach (GuildMemberView member in guild.Members.OrderBy(m => m.Rank).ThenByDescending(m => m.Online).ThenBy(m => m.Name))
         {
             RectTransform row = Row(_body!, 54f);
             TMP_Text label = Label(row, (member.Online ? "<color=#9ECD96>●</color> " : "<color=#777777>●</color> ") + member.Name + "\n<size=14><color=" + AscensionArt.Hex(AscensionArt.Grey) + ">" + Rank(member.Rank) + "  ·  " + L("level") + " " + member.Level + "</color></size>", 18f, 52f);
@@ -1428,23 +1422,19 @@ internal static class AscensionGuildWindow
         float labelWidth = label.GetPreferredValues(text, 600f, SwitchHeight).x + 6f;
         AscensionKit.Layout(row, SwitchHeight, labelWidth + 74f);
         RectTransform labelRect = label.rectTransform;
-        Vector2 pivot = new(0f, 0.5f);
-        Vector2 vector = (labelRect.pivot = pivot);
-        labelRect.anchorMax = (labelRect.anchorMin = vector);
+        labelRect.anchorMax = labelRect.anchorMin = labelRect.pivot = new Vector2(0f, 0.5f);
         labelRect.sizeDelta = new Vector2(labelWidth, SwitchHeight);
         labelRect.anchoredPosition = Vector2.zero;
         RectTransform track = AscensionKit.Rect(row, "Track", new Vector2(40f, 20f), Vector2.zero);
-        pivot = new Vector2(1f, 0.5f);
-        vector = (track.pivot = pivot);
-        track.anchorMax = (track.anchorMin = vector);
+        track.anchorMax = track.anchorMin = track.pivot = new Vector2(1f, 0.5f);
         track.anchoredPosition = new Vector2(-4f, 0f);
         // Disabled switches are grey. An enabled switch is green with a `Pending` rim when on, and
         // dark with a `GoldDim` rim when off.
-        Color rim = (!interactive ? AscensionArt.Grey : (on ? AscensionArt.Pending : AscensionArt.GoldDim));
+        Color rim = !interactive ? AscensionArt.Grey : (on ? AscensionArt.Pending : AscensionArt.GoldDim);
         UnityEngine.UI.Image[] edge = Pill(track, "Edge", new Vector2(40f, 20f), rim);
         Pill(track, "Fill", new Vector2(38f, 18f), !interactive ? new Color(0.12f, 0.12f, 0.12f, 1f) : (on ? new Color(0.17f, 0.36f, 0.15f, 1f) : new Color(0.07f, 0.055f, 0.045f, 1f)));
         // The knob sits 10 units right of the track's centre when on and 10 units left when off.
-        AscensionKit.Image(track, "Knob", AscensionAssets.Circle, on ? AscensionArt.Parchment : AscensionArt.Grey, new Vector2(14f, 14f), new Vector2((on ? 10 : (-10)), 0f));
+        AscensionKit.Image(track, "Knob", AscensionAssets.Circle, on ? AscensionArt.Parchment : AscensionArt.Grey, new Vector2(14f, 14f), new Vector2(on ? 10 : -10, 0f));
         if (interactive)
         {
             // A transparent fill over the whole row catches pointer events, so the label also
@@ -1453,8 +1443,7 @@ internal static class AscensionGuildWindow
             AscensionPointer pointer = row.gameObject.AddComponent<AscensionPointer>();
             pointer.Enter = delegate
             {
-                UnityEngine.UI.Image[] array = edge;
-                foreach (UnityEngine.UI.Image image in array)
+                foreach (UnityEngine.UI.Image image in edge)
                 {
                     // Hovering tints the rim 30% toward white. Leaving restores the rim and text
                     // colours that were used when the switch was drawn.
@@ -1464,12 +1453,11 @@ internal static class AscensionGuildWindow
             };
             pointer.Exit = delegate
             {
-                UnityEngine.UI.Image[] array = edge;
-                foreach (UnityEngine.UI.Image image in array)
+                foreach (UnityEngine.UI.Image image in edge)
                 {
                     image.color = rim;
                 }
-                label.color = (on ? AscensionArt.Parchment : AscensionArt.Grey);
+                label.color = on ? AscensionArt.Parchment : AscensionArt.Grey;
             };
             pointer.Click = delegate
             {
@@ -1487,9 +1475,9 @@ internal static class AscensionGuildWindow
         // between them. For a 40 by 20 pill, the circles sit at x = -10 and x = 10 and the middle
         // is 20 by 20, giving a total width of 40.
         float radius = size.y / 2f;
-        return new UnityEngine.UI.Image[3]
+        return new UnityEngine.UI.Image[]
         {
-            AscensionKit.Image(parent, name + "Left", AscensionAssets.Circle, color, new Vector2(size.y, size.y), new Vector2(0f - size.x / 2f + radius, 0f)),
+            AscensionKit.Image(parent, name + "Left", AscensionAssets.Circle, color, new Vector2(size.y, size.y), new Vector2(-size.x / 2f + radius, 0f)),
             AscensionKit.Image(parent, name + "Right", AscensionAssets.Circle, color, new Vector2(size.y, size.y), new Vector2(size.x / 2f - radius, 0f)),
             AscensionKit.Image(parent, name + "Middle", null, color, new Vector2(size.x - size.y, size.y), Vector2.zero)
         };
@@ -1587,26 +1575,25 @@ internal static class AscensionGuildWindow
         // Every rank above `Veteran` counts as an officer for quests and may start or cancel
         // them.
         bool officer = self != null && self.Rank < GuildRank.Veteran;
-        int active = quests.Count((GuildQuestView q) => q.State == "active");
+        int active = quests.Count(q => q.State == "active");
         int limit = AscensionPlugin.QuestsActiveLimit.Value;
         Label(_body!, active + "/" + limit + " " + L("quests_active_count") + "  ·  " + own.Points + " " + L("points"), 16f, 30f, AscensionArt.Grey);
         // Category tabs follow the order of `QuestRules.Categories`, keeping only categories that
         // have at least one quest in the snapshot.
-        List<string> types = QuestRules.Categories.Keys.Where((string t) => quests.Any((GuildQuestView q) => q.Type == t)).ToList();
+        List<string> types = QuestRules.Categories.Keys.Where(t => quests.Any(q => q.Type == t)).ToList();
         // When the remembered category is gone, the first category with an active quest is chosen,
         // or else the first category listed.
         if (!types.Contains(_questType))
         {
-            _questType = types.FirstOrDefault((string t) => quests.Any((GuildQuestView q) => q.Type == t && q.State == "active")) ?? types[0];
+            _questType = types.FirstOrDefault(t => quests.Any(q => q.Type == t && q.State == "active")) ?? types[0];
         }
         RectTransform tabs = Row(_body!, 46f);
         Transform? selectedTab = null;
-        foreach (string item in types)
+        foreach (string type in types)
         {
-            int activeOfType = quests.Count((GuildQuestView q) => q.Type == item && q.State == "active");
-            bool current = item == _questType;
-            string type = item;
-            AscensionButton tab = Button(tabs, L("quest_type_" + item) + ((activeOfType > 0) ? (" (" + activeOfType + ")") : ""), delegate
+            int activeOfType = quests.Count(q => q.Type == type && q.State == "active");
+            bool current = type == _questType;
+            AscensionButton tab = Button(tabs, L("quest_type_" + type) + ((activeOfType > 0) ? (" (" + activeOfType + ")") : ""), delegate
             {
                 _questType = type;
                 // Clearing `_bodyKey` redraws with the new category. `QuestKey` includes
@@ -1619,17 +1606,17 @@ internal static class AscensionGuildWindow
                 selectedTab = tab.transform;
             }
         }
-        if ((bool)selectedTab)
+        if (selectedTab)
         {
             AscensionTabs.Point("guild_quests", _body!, selectedTab!);
         }
-        List<GuildQuestView> shown = quests.Where((GuildQuestView q) => q.Type == _questType).ToList();
+        List<GuildQuestView> shown = quests.Where(q => q.Type == _questType).ToList();
         // Quests in the chosen category appear in three groups, in this order: active, available,
         // cooling down. Starting is allowed only while the active count across all categories is
         // below the limit.
-        QuestGroup(L("quests_active"), shown.Where((GuildQuestView q) => q.State == "active"), own.Color, officer, active < limit);
-        QuestGroup(L("quests_available"), shown.Where((GuildQuestView q) => q.State == "available"), own.Color, officer, active < limit);
-        QuestGroup(L("quests_cooldown"), shown.Where((GuildQuestView q) => q.State == "cooldown"), own.Color, officer, active < limit);
+        QuestGroup(L("quests_active"), shown.Where(q => q.State == "active"), own.Color, officer, active < limit);
+        QuestGroup(L("quests_available"), shown.Where(q => q.State == "available"), own.Color, officer, active < limit);
+        QuestGroup(L("quests_cooldown"), shown.Where(q => q.State == "cooldown"), own.Color, officer, active < limit);
     }
 
     private static void QuestGroup(string title, IEnumerable<GuildQuestView> quests, string color, bool officer, bool room)
@@ -1660,14 +1647,14 @@ internal static class AscensionGuildWindow
         // coloured `Pending`, for example "12/12".
         if (quest.State == "active")
         {
-            lines.Add("<size=16>" + string.Join("     ", quest.Targets.Select((GuildQuestTargetView t) => PrefabName(t.Prefab) + "  " + ((t.Count >= t.Required) ? Colored(AscensionArt.Hex(AscensionArt.Pending).TrimStart('#'), t.Count + "/" + t.Required) : (t.Count + "/" + t.Required)))) + "</size>");
+            lines.Add("<size=16>" + string.Join("     ", quest.Targets.Select(t => PrefabName(t.Prefab) + "  " + ((t.Count >= t.Required) ? Colored(AscensionArt.Hex(AscensionArt.Pending).TrimStart('#'), t.Count + "/" + t.Required) : (t.Count + "/" + t.Required)))) + "</size>");
         }
         else if (quest.State == "available")
         {
             // Available quests list each target with its required count. If the quest has a
             // cooldown, the recharge time is appended as well, converted from days to seconds and
             // then shown in game hours.
-            lines.Add(Grey(string.Join("     ", quest.Targets.Select((GuildQuestTargetView t) => PrefabName(t.Prefab) + " ×" + t.Required)) + ((quest.CooldownDays > 0.0) ? ("     ·     " + L("quest_recharge") + " " + GameDuration(quest.CooldownDays * DayLength())) : ""), 15));
+            lines.Add(Grey(string.Join("     ", quest.Targets.Select(t => PrefabName(t.Prefab) + " ×" + t.Required)) + ((quest.CooldownDays > 0.0) ? ("     ·     " + L("quest_recharge") + " " + GameDuration(quest.CooldownDays * DayLength())) : ""), 15));
         }
         else
         {
@@ -1737,7 +1724,7 @@ internal static class AscensionGuildWindow
     {
         // The day length falls back to 1800 s when there is no environment manager and is never
         // shorter than 60 s.
-        return (EnvMan.instance ? Math.Max(60L, EnvMan.instance.m_dayLengthSec) : 1800L);
+        return EnvMan.instance ? Math.Max(60L, EnvMan.instance.m_dayLengthSec) : 1800L;
     }
 
     private static string GameDuration(double seconds)
@@ -1772,7 +1759,7 @@ internal static class AscensionGuildWindow
         {
             return name;
         }
-        GameObject? found = (ZNetScene.instance ? ZNetScene.instance.GetPrefab(prefab) : null);
+        GameObject? found = ZNetScene.instance ? ZNetScene.instance.GetPrefab(prefab) : null;
         if (!found)
         {
             return prefab;
@@ -1786,7 +1773,7 @@ internal static class AscensionGuildWindow
         }
         else if (found.TryGetComponent<Pickable>(out Pickable pickable))
         {
-            token = ((pickable.m_overrideName.Length > 0) ? pickable.m_overrideName : (((bool)pickable.m_itemPrefab && pickable.m_itemPrefab.TryGetComponent<ItemDrop>(out ItemDrop pickedItem)) ? pickedItem.m_itemData.m_shared.m_name : ""));
+            token = (pickable.m_overrideName.Length > 0) ? pickable.m_overrideName : ((pickable.m_itemPrefab && pickable.m_itemPrefab.TryGetComponent<ItemDrop>(out ItemDrop pickedItem)) ? pickedItem.m_itemData.m_shared.m_name : "");
         }
         else if (found.TryGetComponent<ItemDrop>(out ItemDrop item))
         {
@@ -1810,7 +1797,7 @@ internal static class AscensionGuildWindow
         }
         // The localised name has '<' and '>' stripped, so it cannot add or close rich-text tags in
         // the quest card. A blank result falls back to the prefab id.
-        name = (string.IsNullOrWhiteSpace(token) ? prefab : Localization.instance.Localize(token).Replace("<", "").Replace(">", ""));
+        name = string.IsNullOrWhiteSpace(token) ? prefab : Localization.instance.Localize(token).Replace("<", "").Replace(">", "");
         if (string.IsNullOrWhiteSpace(name))
         {
             name = prefab;

@@ -1586,7 +1586,7 @@ namespace VikingsAscension
                 Y = privateData ? actor?.Position.y ?? 0f : 0f,
                 Z = privateData ? actor?.Position.z ?? 0f : 0f,
                 CharacterUser = actor?.Character.UserID ?? 0L,
-                CharacterId = (uint)(actor?.Character.ID ?? 0)
+                CharacterId = actor?.Character.ID ?? 0
             };
         }
 

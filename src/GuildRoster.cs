@@ -47,13 +47,13 @@ internal sealed class GuildRoster
     /// <summary>
     /// Lower rank values are higher ranks, so an officer is anyone ranked above Veteran.
     /// </summary>
-    internal static bool Officer(GuildMember m) => (int)m.Rank < (int)GuildRank.Veteran;
+    internal static bool Officer(GuildMember m) => m.Rank < GuildRank.Veteran;
 
     /// <summary>
     /// The actor must be someone else, rank CoLeader or higher, and strictly outrank the target;
     /// for example, a CoLeader can manage a Veteran but not another CoLeader.
     /// </summary>
-    internal static bool Manage(GuildMember actor, GuildMember target) => actor.Id != target.Id && (int)actor.Rank <= (int)GuildRank.CoLeader && (int)actor.Rank < (int)target.Rank;
+    internal static bool Manage(GuildMember actor, GuildMember target) => actor.Id != target.Id && actor.Rank <= GuildRank.CoLeader && actor.Rank < target.Rank;
 
     /// <summary>
     /// Rejects null, lengths outside min..max, control characters and angle brackets; for example,
@@ -518,7 +518,7 @@ static class AscensionGuildFriendlyFire
     {
         // Damage passes unchanged for non-player targets, zero damage, non-player or destroyed
         // attackers, self-hits, and hits carrying the Marker value set by the area patch.
-        if (!AscensionPlugin.GuildsActive || AscensionPlugin.GuildFriendlyFire.Value || !(__instance is Player target) || hit.GetTotalDamage() <= 0 || hit.m_weakSpot == -23749
+        if (!AscensionPlugin.GuildsActive || AscensionPlugin.GuildFriendlyFire.Value || !(__instance is Player target) || hit.GetTotalDamage() <= 0 || hit.m_weakSpot == AscensionGuildFriendlyArea.Marker
             || hit.GetAttacker() is not Player attacker || !attacker || attacker == target)
             return true;
         var targetGuild = AscensionGuilds.ForPlayer(target);

@@ -6,6 +6,7 @@
  * file changes go quiet, and PendingQuestSave retries a failed save after a pause.
  */
 using System.Collections.Generic;
+using System.Linq;
 
 namespace VikingsAscension
 {
@@ -104,7 +105,7 @@ namespace VikingsAscension
         /// The minimum applies to the trimmed text but the maximum to the untrimmed text. Control
         /// characters, '&lt;' and '&gt;' are rejected.
         /// </summary>
-        private static bool Text(string text, int min, int max) => text != null && text.Trim().Length >= min && text.Length <= max && !System.Linq.Enumerable.Any(text, c => char.IsControl(c) || c == '<' || c == '>');
+        private static bool Text(string text, int min, int max) => text != null && text.Trim().Length >= min && text.Length <= max && !text.Any(c => char.IsControl(c) || c == '<' || c == '>');
         /// <summary>
         /// Returns "" on success and only then fills definition. Otherwise it returns the first
         /// failing check's message and leaves definition untouched.
@@ -112,13 +113,13 @@ namespace VikingsAscension
         internal static string Validate(string id, RawQuest quest, QuestDefinition definition)
         {
             id = (id ?? "").Trim();
-            if (id.Length == 0 || id.Length > 64 || System.Linq.Enumerable.Any(id, char.IsWhiteSpace)) return "invalid id";
+            if (id.Length == 0 || id.Length > 64 || id.Any(char.IsWhiteSpace)) return "invalid id";
             if (quest == null) return "empty entry";
             if (!Text(quest.Name, 1, 64)) return "name must have 1-64 characters without < or >";
             if (quest.Description != null && !Text(quest.Description, 0, 300)) return "description must have up to 300 characters without < or >";
             if (quest.Type == null || !Categories.ContainsKey(quest.Type.Trim())) return "unknown type";
             if (quest.Targets == null || quest.Targets.Count == 0) return "targets are required";
-            if (System.Linq.Enumerable.Any(quest.Targets, t => string.IsNullOrWhiteSpace(t.Key) || t.Value <= 0)) return "every target needs a prefab and an amount of at least 1";
+            if (quest.Targets.Any(t => string.IsNullOrWhiteSpace(t.Key) || t.Value <= 0)) return "every target needs a prefab and an amount of at least 1";
             var targets = new Dictionary<string, int>(System.StringComparer.OrdinalIgnoreCase);
             foreach (var target in quest.Targets)
             {
@@ -145,15 +146,15 @@ namespace VikingsAscension
         internal static bool Count(QuestState state, QuestDefinition quest, string category, string prefab, out bool completed)
         {
             completed = false; string[] categories;
-            if (!Categories.TryGetValue(quest.Type, out categories) || !System.Linq.Enumerable.Contains(categories, category)) return false;
-            var key = System.Linq.Enumerable.FirstOrDefault(quest.Targets.Keys, k => string.Equals(k, prefab, System.StringComparison.OrdinalIgnoreCase)) ?? "";
+            if (!Categories.TryGetValue(quest.Type, out categories) || !categories.Contains(category)) return false;
+            var key = quest.Targets.Keys.FirstOrDefault(k => string.Equals(k, prefab, System.StringComparison.OrdinalIgnoreCase)) ?? "";
             if (key.Length == 0) return false;
             state.Counts.TryGetValue(key, out var count);
             var changed = count < quest.Targets[key];
             if (changed) state.Counts[key] = count + 1;
             // Checks every target, so an event on an already full target still reports completion
             // once the others are met.
-            completed = System.Linq.Enumerable.All(quest.Targets, t => state.Counts.TryGetValue(t.Key, out var value) && value >= t.Value);
+            completed = quest.Targets.All(t => state.Counts.TryGetValue(t.Key, out var value) && value >= t.Value);
             return changed || completed;
         }
         /// <summary>
@@ -166,10 +167,10 @@ namespace VikingsAscension
             var normalized = new Dictionary<string, int>();
             foreach (var target in quest.Targets)
             {
-                var value = reset ? 0 : System.Linq.Enumerable.Max(System.Linq.Enumerable.DefaultIfEmpty(System.Linq.Enumerable.Select(System.Linq.Enumerable.Where(state.Counts, p => string.Equals(p.Key, target.Key, System.StringComparison.OrdinalIgnoreCase)), p => p.Value), 0));
+                var value = reset ? 0 : state.Counts.Where(p => string.Equals(p.Key, target.Key, System.StringComparison.OrdinalIgnoreCase)).Select(p => p.Value).DefaultIfEmpty(0).Max();
                 normalized[target.Key] = System.Math.Max(0, System.Math.Min(value, target.Value));
             }
-            if (normalized.Count == state.Counts.Count && System.Linq.Enumerable.All(normalized, p => state.Counts.TryGetValue(p.Key, out var value) && value == p.Value)) return false;
+            if (normalized.Count == state.Counts.Count && normalized.All(p => state.Counts.TryGetValue(p.Key, out var value) && value == p.Value)) return false;
             state.Counts = normalized; return true;
         }
     }
