@@ -131,7 +131,7 @@ namespace VikingsAscension
             if (!drops || !drops.m_dropsEnabled || !objects || WorldGenerator.instance == null ||
                 !AscensionDamageCredit.Credited(character)) return;
             Heightmap.Biome biome = WorldGenerator.instance.GetBiome(Origin(character));
-            bool elite = character.IsBoss();
+            bool boss = character.IsBoss();
             foreach (string id in Ids())
             {
                 // Unlike AllowedBiomes, this skips an id missing from Biomes, so nothing drops
@@ -140,7 +140,7 @@ namespace VikingsAscension
                     (allowed & biome) == 0) continue;
                 // Config chances are percentages, so 1 becomes 0.01 and 10 becomes 0.1. Bosses use
                 // the boss setting.
-                float chance = (elite ? AscensionPlugin.BossDropChance[id].Value
+                float chance = (boss ? AscensionPlugin.BossDropChance[id].Value
                     : AscensionPlugin.DropChance[id].Value) / 100f;
                 GameObject? prefab = objects.GetItemPrefab(Prefab(id));
                 if (chance <= 0f || !prefab) continue;

@@ -33,8 +33,8 @@ internal static class AscensionRunePowers
 			_airJumpUsed = false;
 			return false;
 		}
-		int num = AscensionRunes.Level(player.m_legItem, "doublejump");
-		if (num == 0 || _airJumpUsed)
+		int level = AscensionRunes.Level(player.m_legItem, "doublejump");
+		if (level == 0 || _airJumpUsed)
 		{
 			return false;
 		}
@@ -44,15 +44,15 @@ internal static class AscensionRunePowers
 		}
 		// The stamina cost falls by the rune value as a percentage: a value of 25 turns a cost of
 		// 10 into 7.5.
-		float num2 = player.m_jumpStaminaUsage * (1f - AscensionRunes.Value("doublejump", num) / 100f);
-		if (!player.HaveStamina(num2))
+		float stamina = player.m_jumpStaminaUsage * (1f - AscensionRunes.Value("doublejump", level) / 100f);
+		if (!player.HaveStamina(stamina))
 		{
 			Hud.instance.StaminaBarEmptyFlash();
 			// Returning true still suppresses the game's own jump, so a failed midair attempt does
 			// not fall through to a normal jump.
 			return true;
 		}
-		player.UseStamina(num2);
+		player.UseStamina(stamina);
 		Vector3 velocity = player.m_body.linearVelocity;
 		// Any downward speed is dropped before 1.3 times the jump force is added, so the jump's
 		// height does not depend on how fast the player was falling.
@@ -69,12 +69,12 @@ internal static class AscensionRunePowers
 		{
 			return amount;
 		}
-		int num = AscensionRunes.Level(player.GetCurrentWeapon(), "adrenaline");
-		if (num == 0)
+		int level = AscensionRunes.Level(player.GetCurrentWeapon(), "adrenaline");
+		if (level == 0)
 		{
 			return amount;
 		}
-		return amount * (1f + AscensionRunes.Value("adrenaline", num) / 100f);
+		return amount * (1f + AscensionRunes.Value("adrenaline", level) / 100f);
 	}
 
 	internal static int Comfort(Player player)
@@ -84,29 +84,29 @@ internal static class AscensionRunePowers
 
 	internal static void Blessing(Player player)
 	{
-		int num = AscensionRunes.Level(player.m_helmetItem, "blessing");
-		if (num == 0 || !player.m_guardianSE)
+		int level = AscensionRunes.Level(player.m_helmetItem, "blessing");
+		if (level == 0 || !player.m_guardianSE)
 		{
 			return;
 		}
-		float num2 = AscensionRunes.Value("blessing", num) / 100f;
+		float fraction = AscensionRunes.Value("blessing", level) / 100f;
 		// The cooldown shrinks and the active effect lasts longer by the same fraction: a value of
 		// 10 gives 90% of the cooldown and 110% of the duration.
-		player.m_guardianPowerCooldown *= 1f - num2;
+		player.m_guardianPowerCooldown *= 1f - fraction;
 		if (player.GetSEMan().GetStatusEffect(player.m_guardianSE.NameHash()) is StatusEffect statusEffect)
 		{
-			statusEffect.m_ttl *= 1f + num2;
+			statusEffect.m_ttl *= 1f + fraction;
 		}
 	}
 
 	internal static float Pushback(Player player, float force)
 	{
-		int num = AscensionRunes.Level(player.m_chestItem, "firmness");
-		if (num == 0)
+		int level = AscensionRunes.Level(player.m_chestItem, "firmness");
+		if (level == 0)
 		{
 			return force;
 		}
-		return force * (1f - AscensionRunes.Value("firmness", num) / 100f);
+		return force * (1f - AscensionRunes.Value("firmness", level) / 100f);
 	}
 
 	internal static void Return(Projectile projectile)
@@ -116,10 +116,10 @@ internal static class AscensionRunePowers
 		{
 			return;
 		}
-		int num = AscensionRunes.Level(spawnItem, "return");
+		int level = AscensionRunes.Level(spawnItem, "return");
 		// The value is a percent chance: with 30, the item returns when the roll lands between 0
 		// and just under 30.
-		if (num == 0 || Random.value * 100f >= AscensionRunes.Value("return", num))
+		if (level == 0 || Random.value * 100f >= AscensionRunes.Value("return", level))
 		{
 			return;
 		}

@@ -31,10 +31,10 @@ internal static class AscensionRuneRegistry
 		}
 		for (int tier = 1; tier <= 8; tier++)
 		{
-			GameObject prefab2 = AscensionAssets.Prefab(AscensionEvolutionStones.Prefab(tier));
-			if (prefab2 is not null)
+			GameObject prefab = AscensionAssets.Prefab(AscensionEvolutionStones.Prefab(tier));
+			if (prefab is not null)
 			{
-				Items.Add(prefab2);
+				Items.Add(prefab);
 			}
 		}
 		return Items;

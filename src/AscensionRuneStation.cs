@@ -122,7 +122,8 @@ namespace VikingsAscension
         /// Last key Draw rendered: mode, selected id, recipe presence, inventory version, rune
         /// revision, material id, stones key, limit, no-cost flag and the length of _shown.
         /// </summary>
-        private static (Mode, int, bool, int, int, int, int, int, bool, int) _drawn;
+        private static (Mode Mode, int Selected, bool HasRecipe, int Inventory, int Revision, int Material, int Stones,
+            int Limit, bool NoCost, int Shown) _drawn;
 
         /// <summary>
         /// Activates the screen of the area that belongs to the mode and hides
@@ -255,28 +256,28 @@ namespace VikingsAscension
             {
                 frame.color = inactive ? DimFrame : Color.white;
             }
-            Transform tile = cell.Find("Icon");
-            if (tile && tile.TryGetComponent(out Image image))
+            Transform iconRoot = cell.Find("Icon");
+            if (iconRoot && iconRoot.TryGetComponent(out Image image))
             {
                 image.sprite = icon;
                 image.color = new Color(1f, 1f, 1f, alpha);
                 // A null sprite converts to false, so an empty cell hides its icon.
-                tile.gameObject.SetActive(icon);
+                iconRoot.gameObject.SetActive(icon);
             }
-            Transform crest = cell.Find("Rank");
-            if (crest && crest.TryGetComponent(out TMP_Text text))
+            Transform badge = cell.Find("Rank");
+            if (badge && badge.TryGetComponent(out TMP_Text text))
             {
                 // Rank 0 hides the badge, although its text is still set to "+0".
-                crest.gameObject.SetActive(rank > 0);
+                badge.gameObject.SetActive(rank > 0);
                 text.text = "+" + rank;
             }
             // The pointer component is reused across draws. Click is replaced every time, and null
             // becomes a no-op, so a handler from an earlier screen cannot fire.
-            if (!cell.TryGetComponent(out AscensionPointer options))
+            if (!cell.TryGetComponent(out AscensionPointer pointer))
             {
-                options = cell.gameObject.AddComponent<AscensionPointer>();
+                pointer = cell.gameObject.AddComponent<AscensionPointer>();
             }
-            options.Click = click ?? (() => { });
+            pointer.Click = click ?? (() => { });
         }
 
         private static void PutItem(Transform panel, string path, ItemDrop.ItemData? item, float alpha, Action? click)
@@ -512,7 +513,7 @@ namespace VikingsAscension
             // snapshot before rows are added.
             foreach (ItemDrop.ItemData item in player.GetInventory().GetAllItems().OrderBy(item => item.m_gridPos.y).ThenBy(item => item.m_gridPos.x).ToList())
             {
-                bool crafting;
+                bool canCraft;
                 if (mode == Mode.Refine)
                 {
                     int tier = AscensionEvolutionStones.Tier(item);
@@ -522,7 +523,7 @@ namespace VikingsAscension
                     }
                     // An empty blocker string means the action is currently possible, which sets
                     // the row's craftable state.
-                    crafting = AscensionRuneActions.RefineBlocker(player, tier).Length == 0;
+                    canCraft = AscensionRuneActions.RefineBlocker(player, tier).Length == 0;
                 }
                 else if (mode == Mode.Evolve)
                 {
@@ -530,7 +531,7 @@ namespace VikingsAscension
                     {
                         continue;
                     }
-                    crafting = AscensionRuneActions.UpgradeBlocker(player, item).Length == 0;
+                    canCraft = AscensionRuneActions.UpgradeBlocker(player, item).Length == 0;
                 }
                 else
                 {
@@ -540,7 +541,7 @@ namespace VikingsAscension
                     {
                         continue;
                     }
-                    crafting = AscensionRuneActions.OpenBlocker(player, item).Length == 0;
+                    canCraft = AscensionRuneActions.OpenBlocker(player, item).Length == 0;
                 }
                 // Items without an ItemDrop on their drop prefab are skipped, since the recipe
                 // must point at one.
@@ -556,7 +557,7 @@ namespace VikingsAscension
                 recipe.m_item = drop;
                 recipe.m_resources = Array.Empty<Piece.Requirement>();
                 Recipes.Add(recipe);
-                gui.AddRecipeToList(player, recipe, item, crafting);
+                gui.AddRecipeToList(player, recipe, item, canCraft);
                 // The row icon is replaced with the icon of this item instance.
                 Image? image = gui.m_availableRecipes[gui.m_availableRecipes.Count - 1].InterfaceElement.transform.Find("icon")?.GetComponent<Image>();
                 if (image)
@@ -639,9 +640,9 @@ namespace VikingsAscension
                 // Drawing can change the material, the stones and _shown. Storing their post-draw
                 // values stops the next frame from redrawing just because this draw changed them.
                 // The selection, recipe, limit and no-cost parts keep their earlier values.
-                _drawn = (mode, _drawn.Item2, _drawn.Item3, AscensionRuneInterface.Version(player.GetInventory()), AscensionRunes.Revision,
+                _drawn = (mode, _drawn.Selected, _drawn.HasRecipe, AscensionRuneInterface.Version(player.GetInventory()), AscensionRunes.Revision,
                     _material == null ? 0 : Id(_material), StonesKey(),
-                    _drawn.Item8, _drawn.Item9, _shown.Length);
+                    _drawn.Limit, _drawn.NoCost, _shown.Length);
             }
             // The timer advances every frame, whether or not a redraw happened.
             Timer(gui, player, dt);
@@ -848,13 +849,13 @@ namespace VikingsAscension
             // Reset before the action, so the action runs only once per press.
             gui.m_craftTimer = -1f;
             ItemDrop.ItemData target = _craftItem;
-            ItemDrop.ItemData? insert = _craftMaterial;
+            ItemDrop.ItemData? material = _craftMaterial;
             _craftMaterial = null;
             _craftItem = null;
             // The mode captured at press time picks the action, which returns a status key that is
             // then reported.
             string status = _craftMode == Mode.Refine ? AscensionRuneActions.Refine(player, _craftStones) :
-                _craftMode == Mode.Evolve ? AscensionRuneActions.Upgrade(player, target, insert) :
+                _craftMode == Mode.Evolve ? AscensionRuneActions.Upgrade(player, target, material) :
                 AscensionRuneActions.Open(player, target);
             // The evolution material is cleared after the attempt. Clearing _stonesFor makes
             // refining refill its slots.
@@ -1251,10 +1252,10 @@ namespace VikingsAscension
             // for rank and rank + 1.
             string now = AscensionArt.Colored(AscensionArt.Gold, "+" + rank) + "  " +
                          AscensionKit.L(effect.Token, AscensionKit.Number(AscensionRunes.Value(key, rank)));
-            string then = maxed ? AscensionKit.L("$va_rune_maxed") :
+            string next = maxed ? AscensionKit.L("$va_rune_maxed") :
                 "→ " + AscensionArt.Colored(AscensionArt.Gold, "+" + (rank + 1)) + "  " +
                 AscensionKit.L(effect.Token, AscensionKit.Number(AscensionRunes.Value(key, rank + 1)));
-            Write(panel!, "Values", AscensionKit.L("$va_runename_" + key) + "\n" + now + "\n" + then);
+            Write(panel!, "Values", AscensionKit.L("$va_runename_" + key) + "\n" + now + "\n" + next);
             Write(panel!, "Info", "");
             Write(panel!, "Notice", _notice);
             Write(panel!, "Hint", maxed ? "" : _material == null ?
@@ -1330,9 +1331,9 @@ namespace VikingsAscension
             Header(gui, item, AscensionKit.L(item.m_shared.m_name));
             string blocker = AscensionRuneActions.OpenBlocker(player, item);
             // Opening is offered only below the limit, on an eligible item, for a single item.
-            bool enabled = slots.Count < limit && AscensionRunes.Eligible(item) && item.m_stack == 1;
+            bool canOpen = slots.Count < limit && AscensionRunes.Eligible(item) && item.m_stack == 1;
             // The cost depends on how many sockets are already open.
-            Piece.Requirement[]? cost = enabled ? AscensionRuneActions.Costs(item, slots.Count) : null;
+            Piece.Requirement[]? cost = canOpen ? AscensionRuneActions.Costs(item, slots.Count) : null;
             int drawn = 0;
             if (cost != null)
             {
@@ -1352,7 +1353,7 @@ namespace VikingsAscension
             {
                 InventoryGui.HideRequirement(gui.m_recipeRequirementList[index].transform);
             }
-            if (!enabled)
+            if (!canOpen)
             {
                 Notice(gui, AscensionKit.L(slots.Count >= limit ? "$va_socket_limit" : "$va_socket_unavailable"));
             }
@@ -1369,7 +1370,7 @@ namespace VikingsAscension
             Craft(gui, "$va_socket_open", blocker);
             // The raw socket data string is part of the key, so any change to the sockets redraws
             // the screen.
-            string key = "S|" + Id(item) + "|" + (item.m_customData.TryGetValue("VAsc_Sockets", out string now) ? now : "") + "|" + limit + "|" + _notice + "|" + AscensionRunes.Revision;
+            string key = "S|" + Id(item) + "|" + (item.m_customData.TryGetValue("VAsc_Sockets", out string stored) ? stored : "") + "|" + limit + "|" + _notice + "|" + AscensionRunes.Revision;
             if (_shown == key && _area)
             {
                 return;
@@ -1395,9 +1396,9 @@ namespace VikingsAscension
                 AscensionRuneInterface.SocketDescription(slot.Key, slot.Rank, color)).ToList();
             // The text reads "none open" when no socket exists, "no runes" when the sockets are
             // empty, and otherwise lists one line per occupied socket.
-            string value = slots.Count == 0 ? AscensionKit.L("$va_socket_none_open") :
+            string summary = slots.Count == 0 ? AscensionKit.L("$va_socket_none_open") :
                 entries.Count == 0 ? AscensionKit.L("$va_socket_no_runes") : string.Join("\n", entries);
-            TMP_Text? effects = Write(panel!, "Effects", value);
+            TMP_Text? effects = Write(panel!, "Effects", summary);
             if (effects)
             {
                 effects!.rectTransform.sizeDelta = new Vector2(effects.rectTransform.sizeDelta.x, height + 84f);

@@ -89,10 +89,10 @@ internal static class AscensionRuneVisuals
 	{
 		// With the plugin disabled every slot publishes zero. A value is written only when it
 		// differs from the stored one.
-		int num = (AscensionPlugin.Enabled.Value ? AscensionRunes.Grade(item) : 0);
-		if (zdo.GetInt(Hashes[slot]) != num)
+		int grade = (AscensionPlugin.Enabled.Value ? AscensionRunes.Grade(item) : 0);
+		if (zdo.GetInt(Hashes[slot]) != grade)
 		{
-			zdo.Set(Hashes[slot], num);
+			zdo.Set(Hashes[slot], grade);
 		}
 	}
 
@@ -112,7 +112,7 @@ internal static class AscensionRuneVisuals
 		{
 			return;
 		}
-		ZDO zDO = equipment.m_nview.GetZDO();
+		ZDO zdo = equipment.m_nview.GetZDO();
 		// On an armor stand, grades come from the stand's stored items rather than from published
 		// values; a stand visual without an ArmorStand parent is ignored.
 		ArmorStand armorStand = (equipment.m_isArmorStand ? ((Component)equipment).GetComponentInParent<ArmorStand>() : null);
@@ -120,55 +120,55 @@ internal static class AscensionRuneVisuals
 		{
 			return;
 		}
-		if (!Shown.TryGetValue(equipment, out var value))
+		if (!Shown.TryGetValue(equipment, out var applied))
 		{
 			// Once there are more than 64 entries, entries whose equipment has been destroyed are
 			// dropped before a new one is added.
 			if (Shown.Count > 64)
 			{
-				foreach (VisEquipment item in Shown.Keys.Where((VisEquipment key) => !key).ToList())
+				foreach (VisEquipment destroyed in Shown.Keys.Where((VisEquipment key) => !key).ToList())
 				{
-					Shown.Remove(item);
+					Shown.Remove(destroyed);
 				}
 			}
-			value = (Shown[equipment] = new Applied[Keys.Length]);
+			applied = (Shown[equipment] = new Applied[Keys.Length]);
 		}
-		int[] array = (armorStand ? StandRarities(armorStand) : null);
+		int[] standGrades = (armorStand ? StandRarities(armorStand) : null);
 		for (int i = 0; i < Keys.Length; i++)
 		{
 			// Each slot's grade is zero when that kind of effect is switched off; otherwise it is
 			// the stand's grade, or the published network value when not on a stand.
-			int num = ((!IsWeaponSlot(i)) ? AscensionPlugin.EquippedArmorEffects.Value : AscensionPlugin.EquippedWeaponEffects.Value) ? (array?[i] ?? zDO.GetInt(Hashes[i])) : 0;
+			int grade = ((!IsWeaponSlot(i)) ? AscensionPlugin.EquippedArmorEffects.Value : AscensionPlugin.EquippedWeaponEffects.Value) ? (standGrades?[i] ?? zdo.GetInt(Hashes[i])) : 0;
 			// Nothing is done when both the grade and the rendered objects match the last pass.
-			if (value[i].Rarity == num && SameTargets(equipment, i, value[i].Targets))
+			if (applied[i].Rarity == grade && SameTargets(equipment, i, applied[i].Targets))
 			{
 				continue;
 			}
 			// The old targets are stripped first, because the rendered objects may have been
 			// replaced since the last pass.
-			if (value[i].Targets != null)
+			if (applied[i].Targets != null)
 			{
-				GameObject[] targets = value[i].Targets;
+				GameObject[] targets = applied[i].Targets;
 				foreach (GameObject target in targets)
 				{
 					Remove(target);
 				}
 			}
-			GameObject[] array2 = Targets(equipment, i).ToArray();
-			foreach (GameObject target2 in array2)
+			GameObject[] current = Targets(equipment, i).ToArray();
+			foreach (GameObject target in current)
 			{
 				// Removing before applying leaves at most one glow material per renderer, even if
 				// the object already carried one.
-				Remove(target2);
-				if (num > 0)
+				Remove(target);
+				if (grade > 0)
 				{
-					Apply(target2, num);
+					Apply(target, grade);
 				}
 			}
-			value[i] = new Applied
+			applied[i] = new Applied
 			{
-				Targets = array2,
-				Rarity = num
+				Targets = current,
+				Rarity = grade
 			};
 		}
 	}
@@ -185,7 +185,7 @@ internal static class AscensionRuneVisuals
 		{
 			return false;
 		}
-		List<GameObject> allItems = slot switch
+		List<GameObject> instances = slot switch
 		{
 			2 => equipment.m_chestItemInstances, 
 			3 => equipment.m_legItemInstances, 
@@ -194,30 +194,30 @@ internal static class AscensionRuneVisuals
 		};
 		if (slot == 2 || slot == 3 || slot == 5)
 		{
-			int num = 0;
-			if (allItems != null)
+			int matched = 0;
+			if (instances != null)
 			{
-				foreach (GameObject item in allItems)
+				foreach (GameObject item in instances)
 				{
 					// A live instance beyond the stored length, or a different object at the same
 					// position, is a mismatch.
-					if ((bool)item && (num >= previous.Length || previous[num++] != item))
+					if ((bool)item && (matched >= previous.Length || previous[matched++] != item))
 					{
 						return false;
 					}
 				}
 			}
-			return num == previous.Length;
+			return matched == previous.Length;
 		}
 		// Hands prefer the held instance and fall back to the back instance, the same choice
 		// Targets makes.
-		GameObject gameObject = slot switch
+		GameObject instance = slot switch
 		{
 			0 => equipment.m_rightItemInstance ? equipment.m_rightItemInstance : equipment.m_rightBackItemInstance, 
 			1 => equipment.m_leftItemInstance ? equipment.m_leftItemInstance : equipment.m_leftBackItemInstance, 
 			_ => equipment.m_helmetItemInstance, 
 		};
-		GameObject gameObject2 = gameObject;
+		GameObject gameObject2 = instance;
 		if (!gameObject2)
 		{
 			return previous.Length == 0;
@@ -252,33 +252,33 @@ internal static class AscensionRuneVisuals
 	private static int[] StandRarities(ArmorStand stand)
 	{
 		ZNetView nview = stand.m_nview;
-		ZDO zDO = nview.GetZDO();
+		ZDO zdo = nview.GetZDO();
 		// Grades are recomputed only when the stand's data revision has changed since the last
 		// read.
-		if (Stands.TryGetValue(stand, out (uint Revision, int[] Rarities) value) && value.Revision == zDO.DataRevision)
+		if (Stands.TryGetValue(stand, out (uint Revision, int[] Rarities) cached) && cached.Revision == zdo.DataRevision)
 		{
-			return value.Rarities;
+			return cached.Rarities;
 		}
 		if (Stands.Count > 128)
 		{
-			foreach (ArmorStand item in Stands.Keys.Where((ArmorStand key) => !key).ToList())
+			foreach (ArmorStand destroyed in Stands.Keys.Where((ArmorStand key) => !key).ToList())
 			{
-				Stands.Remove(item);
+				Stands.Remove(destroyed);
 			}
 		}
-		int[] array = new int[Keys.Length];
+		int[] grades = new int[Keys.Length];
 		for (int i = 0; i < stand.m_slots.Count; i++)
 		{
-			int num = Slot(stand.m_slots[i].m_slot);
-			if (num >= 0)
+			int slot = Slot(stand.m_slots[i].m_slot);
+			if (slot >= 0)
 			{
 				// The loop index is passed as the stored-item index. When two stand slots map to
 				// one index, their grades are combined through AscensionRunes.Higher.
-				array[num] = AscensionRunes.Higher(array[num], Stored(zDO, stand.m_slots[i].m_visualHash, i));
+				grades[slot] = AscensionRunes.Higher(grades[slot], Stored(zdo, stand.m_slots[i].m_visualHash, i));
 			}
 		}
-		Stands[stand] = (zDO.DataRevision, array);
-		return array;
+		Stands[stand] = (zdo.DataRevision, grades);
+		return grades;
 	}
 
 	/// <summary>
@@ -293,13 +293,13 @@ internal static class AscensionRuneVisuals
 			return 0;
 		}
 		GameObject itemPrefab = ObjectDB.instance.GetItemPrefab(itemHash);
-		if (!itemPrefab || !itemPrefab.TryGetComponent<ItemDrop>(out var component))
+		if (!itemPrefab || !itemPrefab.TryGetComponent<ItemDrop>(out var drop))
 		{
 			return 0;
 		}
 		// The item data is cloned so that loading saved fields does not alter the prefab's shared
 		// item data.
-		ItemDrop.ItemData itemData = component.m_itemData.Clone();
+		ItemDrop.ItemData itemData = drop.m_itemData.Clone();
 		ItemDrop.LoadFromZDO(itemData, zdo, index);
 		return AscensionRunes.Grade(itemData);
 	}
@@ -311,33 +311,33 @@ internal static class AscensionRuneVisuals
 			return;
 		}
 		GameObject visualItem = stand.m_visualItem;
-		bool value = AscensionPlugin.EquippedWeaponEffects.Value;
+		bool enabled = AscensionPlugin.EquippedWeaponEffects.Value;
 		uint dataRevision = stand.m_nview.GetZDO().DataRevision;
 		// Work is skipped when the shown object, the data revision and the weapon-effects setting
 		// all match the last pass.
-		if (Items.TryGetValue(stand, out (GameObject, uint, bool) value2) && value2.Item1 == visualItem && value2.Item2 == dataRevision && value2.Item3 == value)
+		if (Items.TryGetValue(stand, out var last) && last.Item == visualItem && last.Revision == dataRevision && last.Enabled == enabled)
 		{
 			return;
 		}
 		if (Items.Count > 128)
 		{
-			foreach (ItemStand item in Items.Keys.Where((ItemStand key) => !key).ToList())
+			foreach (ItemStand destroyed in Items.Keys.Where((ItemStand key) => !key).ToList())
 			{
-				Items.Remove(item);
+				Items.Remove(destroyed);
 			}
 		}
 		// The grade is zero when weapon effects are off or nothing is shown; any old glow is still
 		// removed below.
-		int num = (value && (bool)visualItem) ? Stored(stand.m_nview.GetZDO(), stand.m_visualHash) : 0;
+		int grade = (enabled && (bool)visualItem) ? Stored(stand.m_nview.GetZDO(), stand.m_visualHash) : 0;
 		if ((bool)visualItem)
 		{
 			Remove(visualItem);
-			if (num > 0)
+			if (grade > 0)
 			{
-				Apply(visualItem, num);
+				Apply(visualItem, grade);
 			}
 		}
-		Items[stand] = (visualItem, dataRevision, value);
+		Items[stand] = (visualItem, dataRevision, enabled);
 	}
 
 	/// <summary>
@@ -390,13 +390,13 @@ internal static class AscensionRuneVisuals
 
 	private static Material Glow(int rarity)
 	{
-		if (!Glows.TryGetValue(rarity, out Material value))
+		if (!Glows.TryGetValue(rarity, out Material material))
 		{
 			// The lookup result is cached even when it is missing, so a failed load is not
 			// retried.
-			Glows[rarity] = value = AscensionAssets.Asset<Material>(GlowPrefix + rarity);
+			Glows[rarity] = material = AscensionAssets.Asset<Material>(GlowPrefix + rarity);
 		}
-		return value;
+		return material;
 	}
 
 	private static IEnumerable<Renderer> Renderers(GameObject target)
@@ -412,11 +412,11 @@ internal static class AscensionRuneVisuals
 		{
 			return;
 		}
-		foreach (Renderer item in Renderers(target))
+		foreach (Renderer renderer in Renderers(target))
 		{
 			// The glow is appended after the renderer's existing shared materials, which stay in
 			// place.
-			item.sharedMaterials = item.sharedMaterials.Append(material).ToArray();
+			renderer.sharedMaterials = renderer.sharedMaterials.Append(material).ToArray();
 		}
 	}
 

@@ -43,11 +43,11 @@ internal static class AscensionSocketPanel
     internal static bool Owns(Inventory inventory) => inventory != null && ReferenceEquals(inventory, _inventory);
     internal static void Open(InventoryGui gui, ItemDrop.ItemData item)
     {
-        Player p = Player.m_localPlayer;
+        Player player = Player.m_localPlayer;
         // Items without sockets are ignored silently, while a missing station is reported to the
         // player.
-        if (!p || AscensionSockets.Read(item).Count == 0) return;
-        if (!AscensionRuneActions.SocketingAllowed(p)) { AscensionRuneActions.Report(p, "$va_socket_station_required"); return; }
+        if (!player || AscensionSockets.Read(item).Count == 0) return;
+        if (!AscensionRuneActions.SocketingAllowed(player)) { AscensionRuneActions.Report(player, "$va_socket_station_required"); return; }
         // Close drops any drag and overlay left from the previous item; Build makes the window
         // only once and nothing opens if it fails.
         Close(gui); if (!Build(gui)) return;
@@ -66,12 +66,12 @@ internal static class AscensionSocketPanel
     {
         ItemDrop.ItemData item = _item; if (item == null) return;
         IReadOnlyList<RuneSocket> sockets = AscensionSockets.Read(item); _shown = sockets;
-        Player p = Player.m_localPlayer; _center = true;
+        Player player = Player.m_localPlayer; _center = true;
         // The inventory is reused only when its width still equals the socket count; otherwise a
         // new sockets.Count by 1 grid is made with the player's background, e.g. 3 sockets give a
         // 3x1 row.
         if (_inventory == null || _inventory.GetWidth() != sockets.Count)
-            _inventory = new Inventory("$va_socket_container", p ? p.GetInventory().GetBkg() : null, sockets.Count, 1);
+            _inventory = new Inventory("$va_socket_container", player ? player.GetInventory().GetBkg() : null, sockets.Count, 1);
         else _inventory.m_inventory.Clear();
         // Socket i goes to cell (i, 0); when CreateRune returns null that cell stays empty.
         for (int i = 0; i < sockets.Count; i++)
@@ -118,11 +118,11 @@ internal static class AscensionSocketPanel
     }
     private static void Draw(InventoryGui gui)
     {
-        Player p = Player.m_localPlayer; ItemDrop.ItemData item = _item;
+        Player player = Player.m_localPlayer; ItemDrop.ItemData item = _item;
         // Closes when the plugin is disabled, the inventory is hidden, the item has left the
         // player's inventory, it has no sockets, or socketing is no longer allowed.
-        if (!p || !Enabled.Value || !InventoryGui.IsVisible() || !p.GetInventory().ContainsItem(item) ||
-            AscensionSockets.Read(item).Count == 0 || !AscensionRuneActions.SocketingAllowed(p))
+        if (!player || !Enabled.Value || !InventoryGui.IsVisible() || !player.GetInventory().ContainsItem(item) ||
+            AscensionSockets.Read(item).Count == 0 || !AscensionRuneActions.SocketingAllowed(player))
         { Close(gui); return; }
         // A different list instance from Read than the one last shown triggers a rebuild.
         if (!ReferenceEquals(_shown, AscensionSockets.Read(item))) Rebuild();
@@ -155,34 +155,34 @@ internal static class AscensionSocketPanel
     /// </summary>
     internal static bool Drop(InventoryGrid grid, Inventory from, ItemDrop.ItemData item, Vector2i pos, ref bool result)
     {
-        InventoryGui gui = InventoryGui.instance; Player p = Player.m_localPlayer;
-        if (!IsOpen || !gui || !p) return true;
+        InventoryGui gui = InventoryGui.instance; Player player = Player.m_localPlayer;
+        if (!IsOpen || !gui || !player) return true;
         bool target = ReferenceEquals(grid.m_inventory, _inventory), source = ReferenceEquals(from, _inventory);
         if (!target && !source) return true;
         string message;
         // Within the row, the rune moves from its socket column to the target column.
-        if (target && source) message = AscensionRuneActions.Move(p, _item, item.m_gridPos.x, pos.x);
-        else if (target) message = ReferenceEquals(from, p.GetInventory()) ? AscensionRuneActions.Insert(p, _item, pos.x, item) : "$va_socket_unavailable";
+        if (target && source) message = AscensionRuneActions.Move(player, _item, item.m_gridPos.x, pos.x);
+        else if (target) message = ReferenceEquals(from, player.GetInventory()) ? AscensionRuneActions.Insert(player, _item, pos.x, item) : "$va_socket_unavailable";
         else
         {
             // Leaving the row: the item already in the target cell, if any, decides between swap
             // and extract.
             ItemDrop.ItemData slot = grid.m_inventory.GetItemAt(pos.x, pos.y);
-            if (!ReferenceEquals(grid.m_inventory, p.GetInventory())) message = "$va_socket_unavailable";
+            if (!ReferenceEquals(grid.m_inventory, player.GetInventory())) message = "$va_socket_unavailable";
             else if (slot != null && !AscensionRuneActions.Accepts(grid.m_inventory, item, pos))
             {
                 // An occupied cell that refuses the rune is a swap only when its item is itself a
                 // rune, which goes into the vacated socket; otherwise the drop fails with no
                 // message.
                 if (!AscensionSockets.TryRune(slot, out _)) { result = false; return false; }
-                message = AscensionRuneActions.Insert(p, _item, item.m_gridPos.x, slot);
+                message = AscensionRuneActions.Insert(player, _item, item.m_gridPos.x, slot);
             }
-            else message = AscensionRuneActions.Extract(p, _item, item.m_gridPos.x, pos);
+            else message = AscensionRuneActions.Extract(player, _item, item.m_gridPos.x, pos);
         }
         // The row is rebuilt before reporting; an empty message or a success key counts as
         // success.
         Rebuild(); result = message.Length == 0 || IsSuccess(message);
-        AscensionRuneActions.Report(p, message); return false;
+        AscensionRuneActions.Report(player, message); return false;
     }
     /// <summary>
     /// Handles clicks with a modifier. Drop and Split are blocked on the socket row and passed
@@ -191,17 +191,17 @@ internal static class AscensionSocketPanel
     /// </summary>
     internal static bool Select(InventoryGui gui, InventoryGrid grid, ItemDrop.ItemData item, InventoryGrid.Modifier mod)
     {
-        Player p = Player.m_localPlayer;
+        Player player = Player.m_localPlayer;
         // While something is being dragged, clicks go to the game unchanged.
-        if (!IsOpen || !p || gui.m_dragGo || item == null) return true;
+        if (!IsOpen || !player || gui.m_dragGo || item == null) return true;
         bool target = ReferenceEquals(grid.m_inventory, _inventory);
         if (mod == InventoryGrid.Modifier.Drop || mod == InventoryGrid.Modifier.Split) return !target;
         if (mod != InventoryGrid.Modifier.Move) return true;
         string message;
-        if (target) message = AscensionRuneActions.Extract(p, _item, item.m_gridPos.x);
-        else if (ReferenceEquals(grid.m_inventory, p.GetInventory()) && AscensionSockets.TryRune(item, out _)) message = AscensionRuneActions.InsertFirst(p, _item, item);
+        if (target) message = AscensionRuneActions.Extract(player, _item, item.m_gridPos.x);
+        else if (ReferenceEquals(grid.m_inventory, player.GetInventory()) && AscensionSockets.TryRune(item, out _)) message = AscensionRuneActions.InsertFirst(player, _item, item);
         else return true;
-        Rebuild(); AscensionRuneActions.Report(p, message); return false;
+        Rebuild(); AscensionRuneActions.Report(player, message); return false;
     }
     /// <summary>
     /// A broken rune still counts as a completed action.
@@ -223,13 +223,13 @@ internal static class AscensionSocketPanel
     private static bool Build(InventoryGui gui)
     {
         if (_window) return true;
-        RectTransform game = gui.m_container; Canvas root = gui.GetComponentInParent<Canvas>(); Canvas canvas = root ? root.rootCanvas : null;
+        RectTransform container = gui.m_container; Canvas root = gui.GetComponentInParent<Canvas>(); Canvas canvas = root ? root.rootCanvas : null;
         if (!canvas) return false;
-        GameObject copy = UnityEngine.Object.Instantiate(game.gameObject, canvas.transform, false);
+        GameObject copy = UnityEngine.Object.Instantiate(container.gameObject, canvas.transform, false);
         copy.name = "VAsc_SocketWindow"; copy.SetActive(false);
         // Every UIGroupHandler in the clone is switched off and its CanvasGroup removed.
         foreach (UIGroupHandler group in copy.GetComponentsInChildren<UIGroupHandler>(true))
-        { CanvasGroup cg = group.GetComponent<CanvasGroup>(); if (cg) UnityEngine.Object.DestroyImmediate(cg); group.SetActive(false); }
+        { CanvasGroup canvasGroup = group.GetComponent<CanvasGroup>(); if (canvasGroup) UnityEngine.Object.DestroyImmediate(canvasGroup); group.SetActive(false); }
         _window = (RectTransform)copy.transform;
         _window.anchorMin = _window.anchorMax = _window.pivot = new Vector2(.5f, .5f); _window.anchoredPosition = Vector2.zero;
         // Its own override-sorting Canvas on the root's layer puts the window above the inventory,
@@ -257,10 +257,10 @@ internal static class AscensionSocketPanel
         foreach (Scrollbar scroll in copy.GetComponentsInChildren<Scrollbar>(true)) scroll.gameObject.SetActive(false);
         // Twin finds the clone's copies of the name, weight and buttons; stack-all is hidden and
         // take-all becomes the close button.
-        _title = Twin(game, copy.transform, gui.m_containerName.transform)?.GetComponent<TMP_Text>();
-        _weight = Twin(game, copy.transform, gui.m_containerWeight.transform)?.GetComponent<TMP_Text>();
-        Transform stack = Twin(game, copy.transform, gui.m_stackAllButton.transform); if (stack) stack.gameObject.SetActive(false);
-        Transform take = Twin(game, copy.transform, gui.m_takeAllButton.transform); if (take) CloseButton(gui, (RectTransform)take);
+        _title = Twin(container, copy.transform, gui.m_containerName.transform)?.GetComponent<TMP_Text>();
+        _weight = Twin(container, copy.transform, gui.m_containerWeight.transform)?.GetComponent<TMP_Text>();
+        Transform stack = Twin(container, copy.transform, gui.m_stackAllButton.transform); if (stack) stack.gameObject.SetActive(false);
+        Transform take = Twin(container, copy.transform, gui.m_takeAllButton.transform); if (take) CloseButton(gui, (RectTransform)take);
         // Invisible drag strip across the top, 44 high and 70 narrower than the window, placed at
         // the title's sibling index so it draws behind the title.
         RectTransform drag = AscensionKit.Rect(copy.transform, "VAsc_DragHandle");
@@ -323,8 +323,8 @@ internal static class AscensionSocketPanel
             ((RectTransform)element.transform).GetWorldCorners(Corners);
             foreach (Vector3 corner in Corners)
             {
-                Vector2 p = rect.InverseTransformPoint(corner);
-                min = Vector2.Min(min, p); max = Vector2.Max(max, p);
+                Vector2 point = rect.InverseTransformPoint(corner);
+                min = Vector2.Min(min, point); max = Vector2.Max(max, point);
             }
         }
         // No live element was found, so min is still at float.MaxValue.

@@ -53,7 +53,7 @@ internal static class AscensionSocketTooltip
         }
 
         // The vanilla tooltip carries its fonts on itself and nowhere on the bundle, so borrow them:
-        // one face for the wooden text, another for the vellum the runes are written on.
+        // one face for the body text, another for the headings.
         Fonts(_prefab, cell.m_tooltipPrefab);
         return _prefab;
     }
@@ -63,12 +63,12 @@ internal static class AscensionSocketTooltip
     {
         // Labels named Topic or Title take the vanilla Topic face, and every other label takes the
         // Text face; a label whose source face was not found keeps its own.
-        var wood = Label(vanilla.transform, "Text");
-        var vellum = Label(vanilla.transform, "Topic");
+        var text = Label(vanilla.transform, "Text");
+        var topic = Label(vanilla.transform, "Topic");
 
         foreach (var label in prefab.GetComponentsInChildren<TMP_Text>(true))
         {
-            var face = label.name == "Topic" || label.name == "Title" ? vellum : wood;
+            var face = label.name == "Topic" || label.name == "Title" ? topic : text;
             if (!face) continue;
             label.font = face.font;
             label.fontSharedMaterial = face.fontSharedMaterial;
@@ -178,13 +178,13 @@ internal static class AscensionSocketTooltip
         {
             // Hidden unless the socket is occupied; rank 2 shows as +2.
             rank.gameObject.SetActive(socket.Occupied);
-            if (socket.Occupied && rank.TryGetComponent<TMP_Text>(out var letters))
-                letters.text = "+" + socket.Rank;
+            if (socket.Occupied && rank.TryGetComponent<TMP_Text>(out var rankText))
+                rankText.text = "+" + socket.Rank;
         }
 
         // Occupied rows get the rune description in the item's rarity colour; other rows say
         // inactive or empty.
-        if (row.Find("Text") is { } writing && writing.TryGetComponent<TMP_Text>(out var line))
+        if (row.Find("Text") is { } description && description.TryGetComponent<TMP_Text>(out var line))
             line.text = socket.Occupied
                 ? AscensionRuneInterface.SocketDescription(socket.Key, socket.Rank, color)
                 : AscensionKit.L(socket.IsInactive ? "$va_socket_inactive" : "$va_socket_empty");

@@ -47,12 +47,12 @@ namespace VikingsAscension
         /// tabs, the close button and the hint each add themselves.
         /// </summary>
         internal readonly List<RectTransform> Cards = new List<RectTransform>();
-        private string Subtitle = "";
+        private string _subtitle = "";
         /// <summary>
         /// Invoked by the close button and by DeferOpen; it starts as a no-op and Create replaces
         /// it.
         /// </summary>
-        private Action CloseAction = () => { };
+        private Action _closeAction = () => { };
         /// <summary>
         /// Sorting order given to the window's own override canvas so it draws above the other UI
         /// on that canvas.
@@ -117,8 +117,8 @@ namespace VikingsAscension
 
             // Subtitle and close action are stored only after the backdrop is built; BuildTitle
             // and BuildClose read them later, so Decorate must run after Create.
-            screen.Subtitle = subtitle;
-            screen.CloseAction = close;
+            screen._subtitle = subtitle;
+            screen._closeAction = close;
             return screen;
         }
 
@@ -193,7 +193,7 @@ namespace VikingsAscension
             // and Tick then runs the kept opener.
             if (!_active.Closing)
             {
-                _active.CloseAction();
+                _active._closeAction();
             }
             return true;
         }
@@ -496,7 +496,7 @@ namespace VikingsAscension
             // Title and subtitle offsets differ slightly between the plaque and card versions to
             // fit each background.
             name.anchoredPosition = new Vector2(0f, plaque ? 11f : 10f);
-            TMP_Text subtitle = AscensionKit.Text(header, "Subtitle", Subtitle.ToUpperInvariant(), 13f,
+            TMP_Text subtitle = AscensionKit.Text(header, "Subtitle", _subtitle.ToUpperInvariant(), 13f,
                 AscensionArt.Grey, TextAlignmentOptions.Center, new Vector2(600f, 20f),
                 new Vector2(0f, plaque ? -27f : -22f));
             subtitle.characterSpacing = 8f;
@@ -651,7 +651,7 @@ namespace VikingsAscension
                     shine.color = Color.clear;
                     image.rectTransform.localScale = Vector3.one * AscensionPlugin.UIScale.Value;
                 };
-                medalPointer.Click = () => CloseAction();
+                medalPointer.Click = () => _closeAction();
                 // The medal was placed raw, so its scale joins the scaled cards.
                 Cards.Add(image.rectTransform);
                 return;
@@ -680,7 +680,7 @@ namespace VikingsAscension
                 ring.color = AscensionArt.GoldDim;
                 label.color = AscensionArt.Gold;
             };
-            pointer.Click = () => CloseAction();
+            pointer.Click = () => _closeAction();
             Cards.Add(close.rectTransform);
         }
 

@@ -6,7 +6,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using VikingsAscension;
 
-/// <summary>The host's part for the rune area: the game's items and widgets.</summary>
+/// <summary>The host's part for the runes: the game's items and widgets.</summary>
 public static class RuneHost
 {
     static bool _world;
