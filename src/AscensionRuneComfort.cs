@@ -10,7 +10,7 @@ internal static class AscensionRuneComfort
 {
 	private static void Postfix(Player player, ref int __result)
 	{
-		if ((bool)player)
+		if (player)
 		{
 			__result += AscensionRunePowers.Comfort(player);
 		}

@@ -132,7 +132,7 @@ internal static class AscensionRunePowers
 				player.EquipItem(itemData, true);
 			}
 			projectile.m_spawnItem = null;
-			((Character)player).Message(MessageHud.MessageType.TopLeft, AscensionKit.L("$va_rune_returned", Localization.instance.Localize(itemData.m_shared.m_name)));
+			player.Message(MessageHud.MessageType.TopLeft, AscensionKit.L("$va_rune_returned", Localization.instance.Localize(itemData.m_shared.m_name)));
 		}
 	}
 }

@@ -36,13 +36,13 @@ internal static class AscensionRuneVisuals
 	/// Index order is the slot number used throughout: 0 right hand, 1 left hand, 2 chest, 3 legs,
 	/// 4 helmet, 5 shoulder.
 	/// </summary>
-	private static readonly string[] Keys = new string[6] { "VAsc_FxRight", "VAsc_FxLeft", "VAsc_FxChest", "VAsc_FxLegs", "VAsc_FxHelmet", "VAsc_FxShoulder" };
+	private static readonly string[] Keys = new string[] { "VAsc_FxRight", "VAsc_FxLeft", "VAsc_FxChest", "VAsc_FxLegs", "VAsc_FxHelmet", "VAsc_FxShoulder" };
 
 	/// <summary>
 	/// Stable hashes of the keys serve as the network data keys, so every client reads the same
 	/// entries.
 	/// </summary>
-	private static readonly int[] Hashes = Keys.Select((string key) => key.GetStableHashCode()).ToArray();
+	private static readonly int[] Hashes = Keys.Select(key => key.GetStableHashCode()).ToArray();
 
 	private static readonly Dictionary<VisEquipment, Applied[]> Shown = new Dictionary<VisEquipment, Applied[]>();
 
@@ -89,7 +89,7 @@ internal static class AscensionRuneVisuals
 	{
 		// With the plugin disabled every slot publishes zero. A value is written only when it
 		// differs from the stored one.
-		int grade = (AscensionPlugin.Enabled.Value ? AscensionRunes.Grade(item) : 0);
+		int grade = AscensionPlugin.Enabled.Value ? AscensionRunes.Grade(item) : 0;
 		if (zdo.GetInt(Hashes[slot]) != grade)
 		{
 			zdo.Set(Hashes[slot], grade);
@@ -115,7 +115,7 @@ internal static class AscensionRuneVisuals
 		ZDO zdo = equipment.m_nview.GetZDO();
 		// On an armor stand, grades come from the stand's stored items rather than from published
 		// values; a stand visual without an ArmorStand parent is ignored.
-		ArmorStand armorStand = (equipment.m_isArmorStand ? ((Component)equipment).GetComponentInParent<ArmorStand>() : null);
+		ArmorStand armorStand = equipment.m_isArmorStand ? equipment.GetComponentInParent<ArmorStand>() : null;
 		if (equipment.m_isArmorStand && !armorStand)
 		{
 			return;
@@ -126,19 +126,19 @@ internal static class AscensionRuneVisuals
 			// dropped before a new one is added.
 			if (Shown.Count > 64)
 			{
-				foreach (VisEquipment destroyed in Shown.Keys.Where((VisEquipment key) => !key).ToList())
+				foreach (VisEquipment destroyed in Shown.Keys.Where(key => !key).ToList())
 				{
 					Shown.Remove(destroyed);
 				}
 			}
-			applied = (Shown[equipment] = new Applied[Keys.Length]);
+			applied = Shown[equipment] = new Applied[Keys.Length];
 		}
-		int[] standGrades = (armorStand ? StandRarities(armorStand) : null);
+		int[] standGrades = armorStand ? StandRarities(armorStand) : null;
 		for (int i = 0; i < Keys.Length; i++)
 		{
 			// Each slot's grade is zero when that kind of effect is switched off; otherwise it is
 			// the stand's grade, or the published network value when not on a stand.
-			int grade = ((!IsWeaponSlot(i)) ? AscensionPlugin.EquippedArmorEffects.Value : AscensionPlugin.EquippedWeaponEffects.Value) ? (standGrades?[i] ?? zdo.GetInt(Hashes[i])) : 0;
+			int grade = (!IsWeaponSlot(i) ? AscensionPlugin.EquippedArmorEffects.Value : AscensionPlugin.EquippedWeaponEffects.Value) ? (standGrades?[i] ?? zdo.GetInt(Hashes[i])) : 0;
 			// Nothing is done when both the grade and the rendered objects match the last pass.
 			if (applied[i].Rarity == grade && SameTargets(equipment, i, applied[i].Targets))
 			{
@@ -148,8 +148,7 @@ internal static class AscensionRuneVisuals
 			// replaced since the last pass.
 			if (applied[i].Targets != null)
 			{
-				GameObject[] targets = applied[i].Targets;
-				foreach (GameObject target in targets)
+				foreach (GameObject target in applied[i].Targets)
 				{
 					Remove(target);
 				}
@@ -201,7 +200,7 @@ internal static class AscensionRuneVisuals
 				{
 					// A live instance beyond the stored length, or a different object at the same
 					// position, is a mismatch.
-					if ((bool)item && (matched >= previous.Length || previous[matched++] != item))
+					if (item && (matched >= previous.Length || previous[matched++] != item))
 					{
 						return false;
 					}
@@ -217,14 +216,13 @@ internal static class AscensionRuneVisuals
 			1 => equipment.m_leftItemInstance ? equipment.m_leftItemInstance : equipment.m_leftBackItemInstance, 
 			_ => equipment.m_helmetItemInstance, 
 		};
-		GameObject gameObject2 = instance;
-		if (!gameObject2)
+		if (!instance)
 		{
 			return previous.Length == 0;
 		}
 		if (previous.Length == 1)
 		{
-			return previous[0] == gameObject2;
+			return previous[0] == instance;
 		}
 		return false;
 	}
@@ -261,7 +259,7 @@ internal static class AscensionRuneVisuals
 		}
 		if (Stands.Count > 128)
 		{
-			foreach (ArmorStand destroyed in Stands.Keys.Where((ArmorStand key) => !key).ToList())
+			foreach (ArmorStand destroyed in Stands.Keys.Where(key => !key).ToList())
 			{
 				Stands.Remove(destroyed);
 			}
@@ -321,15 +319,15 @@ internal static class AscensionRuneVisuals
 		}
 		if (Items.Count > 128)
 		{
-			foreach (ItemStand destroyed in Items.Keys.Where((ItemStand key) => !key).ToList())
+			foreach (ItemStand destroyed in Items.Keys.Where(key => !key).ToList())
 			{
 				Items.Remove(destroyed);
 			}
 		}
 		// The grade is zero when weapon effects are off or nothing is shown; any old glow is still
 		// removed below.
-		int grade = (enabled && (bool)visualItem) ? Stored(stand.m_nview.GetZDO(), stand.m_visualHash) : 0;
-		if ((bool)visualItem)
+		int grade = (enabled && visualItem) ? Stored(stand.m_nview.GetZDO(), stand.m_visualHash) : 0;
+		if (visualItem)
 		{
 			Remove(visualItem);
 			if (grade > 0)
@@ -358,13 +356,13 @@ internal static class AscensionRuneVisuals
 		case 2:
 			if (equipment.m_chestItemInstances != null)
 			{
-				result.AddRange(equipment.m_chestItemInstances.Where((GameObject item) => item));
+				result.AddRange(equipment.m_chestItemInstances.Where(item => item));
 			}
 			break;
 		case 3:
 			if (equipment.m_legItemInstances != null)
 			{
-				result.AddRange(equipment.m_legItemInstances.Where((GameObject item) => item));
+				result.AddRange(equipment.m_legItemInstances.Where(item => item));
 			}
 			break;
 		case 4:
@@ -373,7 +371,7 @@ internal static class AscensionRuneVisuals
 		case 5:
 			if (equipment.m_shoulderItemInstances != null)
 			{
-				result.AddRange(equipment.m_shoulderItemInstances.Where((GameObject item) => item));
+				result.AddRange(equipment.m_shoulderItemInstances.Where(item => item));
 			}
 			break;
 		}
@@ -382,7 +380,7 @@ internal static class AscensionRuneVisuals
 
 	private static void Add(List<GameObject> result, GameObject item)
 	{
-		if ((bool)item)
+		if (item)
 		{
 			result.Add(item);
 		}
@@ -402,7 +400,7 @@ internal static class AscensionRuneVisuals
 	private static IEnumerable<Renderer> Renderers(GameObject target)
 	{
 		// Only mesh and skinned mesh renderers get the glow, and inactive children are included.
-		return target.GetComponentsInChildren<Renderer>(includeInactive: true).Where((Renderer renderer) => renderer is MeshRenderer || renderer is SkinnedMeshRenderer);
+		return target.GetComponentsInChildren<Renderer>(includeInactive: true).Where(renderer => renderer is MeshRenderer || renderer is SkinnedMeshRenderer);
 	}
 
 	private static void Apply(GameObject target, int rarity)
@@ -426,15 +424,14 @@ internal static class AscensionRuneVisuals
 		{
 			return;
 		}
-		Renderer[] componentsInChildren = target.GetComponentsInChildren<Renderer>(includeInactive: true);
-		foreach (Renderer renderer in componentsInChildren)
+		foreach (Renderer renderer in target.GetComponentsInChildren<Renderer>(includeInactive: true))
 		{
 			Material[] sharedMaterials = renderer.sharedMaterials;
-			if (sharedMaterials.Any((Material material) => (bool)material && material.name.StartsWith(GlowPrefix)))
+			if (sharedMaterials.Any(material => material && material.name.StartsWith(GlowPrefix)))
 			{
 				// Only renderers that carry a glow are rewritten. Every prefixed material is
 				// filtered out, while null entries are kept.
-				renderer.sharedMaterials = sharedMaterials.Where((Material material) => !material || !material.name.StartsWith(GlowPrefix)).ToArray();
+				renderer.sharedMaterials = sharedMaterials.Where(material => !material || !material.name.StartsWith(GlowPrefix)).ToArray();
 			}
 		}
 	}

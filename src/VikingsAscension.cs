@@ -1372,7 +1372,6 @@ internal sealed class AscensionRuneGlow : MonoBehaviour
             Destroy(gameObject);
             return;
         }
-        var transform = base.transform;
         transform.SetPositionAndRotation(Target.position, Quaternion.identity);
     }
 }

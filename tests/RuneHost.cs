@@ -123,11 +123,7 @@ public static class RuneHost
     static TMP_Text Text(Transform parent, string name) => Widget<TextMeshProUGUI>(parent, name);
     static Button Button(Transform parent, string name) => Widget<Button>(parent, name);
 
-    static GameObject Prefab(string name)
-    {
-        var go = new GameObject(name);
-        return go;
-    }
+    static GameObject Prefab(string name) => new GameObject(name);
     static ItemDrop Drop(string prefab, string name, ItemDrop.ItemData.ItemType type, int stack)
     {
         var drop = Prefab(prefab).AddComponent<ItemDrop>();
