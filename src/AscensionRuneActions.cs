@@ -65,7 +65,7 @@ internal static class AscensionRuneActions
     internal static Piece.Requirement[] Costs(ItemDrop.ItemData item, int slot)
     {
         if (!CostsMaterials) return Array.Empty<Piece.Requirement>();
-        if (!ObjectDB.instance || slot is < 0 or >= 10) return null;
+        if (!ObjectDB.instance || slot is < 0 or >= AscensionSockets.Limit) return null;
         var text = AscensionSocketMaterials.GetCost(item, slot);
         if (_costText == text && _costDatabase == ObjectDB.instance) return _costs;
         _costDatabase = ObjectDB.instance; _costText = text;
@@ -239,7 +239,7 @@ internal static class AscensionRuneActions
     {
         if (!AscensionSockets.TryRune(rune, out var key)) return Unavailable;
         if (!AscensionRunes.Enabled(key)) return "$va_rune_disabled";
-        if (AscensionSockets.Rank(rune) >= 9) return "$va_rune_maxed";
+        if (AscensionSockets.Rank(rune) >= AscensionRunes.MaxLevel) return "$va_rune_maxed";
         if (!AscensionEvolutionStones.Enabled(AscensionSockets.Rank(rune))) return "$va_socket_stone_disabled";
         return Material(player, rune) == null ? "$va_socket_missing_materials" : "";
     }
@@ -258,7 +258,7 @@ internal static class AscensionRuneActions
     {
         if (!FitsMaterial(player, rune, material)) return "$va_socket_material_invalid";
         if (!Available(player, rune) || material == null || !Available(player, material) || !AscensionSockets.TryRune(rune, out var key) || !AscensionRunes.Enabled(key)) return Unavailable;
-        var current = AscensionSockets.Rank(rune); if (current >= 9) return "$va_rune_maxed";
+        var current = AscensionSockets.Rank(rune); if (current >= AscensionRunes.MaxLevel) return "$va_rune_maxed";
         var inventory = player.GetInventory();
         // For example, a rank 3 rune becomes quality 4 and rolls SuccessChance(key, 4).
         var upgraded = rune.Clone(); upgraded.m_stack = 1; upgraded.m_quality = current + 1; upgraded.m_cheated |= material.m_cheated;
@@ -282,7 +282,7 @@ internal static class AscensionRuneActions
     /// </summary>
     internal static bool FitsStones(Player player, IReadOnlyList<ItemDrop.ItemData> stones, int tier)
     {
-        if (stones.Count != 3 || stones.Any(stone => stone == null)) return false;
+        if (stones.Count != AscensionEvolutionStones.Refined || stones.Any(stone => stone == null)) return false;
         var inventory = player.GetInventory();
         return stones.All(stone => inventory.ContainsItem(stone) && AscensionEvolutionStones.Tier(stone) == tier) &&
             stones.GroupBy(stone => stone).All(group => group.Key.m_stack >= group.Count());
@@ -290,10 +290,10 @@ internal static class AscensionRuneActions
     internal static string RefineBlocker(Player player, int tier)
     {
         // Only tiers 1 to 7 can refine, each into the next tier.
-        if (tier < 1 || tier >= 8) return "$va_stone_maxed";
+        if (tier < 1 || tier >= AscensionEvolutionStones.Count) return "$va_stone_maxed";
         if (!AscensionEvolutionStones.Enabled(tier + 1)) return "$va_socket_stone_disabled";
         var cost = AscensionEvolutionStones.RefineCost(tier);
-        return cost == null || !HasCosts(player, cost) || StonesOwned(player, tier) < 3 ? "$va_socket_missing_materials" : "";
+        return cost == null || !HasCosts(player, cost) || StonesOwned(player, tier) < AscensionEvolutionStones.Refined ? "$va_socket_missing_materials" : "";
     }
     /// <summary>
     /// The tier comes from the first stone. The refine cost is paid before the roll. Success
@@ -310,7 +310,7 @@ internal static class AscensionRuneActions
         var inventory = player.GetInventory(); var cheated = stones.Any(stone => stone.m_cheated);
         if (!NoCost(player)) { cheated |= inventory.ItemCheated(costs); player.ConsumeResources(costs, 1); }
         var success = player.NoCostCheat() || Roll(AscensionEvolutionStones.RefineChance(tier));
-        for (int count = success ? 3 : AscensionEvolutionStones.StonesLost(), i = 0; i < count; i++) inventory.RemoveItem(stones[i], 1);
+        for (int count = success ? AscensionEvolutionStones.Refined : AscensionEvolutionStones.StonesLost(), i = 0; i < count; i++) inventory.RemoveItem(stones[i], 1);
         if (success)
         {
             // The new stone is cheated if any input stone or cost item was.

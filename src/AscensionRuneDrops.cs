@@ -29,7 +29,7 @@ namespace VikingsAscension
         /// </summary>
         private static IEnumerable<string> Ids() =>
             AscensionRunes.Effects.Select(effect => effect.Key)
-                .Concat(Enumerable.Range(1, 8).Select(AscensionEvolutionStones.Id));
+                .Concat(Enumerable.Range(1, AscensionEvolutionStones.Count).Select(AscensionEvolutionStones.Id));
         private static string Name(string id)
         {
             int tier = AscensionEvolutionStones.TierOfId(id);

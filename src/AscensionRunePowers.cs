@@ -33,7 +33,7 @@ internal static class AscensionRunePowers
 			_airJumpUsed = false;
 			return false;
 		}
-		int level = AscensionRunes.Level(player.m_legItem, "doublejump");
+		int level = AscensionRunes.Level(player.m_legItem, AscensionRunes.DoubleJump);
 		if (level == 0 || _airJumpUsed)
 		{
 			return false;
@@ -44,7 +44,7 @@ internal static class AscensionRunePowers
 		}
 		// The stamina cost falls by the rune value as a percentage: a value of 25 turns a cost of
 		// 10 into 7.5.
-		float stamina = player.m_jumpStaminaUsage * (1f - AscensionRunes.Value("doublejump", level) / 100f);
+		float stamina = player.m_jumpStaminaUsage * (1f - AscensionRunes.Value(AscensionRunes.DoubleJump, level) / 100f);
 		if (!player.HaveStamina(stamina))
 		{
 			Hud.instance.StaminaBarEmptyFlash();
@@ -69,27 +69,27 @@ internal static class AscensionRunePowers
 		{
 			return amount;
 		}
-		int level = AscensionRunes.Level(player.GetCurrentWeapon(), "adrenaline");
+		int level = AscensionRunes.Level(player.GetCurrentWeapon(), AscensionRunes.Adrenaline);
 		if (level == 0)
 		{
 			return amount;
 		}
-		return amount * (1f + AscensionRunes.Value("adrenaline", level) / 100f);
+		return amount * (1f + AscensionRunes.Value(AscensionRunes.Adrenaline, level) / 100f);
 	}
 
 	internal static int Comfort(Player player)
 	{
-		return Mathf.RoundToInt(AscensionRunes.Value("comfort", AscensionRunes.Level(player.m_shoulderItem, "comfort")));
+		return Mathf.RoundToInt(AscensionRunes.Value(AscensionRunes.Comfort, AscensionRunes.Level(player.m_shoulderItem, AscensionRunes.Comfort)));
 	}
 
 	internal static void Blessing(Player player)
 	{
-		int level = AscensionRunes.Level(player.m_helmetItem, "blessing");
+		int level = AscensionRunes.Level(player.m_helmetItem, AscensionRunes.Blessing);
 		if (level == 0 || !player.m_guardianSE)
 		{
 			return;
 		}
-		float fraction = AscensionRunes.Value("blessing", level) / 100f;
+		float fraction = AscensionRunes.Value(AscensionRunes.Blessing, level) / 100f;
 		// The cooldown shrinks and the active effect lasts longer by the same fraction: a value of
 		// 10 gives 90% of the cooldown and 110% of the duration.
 		player.m_guardianPowerCooldown *= 1f - fraction;
@@ -101,12 +101,12 @@ internal static class AscensionRunePowers
 
 	internal static float Pushback(Player player, float force)
 	{
-		int level = AscensionRunes.Level(player.m_chestItem, "firmness");
+		int level = AscensionRunes.Level(player.m_chestItem, AscensionRunes.Firmness);
 		if (level == 0)
 		{
 			return force;
 		}
-		return force * (1f - AscensionRunes.Value("firmness", level) / 100f);
+		return force * (1f - AscensionRunes.Value(AscensionRunes.Firmness, level) / 100f);
 	}
 
 	internal static void Return(Projectile projectile)
@@ -116,10 +116,10 @@ internal static class AscensionRunePowers
 		{
 			return;
 		}
-		int level = AscensionRunes.Level(spawnItem, "return");
+		int level = AscensionRunes.Level(spawnItem, AscensionRunes.Return);
 		// The value is a percent chance: with 30, the item returns when the roll lands between 0
 		// and just under 30.
-		if (level == 0 || Random.value * 100f >= AscensionRunes.Value("return", level))
+		if (level == 0 || Random.value * 100f >= AscensionRunes.Value(AscensionRunes.Return, level))
 		{
 			return;
 		}

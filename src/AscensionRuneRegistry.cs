@@ -29,7 +29,7 @@ internal static class AscensionRuneRegistry
 				Items.Add(prefab);
 			}
 		}
-		for (int tier = 1; tier <= 8; tier++)
+		for (int tier = 1; tier <= AscensionEvolutionStones.Count; tier++)
 		{
 			GameObject prefab = AscensionAssets.Prefab(AscensionEvolutionStones.Prefab(tier));
 			if (prefab is not null)

@@ -49,7 +49,7 @@ namespace VikingsAscension
         /// The three slots of the refining screen. One inventory item may fill several slots when
         /// its stack holds several stones.
         /// </summary>
-        private static readonly ItemDrop.ItemData?[] Stones = new ItemDrop.ItemData?[3];
+        private static readonly ItemDrop.ItemData?[] Stones = new ItemDrop.ItemData?[AscensionEvolutionStones.Refined];
         /// <summary>
         /// Copy of Stones taken when the craft button is pressed; an empty array for the other
         /// modes.
@@ -869,7 +869,7 @@ namespace VikingsAscension
             }
             _craftStones = new ItemDrop.ItemData?[0];
             // The refine failure message also receives the number of stones lost.
-            if (status == "$va_stone_refine_failed")
+            if (status == AscensionRuneActions.RefineFailed)
             {
                 AscensionRuneActions.Report(player, status, [ AscensionEvolutionStones.StonesLost().ToString() ]);
             }
@@ -881,7 +881,7 @@ namespace VikingsAscension
             gui.UpdateCraftingPanel();
             // After a successful upgrade the rune object may be gone. The row with the same prefab
             // one rank higher is selected instead: a +3 rune leads to the +4 row.
-            if (_craftMode == Mode.Evolve && status == "$va_socket_rune_upgraded" && !player.GetInventory().ContainsItem(target))
+            if (_craftMode == Mode.Evolve && status == AscensionRuneActions.Upgraded && !player.GetInventory().ContainsItem(target))
             {
                 int found = gui.m_availableRecipes.FindIndex(pair =>
                     pair.ItemData != null && pair.ItemData.m_dropPrefab == target.m_dropPrefab &&
@@ -1041,7 +1041,7 @@ namespace VikingsAscension
             Header(gui, selected, AscensionKit.L(selected.m_shared.m_name));
             // Tier 8 is the top: no cost is shown, no placeholder is drawn and no result is
             // previewed.
-            bool maxed = tier >= 8;
+            bool maxed = tier >= AscensionEvolutionStones.Count;
             Piece.Requirement[]? cost = maxed ? null : AscensionEvolutionStones.RefineCost(tier);
             int drawn = 0;
             if (cost != null)
@@ -1204,7 +1204,7 @@ namespace VikingsAscension
                 InventoryGui.HideRequirement(box.transform);
             }
             // Rank 9 is the top; no chance, material or preview applies.
-            bool maxed = rank >= 9;
+            bool maxed = rank >= AscensionRunes.MaxLevel;
             if (maxed)
             {
                 Notice(gui, AscensionKit.L("$va_rune_maxed"));
@@ -1355,7 +1355,7 @@ namespace VikingsAscension
             }
             if (!canOpen)
             {
-                Notice(gui, AscensionKit.L(slots.Count >= limit ? "$va_socket_limit" : "$va_socket_unavailable"));
+                Notice(gui, AscensionKit.L(slots.Count >= limit ? "$va_socket_limit" : AscensionRuneActions.Unavailable));
             }
             else
             {
@@ -1370,7 +1370,7 @@ namespace VikingsAscension
             Craft(gui, "$va_socket_open", blocker);
             // The raw socket data string is part of the key, so any change to the sockets redraws
             // the screen.
-            string key = "S|" + Id(item) + "|" + (item.m_customData.TryGetValue("VAsc_Sockets", out string stored) ? stored : "") + "|" + limit + "|" + _notice + "|" + AscensionRunes.Revision;
+            string key = "S|" + Id(item) + "|" + (item.m_customData.TryGetValue(AscensionSockets.DataKey, out string stored) ? stored : "") + "|" + limit + "|" + _notice + "|" + AscensionRunes.Revision;
             if (_shown == key && _area)
             {
                 return;

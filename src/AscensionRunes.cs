@@ -281,7 +281,7 @@ namespace VikingsAscension
         /// </summary>
         internal static IReadOnlyDictionary<string, int> Read(ItemDrop.ItemData? item)
         {
-            if (item == null || !item.m_customData.TryGetValue("VAsc_Sockets", out string text) ||
+            if (item == null || !item.m_customData.TryGetValue(AscensionSockets.DataKey, out string text) ||
                 text.Length == 0)
                 return Empty;
             if (Parsed.TryGetValue(text, out Dictionary<string, int>? cached)) return cached;
@@ -375,8 +375,8 @@ namespace VikingsAscension
             1 => new Color(0.247f, 0.663f, 1f),
             2 => new Color(1f, 0.784f, 0.239f),
             3 => new Color(0.706f, 0.302f, 1f),
-            4 => new Color(1f, 0.416f, 0f),
-            5 => new Color(0.2f, 0.82f, 0.45f),
+            Legendary => new Color(1f, 0.416f, 0f),
+            Socketed => new Color(0.2f, 0.82f, 0.45f),
             _ => Color.clear
         };
         internal static Color RarityTextColor(int rarity) => rarity switch
@@ -384,8 +384,8 @@ namespace VikingsAscension
             1 => new Color(0.486f, 0.784f, 1f),
             2 => new Color(1f, 0.878f, 0.541f),
             3 => new Color(0.835f, 0.612f, 1f),
-            4 => new Color(1f, 0.69f, 0.376f),
-            5 => new Color(0.45f, 0.9f, 0.6f),
+            Legendary => new Color(1f, 0.69f, 0.376f),
+            Socketed => new Color(0.45f, 0.9f, 0.6f),
             _ => Color.clear
         };
         /// <summary>
@@ -396,8 +396,8 @@ namespace VikingsAscension
             1 => "$va_rarity_magic",
             2 => "$va_rarity_rare",
             3 => "$va_rarity_epic",
-            4 => "$va_rarity_legendary",
-            5 => "$va_rarity_socketed",
+            Legendary => "$va_rarity_legendary",
+            Socketed => "$va_rarity_socketed",
             _ => ""
         };
     }

@@ -137,8 +137,8 @@ internal static class AscensionSocketPanel
             // Weight is rounded up, e.g. 2.1 shows as 3.
             if (_weight) _weight.text = Mathf.CeilToInt(_inventory.GetTotalWeight()).ToString();
         }
-        TooltipOverlay.Show(UITooltip.m_tooltip, _layer.sortingLayerID, 32766);
-        CursorOverlay.Show(gui.m_dragGo, _layer.sortingLayerID, 32767);
+        TooltipOverlay.Show(UITooltip.m_tooltip, _layer.sortingLayerID, CanvasOrder + 1);
+        CursorOverlay.Show(gui.m_dragGo, _layer.sortingLayerID, CanvasOrder + 2);
     }
     /// <summary>
     /// Moves an open window to a newly given item if it has sockets, closes it otherwise, and does
@@ -162,13 +162,13 @@ internal static class AscensionSocketPanel
         string message;
         // Within the row, the rune moves from its socket column to the target column.
         if (target && source) message = AscensionRuneActions.Move(player, _item, item.m_gridPos.x, pos.x);
-        else if (target) message = ReferenceEquals(from, player.GetInventory()) ? AscensionRuneActions.Insert(player, _item, pos.x, item) : "$va_socket_unavailable";
+        else if (target) message = ReferenceEquals(from, player.GetInventory()) ? AscensionRuneActions.Insert(player, _item, pos.x, item) : AscensionRuneActions.Unavailable;
         else
         {
             // Leaving the row: the item already in the target cell, if any, decides between swap
             // and extract.
             ItemDrop.ItemData slot = grid.m_inventory.GetItemAt(pos.x, pos.y);
-            if (!ReferenceEquals(grid.m_inventory, player.GetInventory())) message = "$va_socket_unavailable";
+            if (!ReferenceEquals(grid.m_inventory, player.GetInventory())) message = AscensionRuneActions.Unavailable;
             else if (slot != null && !AscensionRuneActions.Accepts(grid.m_inventory, item, pos))
             {
                 // An occupied cell that refuses the rune is a swap only when its item is itself a
@@ -206,7 +206,7 @@ internal static class AscensionSocketPanel
     /// <summary>
     /// A broken rune still counts as a completed action.
     /// </summary>
-    private static bool IsSuccess(string message) => message == "$va_socket_inserted" || message == "$va_socket_extracted" || message == "$va_socket_swapped" || message == "$va_socket_rune_broken";
+    private static bool IsSuccess(string message) => message == AscensionRuneActions.Inserted || message == AscensionRuneActions.Extracted || message == AscensionRuneActions.Swapped || message == AscensionRuneActions.RuneBroken;
     /// <summary>
     /// Clears all window references, so the next Open builds a fresh copy.
     /// </summary>
@@ -388,12 +388,12 @@ internal static class AscensionSocketPanelDrop
     /// <summary>
     /// Priority 600 runs this ahead of default-priority prefixes on DropItem.
     /// </summary>
-    [HarmonyPrefix] [HarmonyPriority(600)] private static bool Prefix(InventoryGrid __instance, Inventory fromInventory, ItemDrop.ItemData item, Vector2i pos, ref bool __result) => AscensionSocketPanel.Drop(__instance, fromInventory, item, pos, ref __result);
+    [HarmonyPrefix] [HarmonyPriority(Priority.High)] private static bool Prefix(InventoryGrid __instance, Inventory fromInventory, ItemDrop.ItemData item, Vector2i pos, ref bool __result) => AscensionSocketPanel.Drop(__instance, fromInventory, item, pos, ref __result);
 }
 [HarmonyPatch(typeof(InventoryGui), nameof(InventoryGui.OnSelectedItem))]
 internal static class AscensionSocketPanelSelect
 {
-    [HarmonyPrefix] [HarmonyPriority(600)] private static bool Prefix(InventoryGui __instance, InventoryGrid grid, ItemDrop.ItemData item, InventoryGrid.Modifier mod) => AscensionSocketPanel.Select(__instance, grid, item, mod);
+    [HarmonyPrefix] [HarmonyPriority(Priority.High)] private static bool Prefix(InventoryGui __instance, InventoryGrid grid, ItemDrop.ItemData item, InventoryGrid.Modifier mod) => AscensionSocketPanel.Select(__instance, grid, item, mod);
 }
 [HarmonyPatch(typeof(Humanoid), nameof(Humanoid.DropItem))]
 internal static class AscensionSocketPanelNoThrow

@@ -46,7 +46,7 @@ internal static class AscensionSockets
       // to 1..9, so 12 becomes 9 and 0 becomes 1.
       if (pair.Length == 2 && AscensionRunes.ByKey.ContainsKey(pair[0]) &&
           int.TryParse(pair[1], NumberStyles.Integer, CultureInfo.InvariantCulture, out var rank) && seen.Add(pair[0]))
-        sockets[i] = new RuneSocket(pair[0], Math.Max(1, Math.Min(rank, 9)));
+        sockets[i] = new RuneSocket(pair[0], Math.Max(1, Math.Min(rank, AscensionRunes.MaxLevel)));
       else sockets[i] = RuneSocket.Inactive(part);
     }
     // The cache is emptied all at once when it reaches 512 entries rather than evicting single
@@ -75,7 +75,7 @@ internal static class AscensionSockets
   /// <summary>
   /// Uses the same 1..9 clamp as parsed ranks.
   /// </summary>
-  internal static int Rank(ItemDrop.ItemData rune) => Math.Max(1, Math.Min(rune.m_quality, 9));
+  internal static int Rank(ItemDrop.ItemData rune) => Math.Max(1, Math.Min(rune.m_quality, AscensionRunes.MaxLevel));
 
   internal static ItemDrop.ItemData? CreateRune(RuneSocket slot)
   {
@@ -100,7 +100,7 @@ internal static class AscensionSockets
 /// not, the runes are returned to the player.
 /// </summary>
 [HarmonyPatch(typeof(InventoryGui), nameof(InventoryGui.DoCrafting))]
-internal static class AscensionSocketItemUpgrade { [HarmonyPrefix] private static void Prefix(InventoryGui __instance, Player player, out ItemDrop.ItemData? __state) { var item = __instance.m_craftUpgradeItem; __state = item != null && AscensionSockets.Read(item).Count > 0 && player.GetInventory().ContainsItem(item) ? item : null; } [HarmonyPostfix] private static void Postfix(Player player, ItemDrop.ItemData? __state) { if (__state == null) return; var inventory = player.GetInventory(); if (inventory.ContainsItem(__state)) return; var replacement = inventory.GetItemAt(__state.m_gridPos.x, __state.m_gridPos.y); if (replacement == null || replacement.m_dropPrefab != __state.m_dropPrefab) { AscensionRuneActions.ReturnRunes(player, __state); return; } AscensionSockets.Write(replacement, AscensionSockets.Read(__state)); if (__state.m_customData.TryGetValue("VAsc_RuneLastStand", out var lastStand)) replacement.m_customData["VAsc_RuneLastStand"] = lastStand; inventory.Changed(false, false); } }
+internal static class AscensionSocketItemUpgrade { [HarmonyPrefix] private static void Prefix(InventoryGui __instance, Player player, out ItemDrop.ItemData? __state) { var item = __instance.m_craftUpgradeItem; __state = item != null && AscensionSockets.Read(item).Count > 0 && player.GetInventory().ContainsItem(item) ? item : null; } [HarmonyPostfix] private static void Postfix(Player player, ItemDrop.ItemData? __state) { if (__state == null) return; var inventory = player.GetInventory(); if (inventory.ContainsItem(__state)) return; var replacement = inventory.GetItemAt(__state.m_gridPos.x, __state.m_gridPos.y); if (replacement == null || replacement.m_dropPrefab != __state.m_dropPrefab) { AscensionRuneActions.ReturnRunes(player, __state); return; } AscensionSockets.Write(replacement, AscensionSockets.Read(__state)); if (__state.m_customData.TryGetValue(AscensionRunes.LastStandKey, out var lastStand)) replacement.m_customData[AscensionRunes.LastStandKey] = lastStand; inventory.Changed(false, false); } }
 
 internal static class AscensionSocketMaterials
 {

@@ -163,7 +163,7 @@ namespace VikingsAscension
                 // Stores the resting position before lowering the card by 14 units, so Step can
                 // raise it back to exactly where it was laid out.
                 _cascade.Add((card, fade, card.anchoredPosition));
-                card.anchoredPosition += new Vector2(0f, -14f);
+                card.anchoredPosition += new Vector2(0f, -CardRise);
             }
 
             _start = Time.unscaledTime;
@@ -303,7 +303,7 @@ namespace VikingsAscension
                 // keeping it invisible and 14 units low.
                 float u = Out((elapsed - i * CardDelay) / CardTime);
                 fade.alpha = u;
-                card.anchoredPosition = rest + new Vector2(0f, -14f * (1f - u));
+                card.anchoredPosition = rest + new Vector2(0f, -CardRise * (1f - u));
                 // The open counts as done only when the window and every live card have all
                 // reached 1.
                 done &= u >= 1f;
@@ -1139,12 +1139,12 @@ internal static class AscensionRuneWear
             // Refunds a percentage of the loss since the last pass, e.g. 100 before, 90 now, value
             // 30 gives +3, so 93.
             if (Last.TryGetValue(item, out var before) && item.m_durability < before &&
-                AscensionRunes.Enabled("resilience") && runes.TryGetValue("resilience", out var resilience))
-                item.m_durability += (before - item.m_durability) * AscensionRunes.Value("resilience", resilience) / 100;
+                AscensionRunes.Enabled(AscensionRunes.Resilience) && runes.TryGetValue(AscensionRunes.Resilience, out var resilience))
+                item.m_durability += (before - item.m_durability) * AscensionRunes.Value(AscensionRunes.Resilience, resilience) / 100;
             // Repairs a percentage of max durability per minute, scaled by elapsed seconds: max
             // 200, value 6, 0.25 s gives 200*6/100*0.25/60 = 0.05.
-            if (AscensionRunes.Enabled("selfrepair") && runes.TryGetValue("selfrepair", out var repair))
-                item.m_durability += max * AscensionRunes.Value("selfrepair", repair) / 100 * interval / 60;
+            if (AscensionRunes.Enabled(AscensionRunes.SelfRepair) && runes.TryGetValue(AscensionRunes.SelfRepair, out var repair))
+                item.m_durability += max * AscensionRunes.Value(AscensionRunes.SelfRepair, repair) / 100 * interval / 60;
             item.m_durability = Mathf.Clamp(item.m_durability, 0, max);
             // Records the value after the refund and repair, so the next pass counts only new
             // loss.
@@ -1159,18 +1159,18 @@ internal static class AscensionRuneWear
     /// </summary>
     internal static bool PreventBreak(Player player, ItemDrop.ItemData item, float drain)
     {
-        var level = AscensionRunes.Level(item, "laststand");
+        var level = AscensionRunes.Level(item, AscensionRunes.LastStand);
         if (level == 0 || !ZNet.instance || item.m_durability - drain > 0) return false;
-        var restored = item.GetMaxDurability() * AscensionRunes.Value("laststand", level) / 100;
+        var restored = item.GetMaxDurability() * AscensionRunes.Value(AscensionRunes.LastStand, level) / 100;
         if (restored <= 0) return false;
         var now = ZNet.instance.GetTime().Ticks;
         // A missing or unreadable timestamp, or one ahead of this world's clock, counts as no
         // earlier use, so the rune can fire.
-        if (item.m_customData.TryGetValue("VAsc_RuneLastStand", out var text) &&
+        if (item.m_customData.TryGetValue(AscensionRunes.LastStandKey, out var text) &&
             long.TryParse(text, out var last) && last <= now &&
             TimeSpan.FromTicks(now - last).TotalMinutes < AscensionRunes.LastStandCooldownMinutes(level)) return false;
         item.m_durability = restored;
-        item.m_customData["VAsc_RuneLastStand"] = now.ToString(CultureInfo.InvariantCulture);
+        item.m_customData[AscensionRunes.LastStandKey] = now.ToString(CultureInfo.InvariantCulture);
         // Updates the wear record so the next pass does not count the jump back up.
         Last[item] = restored;
         player.Message(MessageHud.MessageType.TopLeft, AscensionKit.L("$va_rune_laststand_used", AscensionKit.L(item.m_shared.m_name)));
@@ -1203,9 +1203,9 @@ internal static class AscensionRuneDurability
     [HarmonyPostfix]
     private static void Postfix(ItemDrop.ItemData __instance, ref float __result)
     {
-        var level = AscensionRunes.Level(__instance, "durability");
+        var level = AscensionRunes.Level(__instance, AscensionRunes.Durability);
         // A durability rune value of 25 multiplies max durability by 1.25.
-        if (level > 0) __result *= 1 + AscensionRunes.Value("durability", level) / 100;
+        if (level > 0) __result *= 1 + AscensionRunes.Value(AscensionRunes.Durability, level) / 100;
     }
 }
 
@@ -1214,10 +1214,10 @@ internal static class AscensionRuneWeight
 {
     internal static float Factor(ItemDrop.ItemData item)
     {
-        var level = AscensionRunes.Level(item, "lightness");
+        var level = AscensionRunes.Level(item, AscensionRunes.Lightness);
         // Value 40 gives a factor of 0.6; Clamp01 keeps values over 100 at zero weight, not
         // negative.
-        return level <= 0 ? 1 : Mathf.Clamp01(1 - AscensionRunes.Value("lightness", level) / 100);
+        return level <= 0 ? 1 : Mathf.Clamp01(1 - AscensionRunes.Value(AscensionRunes.Lightness, level) / 100);
     }
 
     [HarmonyPostfix]
@@ -1248,8 +1248,8 @@ internal static class AscensionRuneSoulbound
         if (!Player.m_localPlayer || original != Player.m_localPlayer.GetInventory()) return;
         // Iterates a copy because items are removed from the list inside the loop.
         foreach (var item in original.m_inventory.ToList()) {
-            var level = AscensionRunes.Level(item, "soulbound");
-            if (level <= 0 || UnityEngine.Random.value * 100 >= AscensionRunes.Value("soulbound", level)) continue;
+            var level = AscensionRunes.Level(item, AscensionRunes.Soulbound);
+            if (level <= 0 || UnityEngine.Random.value * 100 >= AscensionRunes.Value(AscensionRunes.Soulbound, level)) continue;
             (__state ??= []).Add(item);
             original.m_inventory.Remove(item);
         }
