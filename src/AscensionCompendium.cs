@@ -201,9 +201,9 @@ internal static class AscensionCompendium
     private static string Drops(string id)
     {
         float chance = AscensionPlugin.DropChance.TryGetValue(id, out var regular) ? regular.Value : 0f;
-        float boss = AscensionPlugin.BossDropChance.TryGetValue(id, out var elite) ? elite.Value : 0f;
+        float bossChance = AscensionPlugin.BossDropChance.TryGetValue(id, out var boss) ? boss.Value : 0f;
         return AscensionArt.Colored(AscensionArt.Grey,
-            L("$va_compendium_drops", AscensionKit.Number(chance), AscensionKit.Number(boss)));
+            L("$va_compendium_drops", AscensionKit.Number(chance), AscensionKit.Number(bossChance)));
     }
 
     /// <summary>

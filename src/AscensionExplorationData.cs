@@ -77,8 +77,8 @@ public static class AscensionExplorationData
                 previous = passive;
             }
             // First wheel hangs off t2, with its centre at radius 490 moved sideways (see
-            // FirstNode).
-            FirstNode("w1", previous, 490, category + "_first", branch.FirstIcon, branch.First, angle, ref nodes, ref branch);
+            // Wheel).
+            Wheel("w1", previous, 490, category + "_first", branch.FirstIcon, branch.First, angle, ref nodes, ref branch);
 
             // t4 is also linked from t2, so t2 forks into the first wheel and the path onward.
             var second = PathNode("t4", 620, angle, ref nodes, ref branch);
@@ -86,7 +86,7 @@ public static class AscensionExplorationData
             var last = PathNode("t5", 690, angle, ref nodes, ref branch);
             Link(second, last);
             // Second wheel hangs off t5 and is built the same way at radius 810.
-            FirstNode("w2", last, 810, category + "_second", branch.SecondIcon, branch.Second, angle, ref nodes, ref branch);
+            Wheel("w2", last, 810, category + "_second", branch.SecondIcon, branch.Second, angle, ref nodes, ref branch);
 
             (double notableX, double notableY) = Point(angle + 17, 670);
             // Angle in radians from the arc centre toward t4, so the arc starts on t4's side of
@@ -267,16 +267,16 @@ public static class AscensionExplorationData
     /// Builds eight ring nodes carrying branch.Minor around a notable carrying effects, and joins
     /// the ring to attach.
     /// </summary>
-    static void FirstNode(string id, PassiveNode attach, double radius, string notableName, string icon, (string key, float value)[] effects, double branchAngle, ref List<PassiveNode> nodes, ref Branch branch)
+    static void Wheel(string id, PassiveNode attach, double radius, string notableName, string icon, (string key, float value)[] effects, double branchAngle, ref List<PassiveNode> nodes, ref Branch branch)
     {
         // Centre is the point at radius on the branch line, moved 130 units at a right angle to
         // it; for branchAngle 90 this gives (130, radius).
-        var (attachX, attachY) = Point(branchAngle, radius);
-        attachX += Math.Sin(branchAngle * Math.PI / 180.0) * 130;
-        attachY -= Math.Cos(branchAngle * Math.PI / 180.0) * 130;
+        var (centerX, centerY) = Point(branchAngle, radius);
+        centerX += Math.Sin(branchAngle * Math.PI / 180.0) * 130;
+        centerY -= Math.Cos(branchAngle * Math.PI / 180.0) * 130;
         // Ring starts at the angle pointing from the centre toward attach, so ring[0] is the node
         // nearest the path.
-        double wheelAngle = Math.Atan2(attach.Y - attachY, attach.X - attachX);
+        double wheelAngle = Math.Atan2(attach.Y - centerY, attach.X - centerX);
         var ring = new List<PassiveNode>();
         for (int index = 0; index < 8; index++)
         {
@@ -287,12 +287,12 @@ public static class AscensionExplorationData
                 "$va_attr_" + branch.Minor.Key,
                 "",
                 2,
-                attachX + Ring * Math.Cos(angle),
-                attachY + Ring * Math.Sin(angle),
+                centerX + Ring * Math.Cos(angle),
+                centerY + Ring * Math.Sin(angle),
                 new[] { branch.Minor },
                 ref nodes);
-            node.OrbitX = (float)Math.Round(attachX, 1);
-            node.OrbitY = (float)Math.Round(attachY, 1);
+            node.OrbitX = (float)Math.Round(centerX, 1);
+            node.OrbitY = (float)Math.Round(centerY, 1);
             node.Orbit = Ring;
             // Links consecutive ring nodes; the closing link after the loop makes a full circle.
             if (index > 0) Link(ring[index - 1], node);
@@ -307,8 +307,8 @@ public static class AscensionExplorationData
             notableName,
             icon,
             3,
-            attachX,
-            attachY,
+            centerX,
+            centerY,
             effects,
             ref nodes);
         majorNode.Major = true;

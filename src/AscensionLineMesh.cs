@@ -47,12 +47,12 @@ internal sealed class AscensionLineMesh : MaskableGraphic
     {
         // Ribbon vertices are written in this object's local space, so the rect's size does not
         // move or scale them.
-        AscensionLineMesh graph = AscensionKit.Rect(parent, name, new Vector2(20000f, 20000f),
+        AscensionLineMesh mesh = AscensionKit.Rect(parent, name, new Vector2(20000f, 20000f),
             Vector2.zero).gameObject.AddComponent<AscensionLineMesh>();
-        graph.Halo = halo;
+        mesh.Halo = halo;
         // Pointer events pass through the lines to whatever lies under them.
-        graph.raycastTarget = false;
-        return graph;
+        mesh.raycastTarget = false;
+        return mesh;
     }
 
     protected override void OnPopulateMesh(VertexHelper vh)

@@ -39,7 +39,7 @@ static class AscensionMechanics
     /// <summary>
     /// Status effects keyed by stable name hash, each given while its passive is above zero.
     /// </summary>
-    static readonly (string, int)[] Senses = { ("treasureSense", "Wishbone".GetStableHashCode()), ("mistClear", "Demister".GetStableHashCode()) };
+    static readonly (string Passive, int Status)[] Senses = { ("treasureSense", "Wishbone".GetStableHashCode()), ("mistClear", "Demister".GetStableHashCode()) };
     /// <summary>
     /// Hashes this code added, so only those are later removed.
     /// </summary>
@@ -50,22 +50,22 @@ static class AscensionMechanics
         var seMan = player.GetSEMan();
         foreach (var sense in Senses)
         {
-            if (Value(sense.Item1) > 0)
+            if (Value(sense.Passive) > 0)
             {
                 // A status already present, for example from equipment, is not recorded, so it is
                 // never removed here.
-                if (!seMan.HaveStatusEffect(sense.Item2))
+                if (!seMan.HaveStatusEffect(sense.Status))
                 {
-                    seMan.AddStatusEffect(sense.Item2);
-                    Granted.Add(sense.Item2);
+                    seMan.AddStatusEffect(sense.Status);
+                    Granted.Add(sense.Status);
                 }
                 continue;
             }
             // Skips statuses this code never added.
-            if (!Granted.Remove(sense.Item2)) continue;
+            if (!Granted.Remove(sense.Status)) continue;
             // An equipped item that grants the same status keeps it active.
-            if (player.GetInventory().GetEquippedItems().Any(item => item.m_shared.m_equipStatusEffect && item.m_shared.m_equipStatusEffect.NameHash() == sense.Item2)) continue;
-            seMan.RemoveStatusEffect(sense.Item2, true);
+            if (player.GetInventory().GetEquippedItems().Any(item => item.m_shared.m_equipStatusEffect && item.m_shared.m_equipStatusEffect.NameHash() == sense.Status)) continue;
+            seMan.RemoveStatusEffect(sense.Status, true);
         }
     }
 

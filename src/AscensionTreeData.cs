@@ -109,19 +109,19 @@ namespace VikingsAscension
         };
 
         /// <summary>
-        /// Junction X is a lateral offset in units of Spread degrees and Y is a layout radius, e.g.
+        /// Offset is lateral, in units of Spread degrees, and Radius is a layout radius, e.g.
         /// l3 sits 26.4 degrees left of the wedge centre.
         /// </summary>
-        private static readonly (string ID, float X, float Y)[] Junctions =
+        private static readonly (string Id, float Offset, float Radius)[] Junctions =
         {
             ("j1", 0, 230), ("l2", -14, 360), ("r2", 14, 360), ("l3", -22, 520), ("m3", 0, 520),
             ("r3", 22, 520), ("l4", -12, 680), ("r4", 12, 680), ("j5", 0, 760)
         };
 
         /// <summary>
-        /// S is how many travel nodes are inserted between the two ends of each road.
+        /// Steps is how many travel nodes are inserted between the two ends of each road.
         /// </summary>
-        private static readonly (string A, string B, int S)[] Roads =
+        private static readonly (string From, string To, int Steps)[] Roads =
         {
             ("entry", "j1", 3), ("j1", "l2", 2), ("j1", "r2", 2), ("l2", "l3", 3), ("r2", "r3", 3),
             ("l2", "m3", 2), ("r2", "m3", 2), ("l3", "l4", 3), ("r3", "r4", 3),
@@ -205,17 +205,17 @@ namespace VikingsAscension
             var nodes = new List<PassiveNode>();
             var bodies = new List<List<PassiveNode>>();
             var fixedBodies = new HashSet<int>();
-            var reaches = new List<Dictionary<string, PassiveNode>>();
+            var classAnchors = new List<Dictionary<string, PassiveNode>>();
             for (int c = 0; c < Classes.Length; c++)
             {
                 ClassDef definition = Classes[c];
                 // Wedge centre angle in degrees; classes are 72 degrees apart: 126, 54, -18, -90,
                 // -162.
-                float A = 126 - c * 72;
+                float wedgeAngle = 126 - c * 72;
                 string group = "$va_group_" + definition.Key;
                 // Creates a node prefixed with the class key, converts the layout radius to world
                 // units and records it in the shared list.
-                PassiveNode Remember(string id, string name, string icon, int cost, float angle, float radius, params (string, float)[] effects)
+                PassiveNode AddNode(string id, string name, string icon, int cost, float angle, float radius, params (string, float)[] effects)
                 {
                     PassiveNode made = Node(definition.Key + "." + id, name, group, icon,
                         cost, angle, radius * Scale + Offset, effects);
@@ -231,7 +231,7 @@ namespace VikingsAscension
                 }
 
                 // Layout radius 100 puts every start node at world radius 238.
-                PassiveNode entry = Remember("entry", group, definition.EntryIcon, 1, A, 100, definition.Entry);
+                PassiveNode entry = AddNode("entry", group, definition.EntryIcon, 1, wedgeAngle, 100, definition.Entry);
                 entry.Root = true;
                 entry.Description = "$va_class_desc_" + definition.Key;
                 Fuse(entry);
@@ -248,8 +248,8 @@ namespace VikingsAscension
                 // order: nine junctions first, then 31 road nodes.
                 PassiveNode Anchor(float offset, float radius)
                 {
-                    PassiveNode made = Remember("t" + (++counter).ToString("00"), "$va_travel", "", 1,
-                        A + offset, radius, definition.Travel);
+                    PassiveNode made = AddNode("t" + (++counter).ToString("00"), "$va_travel", "", 1,
+                        wedgeAngle + offset, radius, definition.Travel);
                     made.Travel = true;
                     travel.Add(made);
                     Fuse(made);
@@ -260,10 +260,10 @@ namespace VikingsAscension
                     travel.Where(node => !ReferenceEquals(node, skip))
                         .OrderBy(node => (node.X - x) * (node.X - x) + (node.Y - y) * (node.Y - y)).First();
 
-                foreach ((string ID, float X, float Y) in Junctions)
+                foreach ((string id, float offset, float radius) in Junctions)
                 {
-                    anchors[ID] = Anchor(X * Spread, Y);
-                    junctions[ID] = (X * Spread, Y);
+                    anchors[id] = Anchor(offset * Spread, radius);
+                    junctions[id] = (offset * Spread, radius);
                 }
                 // Road nodes are interpolated in polar terms, so roads curve with the wedge; entry
                 // to j1 with three steps gives radii 132.5, 165 and 197.5.
@@ -284,13 +284,13 @@ namespace VikingsAscension
                 }
 
                 // Keystone cost 3 at layout radius 830, reached from the last junction.
-                PassiveNode keystone = Remember("keystone", "$va_node_" + definition.Key + "_keystone",
-                    definition.KeystoneIcon, 3, A, 830, definition.Keystone);
+                PassiveNode keystone = AddNode("keystone", "$va_node_" + definition.Key + "_keystone",
+                    definition.KeystoneIcon, 3, wedgeAngle, 830, definition.Keystone);
                 keystone.Major = keystone.Keystone = true;
                 Link(anchors["j5"], keystone);
                 Fuse(keystone);
                 // Kept so the cross-class links can reach this class's junctions after the loop.
-                reaches.Add(anchors);
+                classAnchors.Add(anchors);
 
                 // A compact ring and a small crescent for each cluster.
                 for (int wheel = 0; wheel < Wheels.Length; wheel++)
@@ -301,23 +301,23 @@ namespace VikingsAscension
                     (float X, float Y) slot = ClusterPosition(definition, "w" + (wheel + 1).ToString("00"));
                     // E.g. hunter w01 on slot 0 gives angle 126 - 21 * 1.2 = 100.8 degrees and
                     // world radius 608.5.
-                    float angle = A + slot.X * Spread, radiusXY = slot.Y * Scale + Offset;
-                    const float radiusLocal = 64.6f;
-                    (float X, float Y) axis = ((float)(Math.Cos(angle * Math.PI / 180) * radiusXY), (float)(Math.Sin(angle * Math.PI / 180) * radiusXY));
+                    float angle = wedgeAngle + slot.X * Spread, distance = slot.Y * Scale + Offset;
+                    const float orbit = 64.6f;
+                    (float X, float Y) center = ((float)(Math.Cos(angle * Math.PI / 180) * distance), (float)(Math.Sin(angle * Math.PI / 180) * distance));
                     // The ring hangs off whichever travel node lies closest to its centre.
-                    PassiveNode hub = Nearest(axis.X, axis.Y);
+                    PassiveNode hub = Nearest(center.X, center.Y);
                     // Member 0 is placed at this angle, on the side facing the hub, so the link to
                     // the hub stays short.
-                    double rollover = Math.Atan2(hub.Y - axis.Y, hub.X - axis.X);
+                    double facing = Math.Atan2(hub.Y - center.Y, hub.X - center.X);
                     List<PassiveNode> cluster = new List<PassiveNode>();
                     for (int member = 0; member < 8; member++)
                     {
                         // Eight members at 45 degree steps; member 4 lands opposite the hub.
-                        double phase = rollover + member * Math.PI / 4;
-                        // Remember's angle and radius are placeholders; Place overwrites the
+                        double phase = facing + member * Math.PI / 4;
+                        // AddNode's angle and radius are placeholders; Place overwrites the
                         // position and sets the orbit around the ring centre.
-                        PassiveNode made = Place(Remember("w" + (wheel + 1).ToString("00") + "." + member, "$va_attr_" + effect, "", 1, 0, 0, (effect, unit)),
-                            axis.X + radiusLocal * Math.Cos(phase), axis.Y + radiusLocal * Math.Sin(phase), axis.X, axis.Y, radiusLocal);
+                        PassiveNode made = Place(AddNode("w" + (wheel + 1).ToString("00") + "." + member, "$va_attr_" + effect, "", 1, 0, 0, (effect, unit)),
+                            center.X + orbit * Math.Cos(phase), center.Y + orbit * Math.Sin(phase), center.X, center.Y, orbit);
                         if (member > 0) Link(cluster[member - 1], made);
                         cluster.Add(made);
                     }
@@ -326,12 +326,12 @@ namespace VikingsAscension
                     Link(hub, cluster[0]);
                     // The notable sits at the ring centre, worth four units, reached only through
                     // member 4.
-                    PassiveNode bonus = Place(Remember("w" + (wheel + 1).ToString("00") + ".notable",
+                    PassiveNode notable = Place(AddNode("w" + (wheel + 1).ToString("00") + ".notable",
                         NotableName(definition.Key, wheel + 1), NotableIcon(definition.Key, wheel + 1), 3, 0, 0,
-                        Notable(effect, unit * 4)), axis.X, axis.Y, 0, 0, 0);
-                    bonus.Major = true;
-                    Link(cluster[4], bonus);
-                    cluster.Add(bonus);
+                        Notable(effect, unit * 4)), center.X, center.Y, 0, 0, 0);
+                    notable.Major = true;
+                    Link(cluster[4], notable);
+                    cluster.Add(notable);
                     // Ring and notable form one body, nine nodes, so Relax keeps their shape.
                     Fuse(cluster.ToArray());
                 }
@@ -340,27 +340,27 @@ namespace VikingsAscension
                     string effect = definition.Clusters[Wheels.Length + arc];
                     float unit = Unit[effect];
                     (float X, float Y) slot = ClusterPosition(definition, "a" + (arc + 1).ToString("00"));
-                    float angle = A + slot.X * Spread, radiusXY = slot.Y * Scale + Offset;
-                    const float radiusLocal = 57;
-                    (float X, float Y) axis = ((float)(Math.Cos(angle * Math.PI / 180) * radiusXY), (float)(Math.Sin(angle * Math.PI / 180) * radiusXY));
+                    float angle = wedgeAngle + slot.X * Spread, distance = slot.Y * Scale + Offset;
+                    const float orbit = 57;
+                    (float X, float Y) center = ((float)(Math.Cos(angle * Math.PI / 180) * distance), (float)(Math.Sin(angle * Math.PI / 180) * distance));
                     List<PassiveNode> cluster = new List<PassiveNode>();
                     // The arc starts from its nearest travel node and the chain continues from the
                     // last added member.
-                    PassiveNode previous = Nearest(axis.X, axis.Y);
+                    PassiveNode previous = Nearest(center.X, center.Y);
                     // Step 0 lies on the side facing that travel node; the five members sweep 3.4
                     // radians from there.
-                    double facing = Math.Atan2(previous.Y - axis.Y, previous.X - axis.X);
+                    double facing = Math.Atan2(previous.Y - center.Y, previous.X - center.X);
                     for (int step = 0; step < 5; step++)
                     {
                         // The last step is the notable: cost 2, three units and Major.
-                        bool bonus = step == 4;
+                        bool notable = step == 4;
                         double phase = facing + step * ArcStep;
-                        PassiveNode made = Place(Remember("a" + (arc + 1).ToString("00") + "." + (bonus ? "notable" : step.ToString()),
-                            bonus ? NotableName(definition.Key, Wheels.Length + arc + 1) : "$va_attr_" + effect, bonus
-                            ? NotableIcon(definition.Key, Wheels.Length + arc + 1) : "", bonus ? 2 : 1, 0, 0,
-                            (effect, bonus ? unit * 3 : unit)), axis.X + radiusLocal * Math.Cos(phase),
-                            axis.Y + radiusLocal * Math.Sin(phase), axis.X, axis.Y, radiusLocal);
-                        made.Major = bonus;
+                        PassiveNode made = Place(AddNode("a" + (arc + 1).ToString("00") + "." + (notable ? "notable" : step.ToString()),
+                            notable ? NotableName(definition.Key, Wheels.Length + arc + 1) : "$va_attr_" + effect, notable
+                            ? NotableIcon(definition.Key, Wheels.Length + arc + 1) : "", notable ? 2 : 1, 0, 0,
+                            (effect, notable ? unit * 3 : unit)), center.X + orbit * Math.Cos(phase),
+                            center.Y + orbit * Math.Sin(phase), center.X, center.Y, orbit);
+                        made.Major = notable;
                         Link(previous, made);
                         previous = made;
                         cluster.Add(made);
@@ -375,7 +375,7 @@ namespace VikingsAscension
             // Joins each class's l3 junction to the next class's r3, wrapping the last class to
             // the first.
             for (int c = 0; c < Classes.Length; c++)
-                Link(reaches[c]["l3"], reaches[(c + 1) % Classes.Length]["r3"]);
+                Link(classAnchors[c]["l3"], classAnchors[(c + 1) % Classes.Length]["r3"]);
 
             // Ring nodes that overlap within one body are never pushed apart, since bodies move as
             // a whole.
@@ -400,23 +400,23 @@ namespace VikingsAscension
         private static void Redistribute(List<PassiveNode> nodes)
         {
             // Groups are per class, so travel totals stay in their own class.
-            foreach (IGrouping<string, PassiveNode> pocket in nodes.GroupBy(node => node.Group))
+            foreach (IGrouping<string, PassiveNode> classNodes in nodes.GroupBy(node => node.Group))
             {
-                List<PassiveNode> travel = pocket.Where(node => node.Travel).ToList();
+                List<PassiveNode> travel = classNodes.Where(node => node.Travel).ToList();
                 foreach (string effect in travel.SelectMany(node => node.Effects.Keys).Distinct().ToList())
                 {
                     // E.g. hunter has 40 travel nodes at 0.3 bowDamage, about 12 in total.
                     float total = travel.Sum(node => node.Effects.TryGetValue(effect, out float value) ? value : 0f);
                     // First choice: plain attribute nodes with the effect. Hunter's two bowDamage
                     // wheels give 16 ring members, so each gains about 0.75.
-                    List<PassiveNode> targets = pocket.Where(node => !node.Root && !node.Keystone && !node.Travel
+                    List<PassiveNode> targets = classNodes.Where(node => !node.Root && !node.Keystone && !node.Travel
                         && !node.Major && node.Effects.ContainsKey(effect)).ToList();
                     // Fallback admits notables, and for elementalDamage the elementalProc notable.
                     // The elemental class has no plain elementalDamage nodes, so its 12 goes to
                     // the w03, w07 and w10 notables, 4 each. If neither pass finds targets, the
                     // total is dropped when the travel effects are cleared.
                     if (targets.Count == 0)
-                        targets = pocket.Where(node => !node.Root && !node.Keystone && !node.Travel
+                        targets = classNodes.Where(node => !node.Root && !node.Keystone && !node.Travel
                             && (node.Effects.ContainsKey(effect) || (effect == "elementalDamage" && node.Effects.ContainsKey("elementalProc")))).ToList();
                     foreach (PassiveNode node in targets)
                         node.Effects[effect] = (node.Effects.TryGetValue(effect, out float old) ? old : 0f) + total / targets.Count;
@@ -457,7 +457,7 @@ namespace VikingsAscension
         }
 
         /// <summary>
-        /// Returns the node so calls can wrap Remember; Orbit 0 marks a node with no orbit.
+        /// Returns the node so calls can wrap AddNode; Orbit 0 marks a node with no orbit.
         /// </summary>
         private static PassiveNode Place(PassiveNode node, double x, double y, double ox, double oy, double orbit)
         {
@@ -500,7 +500,7 @@ namespace VikingsAscension
                 {
                     // Floor keeps negative coordinates in the right cell; truncation would merge
                     // cells -1 and 0.
-                    var cell = ((int)Math.Floor(node.X / Gap), (int)Math.Floor(node.Y / Gap));
+                    var cell = (X: (int)Math.Floor(node.X / Gap), Y: (int)Math.Floor(node.Y / Gap));
                     if (!grid.TryGetValue(cell, out var list)) grid[cell] = list = new List<PassiveNode>();
                     list.Add(node);
                 }
@@ -508,10 +508,10 @@ namespace VikingsAscension
                 bool overlapped = false;
                 foreach (PassiveNode node in nodes)
                 {
-                    var cell = ((int)Math.Floor(node.X / Gap), (int)Math.Floor(node.Y / Gap));
+                    var cell = (X: (int)Math.Floor(node.X / Gap), Y: (int)Math.Floor(node.Y / Gap));
                     int first = owner[node];
-                    for (int gx = cell.Item1 - 1; gx <= cell.Item1 + 1; gx++)
-                        for (int gy = cell.Item2 - 1; gy <= cell.Item2 + 1; gy++)
+                    for (int gx = cell.X - 1; gx <= cell.X + 1; gx++)
+                        for (int gy = cell.Y - 1; gy <= cell.Y + 1; gy++)
                         {
                             if (!grid.TryGetValue((gx, gy), out List<PassiveNode> near)) continue;
                             foreach (PassiveNode other in near)
@@ -553,17 +553,17 @@ namespace VikingsAscension
                 for (int body = 0; body < bodies.Count; body++)
                 {
                     if (touches[body] == 0) continue;
-                    double gentle = 0.6;
+                    double damping = 0.6;
                     // Dividing by the square root of the contacts and scaling by 0.6 damps the
                     // move: one contact pushing 3 moves the body 1.8.
-                    float moved = (float)(pushX[body] / Math.Sqrt(touches[body]) * gentle);
-                    float movedY = (float)(pushY[body] / Math.Sqrt(touches[body]) * gentle);
+                    float movedX = (float)(pushX[body] / Math.Sqrt(touches[body]) * damping);
+                    float movedY = (float)(pushY[body] / Math.Sqrt(touches[body]) * damping);
                     foreach (PassiveNode node in bodies[body])
                     {
-                        node.X += moved;
+                        node.X += movedX;
                         node.Y += movedY;
                         // Orbit centres move along with their nodes.
-                        if (node.Orbit > 0 || node.Major) { node.OrbitX += moved; node.OrbitY += movedY; }
+                        if (node.Orbit > 0 || node.Major) { node.OrbitX += movedX; node.OrbitY += movedY; }
                     }
                 }
             }

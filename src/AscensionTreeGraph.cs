@@ -270,17 +270,17 @@ internal static class AscensionTreeGraph
                 // A chain of two is a direct anchor-to-anchor link with no interior node to move.
                 if (chain.Count < 3) continue;
                 // Least-squares fit of the single quadratic control point through the interior nodes.
-                var PathPositions = chain.Select(id => new Vector2(roads[id].X, roads[id].Y)).ToArray();
+                var pathPositions = chain.Select(id => new Vector2(roads[id].X, roads[id].Y)).ToArray();
                 // Each node's parameter t is its cumulative path length divided by the total, so
                 // the chain's ends sit at 0 and 1.
                 var pathTimes = new float[chain.Count];
                 for (var i = 1; i < pathTimes.Length; i++) pathTimes[i] = pathTimes[i - 1] +
-                    Vector2.Distance(PathPositions[i - 1], PathPositions[i]);
+                    Vector2.Distance(pathPositions[i - 1], pathPositions[i]);
                 var pathLength = pathTimes[pathTimes.Length - 1];
                 if (pathLength < 0.01f) continue;
                 for (var i = 1; i < pathTimes.Length; i++) pathTimes[i] /= pathLength;
-                var pathFrom = PathPositions[0];
-                var pathTo = PathPositions[PathPositions.Length - 1];
+                var pathFrom = pathPositions[0];
+                var pathTo = pathPositions[pathPositions.Length - 1];
                 var pathControl = Vector2.zero;
                 var bernsteinScale = 0f;
                 // Minimising the squared error over the control point P gives P = Σ b(t)·(p −
@@ -291,7 +291,7 @@ internal static class AscensionTreeGraph
                     var t = pathTimes[i];
                     var s = 1 - t;
                     var bernstein = 2 * s * t;
-                    pathControl += (PathPositions[i] - pathFrom * (s * s) - pathTo * (t * t)) * bernstein;
+                    pathControl += (pathPositions[i] - pathFrom * (s * s) - pathTo * (t * t)) * bernstein;
                     bernsteinScale += bernstein * bernstein;
                 }
                 // Zero weight happens when every interior t is 0 or 1, i.e. coincident points,
@@ -302,7 +302,7 @@ internal static class AscensionTreeGraph
                 // The fit is used only if every interior node lies within 8 units of its curve
                 // point; otherwise the road keeps its own layout.
                 var isQuadratic = !Enumerable.Range(1, chain.Count - 2).Any
-                    (i => Vector2.Distance(PathPositions[i], CurvePoint(pathTimes[i])) > 8f);
+                    (i => Vector2.Distance(pathPositions[i], CurvePoint(pathTimes[i])) > 8f);
                 if (!isQuadratic) continue;
                 for (var i = 1; i + 1 < chain.Count; i++) RoadPositions[chain[i]] = CurvePoint(pathTimes[i]);
                 // Each segment gets 13 samples between its own two t values, so neighbouring
@@ -379,13 +379,13 @@ internal static class AscensionTreeGraph
         // Tangents are scaled to 90% of the chord length; b's tangent points back toward a, so it
         // is negated to get the arrival direction.
         var strength = Vector2.Distance(from, to) * 0.900f;
-        var aT = Tangent(a, b, links, byId)*strength;
-        var bT = -Tangent(b, a, links, byId)*strength;
+        var fromTangent = Tangent(a, b, links, byId)*strength;
+        var toTangent = -Tangent(b, a, links, byId)*strength;
         for (var step = 1; step < 12; step++)
         {
             float t = step / 12f, t2 = t * t, t3 = t2 * t;
-            points.Add((2 * t3 - 3 * t2 + 1) * from + (t3 - 2 * t2 + t) * aT + (-2 * t3 + 3 * t2) * to +
-                       (t3 - t2) * bT);
+            points.Add((2 * t3 - 3 * t2 + 1) * from + (t3 - 2 * t2 + t) * fromTangent + (-2 * t3 + 3 * t2) * to +
+                       (t3 - t2) * toTangent);
         }
         points.Add(to);
         return points.ToArray();
@@ -401,7 +401,7 @@ internal static class AscensionTreeGraph
         // group is checked once.
         var eligible = new Dictionary<string, bool>(StringComparer.Ordinal);
         // A hovered node that is blocked turns the preview colour to the refund colour.
-        var refund = hover != null && allocation.Block(hover) != PassiveBlock.None
+        var previewColor = hover != null && allocation.Block(hover) != PassiveBlock.None
             ? AscensionArt.Refund : AscensionArt.Pending;
         foreach (var view in Nodes)
         {
@@ -410,10 +410,10 @@ internal static class AscensionTreeGraph
             // would read as a claimable node.
             if (state == PassiveState.Available && !activeClasses.Contains(view.Node.Group))
             {
-                if (!eligible.TryGetValue(view.Node.Group, out var lands))
-                    eligible[view.Node.Group] = lands = _kind == TreeKind.Exploration ||
+                if (!eligible.TryGetValue(view.Node.Group, out var allowed))
+                    eligible[view.Node.Group] = allowed = _kind == TreeKind.Exploration ||
                         AscensionTree.AllowsClasses(new HashSet<string>(activeClasses) { view.Node.Group });
-                if (!lands) state = PassiveState.Locked;
+                if (!allowed) state = PassiveState.Locked;
             }
             Color ring, icon, glow, outer;
             switch (state)
@@ -435,8 +435,8 @@ internal static class AscensionTreeGraph
             // keeping the icon half-brightened.
             if (preview.Contains(view.Node.Id))
             {
-                ring = Alpha(refund, 0.95f); glow = Alpha(refund, 0.24f);
-                icon = Color.Lerp(icon, Color.white, 0.5f); outer = Alpha(refund, 0.7f);
+                ring = Alpha(previewColor, 0.95f); glow = Alpha(previewColor, 0.24f);
+                icon = Color.Lerp(icon, Color.white, 0.5f); outer = Alpha(previewColor, 0.7f);
             }
             if (view.Jewel)
             {
@@ -496,7 +496,7 @@ internal static class AscensionTreeGraph
             if (a == PassiveState.Learned && b == PassiveState.Learned) color = AscensionArt.Gold;
             else if (learnedA && learnedB) color = Alpha(AscensionArt.Pending, 0.95f);
             else if ((previewA || learnedA) && (previewB || learnedB))
-                color = Alpha(refund, 0.6f);
+                color = Alpha(previewColor, 0.6f);
             else if (learnedA || learnedB) color = Alpha(AscensionArt.GoldDim, 0.6f);
             else color = Alpha(AscensionArt.Locked, 0.5f);
             line.Body.Color = color;

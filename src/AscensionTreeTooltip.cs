@@ -118,13 +118,13 @@ internal static class AscensionTreeTooltip
         // An eligible star is an attribute choice: the title, effects, notes and hints describe
         // the chosen attribute, or prompt for one when none is chosen.
         bool choice = PassiveAttributes.Eligible(node);
-        PassiveAttribute choose = allocation.Attribute(node);
+        PassiveAttribute attribute = allocation.Attribute(node);
         // A chosen attribute colours the title.
         _name.text = choice
-            ? (choose == PassiveAttribute.None
+            ? (attribute == PassiveAttribute.None
                 ? AscensionKit.L("$va_attribute_choose")
-                : AscensionArt.Colored(AscensionTree.AttributeColor(choose),
-                    AscensionKit.L("$va_attribute_" + PassiveAttributes.Effect(choose))))
+                : AscensionArt.Colored(AscensionTree.AttributeColor(attribute),
+                    AscensionKit.L("$va_attribute_" + PassiveAttributes.Effect(attribute))))
             : AscensionKit.L(node.Name);
         var effects = PassiveAttributes
             .Effects(node, allocation.ResultAttributes(), AscensionPlugin.Experience).ToList();
@@ -155,7 +155,7 @@ internal static class AscensionTreeTooltip
                          node.Cost.ToString());
         // An attribute star with no choice lists its options; otherwise each effect becomes one
         // line with a gold bullet.
-        _effects.text = (choice && choose == PassiveAttribute.None)
+        _effects.text = (choice && attribute == PassiveAttribute.None)
             ? AscensionKit.L("$va_attribute_options")
             : string.Join("\n", effects.Select(effect => AscensionArt.Colored(
                 AscensionArt.Gold, "•") + " " + AscensionKit.Effect(effect.Key, effect.Value)));
@@ -284,11 +284,11 @@ internal static class AscensionTreeTooltip
             _effects.text = AscensionKit.L("$va_origin_story");
             // An empty primary class skips its points line; the attribute totals below are listed
             // either way.
-            string root = AscensionProgression.PrimaryClass;
-            if (root.Length > 0)
+            string primary = AscensionProgression.PrimaryClass;
+            if (primary.Length > 0)
                 _effects.text += "\n\n" + AscensionArt.Colored(AscensionArt.Gold,
-                    AscensionRequirements.Name(root) + ": " +
-                    AscensionProgression.ClassPoints(root) + " " +
+                    AscensionRequirements.Name(primary) + ": " +
+                    AscensionProgression.ClassPoints(primary) + " " +
                     AscensionKit.L("$va_item_points"));
             // One line per attribute option, in that attribute's colour, with its requirement
             // points.

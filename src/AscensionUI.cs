@@ -181,7 +181,7 @@ namespace VikingsAscension
         /// Maps each creature to (GetLevel result, computed level). The computed level is worked
         /// out again only when GetLevel returns something different.
         /// </summary>
-        private static readonly Dictionary<Character, (int, int)> Levels = new Dictionary<Character, (int, int)>();
+        private static readonly Dictionary<Character, (int GameLevel, int Level)> Levels = new Dictionary<Character, (int, int)>();
         /// <summary>
         /// Holds one "[n]" string per level, so refreshing each frame does not build new strings;
         /// entries are never removed.
@@ -190,10 +190,10 @@ namespace VikingsAscension
 
         private static int Level(Character character)
         {
-            var version = character.GetLevel();
-            if (!Levels.TryGetValue(character, out var cached) || cached.Item1 != version)
-                Levels[character] = cached = (version, AscensionExperience.CreatureLevel(character));
-            return cached.Item2;
+            var gameLevel = character.GetLevel();
+            if (!Levels.TryGetValue(character, out var cached) || cached.GameLevel != gameLevel)
+                Levels[character] = cached = (gameLevel, AscensionExperience.CreatureLevel(character));
+            return cached.Level;
         }
 
         private static string Text(int level)

@@ -187,13 +187,13 @@ public sealed class PassiveAllocation
         var cost = new Dictionary<string, int>(StringComparer.Ordinal);
         var previous = new Dictionary<string, string>(StringComparer.Ordinal);
         // Ordered by cost, then id. A SortedSet entry must be removed by its exact old tuple
-        // before it is re-added, which is why reach removes (known, id) first.
+        // before it is re-added, which is why Reach removes (known, id) first.
         var open = new SortedSet<(int Cost, string Id)>();
 
         // Relaxes one node, and a path's cost includes the entered node's own cost: entering a
         // node of cost 2 from a total of 3 gives 5. Active nodes, disallowed groups and foreign
         // roots are never entered, and an empty from marks the start of a path.
-        void reach(string id, string from, int baseCost)
+        void Reach(string id, string from, int baseCost)
         {
             if (Active(id) || !allowed.Contains(_nodes[id].Group) ||
                 _combat && _nodes[id].Root && Origin.Length > 0 && id != Origin) return;
@@ -211,11 +211,11 @@ public sealed class PassiveAllocation
         {
             if (Active(entry.Id))
             {
-                foreach (var link in _links[entry.Id]) reach(link, "", 0);
+                foreach (var link in _links[entry.Id]) Reach(link, "", 0);
             }
             else if (entry.Root && (!_combat || Origin.Length == 0 || Origin == entry.Id))
             {
-                reach(entry.Id, "", 0);
+                Reach(entry.Id, "", 0);
             }
         }
         while (open.Count > 0)
@@ -225,7 +225,7 @@ public sealed class PassiveAllocation
             // The search stops as soon as the target is taken from the queue.
             if (next.Id == node.Id) break;
             foreach (var link in _links[next.Id])
-                reach(link, next.Id, next.Cost);
+                Reach(link, next.Id, next.Cost);
         }
 
         var path = new List<string>();
