@@ -140,12 +140,11 @@ internal static class AscensionCompendium
         Clear(_body);
         foreach (string section in Sections)
         {
-            string kind = section;
-            bool current = kind == _section;
-            AscensionButton button = AscensionButton.Create(_side, L("$va_compendium_" + kind), 256f, 40f, () =>
+            bool current = section == _section;
+            AscensionButton button = AscensionButton.Create(_side, L("$va_compendium_" + section), 256f, 40f, () =>
             {
-                if (_section != kind) AscensionAudio.Play("SkillTree_Tab", 0.08f);
-                _section = kind;
+                if (_section != section) AscensionAudio.Play("SkillTree_Tab", 0.08f);
+                _section = section;
             }, current ? AscensionArt.Parchment : AscensionArt.Gold);
             button.Label.fontSize = 16f;
             button.Label.characterSpacing = 2f;

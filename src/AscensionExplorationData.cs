@@ -63,7 +63,7 @@ public static class AscensionExplorationData
             (double x, double y) = Point(angle, 230);
             // Entry node at radius 230 carries twice the branch's Path effect, so woodcutter gets
             // woodDamage 3 instead of 1.5.
-            var start = Add(branch.Key + ".entry", category, "va_x_" + branch.Key + "_entry", 2, x, y, new[] { (branch.Path.Key, branch.Path.Value * 2f) }, ref nodes);
+            var start = Add(branch.Key + ".entry", category, "va_x_" + branch.Key + "_entry", 2, x, y, new[] { (branch.Path.Key, branch.Path.Value * 2f) }, nodes);
             // Only entry nodes are marked Root; every other node hangs off one through links.
             start.Root = true;
             start.Description = "$va_x_desc";
@@ -72,21 +72,21 @@ public static class AscensionExplorationData
             // on t2.
             foreach ((string suffix, double distance) in new[] { ("t1", 310.0), ("t2", 380.0) })
             {
-                var passive = PathNode(suffix, distance, angle, ref nodes, ref branch);
+                var passive = PathNode(suffix, distance, angle, nodes, branch);
                 Link(previous, passive);
                 previous = passive;
             }
             // First wheel hangs off t2, with its centre at radius 490 moved sideways (see
             // Wheel).
-            Wheel("w1", previous, 490, category + "_first", branch.FirstIcon, branch.First, angle, ref nodes, ref branch);
+            Wheel("w1", previous, 490, category + "_first", branch.FirstIcon, branch.First, angle, nodes, branch);
 
             // t4 is also linked from t2, so t2 forks into the first wheel and the path onward.
-            var second = PathNode("t4", 620, angle, ref nodes, ref branch);
+            var second = PathNode("t4", 620, angle, nodes, branch);
             Link(previous, second);
-            var last = PathNode("t5", 690, angle, ref nodes, ref branch);
+            var last = PathNode("t5", 690, angle, nodes, branch);
             Link(second, last);
             // Second wheel hangs off t5 and is built the same way at radius 810.
-            Wheel("w2", last, 810, category + "_second", branch.SecondIcon, branch.Second, angle, ref nodes, ref branch);
+            Wheel("w2", last, 810, category + "_second", branch.SecondIcon, branch.Second, angle, nodes, branch);
 
             (double notableX, double notableY) = Point(angle + 17, 670);
             // Angle in radians from the arc centre toward t4, so the arc starts on t4's side of
@@ -107,7 +107,7 @@ public static class AscensionExplorationData
                     notableX + ArcRing * Math.Cos(stepAngle),
                     notableY + ArcRing * Math.Sin(stepAngle),
                     notable ? branch.Third : new[] { branch.Arc },
-                    ref nodes);
+                    nodes);
                 node.Major = notable;
                 if (notable && branch.Key == "wanderer") node.Description = "$va_note_exploreRadius";
                 if (notable && branch.Key == "sailor") node.Description = "$va_note_wetDuration";
@@ -127,11 +127,11 @@ public static class AscensionExplorationData
 
             // t6 is linked from t5, not from the arc, so the keystone is reached along the main
             // path and the arc is a side chain.
-            var beforeKeystone = PathNode("t6", 930, angle, ref nodes, ref branch);
+            var beforeKeystone = PathNode("t6", 930, angle, nodes, branch);
             Link(last, beforeKeystone);
             (double keystoneX, double keystoneY) = Point(angle, 1030);
             // Keystone at radius 1030 costs 5 and carries the branch's whole Keystone effect list.
-            var keystone = Add(branch.Key + ".keystone", category + "_keystone", branch.KeystoneIcon, 5, keystoneX, keystoneY, branch.Keystone, ref nodes);
+            var keystone = Add(branch.Key + ".keystone", category + "_keystone", branch.KeystoneIcon, 5, keystoneX, keystoneY, branch.Keystone, nodes);
             keystone.Major = keystone.Keystone = true;
             Link(beforeKeystone, keystone);
         }
@@ -244,7 +244,7 @@ public static class AscensionExplorationData
     /// Creates a node with the prefixed id and coordinates rounded to one decimal, appends it to
     /// nodes and returns it so callers can set flags and links.
     /// </summary>
-    static PassiveNode Add(string id, string name, string icon, int cost, double x, double y, (string key, float value)[] effects, ref List<PassiveNode> nodes)
+    static PassiveNode Add(string id, string name, string icon, int cost, double x, double y, (string key, float value)[] effects, List<PassiveNode> nodes)
     {
         var node = new PassiveNode
         {
@@ -267,7 +267,7 @@ public static class AscensionExplorationData
     /// Builds eight ring nodes carrying branch.Minor around a notable carrying effects, and joins
     /// the ring to attach.
     /// </summary>
-    static void Wheel(string id, PassiveNode attach, double radius, string notableName, string icon, (string key, float value)[] effects, double branchAngle, ref List<PassiveNode> nodes, ref Branch branch)
+    static void Wheel(string id, PassiveNode attach, double radius, string notableName, string icon, (string key, float value)[] effects, double branchAngle, List<PassiveNode> nodes, Branch branch)
     {
         // Centre is the point at radius on the branch line, moved 130 units at a right angle to
         // it; for branchAngle 90 this gives (130, radius).
@@ -290,7 +290,7 @@ public static class AscensionExplorationData
                 centerX + Ring * Math.Cos(angle),
                 centerY + Ring * Math.Sin(angle),
                 new[] { branch.Minor },
-                ref nodes);
+                nodes);
             node.OrbitX = (float)Math.Round(centerX, 1);
             node.OrbitY = (float)Math.Round(centerY, 1);
             node.Orbit = Ring;
@@ -310,7 +310,7 @@ public static class AscensionExplorationData
             centerX,
             centerY,
             effects,
-            ref nodes);
+            nodes);
         majorNode.Major = true;
         // Notable links only from ring[4], opposite ring[0], so either way round the player passes
         // four ring nodes to reach it.
@@ -320,10 +320,10 @@ public static class AscensionExplorationData
     /// <summary>
     /// Travel node on the branch line at radius, carrying the branch's Path effect.
     /// </summary>
-    static PassiveNode PathNode(string id, double radius, double branchAngle, ref List<PassiveNode> nodes, ref Branch branch)
+    static PassiveNode PathNode(string id, double radius, double branchAngle, List<PassiveNode> nodes, Branch branch)
     {
         var (x, y) = Point(branchAngle, radius);
-        var node = Add(branch.Key + "." + id, "$va_attr_" + branch.Path.Key, "", 2, x, y, new[] { branch.Path }, ref nodes);
+        var node = Add(branch.Key + "." + id, "$va_attr_" + branch.Path.Key, "", 2, x, y, new[] { branch.Path }, nodes);
         node.Travel = true;
         return node;
     }

@@ -131,13 +131,12 @@ internal static class AscensionTree
         AscensionKit.Row(row.gameObject, 10f);
         foreach (var attribute in PassiveAttributes.Options)
         {
-            var choice = attribute;
             // Created with an empty label. RefreshAttributes writes the localized name each time
             // the overlay is shown.
-            var button = AscensionButton.Create(row, "", 144f, 40f, () => SelectAttribute(choice), AttributeColor(choice));
+            var button = AscensionButton.Create(row, "", 144f, 40f, () => SelectAttribute(attribute), AttributeColor(attribute));
             button.Label.fontSize = 16f;
             button.Label.characterSpacing = 1f;
-            _attributeButtons[choice] = button;
+            _attributeButtons[attribute] = button;
         }
         _attributeInfo = AscensionKit.Body(AscensionKit.Text(content, "Info", "", 15, AscensionArt.Parchment, TextAlignmentOptions.Center));
         AscensionKit.Layout(_attributeInfo, 66f);
@@ -884,8 +883,7 @@ internal static class AscensionTree
     {
         // Anchored bottom-left, with its height taken from BonusHeight.
         var parts = Collapsible("Bonuses", L("$va_bonuses"), new(0f, 0f), new(24f, 24f), BonusHeight);
-        var card = parts.card;
-        _bonusCard = card;
+        _bonusCard = parts.card;
         _bonusBody = parts.body;
         var viewport = AscensionKit.Stretch(AscensionKit.Rect(parts.body, "Viewport"));
         // Clips the bonus list to the viewport while it scrolls.

@@ -37,7 +37,7 @@ internal static class PassiveAttributes
     /// attribute onto the character through <see cref="Effect"/>.
     /// </summary>
     internal static bool Valid(PassiveAttribute attribute) =>
-        (int)attribute is >= (int)PassiveAttribute.Strength and <= (int)PassiveAttribute.Intelligence;
+        attribute is >= PassiveAttribute.Strength and <= PassiveAttribute.Intelligence;
 
     /// <summary>
     /// Lowercases the enum name, giving the same keys IsEffect accepts for these three.
