@@ -108,7 +108,7 @@ internal static class AscensionParryRecovery
         if (heal <= 0) return;
         // Five-second cooldown: a heal at 10 s blocks another until 15 s, so a parry at 14 s gives
         // nothing.
-        _nextHeal = Time.unscaledTime + 5f;
+        _nextHeal = Time.unscaledTime + AscensionRules.ParryCooldown;
         player.Heal(heal, true);
     }
 
@@ -214,7 +214,7 @@ internal static class AscensionCombatDamage
         if (target.IsPlayer() || target.IsTamed()) return;
         var creatureLevel = AscensionExperience.CreatureLevel(target);
         if (creatureLevel <= 0) return;
-        var attackerLevel = attacker.m_nview.GetZDO().GetInt("VAsc_Level", 1);
+        var attackerLevel = attacker.m_nview.GetZDO().GetInt(AscensionProgression.LevelKey, 1);
         hit.m_damage.Modify(AscensionRules.DamageFactor(
             Mathf.Clamp(attackerLevel, 1, AscensionPlugin.Experience.MaxLevel), creatureLevel,
             AscensionPlugin.Experience.DamageCap));
@@ -253,7 +253,7 @@ internal static class AscensionCombatDamage
                 // added before the fire multiplier, so fire bonuses also scale it.
                 if (!__instance.IsPlayer() && !__instance.IsTamed() && hit.m_hitType != HitData.HitType.Burning
                     && hit.m_hitType != HitData.HitType.Poisoned && UnityEngine.Random.value * 100f < proc)
-                    hit.m_damage.m_fire += hit.GetTotalDamage() * 0.5f;
+                    hit.m_damage.m_fire += hit.GetTotalDamage() * AscensionRules.ElementalProcDamage;
                 var elemental = AscensionPassives.Bonus(attacker, "elementalDamage");
                 hit.m_damage.m_fire *= 1f + (elemental + AscensionPassives.Bonus(attacker, "fireDamage")) / 100f;
                 hit.m_damage.m_frost *= 1f + (elemental + AscensionPassives.Bonus(attacker, "frostDamage")) / 100f;

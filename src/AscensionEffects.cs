@@ -339,7 +339,7 @@ static class AscensionFeedback
         PlayLevelUp(player);
         // Plays the effect locally and then broadcasts it to every peer (target 0). The ?. skips
         // the broadcast when no routed RPC instance exists.
-        ZRoutedRpc.instance?.InvokeRoutedRPC(0L, "VAsc_Level_Up", player.GetZDOID());
+        ZRoutedRpc.instance?.InvokeRoutedRPC(ZRoutedRpc.Everybody, "VAsc_Level_Up", player.GetZDOID());
     }
 
     static void ReceiveLevelUp(long sender, ZDOID character)
@@ -427,9 +427,9 @@ static class AscensionStationEffects
     {
         string[] names = station.name switch
         {
-            "va_potion_cauldron" => Cauldron,
-            "va_potion_fermenter" => Fermenter,
-            "va_rune_station" => RuneStation,
+            AscensionStationRegistry.CauldronName => Cauldron,
+            AscensionStationRegistry.FermenterName => Fermenter,
+            AscensionStationRegistry.RuneStationName => RuneStation,
             _ => null,
         };
         if (names == null) return;

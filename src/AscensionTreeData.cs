@@ -302,7 +302,7 @@ namespace VikingsAscension
                     // E.g. hunter w01 on slot 0 gives angle 126 - 21 * 1.2 = 100.8 degrees and
                     // world radius 608.5.
                     float angle = wedgeAngle + slot.X * Spread, distance = slot.Y * Scale + Offset;
-                    const float orbit = 64.6f;
+                    const float orbit = WheelRadius * Scale;
                     (float X, float Y) center = ((float)(Math.Cos(angle * Math.PI / 180) * distance), (float)(Math.Sin(angle * Math.PI / 180) * distance));
                     // The ring hangs off whichever travel node lies closest to its centre.
                     PassiveNode hub = Nearest(center.X, center.Y);
@@ -341,7 +341,7 @@ namespace VikingsAscension
                     float unit = Unit[effect];
                     (float X, float Y) slot = ClusterPosition(definition, "a" + (arc + 1).ToString("00"));
                     float angle = wedgeAngle + slot.X * Spread, distance = slot.Y * Scale + Offset;
-                    const float orbit = 57;
+                    const float orbit = ArcRadius * Scale;
                     (float X, float Y) center = ((float)(Math.Cos(angle * Math.PI / 180) * distance), (float)(Math.Sin(angle * Math.PI / 180) * distance));
                     List<PassiveNode> cluster = new List<PassiveNode>();
                     // The arc starts from its nearest travel node and the chain continues from the
@@ -452,7 +452,7 @@ namespace VikingsAscension
             Add("hunter.w04.notable", "ammoSave", 20);
             Add("warrior.w03.notable", "attackSpeed", 5);
             Add("guardian.w04.notable", "fade", 5);
-            Add("blood.w07.notable", "summonDuration", ArcRadius);
+            Add("blood.w07.notable", "summonDuration", 30);
             Add("elemental.w10.notable", "eitrOnKill", 10);
         }
 

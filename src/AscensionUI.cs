@@ -359,7 +359,7 @@ namespace VikingsAscension
             _fill.anchorMax = new Vector2(0f, 1f);
             AscensionKit.Fill(fill.transform, "Ember", AscensionArt.Fade, new Color(1, 0.55f, 0.15f, 0.35f));
             AscensionKit.Fill(fill.transform, "Shine", AscensionArt.Sheen, new Color(1, 1, 1, 0.45f));
-            _tip = AscensionKit.Rect(trough, "Tip", new Vector2(Gap, Gap), Vector2.zero);
+            _tip = AscensionKit.Rect(trough, "Tip", new Vector2(10f, 10f), Vector2.zero);
             _tip.anchorMin = _tip.anchorMax = new Vector2(0f, 0.5f);
             _tipGlow = AscensionKit.Image(_tip, "Glow", AscensionArt.Glow, Alpha(AscensionArt.Gold, 0.6f), new Vector2(46f, 46f));
             AscensionKit.Image(_tip, "Spark", AscensionArt.Diamond, new Color(1, 0.95f, 0.8f, 0.95f), new Vector2(8f, 8f));
