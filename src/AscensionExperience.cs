@@ -23,23 +23,22 @@ namespace VikingsAscension
         /// <summary>
         /// Maps each sender to the end of its current one-second window and the count used in it.
         /// </summary>
-        private readonly Dictionary<long, Tuple<DateTime, int>> _windows = new Dictionary<long, Tuple<DateTime, int>>();
+        private readonly Dictionary<long, (DateTime End, int Count)> _windows = new Dictionary<long, (DateTime End, int Count)>();
         internal bool Take(long sender, DateTime now)
         {
-            Tuple<DateTime, int> window;
+            (DateTime End, int Count) window;
             // A sender with no window, or an expired one, starts a fresh window with a count of
             // zero.
-            if (!_windows.TryGetValue(sender, out window) || now >= window.Item1) window = Tuple.Create(now.AddSeconds(1), 0);
+            if (!_windows.TryGetValue(sender, out window) || now >= window.End) window = (now.AddSeconds(1), 0);
             // After 128 takes in one window, later calls fail until the window ends.
-            if (window.Item2 >= 128) return false;
-            // Tuples are immutable, so the count is raised by storing a new one.
-            _windows[sender] = Tuple.Create(window.Item1, window.Item2 + 1);
+            if (window.Count >= 128) return false;
+            _windows[sender] = (window.End, window.Count + 1);
             return true;
         }
         /// <summary>
         /// Drops windows that have ended, so senders who stopped sending no longer hold entries.
         /// </summary>
-        internal void Prune(DateTime now) { foreach (var id in _windows.Where(pair => pair.Value.Item1 <= now).Select(pair => pair.Key).ToArray()) _windows.Remove(id); }
+        internal void Prune(DateTime now) { foreach (var id in _windows.Where(pair => pair.Value.End <= now).Select(pair => pair.Key).ToArray()) _windows.Remove(id); }
         internal void Clear() { _windows.Clear(); }
     }
 

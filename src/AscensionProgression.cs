@@ -204,13 +204,13 @@ namespace VikingsAscension
         private static void Reconcile(TreeKind kind)
         {
             var learned = Sets[kind];
-            var trees = AscensionPlugin.Trees(kind);
-            var nodes = trees.Nodes.ToDictionary(node => node.Id);
+            var tree = AscensionPlugin.Trees(kind);
+            var nodes = tree.Nodes.ToDictionary(node => node.Id);
             learned.IntersectWith(nodes.Keys);
-            var edges = PassiveGraph.Adjacency(trees.Nodes);
+            var edges = PassiveGraph.Adjacency(tree.Nodes);
             if (kind == TreeKind.Combat)
             {
-                PrimaryClass = AscensionRules.ResolvePrimaryClass(trees.Nodes, learned, PrimaryClass);
+                PrimaryClass = AscensionRules.ResolvePrimaryClass(tree.Nodes, learned, PrimaryClass);
                 // Ranks classes for keeping: the primary class first, then the class with the
                 // higher total spent cost, then the ordinal group name.
                 var classes = learned
@@ -230,7 +230,7 @@ namespace VikingsAscension
                 }
                 learned.RemoveWhere(id => !kept.Contains(nodes[id].Group));
             }
-            var origin = PrimaryOrigin(kind, trees.Nodes);
+            var origin = PrimaryOrigin(kind, tree.Nodes);
             learned.IntersectWith(PassiveGraph.Distances(nodes, edges, learned, origin).Keys);
             int budget = PointBudget(kind);
             // Distances are recomputed on every pass because removing a node can cut off others;
@@ -381,13 +381,13 @@ namespace VikingsAscension
             if (!CanRefund(kind, ids.ToList())) return;
             var learned = Sets[kind];
             learned.ExceptWith(ids);
-            var trees = AscensionPlugin.Trees(kind);
-            var nodes = trees.Nodes.ToDictionary(node => node.Id);
+            var tree = AscensionPlugin.Trees(kind);
+            var nodes = tree.Nodes.ToDictionary(node => node.Id);
             // Nodes that lose their path to the origin are removed as well, so refunding a node
             // also refunds those that depend on it.
             learned.IntersectWith(PassiveGraph.Distances(
-                nodes, PassiveGraph.Adjacency(trees.Nodes), learned,
-                PrimaryOrigin(kind, trees.Nodes)).Keys);
+                nodes, PassiveGraph.Adjacency(tree.Nodes), learned,
+                PrimaryOrigin(kind, tree.Nodes)).Keys);
             Save(); Refresh();
         }
 

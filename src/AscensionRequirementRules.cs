@@ -68,10 +68,10 @@ namespace VikingsAscension
 
         internal static Dictionary<string, ItemRequirement> Parse(
             IDictionary<string, string> files, IDeserializer yaml,
-            IEnumerable<string> classes)
+            IEnumerable<string> keys)
         {
-            var validClasses = new HashSet<string>(
-                classes, StringComparer.Ordinal);
+            var validKeys = new HashSet<string>(
+                keys, StringComparer.Ordinal);
             var result = new Dictionary<string, ItemRequirement>(
                 StringComparer.Ordinal);
             // Files are read in ordinal name order, so a duplicate prefab is always reported
@@ -121,7 +121,7 @@ namespace VikingsAscension
                     // Option keys are checked against the classes argument, not against Keys, and
                     // each threshold must be between 1 and 1,000,000 inclusive.
                     foreach (var option in item.Value.Options)
-                        if (!validClasses.Contains(option.Key) ||
+                        if (!validKeys.Contains(option.Key) ||
                             option.Value < 1 || option.Value > 1000000)
                             throw new ArgumentException(
                                 pair.Key + ": invalid class/points for '" +

@@ -1043,11 +1043,11 @@ internal static class AscensionRequirementWindow
         var met = AscensionRequirements.Bypass
             || entry.Rule.Allows(AscensionProgression.RequirementTotals, AscensionProgression.PrimaryClass);
         var card = AscensionKit.Rect(_body, "Item");
-        var (border, _) = AscensionKit.Plaque(
+        var (fill, _) = AscensionKit.Plaque(
             card,
             new(0.055f, 0.046f, 0.038f, 0.92f),
             met ? AscensionArt.Gold : AscensionArt.GoldDim);
-        border.raycastTarget = true;
+        fill.raycastTarget = true;
         // Marks the plaque's pieces to be ignored by the row layout, so the row arranges only the
         // icon, text and state label.
         foreach (Transform child in card)

@@ -227,11 +227,11 @@ internal static class AscensionRules
     internal static string ResolvePrimaryClass(IEnumerable<PassiveNode> nodes,
         System.Collections.Generic.ICollection<string> learned, string primary = "")
     {
-        var costs = nodes.Where(node => learned.Contains(node.Id)).GroupBy(node => ClassKey(node.Group))
+        var groups = nodes.Where(node => learned.Contains(node.Id)).GroupBy(node => ClassKey(node.Group))
             .OrderByDescending(group => group.Sum(node => node.Cost))
             .ThenBy(group => group.Key, StringComparer.Ordinal).ToList();
         primary = ClassKey(primary);
-        return costs.Any(group => group.Key == primary) ? primary : costs.FirstOrDefault()?.Key ?? "";
+        return groups.Any(group => group.Key == primary) ? primary : groups.FirstOrDefault()?.Key ?? "";
     }
 
     /// <summary>
@@ -283,10 +283,10 @@ internal static class AscensionRules
         double percent = Math.Max(0, percentPerPoint) / 100d;
         double first = amount / (CombatBasePoints + percent * CombatBasePoints *
             (CombatBasePoints + 1) / 2);
-        long combatTotal = 0;
-        for (int combatPoint = 1; combatPoint <= CombatBasePoints; combatPoint++)
-            combatTotal += (long)Math.Floor(first * (1 + percent * combatPoint));
-        long remainingUnits = amount - combatTotal;
+        long flooredTotal = 0;
+        for (int point = 1; point <= CombatBasePoints; point++)
+            flooredTotal += (long)Math.Floor(first * (1 + percent * point));
+        long remainingUnits = amount - flooredTotal;
         long total = 0;
         // A point gets the extra unit when it lies in the top remainingUnits of the first 200, and
         // when remainingUnits is not negative so does every point beyond 200.

@@ -438,12 +438,12 @@ internal static class ExperienceEventIds
     internal static bool ParseId(string subject, string category, string id, out int slot)
     {
         slot = -1;
-        string grouped = subject + ":" + category;
-        if (category == "fishing") return id == grouped;
-        grouped += ":";
-        if (category != "mining" && category != "gathering") return id == grouped;
-        return id.StartsWith(grouped, StringComparison.Ordinal) &&
-            int.TryParse(id.Substring(grouped.Length), NumberStyles.None, CultureInfo.InvariantCulture, out slot) &&
-            id == grouped + slot.ToString(CultureInfo.InvariantCulture);
+        string prefix = subject + ":" + category;
+        if (category == "fishing") return id == prefix;
+        prefix += ":";
+        if (category != "mining" && category != "gathering") return id == prefix;
+        return id.StartsWith(prefix, StringComparison.Ordinal) &&
+            int.TryParse(id.Substring(prefix.Length), NumberStyles.None, CultureInfo.InvariantCulture, out slot) &&
+            id == prefix + slot.ToString(CultureInfo.InvariantCulture);
     }
 }

@@ -71,15 +71,15 @@ namespace VikingsAscension
             var zdo = __instance.m_nview.GetZDO();
             // The pick counter persists on the ZDO, so Ids run "uid:gathering:0", then ":1", and
             // so on.
-            int used = zdo.GetInt("VAsc_PickCycle", 0);
+            int cycle = zdo.GetInt("VAsc_PickCycle", 0);
             // Rewards stop for a negative counter, and at int.MaxValue, where adding one would
             // overflow.
-            if (used < 0 || used == int.MaxValue) return;
+            if (cycle < 0 || cycle == int.MaxValue) return;
             // The counter advances before the pick runs, so a pick that then fails still uses up
             // its number.
-            zdo.Set("VAsc_PickCycle", used + 1);
+            zdo.Set("VAsc_PickCycle", cycle + 1);
             zdo.Set("VAsc_Picker", sender);
-            __state = new ExperienceReward { Category = "gathering", Prefab = Utils.GetPrefabName(__instance.gameObject.name), Position = __instance.transform.position + Vector3.up, Id = zdo.m_uid.ToString() + ":gathering:" + used.ToString(), Subject = zdo.m_uid, Recipient = sender, Data = zdo, Count = used + 1 };
+            __state = new ExperienceReward { Category = "gathering", Prefab = Utils.GetPrefabName(__instance.gameObject.name), Position = __instance.transform.position + Vector3.up, Id = zdo.m_uid.ToString() + ":gathering:" + cycle.ToString(), Subject = zdo.m_uid, Recipient = sender, Data = zdo, Count = cycle + 1 };
         }
         /// <summary>
         /// The reward is sent only if the pick actually marked the plant as picked.

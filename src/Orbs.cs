@@ -152,9 +152,9 @@ namespace VikingsAscension {
             // Effects are registered from Cooldowns, not from the items, so they stay in the
             // database even when ApplyCooldown has detached them.
             ApplyCooldown();
-            foreach (StatusEffect see in Cooldowns.Values) {
-                if (!database.m_StatusEffects.Contains(see)) {
-                    database.m_StatusEffects.Add(see);
+            foreach (StatusEffect cooldown in Cooldowns.Values) {
+                if (!database.m_StatusEffects.Contains(cooldown)) {
+                    database.m_StatusEffects.Add(cooldown);
                 }
             }
         }

@@ -32,10 +32,10 @@ namespace VikingsAscension {
         private static readonly Dictionary<int, PotionTier> ByEffect = Tiers.ToDictionary(tier => tier.Effect.GetStableHashCode());
         private static readonly List<GameObject> Prefabs = new List<GameObject>();
         /// <summary>
-        /// Item1 is the mead base, which is crafted and fermented, and Item2 is the finished
+        /// Base is the mead base, which is crafted and fermented, and Potion is the finished
         /// potion, which carries the consume effect.
         /// </summary>
-        private static readonly Dictionary<PotionTier, (ItemDrop, ItemDrop)> Items = new Dictionary<PotionTier, (ItemDrop, ItemDrop)>();
+        private static readonly Dictionary<PotionTier, (ItemDrop Base, ItemDrop Potion)> Items = new Dictionary<PotionTier, (ItemDrop, ItemDrop)>();
         private static readonly Dictionary<PotionTier, Recipe> Recipes = new Dictionary<PotionTier, Recipe>();
         /// <summary>
         /// Keeps the shader swap to a single pass.
@@ -51,12 +51,12 @@ namespace VikingsAscension {
                 return Prefabs;
             }
             foreach (PotionTier tier in Tiers) {
-                GameObject asset = AscensionAssets.Prefab(tier.Base);
-                GameObject clone = AscensionAssets.Prefab(tier.Potion);
-                if (asset != null && clone != null) {
-                    Prefabs.Add(asset);
-                    Prefabs.Add(clone);
-                    Items[tier] = (asset.GetComponent<ItemDrop>(), clone.GetComponent<ItemDrop>());
+                GameObject meadBase = AscensionAssets.Prefab(tier.Base);
+                GameObject potion = AscensionAssets.Prefab(tier.Potion);
+                if (meadBase != null && potion != null) {
+                    Prefabs.Add(meadBase);
+                    Prefabs.Add(potion);
+                    Items[tier] = (meadBase.GetComponent<ItemDrop>(), potion.GetComponent<ItemDrop>());
                 }
             }
             return Prefabs;
@@ -85,9 +85,9 @@ namespace VikingsAscension {
             // Runs before recipes are built. Shade retries on later calls until the vanilla mead
             // base is available.
             Shade(database);
-            foreach (KeyValuePair<PotionTier, (ItemDrop, ItemDrop)> item in Items) {
-                StatusEffect effect = item.Value.Item2
-                    ? item.Value.Item2.m_itemData.m_shared.m_consumeStatusEffect
+            foreach (KeyValuePair<PotionTier, (ItemDrop Base, ItemDrop Potion)> item in Items) {
+                StatusEffect effect = item.Value.Potion
+                    ? item.Value.Potion.m_itemData.m_shared.m_consumeStatusEffect
                     : null;
                 if (effect && !database.m_StatusEffects.Contains(effect)) {
                     database.m_StatusEffects.Add(effect);
@@ -106,21 +106,21 @@ namespace VikingsAscension {
             if (_shaded) {
                 return;
             }
-            GameObject asset = database.GetItemPrefab(VanillaBase);
-            if (!asset) {
+            GameObject vanilla = database.GetItemPrefab(VanillaBase);
+            if (!vanilla) {
                 return;
             }
-            Dictionary<string, Shader> genuine = asset
+            Dictionary<string, Shader> shaders = vanilla
                 .GetComponentsInChildren<Renderer>(true)
                 .Where(renderer => renderer.sharedMaterial)
                 .GroupBy(renderer => renderer.name)
                 .ToDictionary(group => group.Key, group => group.First().sharedMaterial.shader);
-            foreach (KeyValuePair<PotionTier, (ItemDrop, ItemDrop)> item in Items) {
-                if (!item.Value.Item1) {
+            foreach (KeyValuePair<PotionTier, (ItemDrop Base, ItemDrop Potion)> item in Items) {
+                if (!item.Value.Base) {
                     continue;
                 }
-                foreach (Renderer renderer in item.Value.Item1.GetComponentsInChildren<Renderer>(true)) {
-                    if (renderer.sharedMaterial && genuine.TryGetValue(renderer.name, out Shader shader)) {
+                foreach (Renderer renderer in item.Value.Base.GetComponentsInChildren<Renderer>(true)) {
+                    if (renderer.sharedMaterial && shaders.TryGetValue(renderer.name, out Shader shader)) {
                         renderer.sharedMaterial.shader = shader;
                     }
                 }
@@ -133,12 +133,12 @@ namespace VikingsAscension {
         /// and is replaced. New recipes start with no resources until Apply fills them.
         /// </summary>
         private static void AddRecipes(ObjectDB database) {
-            CraftingStation cooking = AscensionStationRegistry.Cauldron;
-            if (!cooking) {
+            CraftingStation cauldron = AscensionStationRegistry.Cauldron;
+            if (!cauldron) {
                 return;
             }
-            foreach (KeyValuePair<PotionTier, (ItemDrop, ItemDrop)> item in Items) {
-                if (!item.Value.Item1) {
+            foreach (KeyValuePair<PotionTier, (ItemDrop Base, ItemDrop Potion)> item in Items) {
+                if (!item.Value.Base) {
                     continue;
                 }
                 if (!Recipes.TryGetValue(item.Key, out Recipe recipe) || !recipe) {
@@ -147,9 +147,9 @@ namespace VikingsAscension {
                     recipe.m_resources = new Piece.Requirement[0];
                     Recipes[item.Key] = recipe;
                 }
-                recipe.m_item = item.Value.Item1;
+                recipe.m_item = item.Value.Base;
                 recipe.m_amount = 1;
-                recipe.m_craftingStation = cooking;
+                recipe.m_craftingStation = cauldron;
                 recipe.m_minStationLevel = 1;
                 if (!database.m_recipes.Contains(recipe)) {
                     database.m_recipes.Add(recipe);
@@ -176,9 +176,9 @@ namespace VikingsAscension {
                         && item.Value.m_resources.Length != 0;
                 }
             }
-            foreach (KeyValuePair<PotionTier, (ItemDrop, ItemDrop)> item in Items) {
-                StatusEffect effect = item.Value.Item2
-                    ? item.Value.Item2.m_itemData.m_shared.m_consumeStatusEffect
+            foreach (KeyValuePair<PotionTier, (ItemDrop Base, ItemDrop Potion)> item in Items) {
+                StatusEffect effect = item.Value.Potion
+                    ? item.Value.Potion.m_itemData.m_shared.m_consumeStatusEffect
                     : null;
                 if (effect) {
                     int minutes = AscensionPlugin.PotionDuration.TryGetValue(item.Key.Orb.Key, out ConfigEntry<int> entry)
@@ -214,15 +214,15 @@ namespace VikingsAscension {
             }
             fermenter.m_fermentationDuration = AscensionPlugin.FermenterDuration.Value;
             Loaded();
-            foreach (KeyValuePair<PotionTier, (ItemDrop, ItemDrop)> pair in Items) {
-                if (!pair.Value.Item1 || !pair.Value.Item2) {
+            foreach (KeyValuePair<PotionTier, (ItemDrop Base, ItemDrop Potion)> pair in Items) {
+                if (!pair.Value.Base || !pair.Value.Potion) {
                     continue;
                 }
-                Fermenter.ItemConversion conversion = fermenter.m_conversion.FirstOrDefault(item => item.m_from == pair.Value.Item1);
+                Fermenter.ItemConversion conversion = fermenter.m_conversion.FirstOrDefault(item => item.m_from == pair.Value.Base);
                 if (conversion == null) {
                     conversion = new Fermenter.ItemConversion {
-                        m_from = pair.Value.Item1,
-                        m_to = pair.Value.Item2
+                        m_from = pair.Value.Base,
+                        m_to = pair.Value.Potion
                     };
                     fermenter.m_conversion.Add(conversion);
                 }
