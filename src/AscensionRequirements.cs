@@ -862,18 +862,17 @@ internal static class AscensionRequirementWindow
         AscensionKit.Layout(category, 34f);
         foreach (var type in Types)
         {
-            var kind = type;
             Button(
                 _side,
                 L("$va_req_type_" + type),
                 () =>
                 {
-                    if (_type != kind)
+                    if (_type != type)
                     {
                         AscensionAudio.Play("SkillTree_Tab", 0.08f);
                     }
 
-                    _type = kind;
+                    _type = type;
                     // Switching type clears the group and scrolls the tab strip back to its start.
                     _group = "";
                     _version = -1;
@@ -926,18 +925,17 @@ internal static class AscensionRequirementWindow
 
         foreach (var group in groups.Where(group => group.Length > 0))
         {
-            var kind = group;
             var tab = Button(
                 _tabs,
                 group + " (" + filtered.Count(entry => entry.Group == group) + ")",
                 () =>
                 {
-                    if (_group != kind)
+                    if (_group != group)
                     {
                         AscensionAudio.Play("SkillTree_Tab", 0.08f);
                     }
 
-                    _group = kind;
+                    _group = group;
                     _version = -1;
                 },
                 170f,

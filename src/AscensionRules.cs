@@ -105,8 +105,7 @@ internal static class AscensionRules
     internal static float Scaled(ExperienceSettings settings, string effect, float value,
         TreeKind kind = TreeKind.Combat)
     {
-        float raw = value;
-        return raw *
+        return value *
                (PassiveAttributes.IsEffect(effect) ? 1
                 : EffectCategory.TryGetValue(effect, out string category) &&
                   (kind == TreeKind.Exploration ? settings.ExplorationBalance : settings.Balance)

@@ -196,7 +196,7 @@ internal static class AscensionExperience
     }
 
     private static bool Connected(long id)
-        => id != ZNet.GetUID() ? ZNet.instance.GetPeer(id) is { } peer && peer.IsReady() : (bool)Player.m_localPlayer;
+        => id != ZNet.GetUID() ? ZNet.instance.GetPeer(id) is { } peer && peer.IsReady() : Player.m_localPlayer;
 
     internal static bool Send(ExperienceReward reward)
     {
@@ -335,7 +335,7 @@ internal static class AscensionDamageCredit
     internal static void Remove(Character character) => Recipients.Remove(character);
 
     internal static bool Credited(Character character)
-        => Recipients.ContainsKey(character) || (bool)character.m_nview && character.m_nview.IsValid() &&
+        => Recipients.ContainsKey(character) || character.m_nview && character.m_nview.IsValid() &&
            character.m_nview.GetZDO().GetLong(RecipientKey, 0L) != 0;
 
     [HarmonyPrefix]
@@ -429,7 +429,7 @@ internal static class AscensionDeathPenalty
         int removed = AscensionProgression.RemoveExperience((int)Math.Min(int.MaxValue, lost));
         if (removed > 0)
             __instance.Message(MessageHud.MessageType.TopLeft,
-                AscensionKit.L("$va_death_xp_lost", new[] { removed.ToString() }), 0, null, false);
+                AscensionKit.L("$va_death_xp_lost", removed.ToString()), 0, null, false);
     }
 }
 

@@ -62,7 +62,7 @@ namespace VikingsAscension
         {
             // Count holds the pre-pickup item count so that Postfix can compare against it.
             __state = Player.m_localPlayer && __instance.m_pickupItem ? AscensionFishingExperience.Find(__instance.m_nview) : null;
-            if (__state != null) __state.Count = ((Humanoid)Player.m_localPlayer).GetInventory().CountItems(__instance.m_pickupItem.GetComponent<ItemDrop>().m_itemData.m_shared.m_name);
+            if (__state != null) __state.Count = Player.m_localPlayer.GetInventory().CountItems(__instance.m_pickupItem.GetComponent<ItemDrop>().m_itemData.m_shared.m_name);
         }
         [HarmonyPostfix]
         private static void Postfix(Fish __instance, ExperienceReward __state)
@@ -71,7 +71,7 @@ namespace VikingsAscension
             string item = __instance.m_pickupItem.GetComponent<ItemDrop>().m_itemData.m_shared.m_name;
             // For example, 2 fish before and 3 after means the pickup landed and the reward is
             // credited.
-            if (((Humanoid)Player.m_localPlayer).GetInventory().CountItems(item) > __state.Count) AscensionFishingExperience.Credit(__state);
+            if (Player.m_localPlayer.GetInventory().CountItems(item) > __state.Count) AscensionFishingExperience.Credit(__state);
         }
     }
 }

@@ -344,7 +344,7 @@ public class Fish : MonoBehaviour
         if (!player || !drop) return;
         ItemDrop.ItemData item = drop.m_itemData.Clone();
         item.m_dropPrefab = m_pickupItem;
-        if (((Humanoid)player).GetInventory().AddItem(item)) Object.Destroy(gameObject);
+        if (player.GetInventory().AddItem(item)) Object.Destroy(gameObject);
     }
 }
 
