@@ -20,7 +20,7 @@ namespace VikingsAscension
         /// attribute, runs this ahead of other prefixes.
         /// </summary>
         [HarmonyPrefix]
-        [HarmonyBefore("caldebex.Vikings_Archer")]
+        [HarmonyBefore(AscensionArcherCompatibility.Guid)]
         [HarmonyPriority(Priority.First)]
         private static bool Prefix(
             Humanoid __instance, ItemDrop.ItemData item, ref bool __result)
@@ -127,7 +127,7 @@ namespace VikingsAscension
     internal static class AscensionInventoryAmmoRequirement
     {
         [HarmonyPostfix]
-        [HarmonyAfter("caldebex.Vikings_Archer")]
+        [HarmonyAfter(AscensionArcherCompatibility.Guid)]
         [HarmonyPriority(Priority.Last)]
         private static void Postfix(
             Inventory __instance, string ammoName,
@@ -146,7 +146,7 @@ namespace VikingsAscension
     internal static class AscensionSelectedAmmoRequirement
     {
         [HarmonyPostfix]
-        [HarmonyAfter("caldebex.Vikings_Archer")]
+        [HarmonyAfter(AscensionArcherCompatibility.Guid)]
         [HarmonyPriority(Priority.Last)]
         private static void Postfix(Humanoid __instance, ref ItemDrop.ItemData __result)
         {
@@ -181,7 +181,7 @@ namespace VikingsAscension
     internal static class AscensionUseAmmoRequirement
     {
         [HarmonyPrefix]
-        [HarmonyBefore("caldebex.Vikings_Archer")]
+        [HarmonyBefore(AscensionArcherCompatibility.Guid)]
         [HarmonyPriority(Priority.First)]
         private static bool Prefix(
             Attack __instance, ref ItemDrop.ItemData ammoItem, ref bool __result)

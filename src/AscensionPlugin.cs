@@ -27,7 +27,7 @@ namespace VikingsAscension;
 /// As a soft dependency, BepInEx loads the named plugin first when it is installed, but this plugin
 /// still loads without it.
 /// </summary>
-[BepInDependency("caldebex.Vikings_Archer", BepInDependency.DependencyFlags.SoftDependency)]
+[BepInDependency(AscensionArcherCompatibility.Guid, BepInDependency.DependencyFlags.SoftDependency)]
 [BepInPlugin(ModGuid, ModName, ModVersion)]
 public sealed class AscensionPlugin : BaseUnityPlugin
 {
@@ -79,7 +79,7 @@ public sealed class AscensionPlugin : BaseUnityPlugin
     /// Static log source used by the static helpers; some instance methods log through the plugin's
     /// own Logger, so messages come from two sources.
     /// </summary>
-    private static readonly ManualLogSource Log = BepInEx.Logging.Logger.CreateLogSource("VikingsAscension");
+    private static readonly ManualLogSource Log = BepInEx.Logging.Logger.CreateLogSource(ModName);
     /// <summary>
     /// Local, not synced; AscensionUI.ApplyBarPosition runs whenever it changes.
     /// </summary>
@@ -135,7 +135,7 @@ public sealed class AscensionPlugin : BaseUnityPlugin
     private static readonly Dictionary<string, ConfigEntry<bool>> SourceEntries = new();
     internal static ConfigEntry<int> BuildingCooldown = null!;
     internal static ConfigEntry<float> DeathPenalty = null!;
-    private readonly Harmony _harmony = new("caldebex.VikingsAscension");
+    private readonly Harmony _harmony = new(ModGuid);
     /// <summary>
     /// Configure indexes this map with every name in AscensionRules.Sources, so a source missing
     /// here makes that indexer throw KeyNotFoundException during setup.
@@ -425,19 +425,19 @@ public sealed class AscensionPlugin : BaseUnityPlugin
         // The description becomes "Levels above 100; each one gives 2 more combat points."; the
         // range allows 0 to 400 extra levels.
         _extraLevels = Bind("03 - Progression", "ExtraLevels", 0,
-            "Levels above " + 100 + "; each one gives " + 2 + " more combat points.",
-            new AcceptableValueRange<int>(0, 400));
+            "Levels above " + AscensionRules.BaseLevel + "; each one gives " + AscensionRules.PointsPerLevel + " more combat points.",
+            new AcceptableValueRange<int>(0, AscensionRules.MaxExtraLevels));
         // The description states that the higher of ExtraLevels and ExplorationExtraLevels sets
         // the maximum level; both values go into ExperienceSettings.
         _explorationExtraLevels = Bind("03 - Progression", "ExplorationExtraLevels", 0,
-            "Levels above " + 100 + " that also give 2 exploration points each; the higher of the two settings sets the maximum level.",
-            new AcceptableValueRange<int>(0, 400));
+            "Levels above " + AscensionRules.BaseLevel + " that also give 2 exploration points each; the higher of the two settings sets the maximum level.",
+            new AcceptableValueRange<int>(0, AscensionRules.MaxExtraLevels));
         _roadStrength = Bind("04 - Road Attributes", "Strength", 2f,
-            "Maximum health gained per road node assigned to Strength.", new AcceptableValueRange<float>(0, 100));
+            "Maximum health gained per road node assigned to Strength.", new AcceptableValueRange<float>(0, PassiveAttributes.MaximumPerNode));
         _roadDexterity = Bind("04 - Road Attributes", "Dexterity", 2f,
-            "Maximum stamina gained per road node assigned to Dexterity.", new AcceptableValueRange<float>(0, 100));
+            "Maximum stamina gained per road node assigned to Dexterity.", new AcceptableValueRange<float>(0, PassiveAttributes.MaximumPerNode));
         _roadIntelligence = Bind("04 - Road Attributes", "Intelligence", 2f,
-            "Base eitr gained per road node assigned to Intelligence, even without eitr food.", new AcceptableValueRange<float>(0, 100));
+            "Base eitr gained per road node assigned to Intelligence, even without eitr food.", new AcceptableValueRange<float>(0, PassiveAttributes.MaximumPerNode));
         RespecItem = Bind("05 - Passive Reset", "Item", "Coins",
             "Prefab of the item paid to remove confirmed passives.");
         RespecBaseAmount = Bind("05 - Passive Reset", "BaseAmount", 89,
@@ -751,7 +751,7 @@ public sealed class AscensionPlugin : BaseUnityPlugin
     /// </summary>
     private void ConfigureStoneRefining()
     {
-        for (int level = 1; level < 8; level++)
+        for (int level = 1; level < AscensionEvolutionStones.Count; level++)
         {
             string section = "18 - Evolution Stone Refining";
             string key = "EvolutionStone" + level;
@@ -770,7 +770,7 @@ public sealed class AscensionPlugin : BaseUnityPlugin
         }
         // One to three of the stones used are destroyed when a refining fails.
         StonesLostOnFailure = Bind("18 - Evolution Stone Refining", "StonesLostOnFailure", 1,
-            "Evolution Stones destroyed when a refining fails.", new AcceptableValueRange<int>(1, 3));
+            "Evolution Stones destroyed when a refining fails.", new AcceptableValueRange<int>(1, AscensionEvolutionStones.Refined));
         StonesLostOnFailure.SettingChanged += (_, _) => AscensionRunes.Invalidate();
     }
 
@@ -791,19 +791,19 @@ public sealed class AscensionPlugin : BaseUnityPlugin
             BindDrops(section, effect.Key, effect.DropChance, effect.BossDropChance);
             // Nine comma-separated percentages, from +1 to +9; per its description the first value
             // is never used because runes drop at +1.
-            RuneSuccessChances[effect.Key] = Bind(section, "SuccessChancesPercent", "50,45,40,35,30,25,20,15,10",
+            RuneSuccessChances[effect.Key] = Bind(section, "SuccessChancesPercent", AscensionRunes.DefaultSuccess,
                 "Chance to evolve the rune into each level from +1 to +9; the first value is unused because runes drop at +1.");
             RuneValues[effect.Key] = Bind(section, "Values", effect.Values, effect.Description + " Nine values, for +1 to +9.");
             // Only effects with these exact keys get the extra cooldown and boss entries.
-            if (effect.Key == "laststand")
+            if (effect.Key == AscensionRunes.LastStand)
                 RuneLastStandCooldown = Bind(section, "CooldownMinutes", "30,28,25,23,20,18,15,13,10",
                     "Wait before this rune can save the same item again, for +1 to +9.");
-            if (effect.Key == "challenge")
+            if (effect.Key == AscensionRunes.Challenge)
                 RuneChallengeBosses = Bind(section, "AffectsBosses", false, "Lets bosses gain the extra star too.");
         }
         // Stone n evolves runes from +n to +(n+1), and DefaultBiomes[stone − 1] supplies its
         // biomes, so that array needs eight entries.
-        for (int stone = 1; stone <= 8; stone++)
+        for (int stone = 1; stone <= AscensionEvolutionStones.Count; stone++)
         {
             string section = "22." + stone + " - " + AscensionEvolutionStones.Name(stone);
             StoneEnabled[stone] = Bind(section, "Enabled", true,
@@ -892,7 +892,7 @@ public sealed class AscensionPlugin : BaseUnityPlugin
         SocketCostMode = Bind(CrystalSection, "SocketCostMode", AscensionSocketCost.CostsItems,
             "What a failed socket attempt does: ItemMayBreak breaks the item, CostsItems spends the materials, " +
             "BreakOrCost and BreakAndCost combine both.");
-        SocketLimit = Bind(CrystalSection, "MaximumSockets", 3, "Maximum sockets that can be opened on an item.", new AcceptableValueRange<int>(1, 10));
+        SocketLimit = Bind(CrystalSection, "MaximumSockets", 3, "Maximum sockets that can be opened on an item.", new AcceptableValueRange<int>(1, AscensionSockets.Limit));
         SocketLimitByStation = Bind(CrystalSection, "LimitSocketsByCrystalLevel", false, "Also limits the sockets to the Rune Crystal level.");
         SocketBlacklist = Bind(CrystalSection, "SocketBlacklist", "", "Prefabs that never receive sockets, as Prefab,Prefab.");
         // The set is filled at once after binding, so it is current before any rune code reads it,
@@ -914,7 +914,7 @@ public sealed class AscensionPlugin : BaseUnityPlugin
             "Share of the item's upgrade materials returned when a failed socket attempt breaks it.", new AcceptableValueRange<int>(0, 100));
         // Default chances: sockets 1–6 use 80 − i × 10 (80, 70, 60, 50, 40, 30); sockets 7–10 use
         // 55 − i × 5 (25, 20, 15, 10), where i is the zero-based index.
-        for (int socket = 0; socket < 10; socket++)
+        for (int socket = 0; socket < AscensionSockets.Limit; socket++)
             SocketChances.Add(Bind("16 - Socket Chances", "Socket" + (socket + 1) + "Percent", socket <= 5 ? 80 - socket * 10 : 55 - socket * 5,
                 "Chance of opening socket " + (socket + 1) + ".", new AcceptableValueRange<int>(0, 100)));
         // One entry per name in AscensionSocketMaterials.Biomes, with the matching default from

@@ -275,9 +275,9 @@ namespace VikingsAscension
             // ExplorationExtraLevels 0 and level 110, combat is budgeted for 110 and exploration
             // for 100.
             return kind == TreeKind.Combat
-                ? AscensionRules.PointBudget(Math.Min(Level, 100 + AscensionPlugin.Experience.ExtraLevels))
+                ? AscensionRules.PointBudget(Math.Min(Level, AscensionRules.BaseLevel + AscensionPlugin.Experience.ExtraLevels))
                 : AscensionRules.ExplorationBudget(Math.Min(
-                    Level, 100 + AscensionPlugin.Experience.ExplorationExtraLevels));
+                    Level, AscensionRules.BaseLevel + AscensionPlugin.Experience.ExplorationExtraLevels));
         }
 
         internal static bool Commit(TreeKind kind, PassiveAllocation allocation)

@@ -30,7 +30,7 @@ namespace VikingsAscension
         {
             var totals = new Dictionary<string, int>(StringComparer.Ordinal)
             {
-                ["explorer"] = exploration
+                [AscensionExplorationData.RequirementKey] = exploration
             };
             if (primary.Length > 0) totals[primary] = combat;
             return totals;
@@ -49,7 +49,7 @@ namespace VikingsAscension
             var options = rule.Options
                 .Where(pair => PassiveAttributes.IsEffect(pair.Key)
                     ? attributes
-                    : pair.Key == "explorer" ? exploration : combat)
+                    : pair.Key == AscensionExplorationData.RequirementKey ? exploration : combat)
                 .ToDictionary(pair => pair.Key, pair => pair.Value,
                     StringComparer.Ordinal);
             var restrictions = classes ? rule.Classes : null;

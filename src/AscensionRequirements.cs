@@ -209,7 +209,7 @@ namespace VikingsAscension
                 string color = AscensionProgression.RequirementPoints(pair.Key) >= pair.Value ? "#81C784" : "#EF9A9A";
                 string label = Name(pair.Key);
                 // the explorer row carries its own sector colour
-                label = pair.Key == "explorer"
+                label = pair.Key == AscensionExplorationData.RequirementKey
                     ? "<color=" + AscensionArt.Hex(
                         AscensionArt.Sectors[AscensionArt.Sectors.Length - 1]) +
                       ">" + label + "</color>"
@@ -1194,13 +1194,13 @@ internal static class AscensionArcherCompatibility
         [MethodImpl(MethodImplOptions.NoInlining)]
         internal static bool Register() =>
             VikingsArcherQuiverAPI.RegisterAmmoValidator(
-                "caldebex.VikingsAscension",
+                AscensionPlugin.ModGuid,
                 AscensionRequirements.CanUse);
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         internal static void Unregister() =>
             VikingsArcherQuiverAPI.UnregisterAmmoValidator(
-                "caldebex.VikingsAscension");
+                AscensionPlugin.ModGuid);
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         internal static void Clear() =>

@@ -312,9 +312,9 @@ internal static class AscensionRules
         if (settings == null || settings.Sources == null || settings.DamageCap == null)
             throw new ArgumentException("Missing experience configuration sections.");
         Require(settings != null && new[] { settings.RoadStrength, settings.RoadResistance,
-            settings.RoadIntelligence }.All(value => Finite(value) && value >= 0 && value <= 100),
+            settings.RoadIntelligence }.All(value => Finite(value) && value >= 0 && value <= PassiveAttributes.MaximumPerNode),
             "Road attribute bonuses per node must be finite values between 0 and 100.");
-        Require(settings.ExtraLevels >= 0 && settings.ExtraLevels <= 400, "extraLevels must be between 0 and 400.");
+        Require(settings.ExtraLevels >= 0 && settings.ExtraLevels <= MaxExtraLevels, "extraLevels must be between 0 and 400.");
         Require(settings.BaseExperience > 0 && settings.BaseExperience <= 100000000 &&
                 settings.AdditionalExperiencePerLevel >= 0 && settings.AdditionalExperiencePerLevel <= 100000000,
             "Invalid experience curve.");
@@ -328,7 +328,7 @@ internal static class AscensionRules
             Require(classes.Contains(item), "Unknown class in affinities: " + item);
         Require(settings.ExplorationBalance.Values.All(value => Finite(value) && value >= 0 && value <= 10),
             "Exploration balance multipliers must be between 0 and 10.");
-        Require(settings.ExplorationExtraLevels >= 0 && settings.ExplorationExtraLevels <= 400,
+        Require(settings.ExplorationExtraLevels >= 0 && settings.ExplorationExtraLevels <= MaxExtraLevels,
             "explorationExtraLevels must be between 0 and 400.");
         Require(settings.Balance.Values.All(value => Finite(value) && value >= 0 && value <= 10),
             "Balance multipliers must be between 0 and 10.");
@@ -389,8 +389,9 @@ internal static class AscensionRules
     /// 1, and level 101 gives 202.
     /// </summary>
     internal static int PointBudget(int level) =>
-        2 + (Math.Max(1, Math.Min(100, level)) - 1) * 198 / 99 + Math.Max(0, level - 100) * 2;
-    internal static int ExplorationBudget(int level) => Math.Max(0, level) * 2;
+        StartingPoints + (Math.Max(1, Math.Min(BaseLevel, level)) - 1) * (CombatBasePoints - StartingPoints) / (BaseLevel - 1) +
+        Math.Max(0, level - BaseLevel) * PointsPerLevel;
+    internal static int ExplorationBudget(int level) => Math.Max(0, level) * PointsPerLevel;
 
     /// <summary>
     /// Scales damage only when the cap is on and the creature is more than the allowed difference

@@ -19,11 +19,11 @@ namespace VikingsAscension
         /// Follows the larger extra: ExtraLevels 10 and ExplorationExtraLevels 5 give 110, while
         /// each tree's budget is still capped by its own extra.
         /// </summary>
-        public int MaxLevel { get { return 100 + Math.Max(ExtraLevels, ExplorationExtraLevels); } }
+        public int MaxLevel { get { return AscensionRules.BaseLevel + Math.Max(ExtraLevels, ExplorationExtraLevels); } }
         /// <summary>
         /// Fixed at three and not settable.
         /// </summary>
-        public int MaxClasses { get { return 3; } }
+        public int MaxClasses { get { return AscensionRules.DefaultMaxClasses; } }
         public int BaseExperience { get; set; } = 300;
         public float LevelGrowth { get; set; } = 1.06f;
         public int AdditionalExperiencePerLevel { get; set; } = 300;

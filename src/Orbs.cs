@@ -314,7 +314,7 @@ namespace VikingsAscension {
         /// Priority 200 is below Harmony's normal 400, so this postfix runs after normal-priority
         /// postfixes have shaped the list.
         /// </summary>
-        [HarmonyPriority(200)]
+        [HarmonyPriority(Priority.Low)]
         [HarmonyPostfix]
         static void Postfix(CharacterDrop __instance, List<KeyValuePair<GameObject, int>> __result) {
             AscensionOrbs.AddDrops(__instance, __result);

@@ -209,7 +209,7 @@ namespace VikingsAscension {
         /// from config, with a default of 3.
         /// </summary>
         internal static void Ferment(Fermenter fermenter) {
-            if (Utils.GetPrefabName(fermenter.gameObject.name) != "va_potion_fermenter") {
+            if (Utils.GetPrefabName(fermenter.gameObject.name) != AscensionStationRegistry.FermenterName) {
                 return;
             }
             fermenter.m_fermentationDuration = AscensionPlugin.FermenterDuration.Value;
