@@ -118,7 +118,7 @@ namespace VikingsAscension
                         throw new ArgumentException(
                             pair.Key + ": invalid primary classes for '" +
                             item.Key + "'.");
-                    // Option keys are checked against the classes argument, not against Keys, and
+                    // Option keys are checked against the keys argument, not against Keys, and
                     // each threshold must be between 1 and 1,000,000 inclusive.
                     foreach (var option in item.Value.Options)
                         if (!validKeys.Contains(option.Key) ||
